@@ -1,0 +1,53 @@
+using System;
+using System.Text;
+
+namespace Zaltavex.GarviTra.Buffers
+{
+    /// <summary>
+    /// An appendable string with a separate read cursor; writes never move the cursor.
+    /// </summary>
+    public class StringBuffer
+    {
+        private StringBuilder m_buffer;
+        private int m_position;
+
+        public int Size
+        {
+            get { return m_buffer.Length; }
+        }
+
+        public StringBuffer()
+            : this(String.Empty)
+        {
+        }
+
+        public StringBuffer(string init)
+        {
+            m_buffer = new StringBuilder(init);
+        }
+
+        public void Write(string buffer)
+        {
+            m_buffer.Append(buffer);
+        }
+
+        public string Read(int size)
+        {
+            string ret = null;
+            // Strict less-than, so a read that ends exactly at the end of the buffer returns null.
+            // For a 5-character buffer, Read(5) gives null and Read(4) gives 4 characters.
+            if (m_position + size < m_buffer.Length)
+            {
+                // Builds the whole string for every read.
+                ret = m_buffer.ToString().Substring(m_position, size);
+                m_position += size;
+            }
+            return ret;
+        }
+
+        public void ReadReset()
+        {
+            m_position = 0;
+        }
+    }
+}

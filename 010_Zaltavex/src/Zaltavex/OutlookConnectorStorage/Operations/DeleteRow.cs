@@ -1,0 +1,13 @@
+namespace Zaltavex.OutlookConnectorStorage.Operations
+{
+    /// <summary>
+    /// Empty placeholder with no behaviour.
+    /// </summary>
+    public class DeleteRow
+    {
+        public DeleteRow()
+        {
+            
+        }
+    }
+}

@@ -1,0 +1,12 @@
+namespace Zaltavex.OutlookConnectorStorage.Operations
+{
+    /// <summary>
+    /// Empty placeholder with no behaviour.
+    /// </summary>
+    public class UpdateRow
+    {
+        public UpdateRow()
+        {
+        }
+    }
+}
