@@ -4,16 +4,16 @@ using Setup.Core;
 
 namespace Zaltavex.GarviTra.Log
 {
-    public class Logger
+    public partial class Logger
     {
         public static void Write(string msg)
         {
-            Setup.Core.Log.Instance.Write(msg);
+            Instance.WriteLog(msg);
         }
 
         public static void WriteEx(string msg, Exception ex)
         {
-            Setup.Core.Log.Instance.WriteException(msg, ex);
+            Instance.WriteException(msg, ex);
         }
 
         /// <summary>
@@ -21,7 +21,7 @@ namespace Zaltavex.GarviTra.Log
         /// </summary>
         public static void Write(LogLevel level, string msg)
         {
-            Setup.Core.Log.Instance.Write(msg);
+            Instance.WriteLog(msg);
         }
 
         /// <summary>
