@@ -1,0 +1,18 @@
+namespace Zaltavex.OutlookConnectorDefs.Objects
+{
+    /// <summary>
+    /// An add-in update the server offers: its version and where to download it.
+    /// </summary>
+    public class UpdatePackage
+    {
+        public string Version { get; private set; }
+
+        public string Url { get; private set; }
+
+        public UpdatePackage(string version, string url)
+        {
+            Version = version;
+            Url = url;
+        }
+    }
+}
