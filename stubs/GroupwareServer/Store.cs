@@ -1,0 +1,329 @@
+// Stand-in for the groupware server: its store (users, folders, messages, rights, metadata,
+// provisions, subscriptions). Not part of the product; it lets the add-in's code run here.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Xml.Serialization;
+
+namespace GroupwareServer
+{
+    public class Prop
+    {
+        [XmlAttribute] public string Name;
+        public string Value;
+        public Prop() { }
+        public Prop(string name, string value) { Name = name; Value = value; }
+    }
+
+    public class Provision
+    {
+        [XmlAttribute] public string Name;
+        public string Value;
+        public string Timestamp;
+        public string Mode;
+    }
+
+    public class Acl
+    {
+        [XmlAttribute] public string Identifier;
+        [XmlAttribute] public string Rights;
+    }
+
+    public class Message
+    {
+        [XmlAttribute] public uint Uid;
+        [XmlAttribute] public ulong ModSeq;
+        public DateTime InternalDate;
+        public List<string> Flags = new List<string>();
+        public byte[] Data;
+
+        public int HeaderLength()
+        {
+            for (int i = 0; i + 1 < Data.Length; i++)
+            {
+                if (Data[i] == '\n' && Data[i + 1] == '\n') return i + 2;
+                if (Data[i] == '\n' && Data[i + 1] == '\r' && i + 2 < Data.Length && Data[i + 2] == '\n') return i + 3;
+            }
+            return Data.Length;
+        }
+
+        public bool Has(string flag)
+        {
+            return Flags.Any(f => string.Equals(f, flag, StringComparison.OrdinalIgnoreCase));
+        }
+    }
+
+    public class Expunged
+    {
+        [XmlAttribute] public uint Uid;
+        [XmlAttribute] public ulong ModSeq;
+    }
+
+    public class Folder
+    {
+        [XmlAttribute] public string Name;
+        [XmlAttribute] public long Id;
+        /// <summary>mail, events, contacts, tasks, notes, journal or files.</summary>
+        [XmlAttribute] public string Type = "mail";
+        /// <summary>RFC 6154 special use (\Sent, \Drafts, \Trash, \Junk) or empty.</summary>
+        [XmlAttribute] public string SpecialUse = "";
+        [XmlAttribute] public bool IsDefault;
+        [XmlAttribute] public uint UidValidity;
+        [XmlAttribute] public uint UidNext = 1;
+        [XmlAttribute] public ulong HighestModSeq = 1;
+        public List<Message> Messages = new List<Message>();
+        public List<Expunged> Vanished = new List<Expunged>();
+        public List<Acl> Acls = new List<Acl>();
+        public List<Prop> Metadata = new List<Prop>();
+
+        public Message Find(uint uid)
+        {
+            return Messages.FirstOrDefault(m => m.Uid == uid);
+        }
+
+        public ulong NextModSeq()
+        {
+            return ++HighestModSeq;
+        }
+
+        public long Size()
+        {
+            return Messages.Sum(m => (long)m.Data.Length);
+        }
+    }
+
+    public class Signature
+    {
+        [XmlAttribute] public string Name;
+        public string Html;
+    }
+
+    public class Call
+    {
+        public DateTime When;
+        public string Number;
+        public string Address;
+    }
+
+    public class User
+    {
+        [XmlAttribute] public string Email;
+        public string Password;
+        public string Name;
+        public bool PasswordExpired;
+        public bool PrivateBusy;
+        /// <summary>Storage quota in KB; 0 means none.</summary>
+        public long QuotaKb;
+        public List<Folder> Folders = new List<Folder>();
+        public List<string> Subscriptions = new List<string>();
+        public List<Prop> Properties = new List<Prop>();
+        public List<Provision> Provisions = new List<Provision>();
+        public List<Prop> Metadata = new List<Prop>();
+        public List<Signature> Signatures = new List<Signature>();
+        public List<Call> Calls = new List<Call>();
+
+        public Folder Folder(string name)
+        {
+            if (string.Equals(name, "INBOX", StringComparison.OrdinalIgnoreCase)) name = "INBOX";
+            return Folders.FirstOrDefault(f => f.Name == name);
+        }
+
+        public bool Matches(string login)
+        {
+            return string.Equals(login, Email, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(login, Email.Split('@')[0], StringComparison.OrdinalIgnoreCase);
+        }
+    }
+
+    public class StoredFile
+    {
+        [XmlAttribute] public string Path;
+        public byte[] Data;
+    }
+
+    public class Queued
+    {
+        public string From;
+        public List<string> To = new List<string>();
+        public byte[] Data;
+    }
+
+    public class StoreData
+    {
+        public string Version = "10.4.0";
+        public string ProtocolVersion = "100400";
+        public string UpdateVersion = "";
+        public string UpdateUrl = "";
+        public long NextFolderId = 1;
+        public int ImapPort, ImapsPort, SmtpPort, HttpPort, HttpsPort;
+        public List<User> Users = new List<User>();
+        public List<StoredFile> Files = new List<StoredFile>();
+        public List<Queued> Outbound = new List<Queued>();
+    }
+
+    /// <summary>
+    /// The one store every protocol works on. Callers lock Store.Lock around a use and call Save
+    /// after a change; with a data directory the store is written there and read back at start.
+    /// </summary>
+    public class Store
+    {
+        public const string Public = "public";
+        public const string AllRights = "lrswipkxtea";
+        public const string OtherUsers = "Other Users/";
+        public const string PublicFolders = "Public Folders/";
+        public readonly object Lock = new object();
+        public StoreData Data = new StoreData();
+        private string m_path;
+
+        public static readonly string[][] DefaultFolders =
+        {
+            new[] { "INBOX", "mail", "" }, new[] { "Sent", "mail", "\\Sent" }, new[] { "Drafts", "mail", "\\Drafts" },
+            new[] { "Trash", "mail", "\\Trash" }, new[] { "Junk", "mail", "\\Junk" }, new[] { "Calendar", "events", "" },
+            new[] { "Contacts", "contacts", "" }, new[] { "Tasks", "tasks", "" }, new[] { "Notes", "notes", "" },
+            new[] { "Journal", "journal", "" }, new[] { "Files", "files", "" },
+        };
+
+        public void Open(string dataDir)
+        {
+            if (dataDir == null) return;
+            Directory.CreateDirectory(dataDir);
+            m_path = Path.Combine(dataDir, "store.xml");
+            if (File.Exists(m_path))
+            {
+                using (var stream = File.OpenRead(m_path))
+                {
+                    Data = (StoreData)new XmlSerializer(typeof(StoreData)).Deserialize(stream);
+                }
+            }
+        }
+
+        public void Save()
+        {
+            if (m_path == null) return;
+            string temp = m_path + ".tmp";
+            using (var stream = File.Create(temp))
+            {
+                new XmlSerializer(typeof(StoreData)).Serialize(stream, Data);
+            }
+            if (File.Exists(m_path)) File.Delete(m_path);
+            File.Move(temp, m_path);
+        }
+
+        public User FindUser(string login)
+        {
+            return Data.Users.FirstOrDefault(u => u.Matches(login));
+        }
+
+        public User Login(string login, string password)
+        {
+            User user = FindUser(login);
+            return user != null && user.Email != Public && user.Password == password ? user : null;
+        }
+
+        /// <summary>Adds a user with the default folders, or changes the password of one that exists.</summary>
+        public User AddUser(string email, string password, string name)
+        {
+            User user = Data.Users.FirstOrDefault(u => string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase));
+            if (user != null)
+            {
+                user.Password = password;
+                return user;
+            }
+            user = new User { Email = email, Password = password, Name = name ?? email.Split('@')[0] };
+            Data.Users.Add(user);
+            if (email != Public)
+            {
+                foreach (string[] folder in DefaultFolders)
+                {
+                    AddFolder(user, folder[0], folder[1], folder[2], true);
+                }
+            }
+            return user;
+        }
+
+        public Folder AddFolder(User user, string name, string type, string specialUse, bool isDefault)
+        {
+            Folder folder = user.Folder(name);
+            if (folder != null) return folder;
+            folder = new Folder
+            {
+                Name = name, Id = Data.NextFolderId++, Type = type ?? "mail", SpecialUse = specialUse ?? "",
+                UidValidity = (uint)(DateTime.UtcNow - new DateTime(2020, 1, 1)).TotalSeconds + (uint)Data.NextFolderId,
+            };
+            if (isDefault)
+            {
+                foreach (Folder other in user.Folders.Where(f => f.Type == folder.Type && f.SpecialUse == folder.SpecialUse))
+                {
+                    other.IsDefault = false;
+                }
+                folder.IsDefault = true;
+            }
+            user.Folders.Add(folder);
+            if (user.Email != Public) user.Subscriptions.Add(name);
+            return folder;
+        }
+
+        public Message Append(Folder folder, byte[] data, IEnumerable<string> flags, DateTime? date)
+        {
+            var message = new Message
+            {
+                Uid = folder.UidNext++, ModSeq = folder.NextModSeq(), InternalDate = date ?? DateTime.Now, Data = data,
+            };
+            message.Flags.AddRange(flags ?? new string[0]);
+            folder.Messages.Add(message);
+            return message;
+        }
+
+        public void Expunge(Folder folder, Message message)
+        {
+            folder.Messages.Remove(message);
+            folder.Vanished.Add(new Expunged { Uid = message.Uid, ModSeq = folder.NextModSeq() });
+        }
+
+        public long UsedKb(User user)
+        {
+            return (user.Folders.Sum(f => f.Size()) + 1023) / 1024;
+        }
+
+        /// <summary>Rights of user on owner's folder: all on their own, else the ACL's entries for them and "anyone".</summary>
+        public string Rights(User user, User owner, Folder folder)
+        {
+            if (user == owner) return AllRights;
+            var rights = new StringBuilder();
+            foreach (Acl acl in folder.Acls.Where(a => string.Equals(a.Identifier, user.Email, StringComparison.OrdinalIgnoreCase) || a.Identifier == "anyone"))
+            {
+                foreach (char c in acl.Rights.Where(c => rights.ToString().IndexOf(c) < 0)) rights.Append(c);
+            }
+            return rights.ToString();
+        }
+
+        /// <summary>The name another user sees for owner's folder.</summary>
+        public static string VisibleName(User owner, string folderName)
+        {
+            return owner.Email == Public ? PublicFolders + folderName : OtherUsers + owner.Email + "/" + folderName;
+        }
+
+        /// <summary>Adds or removes another user's folder in user's subscriptions; returns an error text or null.</summary>
+        public string Subscribe(User user, string email, string folderName, bool subscribe)
+        {
+            User owner = Data.Users.FirstOrDefault(u => string.Equals(u.Email, email, StringComparison.OrdinalIgnoreCase));
+            if (owner == null || owner == user) return "No such user " + email;
+            string name = VisibleName(owner, folderName);
+            if (!subscribe)
+            {
+                return user.Subscriptions.RemoveAll(s => s == name || s.StartsWith(name + "/")) == 0 ? "Not subscribed" : null;
+            }
+            Folder folder = owner.Folder(folderName);
+            if (folder == null || Rights(user, owner, folder).IndexOf('l') < 0) return "[NOPERM] No such shared folder";
+            if (!user.Subscriptions.Contains(name)) user.Subscriptions.Add(name);
+            return null;
+        }
+
+        public StoredFile FindFile(string path)
+        {
+            return Data.Files.FirstOrDefault(f => f.Path == path);
+        }
+    }
+}
