@@ -3,6 +3,12 @@
 // the product; it lets the add-in's IMAP client run here. Every reply comes from the store.
 //
 // ----- Wire forms: the reference the client's Cmd* classes follow -----
+// Capabilities: IMAP4rev1 LITERAL+ IDLE NAMESPACE UIDPLUS MOVE CONDSTORE QRESYNC ENABLE ACL RIGHTS=kxte
+//   QUOTA METADATA SPECIAL-USE XLIST ID UNSELECT; before login also STARTTLS (when TLS is on) and
+//   AUTH=PLAIN AUTH=LOGIN AUTH=CRAM-MD5 (never LOGINDISABLED, no GSSAPI: AUTHENTICATE GSSAPI gets NO);
+//   and the vendor names X-ZVX-SERVER X-ZVX-PRIVATEBUSY X-ZVX-PROVISIONS X-ZVX-DIAL X-ZVX-PASSWORD
+//   X-ZVX-CONTACTS (SUGGESTED and SUBSCRIBED) X-ZVX-SUBSCRIBE (and UNSUBSCRIBE) X-ZVX-SETDEFAULT.
+// LOGIN succeeds with an expired password; X-ZVX-SERVER then says PASSEXPIRED 1.
 // Mailbox names: own folders by name ("INBOX", "Calendar", "Work/Projects"), delimiter "/";
 //   another user's folder "Other Users/<email>/<folder>", a public folder "Public Folders/<folder>".
 // LIST / XLIST flags: \HasChildren \HasNoChildren \Noselect, special use \Sent \Drafts \Trash \Junk
@@ -131,7 +137,17 @@ namespace GroupwareServer
 
         public void Serve(TcpClient client, bool implicitTls)
         {
-            new ImapSession(this, client, implicitTls).Run();
+            ImapSession session;
+            try
+            {
+                session = new ImapSession(this, client, implicitTls);
+            }
+            catch (Exception)
+            {
+                client.Close();
+                return;
+            }
+            session.Run();
         }
     }
 
@@ -399,7 +415,14 @@ namespace GroupwareServer
                     if (m_tls || m_server.Certificate == null || m_user != null) throw new ImapException(true, "TLS not available");
                     Send(tag + " OK Begin TLS negotiation now");
                     Flush();
-                    StartTls();
+                    try
+                    {
+                        StartTls();
+                    }
+                    catch (Exception e)
+                    {
+                        throw new IOException("TLS negotiation failed", e);
+                    }
                     m_reader = new LineReader(m_stream);
                     return;
                 case "LOGIN":
@@ -571,6 +594,7 @@ namespace GroupwareServer
                     m_view.Clear();
                     return command + " completed";
                 case "EXPUNGE":
+                    if (m_readOnly) throw new ImapException(false, "Mailbox is read-only");
                     Need('e');
                     ExpungeDeleted(uid ? new HashSet<uint>(Set(Arg(args, 0).S, true)) : null);
                     return "EXPUNGE completed";
@@ -819,7 +843,8 @@ namespace GroupwareServer
             m_selected = folder;
             m_owner = box.Owner;
             m_selectedName = box.Name;
-            m_readOnly = examine;
+            string rights = RightsOn(box);
+            m_readOnly = examine || !"swite".Any(c => rights.IndexOf(c) >= 0);
             m_view = folder.Messages.Select(m => m.Uid).ToList();
             m_reported = folder.Messages.ToDictionary(m => m.Uid, m => m.ModSeq);
             var keywords = folder.Messages.SelectMany(m => m.Flags).Where(f => !f.StartsWith("\\")).Distinct().ToList();
@@ -843,7 +868,7 @@ namespace GroupwareServer
                     if (m.ModSeq > knownModSeq) Send("* " + (i + 1) + " FETCH (UID " + m.Uid + " FLAGS (" + string.Join(" ", m.Flags) + ") MODSEQ (" + m.ModSeq + "))");
                 }
             }
-            return (examine ? "[READ-ONLY] " : "[READ-WRITE] ") + (examine ? "EXAMINE" : "SELECT") + " completed";
+            return (m_readOnly ? "[READ-ONLY] " : "[READ-WRITE] ") + (examine ? "EXAMINE" : "SELECT") + " completed";
         }
 
         private string Status(List<Tok> args)
