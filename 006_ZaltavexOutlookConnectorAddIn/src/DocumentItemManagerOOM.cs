@@ -33,9 +33,9 @@ namespace Zaltavex.OutlookConnectorAddIn
             if (!item.FullyDownloaded)
             {
                 // Items not yet fully downloaded are handed to the manager for
-                // DefaultFolderType.Other, so this manager only ever builds document items from
+                // DefaultFolderType.Mail, so this manager only ever builds document items from
                 // complete descriptions.
-                var retval = RootObjectsManagerOOM.Instance.ItemManager.GetProperManagerOOM(DefaultFolderType.Other, null).AddItem(item);
+                var retval = RootObjectsManagerOOM.Instance.ItemManager.GetProperManagerOOM(DefaultFolderType.Mail, null).AddItem(item);
                 return retval;
             }
 
@@ -224,7 +224,7 @@ namespace Zaltavex.OutlookConnectorAddIn
         {
             if (!mailItem.FullyDownloaded)
             {
-                return RootObjectsManagerOOM.Instance.ItemManager.GetProperManagerOOM(DefaultFolderType.Other, null).DisplayItem(mailItem, oItem);
+                return RootObjectsManagerOOM.Instance.ItemManager.GetProperManagerOOM(DefaultFolderType.Mail, null).DisplayItem(mailItem, oItem);
             }
 
             // SpecialData is set to a FileDesc by the property-download branch of AddItem before

@@ -443,19 +443,19 @@ namespace Zaltavex.OutlookConnectorAddIn
             {
                 case OlItemType.olContactItem:
                     {
-                        return Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Contacts;
+                        return Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Contact;
                     }
                 case OlItemType.olAppointmentItem:
                     {
-                        return Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Calendar;
+                        return Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Event;
                     }
                 case OlItemType.olTaskItem:
                     {
-                        return Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Tasks;
+                        return Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Task;
                     }
                 case OlItemType.olNoteItem:
                     {
-                        return Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Notes;
+                        return Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Note;
                     }
                 case OlItemType.olJournalItem:
                     {
@@ -463,7 +463,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                     }
                 default:
                     {
-                        return Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Other;
+                        return Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Mail;
                     }
             }
         }
@@ -568,10 +568,10 @@ namespace Zaltavex.OutlookConnectorAddIn
 
                 switch (folderType)
                 {
-                    case DefaultFolderType.Contacts:
+                    case DefaultFolderType.Contact:
                         addedFolder = parentFolder.Folders.Add(childFolderName, OlDefaultFolders.olFolderContacts) as Folder;
                         break;
-                    case DefaultFolderType.Calendar:
+                    case DefaultFolderType.Event:
                         addedFolder = parentFolder.Folders.Add(childFolderName, OlDefaultFolders.olFolderCalendar) as Folder;
                         break;
                     case DefaultFolderType.Files:
@@ -580,14 +580,14 @@ namespace Zaltavex.OutlookConnectorAddIn
                     case DefaultFolderType.Journal:
                         addedFolder = parentFolder.Folders.Add(childFolderName, OlDefaultFolders.olFolderJournal) as Folder;
                         break;
-                    case DefaultFolderType.Other:
+                    case DefaultFolderType.Mail:
                     case DefaultFolderType.Rss:
                         addedFolder = parentFolder.Folders.Add(childFolderName, OlDefaultFolders.olFolderInbox) as Folder;
                         break;
-                    case DefaultFolderType.Notes:
+                    case DefaultFolderType.Note:
                         addedFolder = parentFolder.Folders.Add(childFolderName, OlDefaultFolders.olFolderNotes) as Folder;
                         break;
-                    case DefaultFolderType.Tasks:
+                    case DefaultFolderType.Task:
                         addedFolder = parentFolder.Folders.Add(childFolderName, OlDefaultFolders.olFolderTasks) as Folder;
                         break;
                 }
@@ -1234,16 +1234,16 @@ namespace Zaltavex.OutlookConnectorAddIn
                         case OlDefaultFolders.olFolderInbox:
                             // The inbox is keyed as "INBOX", the same fixed path the tree walk
                             // gives it, rather than by its localized name.
-                            m_defaultFolders.Add("INBOX", Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Mails);
+                            m_defaultFolders.Add("INBOX", Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Inbox);
                             break;
                         case OlDefaultFolders.olFolderDrafts:
                             m_defaultFolders.Add(name, Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Drafts);
                             break;
                         case OlDefaultFolders.olFolderOutbox:
-                            m_defaultFolders.Add(name, Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Queue);
+                            m_defaultFolders.Add(name, Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Outbox);
                             break;
                         case OlDefaultFolders.olFolderSentMail:
-                            m_defaultFolders.Add(name, Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Quarantine);
+                            m_defaultFolders.Add(name, Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Sent);
                             break;
                         case OlDefaultFolders.olFolderDeletedItems:
                             m_defaultFolders.Add(name, Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Trash);
@@ -1255,16 +1255,16 @@ namespace Zaltavex.OutlookConnectorAddIn
                             m_defaultFolders.Add(name, Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Rss);
                             break;
                         case OlDefaultFolders.olFolderContacts:
-                            m_defaultFolders.Add(name, Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Contacts);
+                            m_defaultFolders.Add(name, Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Contact);
                             break;
                         case OlDefaultFolders.olFolderTasks:
-                            m_defaultFolders.Add(name, Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Tasks);
+                            m_defaultFolders.Add(name, Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Task);
                             break;
                         case OlDefaultFolders.olFolderCalendar:
-                            m_defaultFolders.Add(name, Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Calendar);
+                            m_defaultFolders.Add(name, Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Event);
                             break;
                         case OlDefaultFolders.olFolderNotes:
-                            m_defaultFolders.Add(name, Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Notes);
+                            m_defaultFolders.Add(name, Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Note);
                             break;
                         case OlDefaultFolders.olFolderJournal:
                             m_defaultFolders.Add(name, Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Journal);
@@ -1582,19 +1582,19 @@ namespace Zaltavex.OutlookConnectorAddIn
 
             switch (type)
             {
-                case DefaultFolderType.Contacts:
+                case DefaultFolderType.Contact:
                     return folderType == OlItemType.olContactItem;
-                case DefaultFolderType.Calendar:
+                case DefaultFolderType.Event:
                     return folderType == OlItemType.olAppointmentItem;
-                case DefaultFolderType.Tasks:
+                case DefaultFolderType.Task:
                     return folderType == OlItemType.olTaskItem;
-                case DefaultFolderType.Notes:
+                case DefaultFolderType.Note:
                     return folderType == OlItemType.olNoteItem;
                 case DefaultFolderType.Journal:
                     return folderType == OlItemType.olJournalItem;
                 case DefaultFolderType.Drafts:
                 case DefaultFolderType.Trash:
-                case DefaultFolderType.Quarantine:
+                case DefaultFolderType.Sent:
                     return folderType == OlItemType.olMailItem;
                 default:
                     return true;

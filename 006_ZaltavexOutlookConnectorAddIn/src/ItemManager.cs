@@ -194,7 +194,7 @@ namespace Zaltavex.OutlookConnectorAddIn
         /// </summary>
         public bool DeleteItem(string entryId)
         {
-            return GetProperManagerOOM(DefaultFolderType.UNKNOWN).DeleteItemMAPI(entryId);
+            return GetProperManagerOOM(DefaultFolderType.None).DeleteItemMAPI(entryId);
         }
 
         public bool MoveItem(Item item, string folderEntryId)
@@ -442,7 +442,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                     }
                     try
                     {
-                        if (folder.DefaultFolderType == DefaultFolderType.CALENDAR)
+                        if (folder.DefaultFolderType == DefaultFolderType.Event)
                         {
                             oTable.Columns.Add("http://schemas.microsoft.com/mapi/id/{00062002-0000-0000-C000-000000000046}/82360040");
                         }
@@ -456,7 +456,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                         oTable.Columns.Add("LastModificationTime");
                     }
                     oTable.Columns.Add("MessageClass");
-                    if (folder.DefaultFolderType != DefaultFolderType.NOTES && folder.DefaultFolderType != DefaultFolderType.JOURNAL)
+                    if (folder.DefaultFolderType != DefaultFolderType.Note && folder.DefaultFolderType != DefaultFolderType.Journal)
                     {
                         // Notes and journal folders get no UnRead column, so their rows have four
                         // columns, case 5 never runs, and unreadProperty keeps its value from the
@@ -519,7 +519,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
                             // The eIid null check keeps rows from being skipped when no inspector
                             // is open.
-                            if (folder.DefaultFolderType == DefaultFolderType.PERSONAL && currentEntryID == eIid && eIid != null)
+                            if (folder.DefaultFolderType == DefaultFolderType.Mail && currentEntryID == eIid && eIid != null)
                             {
                                 continue;
                             }
@@ -718,12 +718,12 @@ namespace Zaltavex.OutlookConnectorAddIn
         {
             switch (type)
             {
-                case DefaultFolderType.DOCUMENTS: return m_documentItemManagerOOM;
-                case DefaultFolderType.JOURNAL: return m_journalItemManagerOOM;
-                case DefaultFolderType.TASKS: return m_taskItemManagerOOM;
-                case DefaultFolderType.NOTES: return m_noteItemManagerOOM;
-                case DefaultFolderType.CONTACTS: return m_contactItemManagerOOM;
-                case DefaultFolderType.CALENDAR: return m_appointmentItemManagerOOM;
+                case DefaultFolderType.Files: return m_documentItemManagerOOM;
+                case DefaultFolderType.Journal: return m_journalItemManagerOOM;
+                case DefaultFolderType.Task: return m_taskItemManagerOOM;
+                case DefaultFolderType.Note: return m_noteItemManagerOOM;
+                case DefaultFolderType.Contact: return m_contactItemManagerOOM;
+                case DefaultFolderType.Event: return m_appointmentItemManagerOOM;
                 default:
                     return m_mailItemManagerOOM;
             }

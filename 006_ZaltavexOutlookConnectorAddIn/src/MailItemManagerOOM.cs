@@ -152,7 +152,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                                             item.CreateTime = CalendarConvert.ConvertFromAlternativeCalendar(mItem.ReceivedTime);
                                             // Only flags and headers are requested, because the
                                             // body has already been exported to the file.
-                                            item.RequestDownload(OutlookConnectorDefs.Enums.ItemPart.FLAGS | OutlookConnectorDefs.Enums.ItemPart.HEADER); // just write the flags and HTML headers, the body was downloaded together with headers
+                                            item.RequestDownload(OutlookConnectorDefs.Enums.ItemPart.NoMessage | OutlookConnectorDefs.Enums.ItemPart.Headers); // just write the flags and HTML headers, the body was downloaded together with headers
                                             item.RawFlags = GetItemFlagInternal(mItem);
                                         }
 
@@ -200,8 +200,8 @@ namespace Zaltavex.OutlookConnectorAddIn
 
             builder.Append(oItem.HTMLBody);
 
-            if (oItem.FolderType == OutlookConnectorDefs.Enums.DefaultFolderType.OUTBOX ||
-                oItem.FolderType == OutlookConnectorDefs.Enums.DefaultFolderType.SENTITEMS)
+            if (oItem.FolderType == OutlookConnectorDefs.Enums.DefaultFolderType.Outbox ||
+                oItem.FolderType == OutlookConnectorDefs.Enums.DefaultFolderType.Sent)
             {
                 builder.Append(((Outlook.MailItem)oItem.OOMItem).To);
                 builder.Append(((Outlook.MailItem)oItem.OOMItem).CC);
@@ -318,8 +318,8 @@ namespace Zaltavex.OutlookConnectorAddIn
             // folder ID, the entry ID and the download state.
             if (item != null && item.ParentFolder != null &&
                 (
-                    item.ParentFolder.DefaultFolderType == OutlookConnectorDefs.Enums.DefaultFolderType.OUTBOX ||
-                    item.ParentFolder.DefaultFolderType == OutlookConnectorDefs.Enums.DefaultFolderType.SENTITEMS
+                    item.ParentFolder.DefaultFolderType == OutlookConnectorDefs.Enums.DefaultFolderType.Outbox ||
+                    item.ParentFolder.DefaultFolderType == OutlookConnectorDefs.Enums.DefaultFolderType.Sent
                 ))
             {
                 SetCustomPropertiesOOM(new OutlookItem(entryId), item);
@@ -771,7 +771,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
             // The received-by address is set only for non-shared folders. A failure is only
             // logged.
-            if (item.ParentFolder.ShareType == OutlookConnectorDefs.Enums.ShareType.NONSHARED)
+            if (item.ParentFolder.ShareType == OutlookConnectorDefs.Enums.ShareType.Personal)
             {
                 bool setResult = oItem.SetField(PropTags.PR_RECEIVED_BY_EMAIL_ADDRESS_W, ConnectorSettings.Instance.Email);
                 if (setResult == false)

@@ -152,7 +152,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                     }
                 }
 
-                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.OutlookSyncUnknown;
+                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.None;
                 this.MAPIOBJECT = pItem.MAPIOBJECT;
             }
             else if (OOMItem is Outlook.MailItem)
@@ -190,7 +190,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 this.ReadReceiptRequested = mailItem.ReadReceiptRequested;
                 // Compares the parent folder's EntryID with the session's default drafts folder.
                 // An empty parent EntryID always gives OutlookSyncUnknown.
-                this.FolderType = !string.IsNullOrEmpty(((Outlook.MAPIFolder)this.Parent).EntryID) && ((Outlook.MAPIFolder)Sessions.RootObjectsManagerOOM.Instance.Session.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderDrafts)).EntryID == ((Outlook.MAPIFolder)this.Parent).EntryID ? Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.OutlookSyncInbox : Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.OutlookSyncUnknown;
+                this.FolderType = !string.IsNullOrEmpty(((Outlook.MAPIFolder)this.Parent).EntryID) && ((Outlook.MAPIFolder)Sessions.RootObjectsManagerOOM.Instance.Session.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderDrafts)).EntryID == ((Outlook.MAPIFolder)this.Parent).EntryID ? Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Inbox : Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.None;
 
                 this.Recipients = mailItem.Recipients;
                 this.MAPIOBJECT = mailItem.MAPIOBJECT;
@@ -228,7 +228,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                     }
                 }
 
-                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.OutlookSyncUnknown;
+                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.None;
                 this.Recipients = mItem.Recipients;
                 this.MAPIOBJECT = mItem.MAPIOBJECT;
             }
@@ -262,7 +262,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 }
 
                 this.RTFBody = apptItem.RTFBody;
-                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.OutlookSyncCalendar;
+                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Event;
                 this.GlobalAppointmentID = apptItem.GlobalAppointmentID;
                 this.Recipients = apptItem.Recipients;
                 this.MAPIOBJECT = apptItem.MAPIOBJECT;
@@ -296,7 +296,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 this.UnRead = contactItem.UnRead;
                 this.Parent = (Outlook.Folder)contactItem.Parent;
                 this.RTFBody = contactItem.RTFBody;
-                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.OutlookSyncContacts;
+                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Contact;
                 this.MAPIOBJECT = contactItem.MAPIOBJECT;
             }
             else if (OOMItem is Outlook.DistListItem)
@@ -319,7 +319,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 this.UnRead = distListItem.UnRead;
                 this.Parent = (Outlook.Folder)distListItem.Parent;
                 this.RTFBody = distListItem.RTFBody;
-                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.OutlookSyncContacts;
+                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Contact;
                 this.MAPIOBJECT = distListItem.MAPIOBJECT;
             }
             else if (OOMItem is Outlook.NoteItem)
@@ -338,7 +338,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 this.Size = noteItem.Size;
                 this.Subject = noteItem.Subject;
                 this.Parent = (Outlook.Folder)noteItem.Parent;
-                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.OutlookSyncNotes;
+                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Note;
             }
             else if (OOMItem is Outlook.TaskItem)
             {
@@ -359,7 +359,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 this.UnRead = taskItem.UnRead;
                 this.Parent = (Outlook.Folder)taskItem.Parent;
                 this.RTFBody = taskItem.RTFBody;
-                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.OutlookSyncTasks;
+                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Task;
                 this.Recipients = taskItem.Recipients;
                 this.MAPIOBJECT = taskItem.MAPIOBJECT;
             }
@@ -381,7 +381,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 this.UserProperties = journalItem.UserProperties;
                 this.UnRead = journalItem.UnRead;
                 this.Parent = (Outlook.Folder)journalItem.Parent;
-                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.OutlookSyncJournal;
+                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Journal;
                 this.Recipients = journalItem.Recipients;
                 this.MAPIOBJECT = journalItem.MAPIOBJECT;
 
@@ -404,7 +404,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 this.UserProperties = documentItem.UserProperties;
                 this.UnRead = documentItem.UnRead;
                 this.Parent = (Outlook.Folder)documentItem.Parent;
-                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.OutlookSyncDrafts;
+                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Drafts;
                 this.MAPIOBJECT = documentItem.MAPIOBJECT;
             }
             else if (OOMItem is Outlook.ReportItem)
@@ -425,7 +425,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 this.UserProperties = reporItem.UserProperties;
                 this.UnRead = reporItem.UnRead;
                 this.Parent = (Outlook.Folder)reporItem.Parent;
-                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.OutlookSyncUnknown;
+                this.FolderType = Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.None;
                 this.MAPIOBJECT = reporItem.MAPIOBJECT;
             }
         }

@@ -83,13 +83,13 @@ namespace Zaltavex.OutlookConnectorCore.Core
             // other request type runs a full sync.
             switch (syncFolder.FolderSyncType)
             {
-                case FolderOperationType.Changed:
+                case FolderOperationType.Update:
                     res = SyncClientUpdateFolder(syncFolder.EntryID);
                     break;
-                case FolderOperationType.Add:
+                case FolderOperationType.Create:
                     res = SyncClientCreateFolder(syncFolder.EntryID);
                     break;
-                case FolderOperationType.Removed:
+                case FolderOperationType.Delete:
                     res = SyncClientDeleteFolder(syncFolder.EntryID);
                     break;
                 default:
@@ -412,7 +412,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 IterateOutlookFoldersOOM();
                 if (syncProgress != null) {
                 syncProgress.SetCaption(Setup.Core.Localizer.Instance.GetText("FLD_SYNC_FINISHED_REPORT"));
-                syncProgress.SetStatus(ProgressStatus.Finished);
+                syncProgress.SetStatus(ProgressStatus.Completed);
                 }
 
                 Zaltavex.GarviTra.Log.Logger.Instance.WriteLog("Folder Sync: Finished!");
@@ -656,7 +656,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
         bool GetOutlookState()
         {
             m_outlookStateTree = m_outlookOOM.GetFolders(ref m_hiddenFoldersPathHash);
-            m_outlookStateTree.ShareType = ShareType.NotShared;
+            m_outlookStateTree.ShareType = ShareType.Personal;
 
             m_outlookStateIdHash = new Dictionary<string, Folder>();
             m_outlookStatePathHash = new Dictionary<string, Folder>();
@@ -731,11 +731,11 @@ namespace Zaltavex.OutlookConnectorCore.Core
 
                         /// Because of this resolving, there is a need to skip adding shared folder in case matching folder already added (it is possible in case same folder may be accessed from both shared mailbox and single folder share
                         if (m_serverStatePathHash.TryGetValue(sFolder.DisplayPath.ToLower(), out tmpExistingFolder) ) { //both entires already exists
-                            if ( tmpExistingFolder.ShareType == ShareType.NotShared && sFolder.ShareType == ShareType.SharedFolder ) { // already inserted folder has been not shared, but this one is shared folder, some shares should be removed
+                            if ( tmpExistingFolder.ShareType == ShareType.Personal && sFolder.ShareType == ShareType.Shared ) { // already inserted folder has been not shared, but this one is shared folder, some shares should be removed
 							    m_serverStateIdHash.Remove(tmpExistingFolder.FolderId);	
 							    m_serverStatePathHash.Remove(tmpExistingFolder.DisplayPath.ToLower());
 							    deleteFolders.Add(tmpExistingFolder); //to be removed from tree (otherwise sync loop)
-							} else if ( tmpExistingFolder.ShareType == ShareType.SharedFolder && sFolder.ShareType == ShareType.NotShared ) { // in this case, do not add another folder, already exists
+							} else if ( tmpExistingFolder.ShareType == ShareType.Shared && sFolder.ShareType == ShareType.Personal ) { // in this case, do not add another folder, already exists
 							} else { /// situation that both folders are shared or not shared -> this is really duplicity
                             	Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(String.Format("ERROR: Folder sync: Server folder path ({0}) duplicity detected!", sFolder.DisplayPath.ToLower()));
                             	return false;
@@ -758,7 +758,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         // Shared inboxes get the owner in the Outlook name, using
                         // m_folderNameFormat. Example: Inbox owned by "owner1" becomes "Inbox
                         // (owner1)". This keeps several shared inboxes apart from the local Inbox.
-                        if ((sFolder.ShareType == ShareType.SharedFolder || sFolder.ShareType == ShareType.MailboxShare) &&
+                        if ((sFolder.ShareType == ShareType.Shared || sFolder.ShareType == ShareType.MailboxShare) &&
                                                                    sFolder.DefaultFolderType == DefaultFolderType.Inbox)
                         {
                             sFolder.OutlookDisplayName = String.Format(m_folderNameFormat, sFolder.DisplayName, sFolder.Owner);
@@ -882,9 +882,9 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 // A folder counts as an address book when it is a GAL folder or a shared default
                 // address-book contacts folder. It is queued when it is new and already an address
                 // book, or when that status differs from the recorded one.
-                if ((!found && ( kvp.Value.IsGal || (kvp.Value.DefaultFolderType == DefaultFolderType.ContactsDefaultAddrBook && kvp.Value.ShareType == ShareType.SharedFolder))) || 
-                                        (found && (lastFolder.IsGal || (lastFolder.DefaultFolderType == DefaultFolderType.ContactsDefaultAddrBook && lastFolder.ShareType == ShareType.SharedFolder)) !=
-                                                            (kvp.Value.IsGal || (kvp.Value.DefaultFolderType == DefaultFolderType.ContactsDefaultAddrBook && kvp.Value.ShareType == ShareType.SharedFolder))))
+                if ((!found && ( kvp.Value.IsGal || (kvp.Value.DefaultFolderType == DefaultFolderType.Contact && kvp.Value.ShareType == ShareType.Shared))) || 
+                                        (found && (lastFolder.IsGal || (lastFolder.DefaultFolderType == DefaultFolderType.Contact && lastFolder.ShareType == ShareType.Shared)) !=
+                                                            (kvp.Value.IsGal || (kvp.Value.DefaultFolderType == DefaultFolderType.Contact && kvp.Value.ShareType == ShareType.Shared))))
                 {
                     m_abFolders.Add(kvp.Value);
                 }
@@ -946,7 +946,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 // recorded state at this point are skipped.
                 if (m_lastStateServerHash.TryGetValue(folder.FolderId, out oldFolder))
                 {
-                    isAB = folder.IsGal || (folder.DefaultFolderType == DefaultFolderType.ContactsDefaultAddrBook && folder.ShareType == ShareType.SharedFolder);
+                    isAB = folder.IsGal || (folder.DefaultFolderType == DefaultFolderType.Contact && folder.ShareType == ShareType.Shared);
                     m_outlookOOM.SetFolderShowAsAB(oldFolder.OutlookId, isAB, ref dummy);
                 }
             }
@@ -1133,7 +1133,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             // For these default types the folder is never marked default on the
                             // server. When no matching server folder exists, it is created there
                             // as an ordinary Custom folder.
-                            if (key == DefaultFolderType.Spam || key == DefaultFolderType.RSSFeeds || key == DefaultFolderType.UserDefined3)
+                            if (key == DefaultFolderType.Spam || key == DefaultFolderType.Rss || key == DefaultFolderType.UserDefined3)
                             {
                                 isArchive = true;
                             }
@@ -1157,9 +1157,9 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                         case DefaultFolderType.Trash:
                                         case DefaultFolderType.Drafts:
                                         case DefaultFolderType.Spam:
-                                        case DefaultFolderType.RSSFeeds:
+                                        case DefaultFolderType.Rss:
                                         case DefaultFolderType.UserDefined3:
-                                            if (sFolder.DefaultFolderType == DefaultFolderType.Custom)
+                                            if (sFolder.DefaultFolderType == DefaultFolderType.Mail)
                                             {
                                                 isSimilarKind = true;
                                             }
@@ -1205,7 +1205,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             sColisionFolder = oFolder;
                             if (isArchive)
                             {
-                                sColisionFolder.DefaultFolderType = DefaultFolderType.Custom;
+                                sColisionFolder.DefaultFolderType = DefaultFolderType.Mail;
                                 sColisionFolder.IsDefault = false;
                             }
 
@@ -1649,8 +1649,8 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             }
                         }
                         else if ((newFolder.DefaultFolderType != sFolder.DefaultFolderType) && 
-                                    !(newFolder.DefaultFolderType == DefaultFolderType.Custom && 
-                                        (sFolder.DefaultFolderType == DefaultFolderType.Archive || sFolder.DefaultFolderType == DefaultFolderType.RSSFeeds)))
+                                    !(newFolder.DefaultFolderType == DefaultFolderType.Mail && 
+                                        (sFolder.DefaultFolderType == DefaultFolderType.Archive || sFolder.DefaultFolderType == DefaultFolderType.Rss)))
                         {
                             if (!RenameCollisionFolder(newFolder, Client.Outlook, "add", true))
                             {
@@ -2051,7 +2051,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                     if (m_serverStatePathHash.TryGetValue(cFolder.DisplayPath.ToLower(), out newFolder))
                     {
                         if (newFolder.DefaultFolderType != cFolder.DefaultFolderType &&
-                            !(cFolder.DefaultFolderType == DefaultFolderType.Custom && (newFolder.DefaultFolderType == DefaultFolderType.Archive || newFolder.DefaultFolderType == DefaultFolderType.RSSFeeds)))
+                            !(cFolder.DefaultFolderType == DefaultFolderType.Mail && (newFolder.DefaultFolderType == DefaultFolderType.Archive || newFolder.DefaultFolderType == DefaultFolderType.Rss)))
                         {
 
                                 if (m_imap.DeleteFolder(newFolder) != 0)
@@ -2173,7 +2173,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         // Moving or renaming a shared inbox, or the backgrounds folder, in Outlook
                         // is not sent to the server. The Outlook folder is deleted and forgotten
                         // in the DB instead.
-                        if (((oldFolder.ShareType == ShareType.MailboxShare || oldFolder.ShareType == ShareType.SharedFolder) && oldFolder.DefaultFolderType == DefaultFolderType.Inbox) || cFolder.DisplayName == "__@@BACKGROUNDS@@__")
+                        if (((oldFolder.ShareType == ShareType.MailboxShare || oldFolder.ShareType == ShareType.Shared) && oldFolder.DefaultFolderType == DefaultFolderType.Inbox) || cFolder.DisplayName == "__@@BACKGROUNDS@@__")
                         {
                             if (!m_outlookOOM.DeleteFolder(cFolder.DisplayPath))
                             {
@@ -2577,13 +2577,13 @@ namespace Zaltavex.OutlookConnectorCore.Core
         {
             if(oFolder.Parent != null && oFolder.Parent.DefaultFolderType == OutlookConnectorDefs.Enums.DefaultFolderType.Archive)
             {
-                oFolder.DefaultFolderType = RootObjectsManagerOOM.Instance.DefaultFolderType == DefaultFolderType.Unassigned ? oFolder.Parent.DefaultFolderType : RootObjectsManagerOOM.Instance.DefaultFolderType;
+                oFolder.DefaultFolderType = RootObjectsManagerOOM.Instance.DefaultFolderType == DefaultFolderType.None ? oFolder.Parent.DefaultFolderType : RootObjectsManagerOOM.Instance.DefaultFolderType;
             }
             else
             {
-                oFolder.DefaultFolderType = RootObjectsManagerOOM.Instance.DefaultFolderType == DefaultFolderType.Unassigned ? oFolder.DefaultFolderType : RootObjectsManagerOOM.Instance.DefaultFolderType;
+                oFolder.DefaultFolderType = RootObjectsManagerOOM.Instance.DefaultFolderType == DefaultFolderType.None ? oFolder.DefaultFolderType : RootObjectsManagerOOM.Instance.DefaultFolderType;
             }
-            RootObjectsManagerOOM.Instance.DefaultFolderType = DefaultFolderType.Unassigned;
+            RootObjectsManagerOOM.Instance.DefaultFolderType = DefaultFolderType.None;
             return oFolder.DefaultFolderType;
         }
 

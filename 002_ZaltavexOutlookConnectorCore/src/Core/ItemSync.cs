@@ -392,7 +392,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             // are skipped entirely.
             if ((folder.ShareType == ShareType.Secondary || folder.ShareType == ShareType.Public))
             {
-                if (folder.FolderSessionRights == SessionRights.None)
+                if (folder.FolderSessionRights == SessionRights.iaclNone)
                 {
                     Logger.Instance.WriteLog("Insufficient permissions to operate this folder");
                     return;
@@ -416,7 +416,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 {
                     type = SynchronizationType.FullSync;
                 }
-                else if (folder.IsShared && folder.DefaultFolderType == DefaultFolderType.Calendar)
+                else if (folder.IsShared && folder.DefaultFolderType == DefaultFolderType.Event)
                 {
                     var lastKnownResolveStatus = m_database.CalendarResyncIsAdministered(folder.FolderId);
                     // A shared calendar is fully resynced when a resync was requested, or when the
@@ -842,7 +842,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                                     // In groupware calendars, the iCalendar SEQUENCE
                                                     // decides a content conflict. -1 means the sequence
                                                     // is unknown on that side.
-                                                    if (folder.IsGroupware && folder.DefaultFolderType == DefaultFolderType.Calendar)
+                                                    if (folder.IsGroupware && folder.DefaultFolderType == DefaultFolderType.Event)
                                                     {
                                                         var appt = ZaltaVex.Session.GetItemByEntryID(pair.Value.EntryID) as ZaltaVex.AppointmentClass;
                                                         if (appt != null)
@@ -947,7 +947,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                                 {
                                                     // iCalendar sequence support
                                                     var localSeq = -1;
-                                                    if (folder.IsGroupware && folder.DefaultFolderType == DefaultFolderType.Calendar)
+                                                    if (folder.IsGroupware && folder.DefaultFolderType == DefaultFolderType.Event)
                                                     {
                                                         var appt = ZaltaVex.Session.GetItemByEntryID(pair.Value.EntryID) as ZaltaVex.AppointmentClass;
                                                         if (appt != null)
@@ -1010,21 +1010,21 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                                 // IsFullDownload is always fetched in full.
                                                 if (folder.IsGroupware)
                                                 {
-                                                    if (folder.DefaultFolderType != DefaultFolderType.WebDocumentLibrary)
+                                                    if (folder.DefaultFolderType != DefaultFolderType.Files)
                                                     {
                                                         // Tasks etc.
-                                                        pair.Value.RequestDownload(ItemPart.Full);
+                                                        pair.Value.RequestDownload(ItemPart.Body);
                                                     }
                                                     else
                                                     {
                     
                                                         if (ShouldDoFullDownload(pair.Value.NormalizedExpectedSize))
                                                         {
-                                                            pair.Value.RequestDownload(ItemPart.Full);
+                                                            pair.Value.RequestDownload(ItemPart.Body);
                                                         }
                                                         else
                                                         {
-                                                            pair.Value.RequestDownload(ItemPart.Header);
+                                                            pair.Value.RequestDownload(ItemPart.Headers);
                                                         }
                                                     }
                                                 }
@@ -1033,11 +1033,11 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                                     if (pair.Value.IsFullDownload ||
                                                     ShouldDoFullDownload(pair.Value.NormalizedExpectedSize))
                                                     {
-                                                        pair.Value.RequestDownload(ItemPart.Full);
+                                                        pair.Value.RequestDownload(ItemPart.Body);
                                                     }
                                                     else
                                                     {
-                                                        pair.Value.RequestDownload(ItemPart.Header);
+                                                        pair.Value.RequestDownload(ItemPart.Headers);
                                                     }
                                                 }
                                                 // Each fetch is registered with the task, which
@@ -1090,22 +1090,22 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                                 foreach (var pair in remoteChangedHash)
                                                 {
                                                     items[i] = pair.Value;
-                                                    if (folder.DefaultFolderType == DefaultFolderType.WebDocumentLibrary)
+                                                    if (folder.DefaultFolderType == DefaultFolderType.Files)
                                                     {
                                                         // A document already fully downloaded is refreshed
                                                         // in full. Otherwise only its header is fetched.
                                                         if (pair.Value.FullyDownloaded)
                                                         {
-                                                            pair.Value.RequestDownload(ItemPart.Full);
+                                                            pair.Value.RequestDownload(ItemPart.Body);
                                                         }
                                                         else
                                                         {
-                                                            pair.Value.RequestDownload(ItemPart.Header);
+                                                            pair.Value.RequestDownload(ItemPart.Headers);
                                                         }
                                                     }
                                                     else
                                                     {
-                                                        pair.Value.RequestDownload(ItemPart.Full);
+                                                        pair.Value.RequestDownload(ItemPart.Body);
                                                     }
                                                     task.AddItem(pair.Value, SyncOperationType.Fetch);
                                                     i++;
@@ -1287,7 +1287,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
 
                                                 // The database is updated only after the server
                                                 // accepted both the flags and any new tag names.
-                                                if (newTags.Count == 0 || m_syncIMAPClient.SetTagColors(newTags) == CallResult.Success)
+                                                if (newTags.Count == 0 || m_syncIMAPClient.SetTagColors(newTags) == CallResult.Ok)
                                                 {
                                                     allRight = m_database.UpdateItemFlags(folder, okItems);
                                                 }
@@ -1460,7 +1460,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                         // The current administer right and a cleared resync
                                         // request are stored, so the next sync does not force
                                         // another full resync.
-                                        if (folder.IsShared && folder.DefaultFolderType == DefaultFolderType.Calendar)
+                                        if (folder.IsShared && folder.DefaultFolderType == DefaultFolderType.Event)
                                         {
                                             Logger.Instance.WriteLog("Resolving shared calendar folder");
                                             m_database.CalendarResyncSetAdministered(folder.FolderId, folder.CanAdministerFolder);
@@ -2276,7 +2276,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
 
             var eItem = ZaltaVex.Session.GetItemByEntryID(entryId);
             // Contacts are never treated as copies.
-            if (eItem != null && folder.DefaultFolderType != DefaultFolderType.Contacts)
+            if (eItem != null && folder.DefaultFolderType != DefaultFolderType.Contact)
             {
                 Logger.Instance.WriteLog(string.Format("CheckCopy: {0}", eItem.MsgClass));
                 pt.Reset();
@@ -2340,7 +2340,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                     Logger.Instance.WriteLog(string.Format("Checking - quick={1} Entry={0}, ", entryId, quickCheck));
                     bool continueCheck = false; // Sets to true when something has been detected
 
-                    if (item.ParentFolder.IsDrafts || (item.ParentFolder.IsGroupware && item.ParentFolder.DefaultFolderType != DefaultFolderType.WebDocumentLibrary))
+                    if (item.ParentFolder.IsDrafts || (item.ParentFolder.IsGroupware && item.ParentFolder.DefaultFolderType != DefaultFolderType.Files))
                     {
                         // changes in writable content may happen only in groupware or drafts
                         var quickMatch = false;
@@ -2951,7 +2951,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         {
                             // Calendar items outside the configured day range are deleted from
                             // Outlook, not uploaded.
-                            if (folder.DefaultFolderType == DefaultFolderType.Calendar && 
+                            if (folder.DefaultFolderType == DefaultFolderType.Event && 
                                 !ConnectorSettings.Instance.IsEventsSyncForNDays(olEntryProps.Value.Item3)) // item out of date plan
                             {                                    
                                 outOfPeriodReferences.Add(olEntryProps.Key);
@@ -3499,7 +3499,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 FetchFastResult fetchFast = null;
 
                 long KOUK;
-                if (folder.DefaultFolderType == DefaultFolderType.WebDocumentLibrary &&
+                if (folder.DefaultFolderType == DefaultFolderType.Files &&
                     ConnectorSettings.Instance.DownloadFilesFully)
                 {
                     KOUK = (long)1e11;
@@ -3999,7 +3999,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                     syncTask.SetRealOperationsTotal(addedHash.Count + (folder.IsGroupware ? changedHash.Count : 0), SyncOperationType.Fetch);
                     // Mail and calendars keep their newest items when trimmed. Other groupware
                     // keeps enumeration order.
-                    bool sortByDate = !folder.IsGroupware || folder.DefaultFolderType == DefaultFolderType.Calendar;
+                    bool sortByDate = !folder.IsGroupware || folder.DefaultFolderType == DefaultFolderType.Event;
                     if (ApplyWindowSize(addedHash, changedHash, deletedHash, sortByDate))
                     {
                         modSeq = selFolder.HighestModSeq;
@@ -4067,7 +4067,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                     {
                         // For plain adds, FullyDownloaded follows the part that was actually
                         // requested.
-                        item.FullyDownloaded = item.DownloadOrder == ItemPart.Full;
+                        item.FullyDownloaded = item.DownloadOrder == ItemPart.Body;
                     }
                     ItemImapOperationCompleted(item);
                 }

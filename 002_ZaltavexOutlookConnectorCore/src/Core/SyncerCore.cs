@@ -1022,7 +1022,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             {
                 return false;
             }
-            return folder.DefaultFolderType == DefaultFolderType.Documents;
+            return folder.DefaultFolderType == DefaultFolderType.Files;
         }
 
         /// <summary>
@@ -1470,13 +1470,13 @@ namespace Zaltavex.OutlookConnectorCore.Core
         /// </summary>
         private void ProcessReason(Item item)
         {
-            if (item.CurrentItemState == ItemState.Failure)
+            if (item.CurrentItemState == ItemState.Failed)
             {
                 if (item.ParentFolder != null)
                 {
                     switch (item.FailReason)
                     {
-                        case ItemFailReason.InsufficientMemory:
+                        case ItemFailReason.MessageTooLarge:
                         case ItemFailReason.TooManyRecipients:
                         case ItemFailReason.PermissionChange:
                         case ItemFailReason.ModifyingMessage:
@@ -1512,7 +1512,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         {
                             foreach (Item it in Action.SyncedItems)
                             {
-                                if (it.CurrentItemState == ItemState.Failure)
+                                if (it.CurrentItemState == ItemState.Failed)
                                 {
                                     m_itemSync.ItemFailed(it, ItemSyncTaskFailureCode.ItemAppendFailed);
                                     ProcessReason(it);
@@ -1533,7 +1533,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         {
                             foreach (Item it in Action.SyncedItems)
                             {
-                                if (it.CurrentItemState == ItemState.Failure)
+                                if (it.CurrentItemState == ItemState.Failed)
                                 {
                                     m_itemSync.ItemFailed(it, ItemSyncTaskFailureCode.ItemAppendUpdateFailed);
                                     ProcessReason(it);
@@ -1556,7 +1556,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                 // and the old id is kept so the database row can be re-keyed.
                                 bool isAdd = string.IsNullOrEmpty(it.EntryID);
                                 string oldEntryId = it.EntryID;
-                                if (it.CurrentItemState == ItemState.Failure)
+                                if (it.CurrentItemState == ItemState.Failed)
                                 {
                                     Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(string.Format("Outlook controller action - processing Failure"));
                                     // Each failure adds the item's Uid to the ignore list. The
@@ -1565,10 +1565,10 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                     m_database.AddIgnoredEntry(it.ParentFolder, it.Uid);
                                     switch (it.FailReason)
                                     {
-                                        case ItemFailReason.InsufficientMemory:
+                                        case ItemFailReason.MessageTooLarge:
                                             m_itemSync.ItemFailed(it, ItemSyncTaskFailureCode.MessageTooLarge);
                                             break;
-                                        case ItemFailReason.AlreadyDeleted:
+                                        case ItemFailReason.MessageAlreadyDeleted:
                                             /* entry id was empty, so it means that is was not added - how is it possible it was deleted already?! */
                                             m_itemSync.ItemFailed(it, ItemSyncTaskFailureCode.MessageAlreadyDeleted);
                                             break;
@@ -1712,13 +1712,13 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("[INTEGRITY CHECK] Step 1"));
                             // The change is reported against the folder where the item now lives.
                             string targetFolder = expiredItem.ParentFolderId != actualFolderEntryId ? actualFolderEntryId : expiredItem.ParentFolderId;
-                            EnqueueRequest(new HandleEvent(EventType.ItemChanged, targetFolder, expiredItem.EntryId, ""));
+                            EnqueueRequest(new HandleEvent(EventType.StoreItemChanged, targetFolder, expiredItem.EntryId, ""));
                             Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("[INTEGRITY CHECK] Flags of {0} changed from {1} to {2}, folder {3}", expiredItem.Uid, expiredItem.Flags, actualFlags, targetFolder));
                             changeFound = true;
                         }
                         if (expiredItem.ParentFolderId != actualFolderEntryId && (actualFolderEntryId != com.TempFolderManagerOOM.Instance.GetTempOOMFolder().EntryID))
                         {
-                            EnqueueRequest(new HandleEvent(EventType.ItemMoved, expiredItem.ParentFolderId, expiredItem.EntryId, ""));
+                            EnqueueRequest(new HandleEvent(EventType.StoreItemMovedIn, expiredItem.ParentFolderId, expiredItem.EntryId, ""));
                             Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("[INTEGRITY CHECK] Folder of {0} changed from {1} to {2}", expiredItem.Uid, expiredItem.ParentFolderId, actualFolderEntryId));
                             changeFound = true;
                         }
@@ -1727,7 +1727,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 else
                 {
                     Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("[INTEGRITY CHECK] Step 3"));
-                    EnqueueRequest(new HandleEvent(EventType.ItemDeleted, expiredItem.ParentFolderId, expiredItem.EntryId, ""));
+                    EnqueueRequest(new HandleEvent(EventType.StoreItemRemoved, expiredItem.ParentFolderId, expiredItem.EntryId, ""));
                     Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("[INTEGRITY CHECK] Mail was not found: {0}", expiredItem.EntryId));
                 }
                 if (!changeFound)
@@ -1908,7 +1908,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 Outlook.UserProperty userPropertyOrigEntryId = null;
                 // The controller pushes an ignored entry id before it updates an item, which is
                 // why the Outlook events raised by that update stop here.
-                if (m_itemManager.IsIgnoredEntryId(handleEvent.ItemEntryID) && handleEvent.EvnType != EventType.ItemDeleted)
+                if (m_itemManager.IsIgnoredEntryId(handleEvent.ItemEntryID) && handleEvent.EvnType != EventType.StoreItemRemoved)
                 {
                     Zaltavex.GarviTra.Log.Logger.Instance.WriteLog("Skipping handling " + handleEvent.FolderEntryID + " HandleEvent = " + handleEvent.ItemEntryID);
                     continue;
@@ -1924,7 +1924,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 }
                 Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(string.Format("Handling event in folder {0}, item {1}, type {2}", handleEvent.FolderEntryID, handleEvent.ItemEntryID, handleEvent.EvnType));
                 queue.Add(new Zaltavex.GarviTra.Other.Tuple<string, string, string, int>(handleEvent.FolderEntryID, handleEvent.ItemEntryID, handleEvent.OtherEntryId, (int)handleEvent.EvnType));
-                if (handleEvent.EvnType == EventType.ItemMoved || handleEvent.EvnType == EventType.ItemCopied)
+                if (handleEvent.EvnType == EventType.StoreItemMovedIn || handleEvent.EvnType == EventType.StoreItemCopiedIn)
                 {
                     /* We cannot use MAPI here because Store isn't opened, store is opened when Db is initializing */
 
@@ -2131,10 +2131,10 @@ namespace Zaltavex.OutlookConnectorCore.Core
             {
                 if (!reallyDeleted.ContainsKey(item.EntryID))
                 {
-                    if (ConnectorSettings.Instance.SkipTrashFolderCheck == true && item.ParentFolder.DefaultFolderType == DefaultFolderType.Deleted)
+                    if (ConnectorSettings.Instance.SkipTrashFolderCheck == true && item.ParentFolder.DefaultFolderType == DefaultFolderType.Trash)
                     {
                         commitList.Add(item.DBID);
-                        m_database.AddFolderEvent(item.ParentFolder.OutlookId, item.EntryID, string.Empty, (int)EventType.ItemDeleted);
+                        m_database.AddFolderEvent(item.ParentFolder.OutlookId, item.EntryID, string.Empty, (int)EventType.StoreItemRemoved);
                     }
                     else
                     {

@@ -78,6 +78,16 @@ namespace Zaltavex.OutlookConnectorDefs.Enums
         /// <summary>
         /// Outgoing queue folder
         /// </summary>
-        Outbox
+        Outbox,
+
+        /// <summary>
+        /// Archive folder; its subfolders inherit the type
+        /// </summary>
+        Archive,
+
+        /// <summary>
+        /// Another Outlook default folder that is never a default folder on the server
+        /// </summary>
+        UserDefined3
     }
 }

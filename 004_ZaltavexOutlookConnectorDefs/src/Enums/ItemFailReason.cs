@@ -33,6 +33,31 @@ namespace Zaltavex.OutlookConnectorDefs.Enums
         /// <summary>
         /// In IMAP the message was deleted - APPEND fails
         /// </summary>
-        MessageAlreadyDeleted
+        MessageAlreadyDeleted,
+
+        /// <summary>
+        /// The message has too many recipients
+        /// </summary>
+        TooManyRecipients,
+
+        /// <summary>
+        /// The rights on the folder changed
+        /// </summary>
+        PermissionChange,
+
+        /// <summary>
+        /// The message could not be modified
+        /// </summary>
+        ModifyingMessage,
+
+        /// <summary>
+        /// The message is corrupted
+        /// </summary>
+        CorruptedMessage,
+
+        /// <summary>
+        /// The item is never synchronized
+        /// </summary>
+        Permanent
     }
 }

@@ -7,6 +7,7 @@ namespace Zaltavex.OutlookConnectorDefs.Enums
     {
         Headers = 0,
         Body,
-        All
+        All,
+        NoMessage
     }
 }

@@ -25,6 +25,16 @@ namespace Zaltavex.OutlookConnectorDefs.Enums
         /// <summary>
         /// Progress has been finished.
         /// </summary>
-        Completed
+        Completed,
+
+        /// <summary>
+        /// Aborted before completion
+        /// </summary>
+        Aborted,
+
+        /// <summary>
+        /// Nothing is running
+        /// </summary>
+        Idle
     }
 }

@@ -8,6 +8,11 @@ namespace Zaltavex.OutlookConnectorDefs.Enums
         Personal = 0,
         Public,
         Shared,
-        Archive
+        Archive,
+        Secondary,
+        MailboxShare,
+        ReadOnly,
+        PublicReadOnly,
+        Sent
     }
 }

@@ -55,13 +55,13 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
         {
             switch (ConnectorSettings.Instance.DetectedCalendarType)
             {
-                case CalendarType.GREGORIAN_CALENDAR:
+                case CalendarType.Gregorian:
                     return null;
-                case CalendarType.BUDDHIST_CALENDAR:
+                case CalendarType.Thai:
                     return new ThaiBuddhistCalendar();
-                case CalendarType.HIJRI_CALENDAR:
+                case CalendarType.Hijri:
                     return new HijriCalendar();
-                case CalendarType.PERSIAN_CALENDAR:
+                case CalendarType.Jalali:
                     return new PersianCalendar();
                 // Unknown calendar types are handled like Gregorian, so no conversion takes place.
                 default:

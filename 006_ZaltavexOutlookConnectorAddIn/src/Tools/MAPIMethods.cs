@@ -159,7 +159,7 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
         {
             get
             {
-                if (ConnectorSettings.Instance.RuntimeOutlookBitVersion == OutlookBitVersion.X64)
+                if (ConnectorSettings.Instance.RuntimeOutlookBitVersion == OutlookBitVersion.x64)
                 {
                     return new MAPI32Import64();
                 }

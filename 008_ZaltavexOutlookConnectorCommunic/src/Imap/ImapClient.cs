@@ -319,7 +319,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 		/// </summary>
 		public string GetUIDs(Folder folder)
 		{
-			if (folder.DefaultFolderType == DefaultFolderType.CalendarFolder && ConnectorSettings.Instance.EventsSyncForNDays > 0)
+			if (folder.DefaultFolderType == DefaultFolderType.Event && ConnectorSettings.Instance.EventsSyncForNDays > 0)
 			{
 				CmdSearchSince cmdSearchSince = new CmdSearchSince(folder);
                 ProcessCommand(cmdSearchSince);
@@ -570,46 +570,46 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 		/// </summary>
 		public CallResult RenameFolder(Folder folder, string newFolderPath)
 		{
-			CallResult result = CallResult.UnknownError;
+			CallResult result = CallResult.GenericError;
 			CmdRename cmdRename = new CmdRename(folder, newFolderPath);
 			if (ProcessCommand(cmdRename) == CommandExecutionResult.Passed)
 			{
 				folder.FullPath = newFolderPath;
-				result = CallResult.Success;
+				result = CallResult.Ok;
 			}
 			return result;
 		}
 
 		public CallResult GetMyRights(Folder folder, out SessionRights rights)
 		{
-			CallResult result = CallResult.UnknownError;
-			rights = SessionRights.None;
+			CallResult result = CallResult.GenericError;
+			rights = SessionRights.iaclNone;
 			CmdMyRights cmdMyRights = new CmdMyRights(folder);
 			if (ProcessCommand(cmdMyRights) == CommandExecutionResult.Passed)
 			{
 				rights = cmdMyRights.Rights;
-				result = CallResult.Success;
+				result = CallResult.Ok;
 			}
 			return result;
 		}
 
 		public CallResult DeleteFolder(Folder folder)
 		{
-			CallResult result = CallResult.Success;
+			CallResult result = CallResult.Ok;
 			if (ProcessCommand(new CmdDelete(folder)) != CommandExecutionResult.Passed)
 			{
-				result = CallResult.MessagingServerError;
+				result = CallResult.ImapDeleteFolder;
 			}
 			return result;
 		}
 
 		public CallResult GetTagColors(ref List<TagColor> tagColors)
 		{
-			CallResult result = CallResult.Success;
+			CallResult result = CallResult.Ok;
 			CmdGetMetadata cmdGetMetadata;
 			if (ProcessCommand(cmdGetMetadata = new CmdGetMetadata()) != CommandExecutionResult.Passed)
 			{
-				result = CallResult.CannotGetTagColors;
+				result = CallResult.ImapGetTagColors;
 			}
 			else
 			{
@@ -620,10 +620,10 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 
 		public CallResult SetTagColors(List<TagColor> tagColors)
 		{
-			CallResult result = CallResult.Success;
+			CallResult result = CallResult.Ok;
 			if (ProcessCommand(new CmdSetMetadata(tagColors)) != CommandExecutionResult.Passed)
 			{
-				result = CallResult.UnsupportedNotification;
+				result = CallResult.ImapSetTagColors;
 			}
 			return result;
 		}
@@ -661,14 +661,14 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 
 		public CallResult SetDefault(Folder folder)
 		{
-			CallResult result = CallResult.Success;
+			CallResult result = CallResult.Ok;
 			if (ProcessCommand(new CmdSetDefault(folder)) == CommandExecutionResult.Passed)
 			{
-				result = CallResult.Success;
+				result = CallResult.Ok;
 			}
 			else
 			{
-				result = CallResult.UnknownError;
+				result = CallResult.GenericError;
 			}
 			return result;
 		}
@@ -679,7 +679,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 		/// </summary>
 		public CallResult CreateFolder(Folder folder)
 		{
-			CallResult result = CallResult.Success;
+			CallResult result = CallResult.Ok;
 			if (ProcessCommand(new CmdCreate(folder)) == CommandExecutionResult.Passed)
 			{
 				CmdGetMetadata cmdGetMetadata;
@@ -689,12 +689,12 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 				}
 				else
 				{
-					result = CallResult.CannotGetMetadata;
+					result = CallResult.ImapGetMetadata;
 				}
 			}
 			else
 			{
-				result = CallResult.CannotCreateFolder;
+				result = CallResult.ImapCreateFolder;
 			}
 			return result;
 		}
@@ -1503,13 +1503,13 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 			ImapCommand command = null;
 			switch (authentication)
 			{
-			case ImapAuthentication.Login:
+			case ImapAuthentication.Plain:
 				command = new CmdLogin(ConnectorSettings.Instance.Username, ConnectorSettings.Instance.Password);
 				break;
 			case ImapAuthentication.CramMd5:
 				command = new CmdCramMd5(ConnectorSettings.Instance.Username, ConnectorSettings.Instance.Password);
 				break;
-			case ImapAuthentication.Sso:
+			case ImapAuthentication.GssApi:
 				command = new CmdGssApi(m_originalHostname);
 				break;
 			}
@@ -1693,7 +1693,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 					DoLog(LogLevel.Debug, "Session is ready for authentication");
 					if (ConnectorSettings.Instance.UseSso && ConnectorSettings.Instance.CanDoSso)
 					{
-						Authenticate(ImapAuthentication.Sso);
+						Authenticate(ImapAuthentication.GssApi);
 						flag3 = true;
 					}
 					else if (ConnectorSettings.Instance.CanDoCramMD5)
@@ -1702,7 +1702,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 					}
 					else if (ConnectorSettings.Instance.CanDoLogin && ConnectorSettings.Instance.LineSecured)
 					{
-						Authenticate(ImapAuthentication.Login);
+						Authenticate(ImapAuthentication.Plain);
 					}
 					else
 					{
@@ -1720,7 +1720,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 						}
 						if (ConnectorSettings.Instance.CanDoLogin && ConnectorSettings.Instance.LineSecured)
 						{
-							Authenticate(ImapAuthentication.Login);
+							Authenticate(ImapAuthentication.Plain);
 							break;
 						}
 					}
@@ -1730,7 +1730,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 					{
 						DoLog(LogLevel.Debug, "Retrying AD login");
 						flag = true;
-						Authenticate(ImapAuthentication.Login);
+						Authenticate(ImapAuthentication.Plain);
 					}
 					else
 					{

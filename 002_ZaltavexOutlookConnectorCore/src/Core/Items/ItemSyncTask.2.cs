@@ -146,7 +146,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Items
 			        // AddItem starts a new one.
 			        if (m_tasks.Count == 0 && m_progress != null)
 			        {
-				        m_progress.SetStatus(ProgressStatus.Finished);
+				        m_progress.SetStatus(ProgressStatus.Completed);
                         m_progress.RemoveAndDestroyImmediately();
 				        m_progress = null;
 			        }

@@ -390,7 +390,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Items
 
             // Sent Items never triggers a notice, and nothing is sent unless an unread item was
             // fetched.
-            if (m_totalUnreadItemsProcessed > 0 && m_folder.DefaultFolderType != DefaultFolderType.SentItems)
+            if (m_totalUnreadItemsProcessed > 0 && m_folder.DefaultFolderType != DefaultFolderType.Sent)
             {
                 // A single fetched item gets a preview of its subject and the start of its body;
                 // several items get a count for the folder.

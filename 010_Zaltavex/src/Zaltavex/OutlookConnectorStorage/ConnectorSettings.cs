@@ -1136,7 +1136,7 @@ namespace Zaltavex.OutlookConnectorStorage
                 get 
                 {
                     var ver = GetRuntimeOutlookVersion();
-                    if (ver == OutlookVersion.Outlook2012 ||
+                    if (ver == OutlookVersion.Future ||
                         ver == OutlookVersion.Outlook2013 ||
                         ver == OutlookVersion.Outlook2016)
                         return true;
@@ -1169,7 +1169,7 @@ namespace Zaltavex.OutlookConnectorStorage
         /// </summary>
         public OutlookVersion GetRuntimeOutlookVersion()
         {
-            OutlookVersion ret = OutlookVersion.Unknown;
+            OutlookVersion ret = OutlookVersion.Unsupported;
             switch (this.m_outlookVersion)
             {
                 case 12:
@@ -1185,7 +1185,7 @@ namespace Zaltavex.OutlookConnectorStorage
                     ret = OutlookVersion.Outlook2016;
                     break;
                 default:
-                    ret = OutlookVersion.Outlook2012;
+                    ret = OutlookVersion.Future;
                     break;
             }
             return ret;

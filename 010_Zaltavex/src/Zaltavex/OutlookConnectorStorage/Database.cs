@@ -700,7 +700,7 @@ namespace Zaltavex.OutlookConnectorStorage
 			int downloaded = Convert.ToInt32(item.FullyDownloaded);
 			long flags = item.FlagsNum;
 
-			if (folder.DefaultFolderType==DefaultFolderType.SentMail)
+			if (folder.DefaultFolderType==DefaultFolderType.Sent)
 			{
 				flags |= 16; //set seen flag
 			}
@@ -1639,7 +1639,7 @@ namespace Zaltavex.OutlookConnectorStorage
 				Convert.ToInt32(autosync),
 				(int)DefaultFolderType.Trash,
 				(int)DefaultFolderType.Journal,
-				(int)DefaultFolderType.UndefinedOrIMAP
+				(int)DefaultFolderType.None
 				);
 			try
 			{
@@ -1679,7 +1679,7 @@ namespace Zaltavex.OutlookConnectorStorage
 				0,
 				(int)DefaultFolderType.Trash,
 				(int)DefaultFolderType.Journal,
-				(int)DefaultFolderType.UndefinedOrIMAP
+				(int)DefaultFolderType.None
 				);
 			try
 			{
@@ -1983,7 +1983,7 @@ namespace Zaltavex.OutlookConnectorStorage
         public List<Item> GetItemsExcludedSync(Folder folder)
         {
             List<Item> itemList = new List<Item>();
-            if ( folder.DefaultFolderType == DefaultFolderType.Calendar && ConnectorSettings.Instance.EventsSyncForNDays > 0 )
+            if ( folder.DefaultFolderType == DefaultFolderType.Event && ConnectorSettings.Instance.EventsSyncForNDays > 0 )
             {
                 lock ( Locker ) {
                     string command = @"select * from items  where (folderentryid='{0}') AND submittime < {1}";
@@ -2783,7 +2783,7 @@ namespace Zaltavex.OutlookConnectorStorage
 				switch (evnType)
 				{
 					//setDeleted takes over:
-					case EventType.SetDeleted:
+					case EventType.StoreItemRemoved:
 						addHash.Remove(itemEntryId);
 						changeHash.Remove(itemEntryId);
 						copiedInHash.Remove(itemEntryId);
@@ -2794,7 +2794,7 @@ namespace Zaltavex.OutlookConnectorStorage
 							deleteHash.Add(itemEntryId, true);
 						}
 						break;
-					case EventType.MoveOut:
+					case EventType.StoreItemMovedOut:
 						addHash.Remove(itemEntryId);
 						changeHash.Remove(itemEntryId);
 						copiedInHash.Remove(itemEntryId);
@@ -2804,7 +2804,7 @@ namespace Zaltavex.OutlookConnectorStorage
 							movedOutHash.Add(itemEntryId, otherEntryId);
 						}
 						break;
-					case EventType.MovedIn:
+					case EventType.StoreItemMovedIn:
 						if (addHash.ContainsKey(itemEntryId))
 						{
 						}
@@ -2814,7 +2814,7 @@ namespace Zaltavex.OutlookConnectorStorage
 						else if (!addHash.ContainsKey(itemEntryId) && !String.IsNullOrEmpty(itemEntryId))
 						{ addHash.Add(itemEntryId, true); }
 						break;
-					case EventType.SetNormal:
+					case EventType.StoreItemChanged:
 						if (addHash.ContainsKey(itemEntryId))
 						{
 						}
@@ -2827,10 +2827,10 @@ namespace Zaltavex.OutlookConnectorStorage
 						else if (!changeHash.ContainsKey(itemEntryId))
 						{ changeHash.Add(itemEntryId, true); }
 						break;
-					case EventType.SetNoDownload: //new item to download
+					case EventType.StoreItemAdded: //new item to download
 						if (!addHash.ContainsKey(itemEntryId) && !string.IsNullOrEmpty(itemEntryId)) { addHash.Add(itemEntryId, true); }
 						break;
-					case EventType.CopyIn:
+					case EventType.StoreItemCopiedIn:
 						if (addHash.ContainsKey(itemEntryId))
 						{
 						}
@@ -2852,7 +2852,7 @@ namespace Zaltavex.OutlookConnectorStorage
 		/// <returns></returns>
 		public bool GetDeletedEvents(Dictionary<string, bool> reallyDeleted)
 		{
-			string command = string.Format("select eventid,itementryid,eventtype from itemevents where ((eventtype={0})Or(eventtype={1}) or(eventtype={2}))  order by eventid", (int)EventType.MovedIn, (int)EventType.SetDeleted, (int)EventType.MoveOut);
+			string command = string.Format("select eventid,itementryid,eventtype from itemevents where ((eventtype={0})Or(eventtype={1}) or(eventtype={2}))  order by eventid", (int)EventType.StoreItemMovedIn, (int)EventType.StoreItemRemoved, (int)EventType.StoreItemMovedOut);
 			Dictionary<string, bool> deleteHash = new Dictionary<string, bool>();
 			foreach (object[] result in ExecuteQuery(command, 100))
 			{
@@ -2861,7 +2861,7 @@ namespace Zaltavex.OutlookConnectorStorage
 				EventType evnType = (EventType)(int)(long)result[2];
 				switch (evnType)
 				{
-					case EventType.MoveOut:
+					case EventType.StoreItemMovedOut:
 						try
 						{
 							deleteHash.Add(itemEntryId, true);
@@ -2871,11 +2871,11 @@ namespace Zaltavex.OutlookConnectorStorage
 							DoLog(LogLevel.Error, e.Message);
 						}
 						break;
-					case EventType.MovedIn:
+					case EventType.StoreItemMovedIn:
 						if (deleteHash.ContainsKey(itemEntryId))
 						{ deleteHash.Remove(itemEntryId); }
 						break;
-					case EventType.SetDeleted:
+					case EventType.StoreItemRemoved:
 						deleteHash.Remove(itemEntryId);
 						try
 						{
