@@ -1,4 +1,7 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using Xunit;
 using Zaltavex.GarviTra.Log;
 using Zaltavex.GarviTra.Parsers;
@@ -85,6 +88,68 @@ namespace Connector.Tests
             Assert.True(LogNamesRepository.IsLogFileName(Path.ChangeExtension(name, "2.txt")));
             Assert.False(LogNamesRepository.IsLogFileName(LogNamesRepository.GetFileName()));
             Assert.False(LogNamesRepository.IsLogFileName("notes.txt"));
+        }
+
+        [Fact]
+        public void LoggerFacesReachTheLogAProgramPointsItAt()
+        {
+            var lines = new List<string>();
+            Logger.Instance.Output = lines.Add;
+            try
+            {
+                Logger.Write("setup step");
+                Logger.WriteEx("failed", new InvalidOperationException("boom"));
+                new Logger.Helper("IMAP").WriteLog(LogLevel.DEBUG, "LOGIN");
+                Logger.Instance.WriteLog(LogLevel.Warning, new string('x', 5000));
+            }
+            finally
+            {
+                Logger.Instance.Output = null;
+            }
+            Assert.Equal("setup step", lines[0]);
+            Assert.StartsWith("failed - boom", lines[1]);
+            Assert.Equal("[IMAP] LOGIN", lines[2]);
+            Assert.True(lines[3].Length < 5000);
+        }
+
+        private class Worker : MultiThreadBase
+        {
+            public readonly List<string> Names = new List<string>();
+
+            public Worker()
+            {
+                AddWorkerThreadHandlers("LOOP_A", Loop);
+                AddWorkerThreadHandlers("LOOP_B", Loop);
+            }
+
+            private void Loop()
+            {
+                lock (Names)
+                {
+                    Names.Add(Thread.CurrentThread.Name);
+                }
+                while (!m_abort)
+                {
+                    m_stopEvt.Wait(60000);
+                }
+            }
+
+            public bool AllEnded()
+            {
+                return m_workerThreads.TrueForAll(t => t.Join(2000));
+            }
+        }
+
+        [Fact]
+        public void WorkerLoopsRunOnNamedThreadsUntilStopWakesThem()
+        {
+            var worker = new Worker();
+            worker.Start();
+            SpinWait.SpinUntil(() => { lock (worker.Names) { return worker.Names.Count == 2; } }, 2000);
+            worker.Stop();
+            Assert.True(worker.AllEnded());
+            worker.Names.Sort();
+            Assert.Equal(new[] { "LOOP_A", "LOOP_B" }, worker.Names);
         }
     }
 }
