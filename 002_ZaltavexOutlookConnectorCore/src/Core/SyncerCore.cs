@@ -1718,7 +1718,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         }
                         if (expiredItem.ParentFolderId != actualFolderEntryId && (actualFolderEntryId != com.TempFolderManagerOOM.Instance.GetTempOOMFolder().EntryID))
                         {
-                            EnqueueRequest(new HandleEvent(EventType.StoreItemMovedIn, expiredItem.ParentFolderId, expiredItem.EntryId, ""));
+                            EnqueueRequest(new HandleEvent(EventType.StoreItemMovedOut, expiredItem.ParentFolderId, expiredItem.EntryId, ""));
                             Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("[INTEGRITY CHECK] Folder of {0} changed from {1} to {2}", expiredItem.Uid, expiredItem.ParentFolderId, actualFolderEntryId));
                             changeFound = true;
                         }
@@ -1924,7 +1924,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 }
                 Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(string.Format("Handling event in folder {0}, item {1}, type {2}", handleEvent.FolderEntryID, handleEvent.ItemEntryID, handleEvent.EvnType));
                 queue.Add(new Zaltavex.GarviTra.Other.Tuple<string, string, string, int>(handleEvent.FolderEntryID, handleEvent.ItemEntryID, handleEvent.OtherEntryId, (int)handleEvent.EvnType));
-                if (handleEvent.EvnType == EventType.StoreItemMovedIn || handleEvent.EvnType == EventType.StoreItemCopiedIn)
+                if (handleEvent.EvnType == EventType.StoreItemMovedOut || handleEvent.EvnType == EventType.StoreItemCopiedIn)
                 {
                     /* We cannot use MAPI here because Store isn't opened, store is opened when Db is initializing */
 
