@@ -316,13 +316,13 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         switch (dataRow[1])
                         {
                             case "plain":
-                                ConnectorSettings.Instance.LineSecurityLevel = ConnectorSettings.LineSecurity.None;   // plain/none
+                                ConnectorSettings.Instance.LineSecurityLevel = ConnectorSettings.LineSecurity.Plain;   // plain/none
                                 break;
                             case "starttls":
-                                ConnectorSettings.Instance.LineSecurityLevel = ConnectorSettings.LineSecurity.STARTTLS;   // starttls
+                                ConnectorSettings.Instance.LineSecurityLevel = ConnectorSettings.LineSecurity.StartTls;   // starttls
                                 break;
                             case "tls":
-                                ConnectorSettings.Instance.LineSecurityLevel = ConnectorSettings.LineSecurity.SSLTLS;   // tls
+                                ConnectorSettings.Instance.LineSecurityLevel = ConnectorSettings.LineSecurity.Tls;   // tls
                                 break;
                         }
                     }
@@ -331,13 +331,13 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         switch (dataRow[1])
                         {
                             case "plain":
-                                ConnectorSettings.Instance.SmtpLineSecurityLevel = ConnectorSettings.LineSecurity.None;   // plain/none
+                                ConnectorSettings.Instance.SmtpLineSecurityLevel = ConnectorSettings.LineSecurity.Plain;   // plain/none
                                 break;
                             case "starttls":
-                                ConnectorSettings.Instance.SmtpLineSecurityLevel = ConnectorSettings.LineSecurity.STARTTLS;   // starttls
+                                ConnectorSettings.Instance.SmtpLineSecurityLevel = ConnectorSettings.LineSecurity.StartTls;   // starttls
                                 break;
                             case "tls":
-                                ConnectorSettings.Instance.SmtpLineSecurityLevel = ConnectorSettings.LineSecurity.SSLTLS;   // tls
+                                ConnectorSettings.Instance.SmtpLineSecurityLevel = ConnectorSettings.LineSecurity.Tls;   // tls
                                 break;
                         }
                     }
@@ -472,7 +472,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                     m_pop3AccountOOM.SMTPSecureConnection = (Zaltavex.OutlookConnectorStorage.ConnectorSettings.Instance.SmtpUseSsl == true ?
                                         Zaltavex.OutlookConnectorTools.Account.AccSecureType.SSL_TLS :
                                         (
-                                            Zaltavex.OutlookConnectorStorage.ConnectorSettings.Instance.SmtpLineSecurityLevel == ConnectorSettings.LineSecurity.STARTTLS ?
+                                            Zaltavex.OutlookConnectorStorage.ConnectorSettings.Instance.SmtpLineSecurityLevel == ConnectorSettings.LineSecurity.StartTls ?
                                             Zaltavex.OutlookConnectorTools.Account.AccSecureType.STARTTLS :
                                             Zaltavex.OutlookConnectorTools.Account.AccSecureType.None
                                         ));

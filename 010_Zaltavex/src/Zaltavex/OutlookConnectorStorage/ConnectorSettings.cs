@@ -1222,11 +1222,11 @@ namespace Zaltavex.OutlookConnectorStorage
                         "[UPDATES] Possibility of updates: ((Admin:{0} || Logged:{1}) && LocMach:{2}) || (Curr:{3})",
                         LoggedUserIsAdministrator,
                         HasAdministratorPrivilegesElevation,
-                        RegistryLocation == RegistryOperations.Location.AllUsers,
+                        RegistryLocation == RegistryOperations.Location.LocalMachine,
                         RegistryLocation == RegistryOperations.Location.CurrentUser));
 
                 return ((this.LoggedUserIsAdministrator || this.HasAdministratorPrivilegesElevation)
-                        && RegistryLocation == RegistryOperations.Location.AllUsers)
+                        && RegistryLocation == RegistryOperations.Location.LocalMachine)
                        || RegistryLocation == RegistryOperations.Location.CurrentUser;
             }
         }
@@ -1343,8 +1343,8 @@ namespace Zaltavex.OutlookConnectorStorage
             get
             {
                 var res = ServerVersion.CompareVersions("11.0.0", ServerVersion.VersionStr);
-                return res == ServerVersion.ServerVersionResult.ServerIsNewer
-                       || res == ServerVersion.ServerVersionResult.VersionsAreEqual;
+                return res == ServerVersion.ServerVersionResult.AlessB
+                       || res == ServerVersion.ServerVersionResult.AequalB;
             }
         }
 
