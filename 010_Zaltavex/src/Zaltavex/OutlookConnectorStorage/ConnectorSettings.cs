@@ -1136,7 +1136,7 @@ namespace Zaltavex.OutlookConnectorStorage
                 get 
                 {
                     var ver = GetRuntimeOutlookVersion();
-                    if (ver == OutlookVersion.Outlook2012 ||
+                    if (ver == OutlookVersion.Future ||
                         ver == OutlookVersion.Outlook2013 ||
                         ver == OutlookVersion.Outlook2016)
                         return true;
@@ -1169,7 +1169,7 @@ namespace Zaltavex.OutlookConnectorStorage
         /// </summary>
         public OutlookVersion GetRuntimeOutlookVersion()
         {
-            OutlookVersion ret = OutlookVersion.Unknown;
+            OutlookVersion ret = OutlookVersion.Unsupported;
             switch (this.m_outlookVersion)
             {
                 case 12:
@@ -1185,7 +1185,7 @@ namespace Zaltavex.OutlookConnectorStorage
                     ret = OutlookVersion.Outlook2016;
                     break;
                 default:
-                    ret = OutlookVersion.Outlook2012;
+                    ret = OutlookVersion.Future;
                     break;
             }
             return ret;
@@ -1222,11 +1222,11 @@ namespace Zaltavex.OutlookConnectorStorage
                         "[UPDATES] Possibility of updates: ((Admin:{0} || Logged:{1}) && LocMach:{2}) || (Curr:{3})",
                         LoggedUserIsAdministrator,
                         HasAdministratorPrivilegesElevation,
-                        RegistryLocation == RegistryOperations.Location.AllUsers,
+                        RegistryLocation == RegistryOperations.Location.LocalMachine,
                         RegistryLocation == RegistryOperations.Location.CurrentUser));
 
                 return ((this.LoggedUserIsAdministrator || this.HasAdministratorPrivilegesElevation)
-                        && RegistryLocation == RegistryOperations.Location.AllUsers)
+                        && RegistryLocation == RegistryOperations.Location.LocalMachine)
                        || RegistryLocation == RegistryOperations.Location.CurrentUser;
             }
         }
@@ -1343,8 +1343,8 @@ namespace Zaltavex.OutlookConnectorStorage
             get
             {
                 var res = ServerVersion.CompareVersions("11.0.0", ServerVersion.VersionStr);
-                return res == ServerVersion.ServerVersionResult.ServerIsNewer
-                       || res == ServerVersion.ServerVersionResult.VersionsAreEqual;
+                return res == ServerVersion.ServerVersionResult.AlessB
+                       || res == ServerVersion.ServerVersionResult.AequalB;
             }
         }
 
