@@ -641,7 +641,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
         object RTFBody { get; set; }
@@ -703,7 +702,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
         object RTFBody { get; set; }
@@ -748,7 +746,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
         object RTFBody { get; set; }
@@ -795,7 +792,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
         object RTFBody { get; set; }
@@ -861,7 +857,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
         object RTFBody { get; set; }
@@ -973,7 +968,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
         object RTFBody { get; set; }
@@ -1018,7 +1012,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
         object RTFBody { get; set; }
@@ -1072,7 +1065,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
         Recipients Recipients { get; }
@@ -1118,7 +1110,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
     }
@@ -1155,7 +1146,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
     }
@@ -1192,7 +1182,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
     }
