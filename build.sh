@@ -1,9 +1,10 @@
 #!/usr/bin/env bash
-# Builds the add-in (Connector), the setup program and the tests; "test" then runs the tests under Mono.
+# Builds the add-in (Connector), the setup program, the tests and the Outlook stand-in's program; "test" then runs the tests under Mono.
 set -euo pipefail
 cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build tests/Connector.Tests/Connector.Tests.csproj -nologo -v q -clp:ErrorsOnly
+dotnet build stubs/Outlook/Program/OutlookProgram.csproj -nologo -v q -clp:ErrorsOnly
 [ "${1:-}" = "test" ] || exit 0
 out=tests/Connector.Tests/bin/Debug/net48
 runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe

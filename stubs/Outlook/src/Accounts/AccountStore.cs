@@ -45,9 +45,14 @@ namespace OutlookAccountManager
         public string SMTPPassword;
         public string ExchangeServer;
 
+        /// <summary>The UIDLs of the POP3 messages fetched and left on the server.</summary>
+        public List<string> LeftOnServer = new List<string>();
+
         public MailAccount Clone()
         {
-            return (MailAccount)MemberwiseClone();
+            var copy = (MailAccount)MemberwiseClone();
+            copy.LeftOnServer = new List<string>(LeftOnServer ?? new List<string>());
+            return copy;
         }
     }
 

@@ -35,7 +35,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             }
         }
 
-        internal FolderData Data { get; private set; }
+        public FolderData Data { get; private set; }
 
         public event MAPIFolderEvents_12_BeforeFolderMoveEventHandler BeforeFolderMove;
 
@@ -281,6 +281,11 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             }
             else
             {
+                string name = Data.Name;
+                for (int n = 1; deleted.Folders.Any(f => string.Equals(f.Name, Data.Name, StringComparison.OrdinalIgnoreCase)); n++)
+                {
+                    Data.Name = string.Format("{0} ({1})", name, n);
+                }
                 MoveTo(Of(m_profile, deleted));
             }
         }

@@ -115,7 +115,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
 
         public OlBusyStatus BusyStatus
         {
-            get { return Get<OlBusyStatus>("BusyStatus"); }
+            get { return Get<OlBusyStatus>("BusyStatus", OlBusyStatus.olBusy); }
             set { Set("BusyStatus", value); }
         }
 
@@ -391,7 +391,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
 
         public OlImportance Importance
         {
-            get { return Get<OlImportance>("Importance"); }
+            get { return Get<OlImportance>("Importance", OlImportance.olImportanceNormal); }
             set { Set("Importance", value); }
         }
 

@@ -17,9 +17,9 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
         /// <summary>The date Outlook gives a date property that holds none.</summary>
         public static readonly DateTime NoDate = new DateTime(4501, 1, 1);
 
-        internal readonly Profile Profile;
+        public readonly Profile Profile;
 
-        internal ItemData Data;
+        public ItemData Data;
 
         protected ItemBase(Profile profile, ItemData data)
         {
@@ -28,7 +28,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
         }
 
         /// <summary>Opens stored item data as the object model type its message class names.</summary>
-        internal static ItemBase Wrap(Profile profile, ItemData data)
+        public static ItemBase Wrap(Profile profile, ItemData data)
         {
             string mc = data.MessageClass.ToUpperInvariant();
             if (mc.StartsWith("REPORT."))
@@ -74,7 +74,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             return new MailItemImpl(profile, data);
         }
 
-        internal static string MessageClassOf(OlItemType type)
+        public static string MessageClassOf(OlItemType type)
         {
             switch (type)
             {
@@ -312,10 +312,12 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             {
                 throw new COMException("The move was cancelled.");
             }
+            // The moved item is a new object with a new EntryID; this one keeps the old EntryID.
+            var data = Data.Clone();
             Profile.RemoveItem(Data);
             FolderImpl.Of(Profile, source).RaiseItemRemove();
-            Profile.AddItem(dest, Data);
-            var moved = Wrap(Profile, Data);
+            Profile.AddItem(dest, data);
+            var moved = Wrap(Profile, data);
             FolderImpl.Of(Profile, dest).RaiseItemAdd(moved);
             return moved;
         }

@@ -441,7 +441,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             }
         }
 
-        internal static byte[] HexToBytes(string hex)
+        public static byte[] HexToBytes(string hex)
         {
             var bytes = new byte[hex.Length / 2];
             for (int i = 0; i < bytes.Length; i++)

@@ -34,7 +34,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
         public bool Offline { get; set; }
 
         /// <summary>Raised after any item or folder change, so the session object can raise the object model events.</summary>
-        internal ApplicationClass Application { get; set; }
+        public ApplicationClass Application { get; internal set; }
 
         private Profile(string name, string filePath, StoreData data)
         {

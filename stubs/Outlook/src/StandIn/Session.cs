@@ -25,11 +25,11 @@ namespace Microsoft.Office.Interop.Outlook
             Explorer = new ExplorerImpl(Profile);
         }
 
-        internal Profile Profile { get; private set; }
+        public Profile Profile { get; private set; }
 
-        internal NameSpaceImpl NameSpace { get; private set; }
+        public NameSpaceImpl NameSpace { get; private set; }
 
-        internal ExplorerImpl Explorer { get; private set; }
+        public ExplorerImpl Explorer { get; private set; }
 
         internal InspectorImpl Inspector { get; set; }
 
@@ -757,7 +757,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             Data = data;
         }
 
-        internal RuleData Data { get; private set; }
+        public RuleData Data { get; private set; }
 
         public bool Enabled
         {
