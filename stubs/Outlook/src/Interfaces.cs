@@ -21,6 +21,8 @@ namespace Microsoft.Office.Interop.Outlook
         void Quit();
     }
 
+    /// <summary>new Application() opens the default profile, as starting Outlook does (ApplicationClass).</summary>
+    [System.Runtime.InteropServices.ComImport, System.Runtime.InteropServices.Guid("00063001-0000-0000-C000-000000000046"), System.Runtime.InteropServices.CoClass(typeof(ApplicationClass))]
     public interface Application : _Application, ApplicationEvents_11_Event
     {
     }

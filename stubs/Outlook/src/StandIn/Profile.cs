@@ -31,7 +31,12 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
 
         public StoreData Data { get; private set; }
 
-        public bool Offline { get; set; }
+        /// <summary>Work offline; kept in the store, so Outlook starts in the state it was left in.</summary>
+        public bool Offline
+        {
+            get { return Data.Offline; }
+            set { Data.Offline = value; Save(); }
+        }
 
         /// <summary>Raised after any item or folder change, so the session object can raise the object model events.</summary>
         public ApplicationClass Application { get; internal set; }

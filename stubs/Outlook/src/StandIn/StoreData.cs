@@ -5,6 +5,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
     using System;
     using System.Collections.Generic;
     using System.Globalization;
+    using System.Linq;
     using System.Text.RegularExpressions;
 
     /// <summary>
@@ -24,7 +25,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             { "To", 0x0E04001F }, { "CC", 0x0E03001F }, { "BCC", 0x0E02001F }, { "SenderName", 0x0C1A001F },
             { "SenderEmailAddress", 0x0C1F001F }, { "ReceivedTime", 0x0E060040 }, { "SentOn", 0x00390040 },
             { "ReadReceiptRequested", 0x0029000B }, { "HTMLBody", 0x10130102 }, { "RTFBody", 0x10090102 },
-            { "Name", 0x3001001F }, { "DisplayName", 0x3001001F }, { "Description", 0x3004001F }, { "FlagStatus", 0x10900003 },
+            { "Name", 0x3001001F }, { "DisplayName", 0x3001001F }, { "DLName", 0x0037001F }, { "Description", 0x3004001F }, { "FlagStatus", 0x10900003 },
             { "FlagIcon", 0x10950003 }, { "FlagRequest", 0x8530001F }, { "FileName", 0x3704001F }, { "PathName", 0x3708001F },
             { "Address", 0x3003001F }, { "Start", 0x00600040 }, { "End", 0x00610040 }, { "StartDate", 0x00600040 },
             { "DueDate", 0x00610040 }, { "Categories", 0 }, { "GlobalAppointmentID", 0 }, { "IsRecurring", 0 },
@@ -84,13 +85,19 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
 
         public bool Has(string key)
         {
-            return m_values.ContainsKey(key);
+            lock (Profile.Sync)
+            {
+                return m_values.ContainsKey(key);
+            }
         }
 
         public object Get(string key)
         {
             object value;
-            return m_values.TryGetValue(key, out value) ? value : null;
+            lock (Profile.Sync)
+            {
+                return m_values.TryGetValue(key, out value) ? value : null;
+            }
         }
 
         public T Get<T>(string key, T fallback = default(T))
@@ -113,30 +120,42 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
 
         public void Set(string key, object value)
         {
-            if (value == null)
+            lock (Profile.Sync)
             {
-                m_values.Remove(key);
-            }
-            else
-            {
-                m_values[key] = value is Enum ? Convert.ToInt32(value) : value;
+                if (value == null)
+                {
+                    m_values.Remove(key);
+                }
+                else
+                {
+                    m_values[key] = value is Enum ? Convert.ToInt32(value) : value;
+                }
             }
         }
 
         public void Remove(string key)
         {
-            m_values.Remove(key);
+            lock (Profile.Sync)
+            {
+                m_values.Remove(key);
+            }
         }
 
         public IEnumerable<KeyValuePair<string, object>> All
         {
-            get { return m_values; }
+            get
+            {
+                lock (Profile.Sync)
+                {
+                    return m_values.ToList();
+                }
+            }
         }
 
         public PropertyBag Clone()
         {
             var copy = new PropertyBag();
-            foreach (var pair in m_values)
+            foreach (var pair in All)
             {
                 copy.m_values[pair.Key] = pair.Value is byte[] ? ((byte[])pair.Value).Clone() : pair.Value;
             }
@@ -151,6 +170,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
         public string StoreID;
         public string DisplayName;
         public int NextId = 1;
+        public bool Offline;
         public FolderData Root;
         public List<OutlookAccountManager.MailAccount> Accounts = new List<OutlookAccountManager.MailAccount>();
         public List<CategoryData> Categories = new List<CategoryData>();
