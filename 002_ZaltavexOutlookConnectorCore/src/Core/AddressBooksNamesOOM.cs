@@ -38,7 +38,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
         /// <param name="outlookFolders">connector outlook folders</param>
         public void SetAddressBooksNames(Folder root, Dictionary<string, ConnectorFolder> outlookFolders)
         {
-            if (m_handling != ConnectorSettings.AddressBooksNamesHandling.None)
+            if (m_handling != ConnectorSettings.AddressBooksNamesHandling.Manual)
             {
                 int index = 1;
                 int indent = 0;
@@ -109,7 +109,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             {
                                 switch (m_handling)
                                 {
-                                    case ConnectorSettings.AddressBooksNamesHandling.ByOwnersDirectoryHandling:
+                                    case ConnectorSettings.AddressBooksNamesHandling.Hierarchical:
                                         string owner = null;
                                         
                                         // Only top-level address books get the owner prefix;
@@ -152,7 +152,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                         }
 
                                         break;
-                                    case ConnectorSettings.AddressBooksNamesHandling.Classic:
+                                    case ConnectorSettings.AddressBooksNamesHandling.DisplayPath:
                                         // The same holds here: each address book's EntryID must be
                                         // a key in outlookFolders.
                                         ConnectorFolder tempFolder = outlookFolders[child.EntryID];
@@ -162,7 +162,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                         }
                                        
                                         break;
-                                    case ConnectorSettings.AddressBooksNamesHandling.SymbianOSPhone:
+                                    case ConnectorSettings.AddressBooksNamesHandling.NamesOnly:
                                         child.AddressBookName = child.Name;
                                         break;
                                 }
