@@ -2089,11 +2089,11 @@ namespace Zaltavex.OutlookConnectorCore.Core
         {
             switch (m_currentDownloadThresholdSettings)
             {
-                case ConnectorSettings.ThresholdSettings.Always:
+                case ConnectorSettings.ThresholdSettings.Full:
                     return true;
-                case ConnectorSettings.ThresholdSettings.Threshold:
+                case ConnectorSettings.ThresholdSettings.Custom:
                     return size <= m_currentMessageSyncThreshold;
-                case ConnectorSettings.ThresholdSettings.Never:
+                case ConnectorSettings.ThresholdSettings.Headers:
                     return false;
                 default:
                     return false;
@@ -2110,17 +2110,17 @@ namespace Zaltavex.OutlookConnectorCore.Core
             long ret = 0;
             switch (m_currentDownloadThresholdSettings)
             {
-                case ConnectorSettings.ThresholdSettings.Threshold:
+                case ConnectorSettings.ThresholdSettings.Custom:
                     ret = ConnectorSettings.Instance.MessageSyncThreshold;
                     if (ret == 0)
                     {
                         ret = 1;
                     }
                     break;
-                case ConnectorSettings.ThresholdSettings.Always:
+                case ConnectorSettings.ThresholdSettings.Full:
                     ret = 100000000000;
                     break;
-                case ConnectorSettings.ThresholdSettings.Never:
+                case ConnectorSettings.ThresholdSettings.Headers:
                     ret = 1;
                     break;
                 default:

@@ -240,7 +240,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Items
 		        {
 			        bool send = false;
 
-			        if (ConnectorSettings.Instance.ReadReceiptSendingMethod == ConnectorSettings.ReadReceiptHandling.SendBySyncAndDelete)
+			        if (ConnectorSettings.Instance.ReadReceiptSendingMethod == ConnectorSettings.ReadReceiptHandling.SendAlways)
 			        {
 				        send = true;
 			        }
