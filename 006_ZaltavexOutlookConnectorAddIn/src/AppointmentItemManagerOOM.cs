@@ -15,8 +15,6 @@ using Zaltavex.OutlookConnectorAddIn.Sessions;
 
 using ZaltaVex;
 using Zaltavex.OutlookConnectorAddIn.OutlookSessions;
-using Zaltavex.OutlookConnectorObjects.Objects.Collections;
-using Part = Zaltavex.OutlookConnectorObjects.Objects.Part;
 using Exception = System.Exception;
 
 namespace Zaltavex.OutlookConnectorAddIn
