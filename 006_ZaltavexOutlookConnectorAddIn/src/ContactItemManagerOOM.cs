@@ -424,7 +424,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             DistListItem distListItem = null;
             // If no active folder can be resolved for the item, false is returned before the XML
             // is even loaded.
-            Folder parentFolder = null;
+            Microsoft.Office.Interop.Outlook.Folder parentFolder = null;
 
             // Status value
             bool bResult = false;
