@@ -2,8 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Security.Cryptography;
-using System.Text;
+using Zaltavex.GarviTra.Parsers;
 using Zaltavex.OutlookConnectorDefs.Enums;
 
 namespace Zaltavex.OutlookConnectorObjects.Objects
@@ -101,11 +100,7 @@ namespace Zaltavex.OutlookConnectorObjects.Objects
                 {
                     return "";
                 }
-                string joined = string.Join("\n", Tags.Select(t => t.ToLowerInvariant()).Distinct().OrderBy(t => t, StringComparer.Ordinal));
-                using (MD5 md5 = MD5.Create())
-                {
-                    return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(joined))).Replace("-", "").ToLowerInvariant();
-                }
+                return Conversions.EncryptMd5(string.Join("\n", Tags.Select(t => t.ToLowerInvariant()).Distinct().OrderBy(t => t, StringComparer.Ordinal)));
             }
         }
 
