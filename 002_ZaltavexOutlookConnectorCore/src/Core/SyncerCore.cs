@@ -44,7 +44,6 @@ using Zaltavex.GarviTra;
 using Zaltavex.OutlookConnectorTools;
 using Zaltavex.OutlookConnectorDefs.Filter;
 using System.Collections.Concurrent;
-using Zaltavex.OutlookConnectorStorage.Sync;
 using Zaltavex.OutlookConnectorTools.FolderAction;
 
 namespace Zaltavex.OutlookConnectorCore.Core

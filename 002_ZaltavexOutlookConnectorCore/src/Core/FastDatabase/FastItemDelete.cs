@@ -1,7 +1,6 @@
 using Zaltavex.OutlookConnectorObjects.Objects;
 using Zaltavex.OutlookConnectorStorage;
 using Zaltavex.OutlookConnectorDefs.Interfaces.Core;
-using Zaltavex.OutlookConnectorStorage.Tools.Writers;
 namespace Zaltavex.OutlookConnectorCore.Core.FastDatabase
 {
     /// <summary>

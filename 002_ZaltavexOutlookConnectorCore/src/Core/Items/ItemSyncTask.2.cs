@@ -6,7 +6,6 @@ using Zaltavex.GarviTra.Log;
 using Zaltavex.OutlookConnectorDefs.Enums;
 using Zaltavex.OutlookConnectorDefs.Interfaces.Core;
 using Zaltavex.OutlookConnectorStorage;
-using Zaltavex.OutlookConnectorStorage.Tools;
 using Zaltavex.GarviTra.Threads;
 using Zaltavex.OutlookConnectorCore.Core.Items.Enums;
 using Zaltavex.OutlookConnectorDefs.Objects;
