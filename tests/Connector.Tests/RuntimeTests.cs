@@ -6,6 +6,7 @@ using Xunit;
 using Zaltavex.GarviTra.Log;
 using Zaltavex.GarviTra.Parsers;
 using Zaltavex.GarviTra.Threads;
+using Zaltavex.OutlookConnectorStorage.Settings;
 using ZaltaVex.OutlookConnectorTools.Version;
 
 namespace Connector.Tests
@@ -79,15 +80,22 @@ namespace Connector.Tests
         }
 
         [Fact]
-        public void LogFileNamesAreTheOnesUninstallRecognises()
+        public void LoggerWritesTheDaysFileThatUninstallRecognises()
         {
-            // The logger names its files by date, numbered when taken; DeleteLogsDirectory
-            // deletes only names IsLogFileName accepts.
+            string marker = Guid.NewGuid().ToString();
+            Logger.Instance.WriteLog(LogLevel.Info, marker);
+
+            // The file is named by date, numbered when taken; DeleteLogsDirectory deletes only
+            // names IsLogFileName accepts.
             string name = LogNamesRepository.GetDateFileName();
             Assert.True(LogNamesRepository.IsLogFileName(name));
             Assert.True(LogNamesRepository.IsLogFileName(Path.ChangeExtension(name, "2.txt")));
             Assert.False(LogNamesRepository.IsLogFileName(LogNamesRepository.GetFileName()));
-            Assert.False(LogNamesRepository.IsLogFileName("notes.txt"));
+            string path = Path.Combine(LogsPaths.GetNewLogsDirectory(), name);
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                Assert.Contains(marker, reader.ReadToEnd());
+            }
         }
 
         [Fact]
