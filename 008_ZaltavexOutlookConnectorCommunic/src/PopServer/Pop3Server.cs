@@ -4,7 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using Zaltavex.GarviTra.Log;
-using Zaltavex.GarviTra.Log.Logger;
+using static Zaltavex.GarviTra.Log.Logger;
 using Zaltavex.GarviTra.Threads;
 using Zaltavex.OutlookConnectorCommunication.Core;
 using Zaltavex.OutlookConnectorDefs.Services;

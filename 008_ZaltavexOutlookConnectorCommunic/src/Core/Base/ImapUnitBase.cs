@@ -1,0 +1,20 @@
+using Zaltavex.GarviTra.Threads;
+
+namespace Zaltavex.OutlookConnectorCommunication.Core.Base
+{
+    /// <summary>
+    /// Base of the IMAP client: the worker threads of MultiThreadBase, a lock for starting and
+    /// stopping, and the last connection error.
+    /// </summary>
+    public abstract class ImapUnitBase : MultiThreadBase
+    {
+        private readonly object m_locker = new object();
+
+        protected string m_lastError;
+
+        protected object Locker
+        {
+            get { return m_locker; }
+        }
+    }
+}

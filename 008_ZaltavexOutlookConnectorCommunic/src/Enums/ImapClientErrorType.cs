@@ -1,0 +1,7 @@
+namespace Zaltavex.OutlookConnectorCommunication.Enums
+{
+    public enum ImapClientErrorType
+    {
+        GenericError
+    }
+}
