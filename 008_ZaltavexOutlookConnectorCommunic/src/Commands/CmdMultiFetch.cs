@@ -29,11 +29,11 @@ namespace Zaltavex.OutlookConnectorCommunication.Commands
             get
             {
                 string part = string.Empty;
-                if (Batch.DownloadOrder == ItemPart.Full)
+                if (Batch.DownloadOrder == ItemPart.Body || Batch.DownloadOrder == ItemPart.All)
                 {
                     part = " BODY.PEEK[]";
                 }
-                else if (Batch.DownloadOrder == ItemPart.Header)
+                else if (Batch.DownloadOrder == ItemPart.Headers)
                 {
                     part = " BODY.PEEK[HEADER]";
                 }

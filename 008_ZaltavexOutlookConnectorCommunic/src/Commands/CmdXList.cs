@@ -26,12 +26,12 @@ namespace Zaltavex.OutlookConnectorCommunication.Commands
             { "\\Drafts", DefaultFolderType.Drafts },
             { "\\Trash", DefaultFolderType.Trash },
             { "\\Junk", DefaultFolderType.Spam },
-            { "\\X-Events", DefaultFolderType.Calendar },
-            { "\\X-Contacts", DefaultFolderType.Contacts },
-            { "\\X-Tasks", DefaultFolderType.Tasks },
-            { "\\X-Notes", DefaultFolderType.Notes },
+            { "\\X-Events", DefaultFolderType.Event },
+            { "\\X-Contacts", DefaultFolderType.Contact },
+            { "\\X-Tasks", DefaultFolderType.Task },
+            { "\\X-Notes", DefaultFolderType.Note },
             { "\\X-Journal", DefaultFolderType.Journal },
-            { "\\X-Files", DefaultFolderType.WebDocumentLibrary }
+            { "\\X-Files", DefaultFolderType.Files }
         };
 
         private readonly string m_reference;
@@ -76,7 +76,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Commands
             folder.DisplayPath = Conversions.DecodeModifiedBase64(path);
             folder.DisplayName = folder.DisplayPath.Substring(folder.DisplayPath.LastIndexOf(delimiter, StringComparison.Ordinal) + 1);
             folder.DefaultFolderType = DefaultFolderType.Mail;
-            folder.ShareType = ShareType.NotShared;
+            folder.ShareType = ShareType.Personal;
             foreach (string flag in flags.OfType<string>())
             {
                 DefaultFolderType kind;
@@ -91,7 +91,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Commands
                 }
                 else if (string.Compare(flag, "\\X-Shared", true) == 0)
                 {
-                    folder.ShareType = ShareType.SharedFolder;
+                    folder.ShareType = ShareType.Shared;
                 }
                 else if (string.Compare(flag, "\\X-Public", true) == 0)
                 {

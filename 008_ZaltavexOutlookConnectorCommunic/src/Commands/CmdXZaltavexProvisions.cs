@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Zaltavex.OutlookConnectorCommunication.Core;
 using Zaltavex.OutlookConnectorCommunication.Core.Base;
-using Zaltavex.OutlookConnectorDefs.Objects;
+using Zaltavex.OutlookConnectorObjects.Objects;
 
 namespace Zaltavex.OutlookConnectorCommunication.Commands
 {

@@ -45,7 +45,10 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 		public enum ClientMode
 		{
 			Synchronous,
-			Asynchronous
+			Asynchronous,
+			Default = Synchronous,
+			FolderSynchronizationMode = Synchronous,
+			OutlookConnectorMode = Asynchronous
 		}
 
 		public enum Status
@@ -1665,7 +1668,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 						// STARTTLS is skipped.
 						m_sessionState = SessionState.ReadyForAuthentication;
 					}
-					else if (ConnectorSettings.Instance.LineSecurityLevel == ConnectorSettings.LineSecurity.Tls)
+					else if (ConnectorSettings.Instance.LineSecurityLevel == ConnectorSettings.LineSecurity.StartTls)
 					{
 						if (ConnectorSettings.Instance.CanDoStartTls)
 						{

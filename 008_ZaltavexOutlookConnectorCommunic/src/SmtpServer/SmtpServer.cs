@@ -100,11 +100,13 @@ namespace Zaltavex.OutlookConnectorCommunication.SmtpServer
 
         protected override void DoWorkerThread()
         {
-            while (!m_abort)
+            // A Start soon after Stop makes a new listener; this loop ends with its own.
+            TcpListener listener = m_listener;
+            while (!m_abort && listener == m_listener)
             {
                 try
                 {
-                    using (TcpClient client = m_listener.AcceptTcpClient())
+                    using (TcpClient client = listener.AcceptTcpClient())
                     {
                         Relay(client);
                     }
