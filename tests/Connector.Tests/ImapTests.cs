@@ -45,26 +45,39 @@ namespace Connector.Tests
 
         public GroupwareServerFixture()
         {
-            string data = Path.GetTempFileName();
-            File.WriteAllLines(data, new[]
+            int imapPort, smtpPort;
+            m_process = Start(new[]
             {
                 "user alice@example.com alice-pw Alice", "user bob@example.com bob-pw Bob", "user eve@example.com eve-pw Eve",
                 "expired eve@example.com", "quota alice@example.com 1024", "update 10.4.1 http://127.0.0.1/setup.exe", "provision alice@example.com SyncInterval user 15"
-            });
+            }, out imapPort, out smtpPort);
+            ImapPort = imapPort;
+            SmtpPort = smtpPort;
+            Loader = new Mock<ILoader>();
+            ServiceProvider.Instance.GuiProvider = Loader.Object;
+        }
+
+        /// <summary>
+        /// Starts a stand-in with these data file lines; it prints its ports, then "ready".
+        /// </summary>
+        public static Process Start(string[] data, out int imapPort, out int smtpPort)
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllLines(file, data);
             string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "GroupwareServer.exe");
-            m_process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" --no-stdin", exe, data))
+            Process process = Process.Start(new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" --no-stdin", exe, file))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
             });
-            for (string line; (line = m_process.StandardOutput.ReadLine()) != null && line != "ready";)
+            imapPort = smtpPort = 0;
+            for (string line; (line = process.StandardOutput.ReadLine()) != null && line != "ready";)
             {
                 string[] words = line.Split(' ');
-                if (words[0] == "imap-port") ImapPort = int.Parse(words[1]);
-                if (words[0] == "smtp-port") SmtpPort = int.Parse(words[1]);
+                if (words[0] == "imap-port") imapPort = int.Parse(words[1]);
+                if (words[0] == "smtp-port") smtpPort = int.Parse(words[1]);
             }
-            Loader = new Mock<ILoader>();
-            ServiceProvider.Instance.GuiProvider = Loader.Object;
+            return process;
         }
 
         /// <summary>
@@ -170,8 +183,23 @@ namespace Connector.Tests
             {
                 Assert.Null(client.GetFolders("*"));
                 Assert.True(client.IsPasswordExpired);
-                // The password change itself needs no check of expiry.
-                m_server.LogInAs("eve@example.com", "eve-pw");
+            }
+        }
+
+        [Fact]
+        public void AServerOlderThanTheMinimalVersionIsRefused()
+        {
+            int imapPort, smtpPort;
+            using (Process old = GroupwareServerFixture.Start(new[] { "version 10.2.0 100200", "user old@example.com old-pw" }, out imapPort, out smtpPort))
+            {
+                m_server.LogInAs("old@example.com", "old-pw");
+                ConnectorSettings.Instance.Port = imapPort;
+                using (var client = new ImapClient(ImapClient.ClientMode.Default))
+                {
+                    Assert.Null(client.GetFolders("*"));
+                }
+                m_server.Loader.Verify(l => l.WrongServerVersion(It.IsAny<string>()), Times.Once());
+                old.Kill();
             }
         }
 
@@ -261,6 +289,9 @@ namespace Connector.Tests
                 var okItems = new Dictionary<Item, long>();
                 client.CopyOut(inbox, new List<Zaltavex.GarviTra.Other.Tuple<Item, Folder>> { new Zaltavex.GarviTra.Other.Tuple<Item, Folder>(first, Mailbox("Trash")) }, false, okItems);
                 Assert.True(okItems[first] > 0);
+                var copy = new Item(Mailbox("Trash")) { Uid = okItems[first] };
+                client.CopyIn(inbox, new List<Item> { copy }, true, okItems);
+                Assert.True(okItems[copy] > second.Uid);
 
                 // After a delete, a listing from the last mod-sequence lists the flag change
                 // and reports the deleted UID as vanished.
