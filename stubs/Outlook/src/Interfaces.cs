@@ -21,6 +21,8 @@ namespace Microsoft.Office.Interop.Outlook
         void Quit();
     }
 
+    /// <summary>new Application() opens the default profile, as starting Outlook does (ApplicationClass).</summary>
+    [System.Runtime.InteropServices.ComImport, System.Runtime.InteropServices.Guid("00063001-0000-0000-C000-000000000046"), System.Runtime.InteropServices.CoClass(typeof(ApplicationClass))]
     public interface Application : _Application, ApplicationEvents_11_Event
     {
     }
@@ -641,7 +643,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
         object RTFBody { get; set; }
@@ -703,7 +704,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
         object RTFBody { get; set; }
@@ -748,7 +748,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
         object RTFBody { get; set; }
@@ -795,7 +794,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
         object RTFBody { get; set; }
@@ -861,7 +859,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
         object RTFBody { get; set; }
@@ -973,7 +970,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
         object RTFBody { get; set; }
@@ -1018,7 +1014,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
         object RTFBody { get; set; }
@@ -1072,7 +1067,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
         Recipients Recipients { get; }
@@ -1118,7 +1112,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
     }
@@ -1155,7 +1148,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
     }
@@ -1192,7 +1184,6 @@ namespace Microsoft.Office.Interop.Outlook
         void Delete();
         void Display(object Modal = null);
         object Move(MAPIFolder DestFldr);
-        void PrintOut();
         void Save();
         void SaveAs(string Path, object Type = null);
     }
