@@ -68,14 +68,11 @@ namespace Zaltavex.OutlookConnectorCommunication.Updates
             m_suspended = false;
         }
 
-        /// <summary>
-        /// True when a newer version was found and shown.
-        /// </summary>
-        public bool CheckForUpdate()
+        private void CheckForUpdate()
         {
             if (m_suspended || m_controller == null || !ConnectorSettings.Instance.CheckForUpdates)
             {
-                return false;
+                return;
             }
             try
             {
@@ -89,17 +86,15 @@ namespace Zaltavex.OutlookConnectorCommunication.Updates
                 if (update == null || string.IsNullOrEmpty(update.Item1) || ServerVersion.Compare(update.Item1, current, false) <= 0
                     || update.Item1 == ConnectorSettings.Instance.UpdateDismissedVersion)
                 {
-                    return false;
+                    return;
                 }
                 ConnectorSettings.Instance.UpdateVersion = update.Item1;
                 ConnectorSettings.Instance.UpdateUrl = update.Item2;
                 m_controller.ShowUpdateIsAvailable(new UpdatePackage(update.Item1, update.Item2), current);
-                return true;
             }
             catch (Exception ex)
             {
                 Logger.Instance.WriteException("Update check failed", ex);
-                return false;
             }
         }
     }

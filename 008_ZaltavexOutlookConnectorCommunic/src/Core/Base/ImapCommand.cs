@@ -49,11 +49,6 @@ namespace Zaltavex.OutlookConnectorCommunication.Core.Base
 
         public int TotalTimeReceivingOnNetwork { get; set; }
 
-        /// <summary>
-        /// Text after the tag of the final reply, e.g. "OK [APPENDUID 1 5] done".
-        /// </summary>
-        public string CompletionText { get; private set; }
-
         protected ImapCommand()
         {
             IsLogged = true;
@@ -134,12 +129,12 @@ namespace Zaltavex.OutlookConnectorCommunication.Core.Base
             }
             if (Tag != null && line.StartsWith(Tag + " "))
             {
-                CompletionText = line.Substring(Tag.Length + 1);
-                string status = CompletionText.Split(' ')[0].ToUpperInvariant();
+                string text = line.Substring(Tag.Length + 1);
+                string status = text.Split(' ')[0].ToUpperInvariant();
                 if (status == "OK")
                 {
                     CurrentCommandState = CommandState.Completed;
-                    OnCompleted(CompletionText);
+                    OnCompleted(text);
                 }
                 else if (status == "NO")
                 {
@@ -173,6 +168,9 @@ namespace Zaltavex.OutlookConnectorCommunication.Core.Base
             CurrentCommandState = CommandState.Error;
         }
 
+        /// <summary>
+        /// The tagged OK, with the text after the tag, e.g. "OK [APPENDUID 1 5] done".
+        /// </summary>
         protected virtual void OnCompleted(string text)
         {
         }
