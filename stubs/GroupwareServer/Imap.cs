@@ -1,13 +1,16 @@
 // Stand-in for the groupware server: its IMAP service (RFC 3501 with IDLE, NAMESPACE, UIDPLUS,
-// MOVE, CONDSTORE/QRESYNC, ACL, QUOTA, METADATA, SPECIAL-USE, XLIST) over the Store. Not part of
+// MOVE, CONDSTORE/QRESYNC, ACL, QUOTA, METADATA, SPECIAL-USE, XLIST, OBJECTID) over the Store. Not part of
 // the product; it lets the add-in's IMAP client run here. Every reply comes from the store.
 //
 // ----- Wire forms: the reference the client's Cmd* classes follow -----
 // Capabilities: IMAP4rev1 LITERAL+ IDLE NAMESPACE UIDPLUS MOVE CONDSTORE QRESYNC ENABLE ACL RIGHTS=kxte
-//   QUOTA METADATA SPECIAL-USE XLIST ID UNSELECT; before login also STARTTLS (when TLS is on) and
+//   QUOTA METADATA SPECIAL-USE XLIST ID UNSELECT OBJECTID; before login also STARTTLS (when TLS is on) and
 //   AUTH=PLAIN AUTH=LOGIN AUTH=CRAM-MD5 (never LOGINDISABLED, no GSSAPI: AUTHENTICATE GSSAPI gets NO);
 //   and the vendor names X-ZVX-SERVER X-ZVX-PRIVATEBUSY X-ZVX-PROVISIONS X-ZVX-DIAL X-ZVX-PASSWORD
 //   X-ZVX-CONTACTS (SUGGESTED and SUBSCRIBED) X-ZVX-SUBSCRIBE (and UNSUBSCRIBE) X-ZVX-SETDEFAULT.
+// OBJECTID (RFC 8474) is FETCH EMAILID only (no MAILBOXID, THREADID): every message has a stable id,
+//   new on APPEND and on delivery, kept by COPY and MOVE, saved with the store:
+//   * 3 FETCH (UID 7 EMAILID (M12) FLAGS (\Seen) MODSEQ (9))
 // LOGIN succeeds with an expired password; X-ZVX-SERVER then says PASSEXPIRED 1.
 // Mailbox names: own folders by name ("INBOX", "Calendar", "Work/Projects"), delimiter "/";
 //   another user's folder "Other Users/<email>/<folder>", a public folder "Public Folders/<folder>".
@@ -278,7 +281,7 @@ namespace GroupwareServer
         private string Capabilities()
         {
             var caps = new List<string> { "IMAP4rev1", "LITERAL+", "IDLE", "NAMESPACE", "UIDPLUS", "MOVE", "CONDSTORE", "QRESYNC",
-                "ENABLE", "ACL", "RIGHTS=kxte", "QUOTA", "METADATA", "SPECIAL-USE", "XLIST", "ID", "UNSELECT" };
+                "ENABLE", "ACL", "RIGHTS=kxte", "QUOTA", "METADATA", "SPECIAL-USE", "XLIST", "ID", "UNSELECT", "OBJECTID" };
             if (!m_tls && m_server.Certificate != null && m_user == null) caps.Add("STARTTLS");
             if (m_user == null) caps.AddRange(new[] { "AUTH=PLAIN", "AUTH=LOGIN", "AUTH=CRAM-MD5" });
             caps.AddRange(new[] { "X-ZVX-SERVER", "X-ZVX-PRIVATEBUSY", "X-ZVX-PROVISIONS", "X-ZVX-DIAL", "X-ZVX-PASSWORD",
@@ -1263,6 +1266,7 @@ namespace GroupwareServer
                     else if (name == "RFC822.SIZE") parts.Add("RFC822.SIZE " + m.Data.Length);
                     else if (name == "INTERNALDATE") parts.Add("INTERNALDATE \"" + Date(m.InternalDate) + "\"");
                     else if (name == "MODSEQ") modseq = true;
+                    else if (name == "EMAILID") parts.Add("EMAILID (" + m.EmailId + ")");
                     else if (name == "RFC822") { parts.Add(new KeyValuePair<string, byte[]>("RFC822", m.Data)); setSeen = true; }
                     else if (name == "RFC822.HEADER") parts.Add(new KeyValuePair<string, byte[]>("RFC822.HEADER", Sub(m.Data, 0, m.HeaderLength())));
                     else if (name == "RFC822.TEXT") { parts.Add(new KeyValuePair<string, byte[]>("RFC822.TEXT", Sub(m.Data, m.HeaderLength(), m.Data.Length - m.HeaderLength()))); setSeen = true; }
@@ -1448,7 +1452,7 @@ namespace GroupwareServer
             var to = new List<uint>();
             foreach (KeyValuePair<int, Message> pair in messages)
             {
-                Message copy = m_store.Append(target.Folder, pair.Value.Data, pair.Value.Flags, pair.Value.InternalDate);
+                Message copy = m_store.Append(target.Folder, pair.Value.Data, pair.Value.Flags, pair.Value.InternalDate, pair.Value.EmailId);
                 from.Add(pair.Value.Uid);
                 to.Add(copy.Uid);
             }

@@ -35,6 +35,8 @@ namespace GroupwareServer
     {
         [XmlAttribute] public uint Uid;
         [XmlAttribute] public ulong ModSeq;
+        /// <summary>RFC 8474 EMAILID: new on APPEND and delivery, kept by COPY and MOVE.</summary>
+        [XmlAttribute] public string EmailId;
         public DateTime InternalDate;
         public List<string> Flags = new List<string>();
         public byte[] Data;
@@ -157,6 +159,7 @@ namespace GroupwareServer
         public string UpdateVersion = "";
         public string UpdateUrl = "";
         public long NextFolderId = 1;
+        public long NextEmailId = 1;
         public int ImapPort, ImapsPort, SmtpPort, HttpPort, HttpsPort;
         public List<User> Users = new List<User>();
         public List<StoredFile> Files = new List<StoredFile>();
@@ -265,11 +268,12 @@ namespace GroupwareServer
             return folder;
         }
 
-        public Message Append(Folder folder, byte[] data, IEnumerable<string> flags, DateTime? date)
+        public Message Append(Folder folder, byte[] data, IEnumerable<string> flags, DateTime? date, string emailId = null)
         {
             var message = new Message
             {
                 Uid = folder.UidNext++, ModSeq = folder.NextModSeq(), InternalDate = date ?? DateTime.Now, Data = data,
+                EmailId = emailId ?? "M" + Data.NextEmailId++,
             };
             message.Flags.AddRange(flags ?? new string[0]);
             folder.Messages.Add(message);

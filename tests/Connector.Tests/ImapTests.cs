@@ -290,6 +290,11 @@ namespace Connector.Tests
                 client.CopyIn(inbox, new List<Item> { copy }, true, okItems);
                 Assert.True(okItems[copy] > second.Uid);
 
+                // Each message has its own IWId (EMAILID), kept by the copy and the move.
+                Assert.False(string.IsNullOrEmpty(first.IWId));
+                Assert.NotEqual(first.IWId, second.IWId);
+                Assert.Equal(first.IWId, client.FetchFast(inbox, 0, 0, null, "", okItems[copy].ToString()).Items.Single().IWId);
+
                 // After a delete, a listing from the last mod-sequence lists the flag change
                 // and reports the deleted UID as vanished.
                 client.Select(inbox, true);

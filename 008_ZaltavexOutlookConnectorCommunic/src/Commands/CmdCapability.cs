@@ -29,6 +29,8 @@ namespace Zaltavex.OutlookConnectorCommunication.Commands
 
         public bool CanDoProvisions { get { return Has("X-ZVX-PROVISIONS"); } }
 
+        public bool CanDoObjectId { get { return Has("OBJECTID"); } }
+
         public override void InitializeCommandState()
         {
             base.InitializeCommandState();

@@ -4,13 +4,15 @@ using Zaltavex.OutlookConnectorCommunication.Core.Base;
 using Zaltavex.OutlookConnectorCommunication.RequestResults;
 using Zaltavex.OutlookConnectorDefs.Interfaces.Core;
 using Zaltavex.OutlookConnectorObjects.Objects;
+using Zaltavex.OutlookConnectorStorage;
 
 namespace Zaltavex.OutlookConnectorCommunication.Commands
 {
     /// <summary>
     /// The folder listing: UID FETCH of UID, flags, size, date and mod-sequence of the UIDs
     /// (RFC 3501 6.4.8). With a mod-sequence only what changed since it is listed, and the UIDs
-    /// expunged since then come back as VANISHED (RFC 7162 3.1.4, 3.2.6). An item no bigger
+    /// expunged since then come back as VANISHED (RFC 7162 3.1.4, 3.2.6). A server with
+    /// OBJECTID is asked for each item's EMAILID (RFC 8474), its IWId. An item no bigger
     /// than fullDownload is marked for full download.
     /// </summary>
     public class CmdFetchFast : ImapCommand
@@ -53,7 +55,8 @@ namespace Zaltavex.OutlookConnectorCommunication.Commands
                 {
                     return "NOOP";
                 }
-                string text = string.Format("UID FETCH {0} ({1})", UIDs.EndsWith(":") ? UIDs + "*" : UIDs, FetchAttributes.FastItems);
+                string text = string.Format("UID FETCH {0} ({1}{2})", UIDs.EndsWith(":") ? UIDs + "*" : UIDs, FetchAttributes.FastItems,
+                    ConnectorSettings.Instance.CanDoObjectId ? " EMAILID" : string.Empty);
                 if (m_modSeq > 0)
                 {
                     text += string.Format(" (CHANGEDSINCE {0} VANISHED)", m_modSeq);

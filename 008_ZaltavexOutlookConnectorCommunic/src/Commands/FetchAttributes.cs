@@ -94,7 +94,8 @@ namespace Zaltavex.OutlookConnectorCommunication.Commands
         }
 
         /// <summary>
-        /// Copies UID, flags and tags, size, mod-sequence and internal date onto the item.
+        /// Copies UID, flags and tags, size, mod-sequence, internal date and EMAILID (as IWId)
+        /// onto the item.
         /// </summary>
         public static void Apply(Item item, List<object> attributes)
         {
@@ -133,6 +134,11 @@ namespace Zaltavex.OutlookConnectorCommunication.Commands
             if (modSeq != null && modSeq.Count > 0)
             {
                 item.ModSeq = long.Parse((string)modSeq[0]);
+            }
+            List<object> emailId = ImapParser.Get(attributes, "EMAILID") as List<object>;
+            if (emailId != null && emailId.Count > 0)
+            {
+                item.IWId = (string)emailId[0];
             }
             DateTime date;
             if ((text = ImapParser.Get(attributes, "INTERNALDATE") as string) != null

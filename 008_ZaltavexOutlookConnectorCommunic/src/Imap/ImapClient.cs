@@ -1452,6 +1452,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 			ConnectorSettings.Instance.LoginDisabled = cmdCapability.LoginDisabled;
 			ConnectorSettings.Instance.CanDoSso = cmdCapability.CanDoSso;
 			ConnectorSettings.Instance.CanDoCramMD5 = cmdCapability.CanDoCramMD5;
+			ConnectorSettings.Instance.CanDoObjectId = cmdCapability.CanDoObjectId;
 			ConnectorSettings.Instance.CanDoLogin = cmdCapability.CanDoLogin;
 			switch (commandExecutionResult)
 			{

@@ -1195,6 +1195,8 @@ namespace Zaltavex.OutlookConnectorStorage
 
         public bool CanDoCramMD5 { get; set; }
 
+        public bool CanDoObjectId { get; set; }
+
         public bool CanDoLogin { get; set; }
 
         public string InstallLocation { get; set; }
