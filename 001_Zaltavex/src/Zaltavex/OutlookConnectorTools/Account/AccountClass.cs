@@ -43,7 +43,7 @@ namespace Zaltavex.OutlookConnectorTools.Account
                 else if (m_account.AccountType.ToString() == "IMAP4")
                     return OlAccountType.olImap;
                 else
-                    return OlAccountType.olExchangeAccount;
+                    return OlAccountType.olExchange;
             }
         }
 
