@@ -137,6 +137,10 @@ namespace Zaltavex.OutlookConnectorObjects.Objects
         public string ContentHash { get; set; }
         public string SpecialAttributes { get; set; }
         public int ImipSequence { get; set; }
+        /// <summary>
+        /// The event's iCalendar UID, as the appointment manager exports it.
+        /// </summary>
+        public string VersitUid { get; set; }
         #endregion
 
         #region Download state
