@@ -13,6 +13,7 @@ namespace Microsoft.Office.Interop.Outlook
         string ProductCode { get; }
         Explorers Explorers { get; }
         Inspectors Inspectors { get; }
+        TimeZones TimeZones { get; }
         Explorer ActiveExplorer();
         Inspector ActiveInspector();
         object ActiveWindow();

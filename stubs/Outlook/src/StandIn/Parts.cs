@@ -779,6 +779,40 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
         }
     }
 
+    /// <summary>The time zones Outlook offers: the system's, by their ids.</summary>
+    public class TimeZonesImpl : TimeZones
+    {
+        public int Count
+        {
+            get { return TimeZoneInfo.GetSystemTimeZones().Count; }
+        }
+
+        public TimeZone CurrentTimeZone
+        {
+            get { return new TimeZoneImpl(TimeZoneInfo.Local); }
+        }
+
+        public TimeZone this[object Index]
+        {
+            get
+            {
+                var zones = TimeZoneInfo.GetSystemTimeZones();
+                var zone = Index is string ? zones.FirstOrDefault(z => z.Id == (string)Index) : zones[Convert.ToInt32(Index) - 1];
+                return zone == null ? null : new TimeZoneImpl(zone);
+            }
+        }
+
+        public DateTime ConvertTime(DateTime SourceDateTime, TimeZone SourceTimeZone, TimeZone DestinationTimeZone)
+        {
+            return TimeZoneInfo.ConvertTime(SourceDateTime, TimeZoneInfo.FindSystemTimeZoneById(SourceTimeZone.ID), TimeZoneInfo.FindSystemTimeZoneById(DestinationTimeZone.ID));
+        }
+
+        public IEnumerator GetEnumerator()
+        {
+            return TimeZoneInfo.GetSystemTimeZones().Select(z => (object)new TimeZoneImpl(z)).GetEnumerator();
+        }
+    }
+
     public class TimeZoneImpl : TimeZone
     {
         private readonly TimeZoneInfo m_zone;

@@ -108,6 +108,12 @@ namespace Microsoft.Office.Interop.Outlook
             get { return new InspectorsImpl(this); }
         }
 
+        /// <summary>The system's time zones; the current one is the machine's.</summary>
+        public TimeZones TimeZones
+        {
+            get { return new TimeZonesImpl(); }
+        }
+
         public Explorer ActiveExplorer()
         {
             return Explorer;
