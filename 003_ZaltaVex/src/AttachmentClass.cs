@@ -2,7 +2,7 @@ using System.Runtime.CompilerServices;
 
 namespace ZaltaVex
 {
-	public class AttachmentClass : IAttachment
+	public partial class AttachmentClass : IAttachment
 	{
 		private string m_filename;
 

@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 
 namespace ZaltaVex
 {
-	public class PropertiesClass : Properties
+	public partial class PropertiesClass : Properties
 	{
 		private unsafe IMAPIProp* m_iMapiProp;
 

@@ -4,7 +4,7 @@ using System.Runtime.InteropServices;
 
 namespace ZaltaVex
 {
-	public class StoreClass : Store
+	public partial class StoreClass : Store
 	{
 		private string m_displayName;
 

@@ -13,8 +13,6 @@ using Zaltavex.OutlookConnectorDefs.Enums;
 using Zaltavex.OutlookConnectorAddIn.Tools;
 using Zaltavex.OutlookConnectorAddIn.Sessions;
 
-using ZaltaVex;
-using Zaltavex.OutlookConnectorAddIn.OutlookSessions;
 using Exception = System.Exception;
 
 namespace Zaltavex.OutlookConnectorAddIn
@@ -92,7 +90,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 						{
 							apptItem.Remove();
 						}
-						if (apptItem != null)
+						if (apptItem != null && Marshal.IsComObject(apptItem))
 						{
 							Marshal.ReleaseComObject(apptItem);
 							apptItem = null;
@@ -451,7 +449,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 			}
 			finally
 			{
-				if (appointment != null)
+				if (appointment != null && Marshal.IsComObject(appointment))
 				{
 					Marshal.ReleaseComObject(appointment);
 					appointment = null;

@@ -424,7 +424,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             DistListItem distListItem = null;
             // If no active folder can be resolved for the item, false is returned before the XML
             // is even loaded.
-            Folder parentFolder = null;
+            Microsoft.Office.Interop.Outlook.Folder parentFolder = null;
 
             // Status value
             bool bResult = false;
@@ -870,7 +870,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                                     // image.jpg, because AddPicture takes a file path. The
                                     // directory and its contents are deleted as soon as the
                                     // picture has been added.
-                                    string sPath = QuickFile.GetTempDirectory(ConnectorSettings.Instance.ApplicationTempPath);
+                                    string sPath = QuickFile.GetTempDirectory();
                                     string sFilePicture = Path.Combine(sPath, "image.jpg");
                                     QuickFile.SaveDataToFile(Convert.FromBase64String(node.FirstChild.Value), sFilePicture);
                                     contactItem.AddPicture(sFilePicture);

@@ -14,6 +14,7 @@ namespace Zaltavex.OutlookConnectorAddIn
     using System.Runtime.InteropServices;
     using System.Threading;
     using System.Xml;
+    using Exception = System.Exception;
 
     public class DocumentItemManagerOOM : GenericItemManagerOOM
     {
@@ -371,7 +372,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                                 break;
                             case "body":
                                 var isBase64 = node.Attributes.GetNamedItem("enc");
-                                var newTempDirectory = QuickFile.GetTempDirectory(ConnectorSettings.Instance.ApplicationTempPath);
+                                var newTempDirectory = QuickFile.GetTempDirectory();
                                 // The body file is named after desc.Name, so "name" must come
                                 // before "body" in the XML; otherwise the name is still null at
                                 // this point.

@@ -491,7 +491,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 // Adding the property again on a later call may throw. Nothing here catches it.
                 outlookFolder.UserDefinedProperties.Add("ArchiveFolderType", OlUserPropertyType.olText);
 
-                Marshal.ReleaseComObject(outlookFolder);
+                if (Marshal.IsComObject(outlookFolder)) Marshal.ReleaseComObject(outlookFolder);
                 outlookFolder = null;
             }
         }
@@ -1487,7 +1487,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
                     // Each enumerated child is a separate COM reference. It is released once its
                     // subtree is done, including on continue and on rethrow.
-                    Marshal.ReleaseComObject(oFolder);
+                    if (Marshal.IsComObject(oFolder)) Marshal.ReleaseComObject(oFolder);
                 }
             }
         }

@@ -10,8 +10,6 @@ using Zaltavex.OutlookConnectorStorage;
 using Zaltavex.OutlookConnectorObjects;
 using Zaltavex.OutlookConnectorDefs.Enums;
 using Zaltavex.OutlookConnectorAddIn.Tools;
-using Zaltavex.OutlookConnectorCommunication.Helpers;
-using Zaltavex.OutlookConnectorAddIn.Operations;
 using Zaltavex.OutlookConnectorDefs.Interfaces.Operations;
 
 namespace Zaltavex.OutlookConnectorAddIn
@@ -590,7 +588,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             {
                 Logger.Instance.WriteLog(String.Format("GetBoolProp, {0}", ex.Message));
             }
-            if (property != null)
+            if (property != null && System.Runtime.InteropServices.Marshal.IsComObject(property))
             {
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(property);
                 property = null;
@@ -621,7 +619,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 Logger.Instance.WriteLog(String.Format("GetBoolProp, {0}", ex.Message));
             }
 
-            if (property != null)
+            if (property != null && System.Runtime.InteropServices.Marshal.IsComObject(property))
             {
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(property);
                 property = null;
@@ -649,7 +647,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             {
                 Logger.Instance.WriteLog("Exception in SetStringProp: " + ex.Message + ex.StackTrace);
             }
-            if (property != null)
+            if (property != null && System.Runtime.InteropServices.Marshal.IsComObject(property))
             {
                 System.Runtime.InteropServices.Marshal.ReleaseComObject(property);
                 property = null;

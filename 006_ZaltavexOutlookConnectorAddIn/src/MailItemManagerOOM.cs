@@ -918,7 +918,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 finally
                 {
                     // The rules collection is released even if executing a rule throws.
-                    Marshal.ReleaseComObject(rules);
+                    if (Marshal.IsComObject(rules)) Marshal.ReleaseComObject(rules);
                     rules = null;
                 }
             }

@@ -95,7 +95,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             {
                 // The folder came from SetActiveFolder and is a COM object, so it is released on
                 // every path, including a failed CreateItem.
-                if (mapifolder != null)
+                if (mapifolder != null && System.Runtime.InteropServices.Marshal.IsComObject(mapifolder))
                 {
                     System.Runtime.InteropServices.Marshal.ReleaseComObject(mapifolder);
                     mapifolder = null;

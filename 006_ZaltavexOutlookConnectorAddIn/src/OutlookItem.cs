@@ -1458,6 +1458,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
         private void DisablePrintUserProperty(Outlook.UserProperty userProperty)
         {
+            if (!System.Runtime.InteropServices.Marshal.IsComObject(userProperty)) return;
             long PR_ATTR_READONLY = 0x4;
             string PID_PROP_ATTR = "[DispID=107]";
             System.Type t = userProperty.GetType();

@@ -44,7 +44,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             {
                 try
                 {
-                    outlookTask = new Zaltavex.OutlookConnectorObjects.OutlookItem(item.EntryID);
+                    outlookTask = new OutlookItem(item.EntryID);
                     resultcode = AddTask(item.FileName, outlookTask, false);
                     if (resultcode)
                     {
@@ -70,7 +70,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             try
             {
                 Outlook.TaskItem mapiItem = (Outlook.TaskItem)activeMapiFolder.Items.Add(Outlook.OlItemType.olTaskItem);
-                outlookTask = new Zaltavex.OutlookConnectorObjects.OutlookItem(mapiItem);
+                outlookTask = new OutlookItem(mapiItem);
                 resultcode = AddTask(item.FileName, outlookTask, true);
                 if (resultcode)
                 {
