@@ -436,6 +436,9 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
                     return item.Size;
                 case "tag:0E1B":
                     return item.Data.Attachments.Count > 0;
+                case "id:{00062003-0000-0000-C000-000000000046}/8102":
+                    // A message's follow-up task: percent complete follows the task status (2 complete).
+                    return item.Data.Props.Get<int>("id:{00062003-0000-0000-C000-000000000046}/8101") == 2 ? 1.0 : 0.0;
                 default:
                     return null;
             }
@@ -677,7 +680,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
                 data.Props.Set(PropertyBag.Key("Start"), day + StartTime.TimeOfDay);
                 data.Props.Set(PropertyBag.Key("End"), day + StartTime.TimeOfDay + (EndTime - StartTime));
             }
-            return new OccurrenceImpl(m_item, data, day);
+            return new OccurrenceImpl(m_item, data, day + StartTime.TimeOfDay);
         }
     }
 
@@ -696,7 +699,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
 
         private ExceptionData Exception()
         {
-            var exception = m_master.Data.Exceptions.FirstOrDefault(e => e.OriginalDate.Date == m_originalDate);
+            var exception = m_master.Data.Exceptions.FirstOrDefault(e => e.OriginalDate.Date == m_originalDate.Date);
             if (exception == null)
             {
                 exception = new ExceptionData { OriginalDate = m_originalDate };
