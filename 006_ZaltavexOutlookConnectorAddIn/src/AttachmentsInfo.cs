@@ -75,7 +75,8 @@ namespace Zaltavex.OutlookConnectorAddIn
                     {
                         m_directory = QuickFile.GetTempDirectory();
                     }
-                    string fileName = Path.Combine(m_directory, Attachments.Count + "_" + Path.GetFileName(name));
+                    // A folder per attachment, so each file keeps its own name.
+                    string fileName = Path.Combine(Directory.CreateDirectory(Path.Combine(m_directory, Attachments.Count.ToString())).FullName, Path.GetFileName(name));
                     File.WriteAllBytes(fileName, Convert.FromBase64String(data));
                     Attachments.Add(new AttachmentInfo { DisplayName = name, FileName = fileName });
                 }

@@ -519,6 +519,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             {
                 return false;
             }
+            myItem = new OutlookItem(myItem.OOMItem); // re-read: the import changed the item under the cached fields Save writes back
 
             try
             {

@@ -160,7 +160,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
             // Sensitivity is read through the property accessor from the MAPI property tag and
             // written as its string value; AddNote reads it back with Convert.ToInt32.
-            AddXmlTextElement(doc, el, "Sensitivity", ((Microsoft.Office.Interop.Outlook._PropertyAccessor)oItem.PropertyAccessor).GetProperty("http://schemas.microsoft.com/mapi/proptag/0x002E0003").ToString());
+            AddXmlTextElement(doc, el, "Sensitivity", ((Microsoft.Office.Interop.Outlook._PropertyAccessor)oItem.PropertyAccessor).GetProperty("http://schemas.microsoft.com/mapi/proptag/0x00360003").ToString());
 
             AddXmlTextElement(doc, el, "Subject", oItem.Subject);
 

@@ -1284,9 +1284,9 @@ namespace Zaltavex.OutlookConnectorAddIn
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(Parent);
                         Parent = null;
                     }
-                    if ((OOMItem != null) && System.Runtime.InteropServices.Marshal.IsComObject(OOMItem))
+                    if (OOMItem != null)
                     {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(OOMItem);
+                        Zaltavex.GarviTra.Interop.InteropOps.ComRelease(ref OOMItem);
                         OOMItem = null;
                     }
                     // Every public property is set back through reflection. Reference types become

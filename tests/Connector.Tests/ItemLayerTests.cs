@@ -1,20 +1,314 @@
 using System;
+using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Runtime.Remoting.Messaging;
+using System.Runtime.Remoting.Proxies;
+using System.Xml;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Office.Interop.Outlook.StandIn;
 using OutlookAccountManager;
 using Xunit;
+using Zaltavex.OutlookConnectorAddIn;
+using Zaltavex.OutlookConnectorAddIn.Sessions;
+using Zaltavex.OutlookConnectorDefs.Enums;
+using Zaltavex.OutlookConnectorDefs.Interfaces.Core;
+using Zaltavex.OutlookConnectorStorage;
 using Zaltavex.OutlookConnectorTools.Account;
 using ZaltaVex.OutlookConnectorTools.Tools;
+using Folder = Zaltavex.OutlookConnectorObjects.Objects.Folder;
+using Item = Zaltavex.OutlookConnectorObjects.Objects.Item;
 
 namespace Connector.Tests
 {
     /// <summary>
-    /// The Outlook item and folder layer (006, 003) and the account layer (001) against the Outlook
-    /// stand-in.
+    /// One Outlook stand-in profile with the objects the add-in's start hands to
+    /// RootObjectsManagerOOM: session, loader, account, database, folder and item managers, temp
+    /// folder, MAPI session.
     /// </summary>
-    public class ItemLayerTests
+    public class OutlookLayerFixture : IDisposable
     {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "items-" + Guid.NewGuid().ToString("N"));
+        public readonly ApplicationClass App;
+        public readonly Database Db = new Database();
+
+        public OutlookLayerFixture()
+        {
+            string profile = Path.GetFileName(Dir);
+            Directory.CreateDirectory(Dir);
+            Profile.Create(profile, profile, false);
+            AccountStore.Save(new MailAccount { ProfileName = profile, AccountName = "Connector", POP3Name = "Connector", EmailAddress = "me@example.com" });
+            App = new ApplicationClass(profile);
+            ConnectorSettings.Instance.ApplicationTempPath = Dir;
+            Db.Initialize(Path.Combine(Dir, "profile.db"));
+            Db.Open();
+            var root = RootObjectsManagerOOM.Instance;
+            root.Application = App;
+            root.Session = App.Session;
+            root.Loader = (ILoader)new Loader().GetTransparentProxy();
+            AccountsClass.Instance.Initialize(App);
+            root.Account = AccountsClass.Instance.Items.Single();
+            root.Database = Db;
+            root.FolderManagerOOM = new FolderManagerOOM();
+            root.ItemManager = new ItemManager();
+            root.TempFolderSet = true;
+            ZaltaVex.Session.InitalizeSession(profile);
+        }
+
+        public void Dispose()
+        {
+            ZaltaVex.Session.UninitalizeSession();
+            Db.Close();
+            Directory.Delete(Dir, true);
+        }
+
+        /// <summary>
+        /// A synchronized item of the default folder, its file holding the content given.
+        /// </summary>
+        public Item NewItem(OlDefaultFolders outlookFolder, DefaultFolderType type, string content = "")
+        {
+            var folder = new Folder { OutlookId = App.Session.GetDefaultFolder(outlookFolder).EntryID, DefaultFolderType = type, DisplayPath = type.ToString() };
+            var item = new Item(folder);
+            item.CreateInternalBuffer(Dir);
+            File.WriteAllText(item.FileName, content);
+            return item;
+        }
+
+        /// <summary>
+        /// The add-in's loader as far as the item layer asks it: the Display* calls run on the
+        /// Outlook item through ItemManager, categories go to the session's list.
+        /// </summary>
+        private class Loader : RealProxy
+        {
+            public Loader() : base(typeof(ILoader)) { }
+
+            public override System.Runtime.Remoting.Messaging.IMessage Invoke(System.Runtime.Remoting.Messaging.IMessage msg)
+            {
+                var call = (IMethodCallMessage)msg;
+                var items = RootObjectsManagerOOM.Instance.ItemManager;
+                var session = RootObjectsManagerOOM.Instance.Session;
+                object result = null;
+                switch (call.MethodName)
+                {
+                    case "DisplayItemInOutlook":
+                        var item = (Item)call.Args[0];
+                        result = items.DisplayItem(item, items.GetItemFromID(item.EntryID));
+                        break;
+                    case "DisplayItemFlagsInOutlook":
+                        var flagged = (Item)call.Args[0];
+                        result = items.DisplayItemFlags(flagged, items.GetItemFromID(flagged.EntryID));
+                        break;
+                    case "DisplayCustomPropertiesInOutlook":
+                        items.DisplayCustomPropertiesInOutlook((string)call.Args[0], (Item)call.Args[1]);
+                        break;
+                    case "GetCategories":
+                        result = session.Categories.Cast<Category>().ToDictionary(c => c.Name, c => c.Color);
+                        break;
+                    case "AddCategory":
+                        session.Categories.Add((string)call.Args[0], call.Args[1]);
+                        result = true;
+                        break;
+                }
+                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
+            }
+        }
+    }
+
+    /// <summary>
+    /// The Outlook item and folder layer (006, 003) and the account layer (001) against the Outlook
+    /// stand-in, as ItemSync and FolderSync call them.
+    /// </summary>
+    public class ItemLayerTests : IClassFixture<OutlookLayerFixture>
+    {
+        private const string Base64Text = "aGVsbG8=";
+        private readonly OutlookLayerFixture m_outlook;
+        private readonly ItemManager m_items = RootObjectsManagerOOM.Instance.ItemManager;
+
+        public ItemLayerTests(OutlookLayerFixture outlook)
+        {
+            m_outlook = outlook;
+        }
+
+        /// <summary>
+        /// GetItem's file for the item now in Outlook: a new item of the same folder reads it.
+        /// </summary>
+        private XmlElement Export(Item item, OlDefaultFolders outlookFolder)
+        {
+            var exported = m_outlook.NewItem(outlookFolder, item.ParentFolder.DefaultFolderType);
+            Assert.True(m_items.GetItem(item.EntryID, exported));
+            var doc = new XmlDocument();
+            doc.Load(exported.FileName);
+            return doc.DocumentElement;
+        }
+
+        private static string Text(XmlElement root, string path)
+        {
+            return root.SelectSingleNode(path)?.InnerText;
+        }
+
+        [Fact]
+        public void MailIsImportedFromMimeWithItsFlagsAndExportedBack()
+        {
+            const string mime = "From: Ann <ann@example.com>\r\nTo: me@example.com\r\nSubject: Quarterly report\r\nDate: Tue, 02 Jan 2024 10:00:00 +0000\r\n"
+                + "Message-ID: <q1@example.com>\r\nMIME-Version: 1.0\r\nContent-Type: text/plain; charset=utf-8\r\n\r\nNumbers attached.\r\n";
+            var item = m_outlook.NewItem(OlDefaultFolders.olFolderInbox, DefaultFolderType.Inbox, mime);
+            item.IsSeen = true;
+            item.IsFlagged = true;
+            item.IsAnswered = true;
+            Assert.True(m_items.AddItem(item));
+
+            var mail = (MailItem)m_outlook.App.Session.GetItemFromID(item.EntryID);
+            Assert.Equal("Quarterly report", mail.Subject);
+            Assert.False(mail.UnRead);
+            Assert.Equal(OlFlagStatus.olFlagMarked, (OlFlagStatus)mail.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x10900003"));
+
+            var exported = m_outlook.NewItem(OlDefaultFolders.olFolderInbox, DefaultFolderType.Inbox);
+            Assert.True(m_items.GetItem(item.EntryID, exported));
+            string text = File.ReadAllText(exported.FileName);
+            Assert.Contains("Subject: Quarterly report", text);
+            Assert.Contains("Numbers attached.", text);
+            Assert.Equal(Item.Flags.Seen | Item.Flags.Flagged | Item.Flags.Answered, exported.RawFlags);
+
+            // Reply and forward state unchanged: the change goes through the loader's DisplayItemFlags.
+            item.IsSeen = false;
+            item.IsFlaggedAsCompleted = true;
+            Assert.True(m_items.ChangeItemFlag(item));
+            // Answered to forwarded: written directly, last verb and icon included.
+            item.IsAnswered = false;
+            item.IsForwarded = true;
+            Assert.True(m_items.ChangeItemFlag(item));
+            using (var outlookItem = new OutlookItem(item.EntryID))
+            {
+                // Unread now; a completed flag shows no flag icon, so Outlook reports it completed only.
+                Assert.Equal((long)(Item.Flags.Completed | Item.Flags.Forwarded), m_items.GetItemFlag(outlookItem));
+            }
+        }
+
+        [Fact]
+        public void ContactsAndDistributionListsComeFromTheServersXmlAndGoBackAsXml()
+        {
+            var contact = m_outlook.NewItem(OlDefaultFolders.olFolderContacts, DefaultFolderType.Contact,
+                "<ApplicationData xmlns:Contacts=\"Contacts:\"><Contacts:FirstName>Ann</Contacts:FirstName><Contacts:LastName>Lee</Contacts:LastName>"
+                + "<Contacts:Email1Address>ann@example.com</Contacts:Email1Address><Contacts:CompanyName>Acme</Contacts:CompanyName>"
+                + "<Contacts:Categories><Contacts:Category>Work</Contacts:Category></Contacts:Categories>"
+                + "<Attachments><Attachment><DisplayName>card.txt</DisplayName><Data>" + Base64Text + "</Data></Attachment></Attachments></ApplicationData>");
+            Assert.True(m_items.AddItem(contact));
+            var outlookContact = (ContactItem)m_outlook.App.Session.GetItemFromID(contact.EntryID);
+            Assert.Equal("Ann", outlookContact.FirstName);
+            Assert.Equal("ann@example.com", outlookContact.Email1Address);
+            Assert.Equal("Work", outlookContact.Categories);
+            var xml = Export(contact, OlDefaultFolders.olFolderContacts);
+            Assert.Equal("Lee", Text(xml, "LastName"));
+            Assert.Equal("Acme", Text(xml, "CompanyName"));
+            Assert.Equal("Work", Text(xml, "Categories/Category"));
+            Assert.Equal("card.txt", Text(xml, "Attachments/Attachment/DisplayName"));
+            Assert.Equal(Base64Text, Text(xml, "Attachments/Attachment/Data"));
+
+            var list = m_outlook.NewItem(OlDefaultFolders.olFolderContacts, DefaultFolderType.Contact,
+                "<ApplicationData><DLName>Team</DLName><Members><Member><Address>bob@example.com</Address><Name>Bob</Name></Member>"
+                + "<Member><Address>eve@example.com</Address><Name>Eve</Name></Member></Members></ApplicationData>");
+            Assert.True(m_items.AddItem(list));
+            Assert.Equal(2, ((DistListItem)m_outlook.App.Session.GetItemFromID(list.EntryID)).MemberCount);
+            xml = Export(list, OlDefaultFolders.olFolderContacts);
+            Assert.Equal("Team", Text(xml, "DLName"));
+            Assert.Equal(new[] { "bob@example.com", "eve@example.com" }, xml.SelectNodes("Members/Member/Address").Cast<XmlNode>().Select(n => n.InnerText));
+        }
+
+        [Fact]
+        public void RecurringAppointmentWithAnExceptionIsWrittenAndExportedBack()
+        {
+            var appointment = m_outlook.NewItem(OlDefaultFolders.olFolderCalendar, DefaultFolderType.Event,
+                "<ApplicationData xmlns:Cal=\"Cal:\"><Cal:Subject>Standup</Cal:Subject><Cal:Location>Room 1</Cal:Location>"
+                + "<Cal:Start>20300107T090000Z</Cal:Start><Cal:End>20300107T093000Z</Cal:End><Cal:BusyStatus>2</Cal:BusyStatus>"
+                + "<Cal:UID>standup-1@example.com</Cal:UID><Cal:OrganizerEmail>ann@example.com</Cal:OrganizerEmail><Cal:OrganizerName>Ann</Cal:OrganizerName>"
+                + "<Cal:MeetingStatus>1</Cal:MeetingStatus><Cal:Attendees><Attendee><Email>bob@example.com</Email><Name>Bob</Name><AttendeeType>1</AttendeeType><Status>3</Status></Attendee></Cal:Attendees>"
+                + "<Cal:Recurrence><RecurrenceType>1</RecurrenceType><Interval>1</Interval><DayOfWeekMask>2</DayOfWeekMask><Until>20300204T090000Z</Until></Cal:Recurrence>"
+                + "<Cal:Exceptions><Exception><ExceptionStartTime>20300114T090000Z</ExceptionStartTime><Cal:Subject>Standup moved</Cal:Subject>"
+                + "<Cal:Start>20300114T100000Z</Cal:Start><Cal:End>20300114T103000Z</Cal:End></Exception></Cal:Exceptions></ApplicationData>");
+            Assert.True(m_items.AddItem(appointment));
+
+            var outlookAppointment = (AppointmentItem)m_outlook.App.Session.GetItemFromID(appointment.EntryID);
+            Assert.Equal("Standup", outlookAppointment.Subject);
+            Assert.True(outlookAppointment.IsRecurring);
+            Assert.Equal("Ann", outlookAppointment.Organizer);
+            var xml = Export(appointment, OlDefaultFolders.olFolderCalendar);
+            Assert.Equal("Room 1", Text(xml, "Location"));
+            Assert.Equal("20300107T090000Z", Text(xml, "Start"));
+            Assert.Equal("standup-1@example.com", Text(xml, "UID"));
+            Assert.Equal("ann@example.com", Text(xml, "OrganizerEmail"));
+            Assert.Equal("bob@example.com", Text(xml, "Attendees/Attendee/Email"));
+            Assert.Equal("1", Text(xml, "Recurrence/RecurrenceType"));
+            Assert.Equal("20300114T090000Z", Text(xml, "Exceptions/Exception/ExceptionStartTime"));
+            Assert.Equal("Standup moved", Text(xml, "Exceptions/Exception/Subject"));
+            Assert.Equal("20300114T100000Z", Text(xml, "Exceptions/Exception/Start"));
+        }
+
+        [Fact]
+        public void TasksNotesJournalEntriesAndDocumentsGoBothWays()
+        {
+            var task = m_outlook.NewItem(OlDefaultFolders.olFolderTasks, DefaultFolderType.Task,
+                "<ApplicationData xmlns:Tasks=\"Tasks:\" xmlns:AirSyncBase=\"AirSyncBase:\"><Tasks:Subject>File taxes</Tasks:Subject><Tasks:Importance>2</Tasks:Importance>"
+                + "<Tasks:UTCDueDate>2030-04-15T10:00:00.000Z</Tasks:UTCDueDate><Status>1</Status><Tasks:PercentComplete>50</Tasks:PercentComplete>"
+                + "<AirSyncBase:Body><Data>Forms A and B</Data><Type>1</Type></AirSyncBase:Body></ApplicationData>");
+            Assert.True(m_items.AddItem(task));
+            var xml = Export(task, OlDefaultFolders.olFolderTasks);
+            Assert.Equal("File taxes", Text(xml, "Subject"));
+            Assert.Equal("olImportanceHigh", Text(xml, "Importance"));
+            Assert.Equal("50", Text(xml, "PercentComplete"));
+            Assert.Equal("1", Text(xml, "Status"));
+            Assert.Equal("2030-04-15T10:00:00.000Z", Text(xml, "UTCDueDate"));
+
+            // The note is written through the MAPI wrapper; its body gets the subject line in front.
+            var note = m_outlook.NewItem(OlDefaultFolders.olFolderNotes, DefaultFolderType.Note,
+                "<ApplicationData><Subject>Milk</Subject><Body>Buy milk</Body><Sensitivity>2</Sensitivity><Categories><Category>Home</Category></Categories></ApplicationData>");
+            Assert.True(m_items.AddItem(note));
+            xml = Export(note, OlDefaultFolders.olFolderNotes);
+            Assert.Equal("Milk\r\nBuy milk", Text(xml, "Body"));
+            Assert.Equal("2", Text(xml, "Sensitivity"));
+            Assert.Equal("Home", Text(xml, "Categories/Category"));
+
+            var journal = m_outlook.NewItem(OlDefaultFolders.olFolderJournal, DefaultFolderType.Journal,
+                "<ApplicationData><Subject>Call with Bob</Subject><OutlookType>Phone call</OutlookType><Start>20300301T080000Z</Start>"
+                + "<End>20300301T083000Z</End><OutlookCompany>Acme</OutlookCompany></ApplicationData>");
+            Assert.True(m_items.AddItem(journal));
+            xml = Export(journal, OlDefaultFolders.olFolderJournal);
+            Assert.Equal("Call with Bob", Text(xml, "Subject"));
+            Assert.Equal("Phone call", Text(xml, "OutlookType"));
+            Assert.Equal("20300301T080000Z", Text(xml, "Start"));
+            Assert.Equal("Acme", Text(xml, "OutlookCompany"));
+
+            var document = m_outlook.NewItem(OlDefaultFolders.olFolderInbox, DefaultFolderType.Files,
+                "<File><name>notes.txt</name><description>Minutes</description><sensitivity>0</sensitivity><categories>Work</categories>"
+                + "<created>20300101T100000Z</created><body enc=\"base64\">" + Base64Text + "</body></File>");
+            document.FullyDownloaded = true;
+            Assert.True(m_items.AddItem(document));
+            xml = Export(document, OlDefaultFolders.olFolderInbox);
+            Assert.Equal("notes.txt", Text(xml, "name"));
+            Assert.Equal("Work", Text(xml, "categories"));
+            Assert.Equal(Base64Text, Text(xml, "body"));
+        }
+
+        [Fact]
+        public void FolderManagerCreatesRenamesMovesHidesAndDeletesFolders()
+        {
+            var folders = RootObjectsManagerOOM.Instance.FolderManagerOOM;
+            var session = m_outlook.App.Session;
+            string projects = folders.AddFolderFromId(null, "Projects", DefaultFolderType.Mail);
+            string tasks = folders.AddFolderFromId(projects, "Todo", DefaultFolderType.Task);
+            Assert.Equal(OlItemType.olTaskItem, session.GetFolderFromID(tasks).DefaultItemType);
+
+            Assert.True(folders.RenameFolderFromId(tasks, "Chores"));
+            Assert.Equal("Chores", session.GetFolderFromID(tasks).Name);
+            Assert.True(folders.MoveFolderFromId(tasks, session.GetDefaultFolder(OlDefaultFolders.olFolderInbox).EntryID));
+            Assert.Equal("Inbox", ((MAPIFolder)session.GetFolderFromID(tasks).Parent).Name);
+
+            FolderManagerOOM.DisplayFolder(new Folder { OutlookId = projects }, true);
+            Assert.Equal(true, session.GetFolderFromID(projects).PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x10F4000B"));
+
+            Assert.True(folders.DeleteFolderFromId(projects));
+            Assert.Throws<System.Runtime.InteropServices.COMException>(() => session.GetFolderFromID(projects));
+        }
+
         [Fact]
         public void AccountLayerReadsThePop3AccountAndSavesItsChanges()
         {

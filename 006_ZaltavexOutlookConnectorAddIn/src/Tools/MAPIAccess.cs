@@ -123,6 +123,7 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
                 Logger.Instance.WriteLog(LogLevel.Error, string.Format("MAPIOBJECT is empty"));
                 return false;
             }
+            if (!Marshal.IsComObject(item)) { var mapi = (Microsoft.Office.Interop.Outlook.StandIn.MapiObject)item; Microsoft.Office.Interop.Outlook.StandIn.ItemBase.Wrap(mapi.Profile, mapi.Data).PropertyAccessor.SetProperty("http://schemas.microsoft.com/mapi/proptag/0x" + ((uint)propertyTag).ToString("X8"), propertyValue); return true; }
             try
             {
                 // MAPI is initialized for each call, and the finally block uninitializes it again,
@@ -190,6 +191,7 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
                 Logger.Instance.WriteLog(LogLevel.Error, string.Format("MAPIOBJECT is empty"));
                 return false;
             }
+            if (!Marshal.IsComObject(item)) { var mapi = (Microsoft.Office.Interop.Outlook.StandIn.MapiObject)item; Microsoft.Office.Interop.Outlook.StandIn.ItemBase.Wrap(mapi.Profile, mapi.Data).PropertyAccessor.SetProperty("http://schemas.microsoft.com/mapi/proptag/0x" + ((uint)propertyId).ToString("X8"), propertyValue); return true; }
             try
             {
                 MAPIMethods.MAPI.MAPIInitializeMapi(IntPtr.Zero);
@@ -308,6 +310,7 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
                 using (Stream mimeStream = new MemoryStream(input))
                 {
                     mimeStream.Position = 0;
+                    if (!Marshal.IsComObject(item)) { Microsoft.Office.Interop.Outlook.StandIn.MimeConverter.FromMime(item, mimeStream); return true; }
                     using (ManagedIStream stmmimeinmemory = new ManagedIStream(mimeStream))
                     {
                         // A new converter session is created from its CLSID on every call.
@@ -350,6 +353,7 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
         private static string ImportMAPItoMIME(object item)
         {
             string retVal = string.Empty;
+            if (!Marshal.IsComObject(item)) return Microsoft.Office.Interop.Outlook.StandIn.MimeConverter.ToMime(item);
             using (ManagedIStream stmmimeinmemory = new ManagedIStream())
             {
                 Type type = Type.GetTypeFromCLSID(MAPIMethods.CLSID_IConverterSession);
