@@ -124,7 +124,8 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
 
         public OlResponseStatus MeetingResponseStatus
         {
-            get { return m_bag.Get<OlResponseStatus>("oom:MeetingResponseStatus", OlResponseStatus.olResponseNone); }
+            // The same MAPI property as TrackingStatus (PR_RECIPIENT_TRACKSTATUS).
+            get { return (OlResponseStatus)m_bag.Get<int>("oom:TrackingStatus"); }
         }
 
         public string Name
