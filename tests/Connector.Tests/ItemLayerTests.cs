@@ -237,6 +237,7 @@ namespace Connector.Tests
             Assert.Equal("standup-1@example.com", Text(xml, "UID"));
             Assert.Equal("ann@example.com", Text(xml, "OrganizerEmail"));
             Assert.Equal("bob@example.com", Text(xml, "Attendees/Attendee/Email"));
+            Assert.Equal("3", Text(xml, "Attendees/Attendee/Status"));
             Assert.Equal("1", Text(xml, "Recurrence/RecurrenceType"));
             Assert.Equal("20300114T090000Z", Text(xml, "Exceptions/Exception/ExceptionStartTime"));
             Assert.Equal("Standup moved", Text(xml, "Exceptions/Exception/Subject"));
