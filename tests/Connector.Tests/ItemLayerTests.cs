@@ -60,6 +60,13 @@ namespace Connector.Tests
             ZaltaVex.Session.UninitalizeSession();
             Db.Close();
             Directory.Delete(Dir, true);
+            RemoveProfile(Path.GetFileName(Dir));
+        }
+
+        public static void RemoveProfile(string profile)
+        {
+            File.Delete(Profile.Open(profile).FilePath);
+            Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(Profile.ProfilesKey + "\\" + profile, false);
         }
 
         /// <summary>
@@ -155,11 +162,18 @@ namespace Connector.Tests
             item.IsSeen = true;
             item.IsFlagged = true;
             item.IsAnswered = true;
+            item.OutlookTags = "Finance";
             Assert.True(m_items.AddItem(item));
 
             var mail = (MailItem)m_outlook.App.Session.GetItemFromID(item.EntryID);
             Assert.Equal("Quarterly report", mail.Subject);
             Assert.False(mail.UnRead);
+            // The server's tag became an Outlook category the connector knows, so it is not sent back as new.
+            Assert.Equal("Finance", mail.Categories);
+            Assert.NotNull(m_outlook.App.Session.Categories["Finance"]);
+            Assert.False(CategoryManager.AddCategoryFromOutlook("Finance"));
+            Assert.True(CategoryManager.AddCategoryFromOutlook("Travel"));
+            Assert.False(CategoryManager.AddCategoryFromOutlook("Travel"));
             Assert.Equal(OlFlagStatus.olFlagMarked, (OlFlagStatus)mail.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x10900003"));
 
             var exported = m_outlook.NewItem(OlDefaultFolders.olFolderInbox, DefaultFolderType.Inbox);
@@ -336,6 +350,7 @@ namespace Connector.Tests
             Assert.Equal(1u, stored.SMTPServerAuthenticationType);
             // The delivery folder the getter found is written back with the record.
             Assert.Equal(inboxId, Converter.Instanse.ConvertByte16ToString(stored.DeliveryFolderID));
+            OutlookLayerFixture.RemoveProfile(profile);
         }
     }
 }
