@@ -196,6 +196,13 @@ namespace Connector.Tests
                 // Unread now; a completed flag shows no flag icon, so Outlook reports it completed only.
                 Assert.Equal((long)(Item.Flags.Completed | Item.Flags.Forwarded), m_items.GetItemFlag(outlookItem));
             }
+
+            // Moved out by the server, then deleted through the MAPI wrapper.
+            var junk = m_outlook.App.Session.GetDefaultFolder(OlDefaultFolders.olFolderJunk);
+            Assert.True(m_items.MoveItem(item, junk.EntryID));
+            string movedId = ((MailItem)junk.Items[1]).EntryID;
+            Assert.True(m_items.DeleteItem(movedId));
+            Assert.Equal(0, junk.Items.Count);
         }
 
         [Fact]
