@@ -519,6 +519,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             {
                 return false;
             }
+            myItem = new OutlookItem(myItem.OOMItem); // re-read: the import changed the item under the cached fields Save writes back
 
             try
             {
@@ -918,7 +919,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 finally
                 {
                     // The rules collection is released even if executing a rule throws.
-                    Marshal.ReleaseComObject(rules);
+                    if (Marshal.IsComObject(rules)) Marshal.ReleaseComObject(rules);
                     rules = null;
                 }
             }

@@ -1284,9 +1284,9 @@ namespace Zaltavex.OutlookConnectorAddIn
                         System.Runtime.InteropServices.Marshal.ReleaseComObject(Parent);
                         Parent = null;
                     }
-                    if ((OOMItem != null) && System.Runtime.InteropServices.Marshal.IsComObject(OOMItem))
+                    if (OOMItem != null)
                     {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(OOMItem);
+                        Zaltavex.GarviTra.Interop.InteropOps.ComRelease(ref OOMItem);
                         OOMItem = null;
                     }
                     // Every public property is set back through reflection. Reference types become
@@ -1458,6 +1458,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
         private void DisablePrintUserProperty(Outlook.UserProperty userProperty)
         {
+            if (!System.Runtime.InteropServices.Marshal.IsComObject(userProperty)) return;
             long PR_ATTR_READONLY = 0x4;
             string PID_PROP_ATTR = "[DispID=107]";
             System.Type t = userProperty.GetType();
