@@ -83,13 +83,13 @@ namespace Zaltavex.OutlookConnectorCore.Core
             // other request type runs a full sync.
             switch (syncFolder.FolderSyncType)
             {
-                case FolderOperationType.Changed:
+                case FolderOperationType.Update:
                     res = SyncClientUpdateFolder(syncFolder.EntryID);
                     break;
-                case FolderOperationType.Add:
+                case FolderOperationType.Create:
                     res = SyncClientCreateFolder(syncFolder.EntryID);
                     break;
-                case FolderOperationType.Removed:
+                case FolderOperationType.Delete:
                     res = SyncClientDeleteFolder(syncFolder.EntryID);
                     break;
                 default:
@@ -434,7 +434,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
         void SetFolderViews()
         {
             string shouldSaveViews = String.Empty;
-            m_database.ValueFromVersiojournal("savefoldersviews", ref shouldSaveViews);
+            m_database.ValueFromVersiojournal("savefoldersviews", out shouldSaveViews);
             // This runs only when the journal value is exactly "1". The value is removed at the
             // end, so views are restored once.
             if(!String.IsNullOrEmpty(shouldSaveViews) && shouldSaveViews == "1") { 
@@ -655,7 +655,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
 
         bool GetOutlookState()
         {
-            m_outlookStateTree = m_outlookOOM.GetFolders(ref m_hiddenFoldersPathHash);
+            m_outlookStateTree = m_outlookOOM.GetFolders(out m_hiddenFoldersPathHash);
             m_outlookStateTree.ShareType = ShareType.NotShared;
 
             m_outlookStateIdHash = new Dictionary<string, Folder>();
@@ -947,7 +947,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 if (m_lastStateServerHash.TryGetValue(folder.FolderId, out oldFolder))
                 {
                     isAB = folder.IsGal || (folder.DefaultFolderType == DefaultFolderType.ContactsDefaultAddrBook && folder.ShareType == ShareType.SharedFolder);
-                    m_outlookOOM.SetFolderShowAsAB(oldFolder.OutlookId, isAB, ref dummy);
+                    m_outlookOOM.SetFolderShowAsAB(oldFolder.OutlookId, isAB, out dummy);
                 }
             }
         }
@@ -2198,7 +2198,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             // The new parent is looked up on the server by its Outlook path. When
                             // it is not found, this folder is skipped rather than failing the
                             // whole sync.
-                            m_outlookOOM.GetParentChildFolderName(cFolder.DisplayPath, ref oldParentPath, ref oldName);
+                            m_outlookOOM.GetParentChildFolderName(cFolder.DisplayPath, out oldParentPath, out oldName);
                             if (!m_serverStatePathHash.TryGetValue(oldParentPath.ToLower(), out newFolder))
                             {
                                 Zaltavex.GarviTra.Log.Logger.Instance.WriteLog("ERROR: Folder sync: Client updated folders sync: Cannot find parent folder '" + oldParentPath +

@@ -2595,7 +2595,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 }
                 // maxEventId advances to the last event read. It is committed only when the sync
                 // task completes, so events are not lost on failure.
-                m_database.GetFolderEvents(folder, addEvents, changeEvents, deleteEvents, copyInEvents, moveInEvents, moveOutEvents, ref maxEventId);
+                m_database.GetFolderEvents(folder, addEvents, changeEvents, deleteEvents, copyInEvents, moveInEvents, moveOutEvents, out maxEventId);
 
                 #region Events logging
 

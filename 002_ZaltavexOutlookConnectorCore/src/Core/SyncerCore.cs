@@ -793,8 +793,8 @@ namespace Zaltavex.OutlookConnectorCore.Core
 
             CreateQueues();
 
-            this.m_asyncIMAPClient = new Zaltavex.OutlookConnectorCommunication.Imap.ImapClient(OutlookConnectorCommunication.Imap.ImapClient.ClientMode.OutlookConnectorMode);
-            this.m_syncIMAPClient = new Zaltavex.OutlookConnectorCommunication.Imap.ImapClient(OutlookConnectorCommunication.Imap.ImapClient.ClientMode.FolderSynchronizationMode);
+            this.m_asyncIMAPClient = new Zaltavex.OutlookConnectorCommunication.Imap.ImapClient(OutlookConnectorCommunication.Imap.ImapClient.ClientMode.Asynchronous);
+            this.m_syncIMAPClient = new Zaltavex.OutlookConnectorCommunication.Imap.ImapClient(OutlookConnectorCommunication.Imap.ImapClient.ClientMode.Synchronous);
 
 
             bool isOffline;
@@ -1780,7 +1780,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         if (folder.IsAutomaticallySynchronized || itemSync.FolderSyncType == ItemSynchronization.SyncType.Specified
                                     || (folder.IsGal == true && ConnectorSettings.Instance.SynchronizeGals == true))
                         {
-                            m_itemSync.SyncItems(folder, itemSync.FullResync ? ItemSync.SynchronizationType.Forced : ItemSync.SynchronizationType.Common);
+                            m_itemSync.SyncItems(folder, itemSync.FullResync ? ItemSync.SynchronizationType.FullSync : ItemSync.SynchronizationType.NormalSync);
                         }
                     }
                 }

@@ -15,7 +15,7 @@ namespace Zaltavex.OutlookConnectorCore.Requests
 		public FolderSynchronization(string entryID)
 		{
 			EntryID = entryID;
-			FolderSyncType = FolderOperationType.ALL;
+			FolderSyncType = FolderOperationType.Full;
 		}
 
 		public FolderSynchronization(string entryID, FolderOperationType fldType)

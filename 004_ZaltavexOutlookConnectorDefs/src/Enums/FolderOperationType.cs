@@ -23,6 +23,11 @@ namespace Zaltavex.OutlookConnectorDefs.Enums
         /// <summary>
         /// Update of folder content need
         /// </summary>
-        Update
+        Update,
+
+        /// <summary>
+        /// Synchronization of the whole folder tree
+        /// </summary>
+        Full
     }
 }

@@ -42,9 +42,9 @@ namespace Zaltavex.OutlookConnectorCore.Core.Operations
                 arguments.Success = true;
                 foreach (var sub in m_subscriptions)
                 {
-                    // Unsubscribe maps to Delete and subscribe maps to SaveMessage.
+                    // Unsubscribe maps to Unsubscribe and subscribe maps to Subscribe.
                     arguments.Success &= Subscriber.PerformSubscribe(sub.Email, sub.Folder, Zaltavex.OutlookConnectorStorage.ConnectorSettings.Instance.LineSecured,
-                                                                        (m_unsubscribe) ? Subscriber.Operation.Delete : Subscriber.Operation.SaveMessage);
+                                                                        (m_unsubscribe) ? Subscriber.Operation.Unsubscribe : Subscriber.Operation.Subscribe);
                 }
             }
 
@@ -60,7 +60,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Operations
         {
             try
             {
-                using (var client = new ImapClient(ImapClient.ClientMode.Default))
+                using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
                 {
                     args.Success = true;
                     foreach (var sub in m_subscriptions)
