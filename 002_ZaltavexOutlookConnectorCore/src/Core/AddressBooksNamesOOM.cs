@@ -174,13 +174,13 @@ namespace Zaltavex.OutlookConnectorCore.Core
 
                             // Each child COM object is released after its subtree is processed, so
                             // Outlook references are not held for the whole walk.
-                            Marshal.ReleaseComObject(child);
+                            if (Marshal.IsComObject(child)) Marshal.ReleaseComObject(child);
                         }
                     }
 
                     // The Folders collection is released only when it had children; an empty
                     // collection is left to the runtime.
-                    Marshal.ReleaseComObject(folders);
+                    if (Marshal.IsComObject(folders)) Marshal.ReleaseComObject(folders);
                 }
             }
         }
@@ -207,7 +207,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
 
                     count += CountAddressBooks(child);
 
-                    Marshal.ReleaseComObject(child);
+                    if (Marshal.IsComObject(child)) Marshal.ReleaseComObject(child);
                 }
             }
 

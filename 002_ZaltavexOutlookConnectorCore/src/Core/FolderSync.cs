@@ -152,7 +152,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 // The COM folder is released on every exit path.
                 if (outlookFolder != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(outlookFolder);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(outlookFolder)) System.Runtime.InteropServices.Marshal.ReleaseComObject(outlookFolder);
                     outlookFolder = null;
                 }
             }
@@ -204,7 +204,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             {
                 if (outlookFolder != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(outlookFolder);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(outlookFolder)) System.Runtime.InteropServices.Marshal.ReleaseComObject(outlookFolder);
                     outlookFolder = null;
                 }
             }
@@ -532,11 +532,11 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 }
                 finally {
                     if (myMail != null) {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(myMail);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(myMail)) System.Runtime.InteropServices.Marshal.ReleaseComObject(myMail);
                         myMail = null;
                     }
                     if (myFolder != null) {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(myFolder);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(myFolder)) System.Runtime.InteropServices.Marshal.ReleaseComObject(myFolder);
                         myFolder = null;
                     }
                 }
@@ -1011,7 +1011,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             {
                 if (root != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(root);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(root)) System.Runtime.InteropServices.Marshal.ReleaseComObject(root);
                 }
             }
         }

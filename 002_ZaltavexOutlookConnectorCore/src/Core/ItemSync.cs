@@ -1534,7 +1534,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                                 {
                                                     Logger.Instance.WriteLog("Slow sync planning disabled, on purpose");
                                                 }
-                                                Marshal.ReleaseComObject(outlookFolder);
+                                                if (Marshal.IsComObject(outlookFolder)) Marshal.ReleaseComObject(outlookFolder);
                                             }
                                         }
                                     }
@@ -1859,7 +1859,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                     // unknown folder.
                     if (targetFolder != null)
                     {
-                        Marshal.ReleaseComObject(targetFolder);
+                        if (Marshal.IsComObject(targetFolder)) Marshal.ReleaseComObject(targetFolder);
                         targetFolder = null;
                     }
                 }
@@ -3240,7 +3240,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
 
             if (mapiFolder != null)
             {
-                Marshal.ReleaseComObject(mapiFolder);
+                if (Marshal.IsComObject(mapiFolder)) Marshal.ReleaseComObject(mapiFolder);
                 mapiFolder = null;
             }
 

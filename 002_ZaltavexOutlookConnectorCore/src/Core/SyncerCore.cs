@@ -2061,7 +2061,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 {
                     rootFolder = (Microsoft.Office.Interop.Outlook.Folder)com.RootObjectsManagerOOM.Instance.Session.DefaultStore.GetRootFolder();
                     rootFolder.Name = string.Format("{0} <{1}>", ConnectorSettings.Instance.DisplayName, ConnectorSettings.Instance.Email);
-                    Marshal.ReleaseComObject(rootFolder);
+                    if (Marshal.IsComObject(rootFolder)) Marshal.ReleaseComObject(rootFolder);
                 }
                 catch (System.Exception e)
                 {
@@ -2275,7 +2275,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         }
                         if (folder != null)
                         {
-                            Marshal.ReleaseComObject(folder);
+                            if (Marshal.IsComObject(folder)) Marshal.ReleaseComObject(folder);
                             folder = null;
                         }
 

@@ -370,7 +370,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Items
             if (folder != null)
             {
                 result = folder.UnReadItemCount;
-                System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
+                if (System.Runtime.InteropServices.Marshal.IsComObject(folder)) System.Runtime.InteropServices.Marshal.ReleaseComObject(folder);
             }
             return result;
         }
