@@ -5,6 +5,7 @@ cd "$(dirname "$0")"
 export MONO_IOMAP=all
 dotnet build tests/Connector.Tests/Connector.Tests.csproj -nologo -v q -clp:ErrorsOnly
 dotnet build stubs/GroupwareServer/GroupwareServer.csproj -nologo -v q -clp:ErrorsOnly
+dotnet build stubs/Outlook/Program/OutlookProgram.csproj -nologo -v q -clp:ErrorsOnly
 [ "${1:-}" = "test" ] || exit 0
 out=tests/Connector.Tests/bin/Debug/net48
 runner=$(ls -d "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48)/xunit.console.exe
