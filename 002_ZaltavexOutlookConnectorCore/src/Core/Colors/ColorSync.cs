@@ -45,7 +45,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Colors
         {
             ILoader loader = ServiceProvider.Instance.GuiProvider;
             List<TagColor> serverTags = new List<TagColor>();
-            if (loader == null || m_imap.GetTagColors(ref serverTags) != CallResult.Success || serverTags == null)
+            if (loader == null || m_imap.GetTagColors(ref serverTags) != CallResult.Ok || serverTags == null)
             {
                 return false;
             }
@@ -111,7 +111,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Colors
             {
                 result = loader.UpdateCategories(outlook);
             }
-            if (toServer.Count > 0 && m_imap.SetTagColors(toServer) != CallResult.Success)
+            if (toServer.Count > 0 && m_imap.SetTagColors(toServer) != CallResult.Ok)
             {
                 Logger.Instance.WriteLog("Color sync: unable to send tag colors to the server");
                 result = false;
