@@ -11,18 +11,6 @@ namespace Zaltavex.OutlookConnectorTools.FolderAction
 {
 }
 
-namespace Zaltavex.OutlookConnectorStorage.Sync
-{
-}
-
-namespace Zaltavex.OutlookConnectorStorage.Tools
-{
-}
-
-namespace Zaltavex.OutlookConnectorStorage.Tools.Writers
-{
-}
-
 namespace Zaltavex.OutlookConnectorCommunication.Interfaces
 {
 }
