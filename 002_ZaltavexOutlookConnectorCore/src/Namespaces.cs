@@ -3,10 +3,6 @@ namespace ZaltaVex.OutlookConnectorException
 {
 }
 
-namespace Zaltavex.OutlookConnectorTools
-{
-}
-
 namespace Zaltavex.OutlookConnectorTools.FolderAction
 {
 }
