@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Globalization;
-using Microsoft.Office.Interop.Outlook;
+using OlCategoryColor = Microsoft.Office.Interop.Outlook.OlCategoryColor;
 using Zaltavex.GarviTra.Log;
 using Zaltavex.OutlookConnectorCommunication.Imap;
 using Zaltavex.OutlookConnectorDefs.Enums;

@@ -869,6 +869,16 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             get { return Data.XML; }
             set { Data.XML = value; m_profile.Save(); }
         }
+
+        public void Save()
+        {
+            m_profile.Save();
+        }
+
+        /// <summary>The stand-in draws no views, so applying one changes nothing.</summary>
+        public void Apply()
+        {
+        }
     }
 
     public class UserDefinedPropertiesImpl : UserDefinedProperties

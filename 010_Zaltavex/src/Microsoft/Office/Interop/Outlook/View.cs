@@ -34,5 +34,12 @@ namespace Microsoft.Office.Interop.Outlook
         /// </summary>
         [DispId(0xFA3C)]
         string XML { [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), DispId(0xFA3C)] [return: MarshalAs(UnmanagedType.BStr)] get; [MethodImpl(MethodImplOptions.InternalCall, MethodCodeType = MethodCodeType.Runtime), DispId(0xFA3C)] set; }
+
+        /// <summary>
+        /// Save and Apply are called by FolderSync when it restores a folder's stored view.
+        /// </summary>
+        void Save();
+
+        void Apply();
     }
 }
