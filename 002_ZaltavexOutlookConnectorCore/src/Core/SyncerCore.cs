@@ -792,8 +792,8 @@ namespace Zaltavex.OutlookConnectorCore.Core
 
             CreateQueues();
 
-            this.m_asyncIMAPClient = new Zaltavex.OutlookConnectorCommunication.Imap.ImapClient(OutlookConnectorCommunication.Imap.ImapClient.ClientMode.Asynchronous);
-            this.m_syncIMAPClient = new Zaltavex.OutlookConnectorCommunication.Imap.ImapClient(OutlookConnectorCommunication.Imap.ImapClient.ClientMode.Synchronous);
+            this.m_asyncIMAPClient = new Zaltavex.OutlookConnectorCommunication.Imap.ImapClient(OutlookConnectorCommunication.Imap.ImapClient.ClientMode.OutlookConnectorMode);
+            this.m_syncIMAPClient = new Zaltavex.OutlookConnectorCommunication.Imap.ImapClient(OutlookConnectorCommunication.Imap.ImapClient.ClientMode.FolderSynchronizationMode);
 
 
             bool isOffline;

@@ -25,7 +25,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Operations
         {
             try
             {
-                using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
+                using (var client = new ImapClient(ImapClient.ClientMode.Default))
                 {
                     var result = client.CallContact(m_number, m_address);
                     client.GoOffline();

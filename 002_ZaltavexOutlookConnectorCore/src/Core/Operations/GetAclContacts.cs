@@ -25,7 +25,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Operations
         {
             try
             {
-                using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
+                using (var client = new ImapClient(ImapClient.ClientMode.Default))
                 {
                     // When subscribed contacts are not requested the first tuple item stays null,
                     // and consumers must allow for that.

@@ -60,7 +60,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Operations
         {
             try
             {
-                using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
+                using (var client = new ImapClient(ImapClient.ClientMode.Default))
                 {
                     args.Success = true;
                     foreach (var sub in m_subscriptions)
