@@ -1,13 +1,18 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using Xunit;
 using Events = Zaltavex.GarviTra.Other.Tuple<string, string, string, int>;
 using Setup.Core;
 using Zaltavex.OutlookConnectorCore.Core.FastDatabase;
+using Zaltavex.OutlookConnectorCommunication.Imap;
 using Zaltavex.OutlookConnectorCore.Core.Items.Supportive;
+using Zaltavex.OutlookConnectorCore.Core.Operations;
 using Zaltavex.OutlookConnectorCore.Requests;
 using Zaltavex.OutlookConnectorDefs.Enums;
+using Zaltavex.OutlookConnectorDefs.Objects;
 using Zaltavex.OutlookConnectorObjects.Objects;
 using Zaltavex.OutlookConnectorStorage;
 
@@ -96,6 +101,44 @@ namespace Connector.Tests
             Assert.Contains(Localizer.Instance.GetText("AR_CB_WRITE", false), details.ItemsRights);
             // Without the url the header is not an invitation for this connector.
             Assert.False(Subscriber.ParseHeader(header.Substring(0, header.IndexOf(" url=")), out details));
+        }
+    }
+
+    [Collection("groupware")]
+    public class SyncEngineAclTests
+    {
+        public SyncEngineAclTests(GroupwareServerFixture server)
+        {
+            server.LogInAs("alice@example.com", "alice-pw");
+        }
+
+        [Fact]
+        public void SetAclRemovesOldRightsBeforeItGrantsTheNewOnes()
+        {
+            using (var client = new ImapClient(ImapClient.ClientMode.Default))
+            {
+                var folder = new Folder { FullPath = "Plans", OutlookId = "Plans" };
+                Assert.Equal(CallResult.Ok, client.CreateFolder(folder));
+                Assert.True(client.SetAcl("Plans", "bob@example.com", "lr"));
+                // Bob's old entry is removed and his new one granted: a grant sent first would be
+                // removed right after it.
+                var granted = new UserPermissions("bob@example.com", "lrswipkxte");
+                folder.PermissionsToRemove.Add(new UserPermissions("bob@example.com", "lr"));
+                folder.PermissionsToSet.Add(granted);
+
+                var operation = new SetAcl(folder);
+                var done = new ManualResetEvent(false);
+                operation.OperationCompleted += (sender, args) => done.Set();
+                operation.Start();
+                Assert.True(done.WaitOne(10000));
+                Assert.True(operation.IsValid);
+
+                bool inherited;
+                UserPermissions bob = client.FetchAcl(folder, out inherited).Single(p => p.Email == "bob@example.com");
+                Assert.Equal(granted.GetRightsString(), bob.GetRightsString());
+                Assert.True(bob.ItemsWrite && bob.ItemsDelete && !bob.Administer);
+                client.DeleteFolder(folder);
+            }
         }
     }
 }
