@@ -3,16 +3,25 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using Moq;
 using Xunit;
 using Events = Zaltavex.GarviTra.Other.Tuple<string, string, string, int>;
 using Setup.Core;
 using Zaltavex.OutlookConnectorCore.Core.FastDatabase;
 using Zaltavex.OutlookConnectorCommunication.Imap;
+using Zaltavex.OutlookConnectorCore.Core;
+using Zaltavex.OutlookConnectorCore.Core.Colors;
 using Zaltavex.OutlookConnectorCore.Core.Items.Supportive;
 using Zaltavex.OutlookConnectorCore.Core.Operations;
+using Zaltavex.OutlookConnectorCore.Notifications;
+using Zaltavex.OutlookConnectorCore.Provisions;
 using Zaltavex.OutlookConnectorCore.Requests;
 using Zaltavex.OutlookConnectorDefs.Enums;
+using Zaltavex.OutlookConnectorDefs.Interfaces.Core;
+using Zaltavex.OutlookConnectorDefs.Interfaces.Notifications;
 using Zaltavex.OutlookConnectorDefs.Objects;
+using Zaltavex.OutlookConnectorDefs.Services;
+using OlCategoryColor = Microsoft.Office.Interop.Outlook.OlCategoryColor;
 using Zaltavex.OutlookConnectorObjects.Objects;
 using Zaltavex.OutlookConnectorStorage;
 
@@ -87,6 +96,46 @@ namespace Connector.Tests
         }
     
         [Fact]
+        public void NotificationCenterShowsTheLogSoFarAndEachFolderIgnoreList()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "notify-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            var syncer = new SyncerCore();
+            Assert.True(syncer.InitializeAndOpenDatabase(Path.Combine(dir, "profile.ocsql.db")));
+            Database db = syncer.GetDatabase();
+            try
+            {
+                var folder = new Folder { FolderId = "F1", OutlookId = "O1", DisplayPath = "INBOX", DisplayName = "INBOX" };
+                Assert.True(db.AddFolder(folder));
+                for (int i = 0; i < 3; i++)
+                {
+                    db.AddIgnoredEntry(folder, 5);
+                }
+                var early = new NotificationLog("before the display", null, NotificationLog.NotificationTypes.Info);
+                NotificationCenter.Instance.AddNotificationLog(early);
+
+                var display = new Mock<INotificationCenterDisplay>();
+                NotificationCenter.Instance.Initialize(syncer, display.Object);
+                display.Verify(d => d.AddNotificationLog(early));
+                display.Verify(d => d.AddIgnoreListContent(It.Is<FolderIgnoreListContent>(c => c.FolderEntryId == "O1" && c.FolderName == "INBOX" && c.Count == 1)));
+
+                for (int i = 0; i < 3; i++)
+                {
+                    db.AddIgnoredEntry(folder, 6);
+                }
+                NotificationCenter.Instance.ItemIgnored(folder);
+                display.Verify(d => d.ItemIgnored(It.Is<FolderIgnoreListContent>(c => c.FolderEntryId == "O1" && c.Count == 2)));
+                NotificationCenter.Instance.IgnoreListDeleted("O1");
+                display.Verify(d => d.IgnoreListDeleted("O1"));
+            }
+            finally
+            {
+                syncer.DestroyDatabase();
+                Directory.Delete(dir, true);
+            }
+        }
+
+        [Fact]
         public void SubscriberReadsTheSharingInvitationHeader()
         {
             string header = "method=\"subscribe\" user=\"alice@example.com\" folder=\"Team%20Calendar\" right=\"98\" url=\"https://mail.example.com/x\"";
@@ -105,11 +154,29 @@ namespace Connector.Tests
     }
 
     [Collection("groupware")]
-    public class SyncEngineAclTests
+    public class SyncEngineServerTests : IDisposable
     {
-        public SyncEngineAclTests(GroupwareServerFixture server)
+        private readonly GroupwareServerFixture m_server;
+        private readonly string m_dir = Path.Combine(Path.GetTempPath(), "syncserver-" + Guid.NewGuid().ToString("N"));
+
+        public SyncEngineServerTests(GroupwareServerFixture server)
         {
+            m_server = server;
             server.LogInAs("alice@example.com", "alice-pw");
+            Directory.CreateDirectory(m_dir);
+        }
+
+        public void Dispose()
+        {
+            Directory.Delete(m_dir, true);
+        }
+
+        private Database OpenDatabase()
+        {
+            var db = new Database();
+            db.Initialize(Path.Combine(m_dir, Guid.NewGuid().ToString("N") + ".db"));
+            Assert.True(db.Open());
+            return db;
         }
 
         [Fact]
@@ -138,6 +205,86 @@ namespace Connector.Tests
                 Assert.Equal(granted.GetRightsString(), bob.GetRightsString());
                 Assert.True(bob.ItemsWrite && bob.ItemsDelete && !bob.Administer);
                 client.DeleteFolder(folder);
+            }
+        }
+
+        [Fact]
+        public void ProvisionsAreStoredAndAppliedOnceToTheSettingsTheyName()
+        {
+            int imapPort, smtpPort;
+            var process = GroupwareServerFixture.Start(new[]
+            {
+                "user carol@example.com carol-pw Carol", "provision carol@example.com SyncSignatures user true", "provision carol@example.com NoSuchSetting user 1"
+            }, out imapPort, out smtpPort);
+            Database db = OpenDatabase();
+            try
+            {
+                m_server.LogInAs("carol@example.com", "carol-pw");
+                ConnectorSettings.Instance.Port = imapPort;
+                ConnectorSettings.Instance.SyncSignatures = false;
+                ProvisionsManager.Instance.Initialize(null, db);
+                ProvisionsManager.Instance.Refresh();
+                Assert.True(ConnectorSettings.Instance.CanDoProvisions);
+                Assert.True(ConnectorSettings.Instance.SyncSignatures);
+                Assert.Contains(db.LoadProvisions(), p => p.Name == "SyncSignatures" && p.Value == "true");
+                Assert.Contains(db.LoadProvisions(), p => p.Name == "NoSuchSetting");
+
+                // The user's later choice stands until the server changes the provision.
+                ConnectorSettings.Instance.SyncSignatures = false;
+                ProvisionsManager.Instance.Refresh();
+                Assert.False(ConnectorSettings.Instance.SyncSignatures);
+            }
+            finally
+            {
+                ProvisionsManager.Instance.Destroy();
+                db.Close();
+                process.Kill();
+            }
+        }
+
+        [Fact]
+        public void ColorSyncCarriesNewTagsBothWaysAndSettlesConflictsAsSet()
+        {
+            ILoader previous = ServiceProvider.Instance.GuiProvider;
+            var loader = new Mock<ILoader>();
+            var outlook = new Dictionary<string, OlCategoryColor> { { "Outlook tag", OlCategoryColor.olCategoryColorBlue } };
+            loader.Setup(l => l.GetCategories()).Returns(() => new Dictionary<string, OlCategoryColor>(outlook));
+            loader.Setup(l => l.UpdateCategories(It.IsAny<Dictionary<string, OlCategoryColor>>()))
+                .Callback<Dictionary<string, OlCategoryColor>>(c => outlook = c).Returns(true);
+            ServiceProvider.Instance.GuiProvider = loader.Object;
+            Database db = OpenDatabase();
+            try
+            {
+                using (var client = new ImapClient(ImapClient.ClientMode.Default))
+                {
+                    Func<string, string> serverColor = name =>
+                    {
+                        var tags = new List<TagColor>();
+                        client.GetTagColors(ref tags);
+                        return tags.Single(t => t.Name == name).Color;
+                    };
+                    Assert.Equal(CallResult.Ok, client.SetTagColors(new TagColor("", "Server tag", "#C11A25")));
+                    Assert.True(new ColorSync(client, db, true).Start());
+                    Assert.Equal(OlCategoryColor.olCategoryColorDarkRed, outlook["Server tag"]);
+                    Assert.Equal(ColorSync.ToServer(OlCategoryColor.olCategoryColorBlue), serverColor("Outlook tag"));
+
+                    // Both sides changed "Server tag" since: the server wins, then the client wins.
+                    client.SetTagColors(new TagColor("", "Server tag", "#4F4F4F"));
+                    outlook["Server tag"] = OlCategoryColor.olCategoryColorGreen;
+                    Assert.True(new ColorSync(client, db, true).Start());
+                    Assert.Equal(OlCategoryColor.olCategoryColorBlack, outlook["Server tag"]);
+
+                    client.SetTagColors(new TagColor("", "Server tag", "#C11A25"));
+                    outlook["Server tag"] = OlCategoryColor.olCategoryColorGreen;
+                    Assert.True(new ColorSync(client, db, false).Start());
+                    Assert.Equal(ColorSync.ToServer(OlCategoryColor.olCategoryColorGreen), serverColor("Server tag"));
+                    Assert.Equal(OlCategoryColor.olCategoryColorGreen, outlook["Server tag"]);
+                }
+            }
+            finally
+            {
+                ServiceProvider.Instance.GuiProvider = previous;
+                db.Close();
             }
         }
     }
