@@ -152,7 +152,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 // The COM folder is released on every exit path.
                 if (outlookFolder != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(outlookFolder);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(outlookFolder)) System.Runtime.InteropServices.Marshal.ReleaseComObject(outlookFolder);
                     outlookFolder = null;
                 }
             }
@@ -204,7 +204,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             {
                 if (outlookFolder != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(outlookFolder);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(outlookFolder)) System.Runtime.InteropServices.Marshal.ReleaseComObject(outlookFolder);
                     outlookFolder = null;
                 }
             }
@@ -434,7 +434,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
         void SetFolderViews()
         {
             string shouldSaveViews = String.Empty;
-            m_database.ValueFromVersiojournal("savefoldersviews", ref shouldSaveViews);
+            m_database.ValueFromVersiojournal("savefoldersviews", out shouldSaveViews);
             // This runs only when the journal value is exactly "1". The value is removed at the
             // end, so views are restored once.
             if(!String.IsNullOrEmpty(shouldSaveViews) && shouldSaveViews == "1") { 
@@ -532,11 +532,11 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 }
                 finally {
                     if (myMail != null) {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(myMail);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(myMail)) System.Runtime.InteropServices.Marshal.ReleaseComObject(myMail);
                         myMail = null;
                     }
                     if (myFolder != null) {
-                        System.Runtime.InteropServices.Marshal.ReleaseComObject(myFolder);
+                        if (System.Runtime.InteropServices.Marshal.IsComObject(myFolder)) System.Runtime.InteropServices.Marshal.ReleaseComObject(myFolder);
                         myFolder = null;
                     }
                 }
@@ -655,7 +655,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
 
         bool GetOutlookState()
         {
-            m_outlookStateTree = m_outlookOOM.GetFolders(ref m_hiddenFoldersPathHash);
+            m_outlookStateTree = m_outlookOOM.GetFolders(out m_hiddenFoldersPathHash);
             m_outlookStateTree.ShareType = ShareType.Personal;
 
             m_outlookStateIdHash = new Dictionary<string, Folder>();
@@ -947,7 +947,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 if (m_lastStateServerHash.TryGetValue(folder.FolderId, out oldFolder))
                 {
                     isAB = folder.IsGal || (folder.DefaultFolderType == DefaultFolderType.Contact && folder.ShareType == ShareType.Shared);
-                    m_outlookOOM.SetFolderShowAsAB(oldFolder.OutlookId, isAB, ref dummy);
+                    m_outlookOOM.SetFolderShowAsAB(oldFolder.OutlookId, isAB, out dummy);
                 }
             }
         }
@@ -1011,7 +1011,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             {
                 if (root != null)
                 {
-                    System.Runtime.InteropServices.Marshal.ReleaseComObject(root);
+                    if (System.Runtime.InteropServices.Marshal.IsComObject(root)) System.Runtime.InteropServices.Marshal.ReleaseComObject(root);
                 }
             }
         }
@@ -2198,7 +2198,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             // The new parent is looked up on the server by its Outlook path. When
                             // it is not found, this folder is skipped rather than failing the
                             // whole sync.
-                            m_outlookOOM.GetParentChildFolderName(cFolder.DisplayPath, ref oldParentPath, ref oldName);
+                            m_outlookOOM.GetParentChildFolderName(cFolder.DisplayPath, out oldParentPath, out oldName);
                             if (!m_serverStatePathHash.TryGetValue(oldParentPath.ToLower(), out newFolder))
                             {
                                 Zaltavex.GarviTra.Log.Logger.Instance.WriteLog("ERROR: Folder sync: Client updated folders sync: Cannot find parent folder '" + oldParentPath +

@@ -173,7 +173,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
         #endregion
 
         public SyncerCore()
-            : base("SyncerCore")
+            : base()
         {
 
         }
@@ -1779,7 +1779,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         if (folder.IsAutomaticallySynchronized || itemSync.FolderSyncType == ItemSynchronization.SyncType.Specified
                                     || (folder.IsGal == true && ConnectorSettings.Instance.SynchronizeGals == true))
                         {
-                            m_itemSync.SyncItems(folder, itemSync.FullResync ? ItemSync.SynchronizationType.Forced : ItemSync.SynchronizationType.Common);
+                            m_itemSync.SyncItems(folder, itemSync.FullResync ? ItemSync.SynchronizationType.FullSync : ItemSync.SynchronizationType.NormalSync);
                         }
                     }
                 }
@@ -2060,7 +2060,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 {
                     rootFolder = (Microsoft.Office.Interop.Outlook.Folder)com.RootObjectsManagerOOM.Instance.Session.DefaultStore.GetRootFolder();
                     rootFolder.Name = string.Format("{0} <{1}>", ConnectorSettings.Instance.DisplayName, ConnectorSettings.Instance.Email);
-                    Marshal.ReleaseComObject(rootFolder);
+                    if (Marshal.IsComObject(rootFolder)) Marshal.ReleaseComObject(rootFolder);
                 }
                 catch (System.Exception e)
                 {
@@ -2274,7 +2274,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         }
                         if (folder != null)
                         {
-                            Marshal.ReleaseComObject(folder);
+                            if (Marshal.IsComObject(folder)) Marshal.ReleaseComObject(folder);
                             folder = null;
                         }
 

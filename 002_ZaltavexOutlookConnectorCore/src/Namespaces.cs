@@ -1,0 +1,12 @@
+// Namespaces that 002's files import although nothing they use lives there yet.
+namespace ZaltaVex.OutlookConnectorException
+{
+}
+
+namespace Zaltavex.OutlookConnectorTools.FolderAction
+{
+}
+
+namespace Zaltavex.OutlookConnectorCommunication.Interfaces
+{
+}
