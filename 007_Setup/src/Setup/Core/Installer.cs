@@ -892,7 +892,7 @@ public class Installer
                 {
                     m_installActions.Add(new ActivateLicense());
                 }
-                m_installActions.Add(new AddProfileManager());
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT) m_installActions.Add(new AddProfileManager()); // start menu shortcut (shell COM), folder rights: Windows only
                 m_installActions.Add(new CleanupFiles());
                 break;
             }

@@ -8,7 +8,6 @@ using Setup.Enums;
 using System.IO;
 using System.Xml.Serialization;
 using ZaltaVex.OutlookConnectorTools.Version;
-using ZaltaVex.OutlookConnectorTools.Detectors;
 
 namespace Setup.Core
 {
@@ -61,7 +60,9 @@ namespace Setup.Core
             Outlook2024_32,
             Outlook2024_64,
             OutlookO365_32,
-            OutlookO365_64
+            OutlookO365_64,
+            // The first release of Outlook 2010, the oldest Outlook the prerequisites are checked for.
+            Outlook2010Rtm = Outlook2010_32
         };
 
         public OutlookType DetectedOutlookType { get; set; }

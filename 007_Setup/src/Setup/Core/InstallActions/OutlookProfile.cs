@@ -1,6 +1,5 @@
 using Zaltavex.GarviTra.Other;
 using Setup.Core.InstallActions.Base;
-using Setup.Core.InstallActions.OutlookActions;
 using System;
 using System.IO;
 
