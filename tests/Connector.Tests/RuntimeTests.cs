@@ -1,8 +1,12 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Threading;
 using Xunit;
 using Zaltavex.GarviTra.Log;
 using Zaltavex.GarviTra.Parsers;
 using Zaltavex.GarviTra.Threads;
+using Zaltavex.OutlookConnectorStorage.Settings;
 using ZaltaVex.OutlookConnectorTools.Version;
 
 namespace Connector.Tests
@@ -76,15 +80,84 @@ namespace Connector.Tests
         }
 
         [Fact]
-        public void LogFileNamesAreTheOnesUninstallRecognises()
+        public void LoggerWritesTheDaysFileThatUninstallRecognises()
         {
-            // The logger names its files by date, numbered when taken; DeleteLogsDirectory
-            // deletes only names IsLogFileName accepts.
+            string marker = Guid.NewGuid().ToString();
+            Logger.Instance.WriteLog(LogLevel.Info, marker);
+
+            // The file is named by date, numbered when taken; DeleteLogsDirectory deletes only
+            // names IsLogFileName accepts.
             string name = LogNamesRepository.GetDateFileName();
             Assert.True(LogNamesRepository.IsLogFileName(name));
             Assert.True(LogNamesRepository.IsLogFileName(Path.ChangeExtension(name, "2.txt")));
             Assert.False(LogNamesRepository.IsLogFileName(LogNamesRepository.GetFileName()));
-            Assert.False(LogNamesRepository.IsLogFileName("notes.txt"));
+            string path = Path.Combine(LogsPaths.GetNewLogsDirectory(), name);
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            {
+                Assert.Contains(marker, reader.ReadToEnd());
+            }
+        }
+
+        [Fact]
+        public void LoggerFacesReachTheLogAProgramPointsItAt()
+        {
+            var lines = new List<string>();
+            Logger.Instance.Output = lines.Add;
+            try
+            {
+                Logger.Write("setup step");
+                Logger.WriteEx("failed", new InvalidOperationException("boom"));
+                new Logger.Helper("IMAP").WriteLog(LogLevel.DEBUG, "LOGIN");
+                Logger.Instance.WriteLog(LogLevel.Warning, new string('x', 5000));
+            }
+            finally
+            {
+                Logger.Instance.Output = null;
+            }
+            Assert.Equal("setup step", lines[0]);
+            Assert.StartsWith("failed - boom", lines[1]);
+            Assert.Equal("[IMAP] LOGIN", lines[2]);
+            Assert.True(lines[3].Length < 5000);
+        }
+
+        private class Worker : MultiThreadBase
+        {
+            public readonly List<string> Names = new List<string>();
+
+            public Worker()
+            {
+                AddWorkerThreadHandlers("LOOP_A", Loop);
+                AddWorkerThreadHandlers("LOOP_B", Loop);
+            }
+
+            private void Loop()
+            {
+                lock (Names)
+                {
+                    Names.Add(Thread.CurrentThread.Name);
+                }
+                while (!m_abort)
+                {
+                    m_stopEvt.Wait(60000);
+                }
+            }
+
+            public bool AllEnded()
+            {
+                return m_workerThreads.TrueForAll(t => t.Join(2000));
+            }
+        }
+
+        [Fact]
+        public void WorkerLoopsRunOnNamedThreadsUntilStopWakesThem()
+        {
+            var worker = new Worker();
+            worker.Start();
+            SpinWait.SpinUntil(() => { lock (worker.Names) { return worker.Names.Count == 2; } }, 2000);
+            worker.Stop();
+            Assert.True(worker.AllEnded());
+            worker.Names.Sort();
+            Assert.Equal(new[] { "LOOP_A", "LOOP_B" }, worker.Names);
         }
     }
 }

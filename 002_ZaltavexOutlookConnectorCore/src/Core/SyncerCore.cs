@@ -44,7 +44,6 @@ using Zaltavex.GarviTra;
 using Zaltavex.OutlookConnectorTools;
 using Zaltavex.OutlookConnectorDefs.Filter;
 using System.Collections.Concurrent;
-using Zaltavex.OutlookConnectorStorage.Sync;
 using Zaltavex.OutlookConnectorTools.FolderAction;
 
 namespace Zaltavex.OutlookConnectorCore.Core
@@ -316,13 +315,13 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         switch (dataRow[1])
                         {
                             case "plain":
-                                ConnectorSettings.Instance.LineSecurityLevel = ConnectorSettings.LineSecurity.None;   // plain/none
+                                ConnectorSettings.Instance.LineSecurityLevel = ConnectorSettings.LineSecurity.Plain;   // plain/none
                                 break;
                             case "starttls":
-                                ConnectorSettings.Instance.LineSecurityLevel = ConnectorSettings.LineSecurity.STARTTLS;   // starttls
+                                ConnectorSettings.Instance.LineSecurityLevel = ConnectorSettings.LineSecurity.StartTls;   // starttls
                                 break;
                             case "tls":
-                                ConnectorSettings.Instance.LineSecurityLevel = ConnectorSettings.LineSecurity.SSLTLS;   // tls
+                                ConnectorSettings.Instance.LineSecurityLevel = ConnectorSettings.LineSecurity.Tls;   // tls
                                 break;
                         }
                     }
@@ -331,13 +330,13 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         switch (dataRow[1])
                         {
                             case "plain":
-                                ConnectorSettings.Instance.SmtpLineSecurityLevel = ConnectorSettings.LineSecurity.None;   // plain/none
+                                ConnectorSettings.Instance.SmtpLineSecurityLevel = ConnectorSettings.LineSecurity.Plain;   // plain/none
                                 break;
                             case "starttls":
-                                ConnectorSettings.Instance.SmtpLineSecurityLevel = ConnectorSettings.LineSecurity.STARTTLS;   // starttls
+                                ConnectorSettings.Instance.SmtpLineSecurityLevel = ConnectorSettings.LineSecurity.StartTls;   // starttls
                                 break;
                             case "tls":
-                                ConnectorSettings.Instance.SmtpLineSecurityLevel = ConnectorSettings.LineSecurity.SSLTLS;   // tls
+                                ConnectorSettings.Instance.SmtpLineSecurityLevel = ConnectorSettings.LineSecurity.Tls;   // tls
                                 break;
                         }
                     }
@@ -472,7 +471,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                     m_pop3AccountOOM.SMTPSecureConnection = (Zaltavex.OutlookConnectorStorage.ConnectorSettings.Instance.SmtpUseSsl == true ?
                                         Zaltavex.OutlookConnectorTools.Account.AccSecureType.SSL_TLS :
                                         (
-                                            Zaltavex.OutlookConnectorStorage.ConnectorSettings.Instance.SmtpLineSecurityLevel == ConnectorSettings.LineSecurity.STARTTLS ?
+                                            Zaltavex.OutlookConnectorStorage.ConnectorSettings.Instance.SmtpLineSecurityLevel == ConnectorSettings.LineSecurity.StartTls ?
                                             Zaltavex.OutlookConnectorTools.Account.AccSecureType.STARTTLS :
                                             Zaltavex.OutlookConnectorTools.Account.AccSecureType.None
                                         ));
@@ -1718,7 +1717,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         }
                         if (expiredItem.ParentFolderId != actualFolderEntryId && (actualFolderEntryId != com.TempFolderManagerOOM.Instance.GetTempOOMFolder().EntryID))
                         {
-                            EnqueueRequest(new HandleEvent(EventType.StoreItemMovedIn, expiredItem.ParentFolderId, expiredItem.EntryId, ""));
+                            EnqueueRequest(new HandleEvent(EventType.StoreItemMovedOut, expiredItem.ParentFolderId, expiredItem.EntryId, ""));
                             Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("[INTEGRITY CHECK] Folder of {0} changed from {1} to {2}", expiredItem.Uid, expiredItem.ParentFolderId, actualFolderEntryId));
                             changeFound = true;
                         }
@@ -1924,7 +1923,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 }
                 Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(string.Format("Handling event in folder {0}, item {1}, type {2}", handleEvent.FolderEntryID, handleEvent.ItemEntryID, handleEvent.EvnType));
                 queue.Add(new Zaltavex.GarviTra.Other.Tuple<string, string, string, int>(handleEvent.FolderEntryID, handleEvent.ItemEntryID, handleEvent.OtherEntryId, (int)handleEvent.EvnType));
-                if (handleEvent.EvnType == EventType.StoreItemMovedIn || handleEvent.EvnType == EventType.StoreItemCopiedIn)
+                if (handleEvent.EvnType == EventType.StoreItemMovedOut || handleEvent.EvnType == EventType.StoreItemCopiedIn)
                 {
                     /* We cannot use MAPI here because Store isn't opened, store is opened when Db is initializing */
 

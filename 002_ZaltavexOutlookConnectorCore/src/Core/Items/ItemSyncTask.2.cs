@@ -6,7 +6,6 @@ using Zaltavex.GarviTra.Log;
 using Zaltavex.OutlookConnectorDefs.Enums;
 using Zaltavex.OutlookConnectorDefs.Interfaces.Core;
 using Zaltavex.OutlookConnectorStorage;
-using Zaltavex.OutlookConnectorStorage.Tools;
 using Zaltavex.GarviTra.Threads;
 using Zaltavex.OutlookConnectorCore.Core.Items.Enums;
 using Zaltavex.OutlookConnectorDefs.Objects;
@@ -240,7 +239,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Items
 		        {
 			        bool send = false;
 
-			        if (ConnectorSettings.Instance.ReadReceiptSendingMethod == ConnectorSettings.ReadReceiptHandling.SendBySyncAndDelete)
+			        if (ConnectorSettings.Instance.ReadReceiptSendingMethod == ConnectorSettings.ReadReceiptHandling.SendAlways)
 			        {
 				        send = true;
 			        }
