@@ -30,8 +30,9 @@ namespace Setup
             {
                 Installer.Initialize(args);
                 Log.Instance.Initialize(Log.Target.File);
-                // Only a new install or a new profile has a PRF file (Initialize) and creates a profile.
-                if (string.IsNullOrEmpty(installer.Config.PrfFile))
+                // Only a new install or a new profile has a PRF file (Initialize) and creates a profile,
+                // and not with -noprofile.
+                if (string.IsNullOrEmpty(installer.Config.PrfFile) || installer.Arguments.ArgNoProfile)
                 {
                     installer.Config.CreateOutlookProfile = false;
                 }
@@ -68,6 +69,7 @@ namespace Setup
             }
             finally
             {
+                Log.Instance.Initialize(Log.Target.File);
                 Log.Instance.Write(string.Format("Setup exits with {0}", installer.Installation.Result));
                 Log.Instance.Close();
             }

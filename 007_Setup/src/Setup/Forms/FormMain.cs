@@ -37,6 +37,7 @@ namespace Setup.Forms
             btnBack.Click += OnBackClick;
             btnNext.Click += OnNextClick;
             btnCancel.Click += OnCancelClick;
+            AcceptButton = btnNext;
             Controls.AddRange(new Control[] { lbCaption, pnlPage, btnBack, btnNext, btnCancel });
 
             foreach (Page page in PageManager.Instance.AvailablePages())
@@ -46,6 +47,7 @@ namespace Setup.Forms
                 page.InstallationFinished += () => BeginInvoke((Action)Close);
                 page.ActionCompleted += () => RunOnUi(OnActionCompleted);
             }
+            Localizer.Instance.CallForLocalization();
         }
 
         protected override void OnLoad(EventArgs e)

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Windows.Forms;
 using Setup.Controls;
 using Setup.Core;
@@ -19,7 +20,9 @@ namespace Setup.Forms.WizardPages
         {
             TableLayoutPanel table = PageLayout.Create(this);
             PageLayout.AddRow(table, lbFolder, tbFolder);
-            PageLayout.AddRow(table, null, btnBrowse).Dock = DockStyle.Right;
+            PageLayout.AddRow(table, null, btnBrowse);
+            btnBrowse.Dock = DockStyle.None;
+            btnBrowse.Anchor = AnchorStyles.Right;
             btnBrowse.Click += OnBrowseClick;
             if (Installer.Instance.Arguments.ArgAdministrativeInstall)
             {
@@ -51,7 +54,8 @@ namespace Setup.Forms.WizardPages
                 tbFolder.ShowError(Localizer.Instance.GetText("EMPTY_VALUE"));
                 return false;
             }
-            if (!Tools.CheckPathChars(tbFolder.Text, true))
+            // Checked with the path separators in their Windows form, which a full path may hold.
+            if (!Tools.CheckPathChars(tbFolder.Text.Replace(Path.DirectorySeparatorChar, '\\'), true))
             {
                 tbFolder.ShowError(Localizer.Instance.GetText("PF_INVALIDCHARS"));
                 return false;
