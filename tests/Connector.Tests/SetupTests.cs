@@ -55,9 +55,9 @@ namespace Connector.Tests
             }
         }
 
-        private static int RunSetup(string arguments)
+        private static int RunSetup(string arguments, string setup = null)
         {
-            var start = new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", Path.Combine(OutDir, "Setup.exe"), arguments)) { UseShellExecute = false };
+            var start = new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", setup ?? Path.Combine(OutDir, "Setup.exe"), arguments)) { UseShellExecute = false };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (Process process = Process.Start(start))
             {
@@ -111,7 +111,8 @@ namespace Connector.Tests
             Assert.Equal(0, RunSetup("-silent -repair"));
             Assert.True(File.Exists(Path.Combine(m_folder, "Connector.dll")));
 
-            Assert.Equal(0, RunSetup("-silent -uninstall"));
+            // Uninstalled by the copy the install left for that.
+            Assert.Equal(0, RunSetup("-silent -uninstall", Path.Combine(m_folder, "Uninstall", "OutlookSync.exe")));
             Assert.False(Directory.Exists(m_folder));
             Assert.Null(RegistryOperations.ReadInstallerValues());
         }

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Reflection;
 using System.Windows.Forms;
 using Zaltavex.GarviTra.Log;
 using Setup.Core;
@@ -21,6 +23,29 @@ namespace Setup
         [STAThread]
         public static int Main(string[] args)
         {
+            // A copy of the setup (the uninstaller in the install folder, the slim installer of an
+            // administrative install) has no Connector.dll beside it: it loads the one it carries.
+            AppDomain.CurrentDomain.AssemblyResolve += LoadEmbeddedAssembly;
+            return Start(args);
+        }
+
+        private static Assembly LoadEmbeddedAssembly(object sender, ResolveEventArgs e)
+        {
+            string name = new AssemblyName(e.Name).Name;
+            using (Stream stream = typeof(Program).Assembly.GetManifestResourceStream("Setup.Resources." + name + ".dll"))
+            {
+                if (stream == null)
+                {
+                    return null;
+                }
+                var data = new byte[stream.Length];
+                stream.Read(data, 0, data.Length);
+                return Assembly.Load(data);
+            }
+        }
+
+        private static int Start(string[] args)
+        {
             Logger.Instance.Output = Log.Instance.Write;
             RegistryOperations.ConfigSource = () => Installer.Instance.Config;
             Localizer.Instance.InitialiseLangList(Installer.GetResourceSourceName() + ".Lang", typeof(Program).Assembly);
@@ -30,6 +55,12 @@ namespace Setup
             {
                 Installer.Initialize(args);
                 Log.Instance.Initialize(Log.Target.File);
+                // An administrative install unpacks into -destdir (or the default folder) unless the
+                // folder page chooses another.
+                if (installer.Config.InitializeAs == InstallerConfig.Initialization.AdministrativeInstall)
+                {
+                    installer.Config.SelectedFolder = installer.GetInstallationPath(installer.Config.SelectedInstallationType);
+                }
                 // Only a new install or a new profile has a PRF file (Initialize) and creates a profile,
                 // and not with -noprofile.
                 if (string.IsNullOrEmpty(installer.Config.PrfFile) || installer.Arguments.ArgNoProfile)

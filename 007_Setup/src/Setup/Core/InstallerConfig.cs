@@ -320,7 +320,7 @@ namespace Setup.Core
             }
         }
 
-        public string ExeName => Process.GetCurrentProcess().MainModule.FileName;
+        public string ExeName => System.Reflection.Assembly.GetEntryAssembly().Location; // MainModule is the runtime under Mono
 
         public enum Initialization
         {

@@ -20,6 +20,7 @@ namespace Setup.Core.InstallActions.CommonActions
         {
             string folder = Installer.Instance.Config.SelectedFolderNormalized;
             string relative = fullPath.StartsWith(folder) ? fullPath.Substring(folder.Length) : fullPath;
+            relative = relative.Replace('/', '\\').TrimStart('\\');
             m_lines.Add(string.Join("|", relative, configuration, targetDir));
         }
 
