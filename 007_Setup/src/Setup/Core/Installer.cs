@@ -699,6 +699,7 @@ public class Installer
         if (registryInfo != null)
         {
             Config.SelectedFolder = registryInfo.InstallLocation;
+            Config.RegistryLocation = registryInfo.RegistryLocation;
             return;
         }
         throw new Exception(Localizer.Instance.GetText("FAILED_TO_READ_INSTALLER_VALUES"));
