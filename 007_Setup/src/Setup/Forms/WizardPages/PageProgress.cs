@@ -26,11 +26,15 @@ namespace Setup.Forms.WizardPages
 
         /// <summary>
         /// What an install needs before its chain runs: the local POP3 port of a new profile that
-        /// goes through the add-in.
+        /// goes through the add-in, and in an unattended run the activation of a discovered licence.
         /// </summary>
         public static void PrepareInstallation()
         {
             InstallerConfig config = Installer.Instance.Config;
+            if (!string.IsNullOrEmpty(config.LicenseKey) && (Installer.Instance.Arguments.ArgSilent || Installer.Instance.Arguments.ArgPassive))
+            {
+                Installer.Instance.AskLicenseActivation(null);
+            }
             if (config.CreateOutlookProfile && !config.GroupwareOnlyProfile &&
                 (config.InitializeAs == InstallerConfig.Initialization.NewInstall || config.InitializeAs == InstallerConfig.Initialization.NewProfile))
             {
@@ -44,6 +48,11 @@ namespace Setup.Forms.WizardPages
             ChangeButtons(false);
             if (Installer.Instance.Arguments.ArgUiSequence)
             {
+                // The wizard's pass asks whether to activate the licence smart discover found.
+                if (!string.IsNullOrEmpty(Installer.Instance.Config.LicenseKey))
+                {
+                    Installer.Instance.AskLicenseActivation(this);
+                }
                 OnInstallationFinished();
                 return;
             }
