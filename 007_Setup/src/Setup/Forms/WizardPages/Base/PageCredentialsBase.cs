@@ -116,6 +116,7 @@ namespace Setup.Forms.WizardPages.Base
             pbTest.Visible = false;
             ChangeButtons(true);
             RetryAction = error != null;
+            tbHostname.HideError();
             if (error != null)
             {
                 Log.Instance.Write(string.Format("Test of {0}:{1} failed: {2}", tbHostname.Text, nudPort.Value, error));
