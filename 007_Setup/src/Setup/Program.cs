@@ -49,7 +49,6 @@ namespace Setup
             Logger.Instance.Output = Log.Instance.Write;
             RegistryOperations.ConfigSource = () => Installer.Instance.Config;
             Localizer.Instance.InitialiseLangList(Installer.GetResourceSourceName() + ".Lang", typeof(Program).Assembly);
-            Localizer.Instance.SetLanguage("en");
             Installer installer = Installer.Instance;
             try
             {
