@@ -118,6 +118,21 @@ namespace Connector.Tests
         }
 
         [Fact]
+        public void AdministrativeInstallLeavesAnInstallerThatInstallsFromTheUnpackedFiles()
+        {
+            string share = Path.Combine(m_folder, "share"), target = Path.Combine(m_folder, "target");
+            Directory.CreateDirectory(share);
+            Assert.Equal(0, RunSetup(string.Format("-a -silent -destdir \"{0}\"", share)));
+            Assert.True(File.Exists(Path.Combine(share, "x86", "Connector.dll")));
+            Assert.True(File.Exists(Path.Combine(share, "x64", "Connector.dll")));
+
+            Assert.Equal(0, RunSetup(string.Format("-silent -noprofile -destdir \"{0}\"", target), Path.Combine(share, "OutlookSync.exe")));
+            Assert.True(File.Exists(Path.Combine(target, "Connector.dll")));
+            Assert.Equal(0, RunSetup("-silent -uninstall", Path.Combine(share, "OutlookSync.exe")));
+            Assert.False(File.Exists(Path.Combine(target, "Connector.dll")));
+        }
+
+        [Fact]
         public void FailingStepRollsBackTheStepsBeforeIt()
         {
             Assert.Equal(InstallationResult.Failure, RunSetup(string.Format("-silent -destdir \"{0}\" -fail UPDATE_REGISTRY", m_folder)));
