@@ -1,4 +1,5 @@
 using System;
+using OutlookConnectorLicense.Core;
 using Setup.Core.InstallActions.Base;
 
 namespace Setup.Core.InstallActions
@@ -7,7 +8,7 @@ namespace Setup.Core.InstallActions
     /// Activates the licence key that smart discover gave. A refused activation leaves the
     /// licence core's trial in force and does not fail the installation.
     /// </summary>
-    public partial class ActivateLicense : InstallAction
+    public class ActivateLicense : InstallAction
     {
         public ActivateLicense() : base(Localizer.Instance.GetText("ACTIVATE_LICENSE", false))
         {
@@ -18,7 +19,7 @@ namespace Setup.Core.InstallActions
             bool activated = false;
             try
             {
-                Activate(Installer.Instance.Config.LicenseKey, ref activated);
+                activated = new LicensePlugin().Activate(Installer.Instance.Config.LicenseKey);
             }
             catch (Exception ex)
             {
@@ -30,11 +31,5 @@ namespace Setup.Core.InstallActions
                 Installer.Instance.FailUponRequest("ACTIVATE_LICENSE", ref m_lastError);
             }
         }
-
-        /// <summary>
-        /// Calls the licence core (ActivateLicense.Plugin.cs); while the licence core is not in the
-        /// build this call is left out and nothing is activated.
-        /// </summary>
-        partial void Activate(string licenseKey, ref bool activated);
     }
 }

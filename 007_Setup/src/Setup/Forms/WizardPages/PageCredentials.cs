@@ -7,7 +7,7 @@ namespace Setup.Forms.WizardPages
     /// <summary>
     /// The IMAP server and login; Next tests both (the login through ImapTest).
     /// </summary>
-    public partial class PageCredentials : PageCredentialsBase
+    public class PageCredentials : PageCredentialsBase
     {
         public PageCredentials() : base(true)
         {
@@ -34,19 +34,38 @@ namespace Setup.Forms.WizardPages
 
         protected override void TestLogin()
         {
-            bool started = false;
-            StartImapTest(ref started);
-            if (!started)
+            var test = new ImapTest(tbHostname.Text, tbUsername.Text, tbPassword.Text, Security, (int)nudPort.Value, this);
+            bool answered = false;
+            // The test reports twice: first from its worker with the result, then once more
+            // through its async callback without an error; only the first report counts.
+            test.ImapTestCompleted += (sender, e) => BeginInvoke((System.Action)(() =>
             {
-                TestCompleted(null);
-            }
+                if (answered)
+                {
+                    return;
+                }
+                answered = true;
+                switch (e.ErrorText)
+                {
+                    case ImapTest.ImapTestError.None:
+                        TestCompleted(null);
+                        break;
+                    case ImapTest.ImapTestError.InvalidCredentials:
+                        TestCompleted(Localizer.Instance.GetText("INVALID_CREDENTIALS"));
+                        break;
+                    case ImapTest.ImapTestError.InvalidCertificate:
+                        TestCompleted(Localizer.Instance.GetText("INVALID_CERTIFICATE"));
+                        break;
+                    case ImapTest.ImapTestError.UnsupportedServer:
+                        TestCompleted(Localizer.Instance.GetText("UNSUPPORTED_SERVER"));
+                        break;
+                    default:
+                        TestCompleted(Localizer.Instance.GetText("CANNOT_CONNECT"));
+                        break;
+                }
+            }));
+            test.BeginImapTest();
         }
-
-        /// <summary>
-        /// Starts the IMAP login test (PageCredentials.ImapTest.cs) and sets started; it is left
-        /// out while ImapTest is not in the build, and then only the network test runs.
-        /// </summary>
-        partial void StartImapTest(ref bool started);
 
         public override void Next()
         {
