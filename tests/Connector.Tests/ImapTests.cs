@@ -393,3 +393,43 @@ namespace Connector.Tests
         }
     }
 }
+
+namespace Connector.Tests
+{
+    [Collection("groupware")]
+    public class SetupImapTestTests
+    {
+        private readonly GroupwareServerFixture m_server;
+
+        public SetupImapTestTests(GroupwareServerFixture server)
+        {
+            m_server = server;
+        }
+
+        private Setup.Core.ImapTest.ImapTestError Run(string password)
+        {
+            var test = new Setup.Core.ImapTest("127.0.0.1", "bob@example.com", password, Setup.Core.InstallerConfig.LineSecurity.Plain, m_server.ImapPort, null);
+            var done = new System.Threading.ManualResetEvent(false);
+            Setup.Core.ImapTest.ImapTestError? error = null;
+            test.ImapTestCompleted += (sender, e) =>
+            {
+                // Only the first report carries the result.
+                if (error == null)
+                {
+                    error = e.ErrorText;
+                    done.Set();
+                }
+            };
+            test.BeginImapTest();
+            Assert.True(done.WaitOne(20000));
+            return error.Value;
+        }
+
+        [Fact]
+        public void SetupsLoginTestAcceptsTheRightPasswordAndNamesAWrongOne()
+        {
+            Assert.Equal(Setup.Core.ImapTest.ImapTestError.None, Run("bob-pw"));
+            Assert.Equal(Setup.Core.ImapTest.ImapTestError.InvalidCredentials, Run("wrong"));
+        }
+    }
+}
