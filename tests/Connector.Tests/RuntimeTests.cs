@@ -91,11 +91,14 @@ namespace Connector.Tests
             Assert.True(LogNamesRepository.IsLogFileName(name));
             Assert.True(LogNamesRepository.IsLogFileName(Path.ChangeExtension(name, "2.txt")));
             Assert.False(LogNamesRepository.IsLogFileName(LogNamesRepository.GetFileName()));
-            string path = Path.Combine(LogsPaths.GetNewLogsDirectory(), name);
-            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+            // Another process may hold the day's file: the line is then in a numbered one.
+            Assert.Contains(Directory.GetFiles(LogsPaths.GetNewLogsDirectory()), path =>
             {
-                Assert.Contains(marker, reader.ReadToEnd());
-            }
+                using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                {
+                    return LogNamesRepository.IsLogFileName(Path.GetFileName(path)) && reader.ReadToEnd().Contains(marker);
+                }
+            });
         }
 
         [Fact]
