@@ -1,0 +1,319 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using Extensibility;
+using Setup.Core;
+using Zaltavex.GarviTra.Log;
+using Zaltavex.OutlookConnectorAddIn.Sessions;
+using Zaltavex.OutlookConnectorCore.Core;
+using Zaltavex.OutlookConnectorCore.Notifications;
+using Zaltavex.OutlookConnectorCore.Requests;
+using Zaltavex.OutlookConnectorDefs.Enums;
+using Zaltavex.OutlookConnectorDefs.Interfaces;
+using Zaltavex.OutlookConnectorDefs.Services;
+using OutlookConnectorLicense.Core;
+using Zaltavex.OutlookConnectorStorage;
+using Zaltavex.OutlookConnectorTools.Account;
+using Account = ZaltaVex.OutlookConnectorTools.Interfaces.Account;
+using Outlook = Microsoft.Office.Interop.Outlook;
+
+namespace Zaltavex.OutlookConnectorAddIn
+{
+    /// <summary>
+    /// The add-in Outlook loads (registered under Outlook's Addins key by this ProgId). At start-up it
+    /// checks the licence, creates the add-in's objects in their order, starts the syncer and turns
+    /// Outlook's item, folder, explorer and offline events into the syncer's requests; at shutdown
+    /// it stops them again.
+    /// </summary>
+    [ComVisible(true), ProgId(ProgIdName), Guid("6F2D3C1A-9B8E-4F57-A1D2-3C4B5E6F7A80")]
+    public class Connect : IDTExtensibility2
+    {
+        public const string ProgIdName = "Zaltavex.OutlookConnectorAddIn.Connect";
+
+        /// <summary>
+        /// Prefix of the language files embedded in the add-in ("prefix.en.lang.xml").
+        /// </summary>
+        public const string LanguagePrefix = "Zaltavex.OutlookConnectorAddIn.Lang";
+
+        private Outlook.Application m_application;
+        private Loader m_loader;
+        private SyncerCore m_syncer;
+        private Outlook.Explorer m_explorer;
+        private readonly List<Outlook.MAPIFolder> m_hookedFolders = new List<Outlook.MAPIFolder>();
+        private Logger.Helper m_log = new Logger.Helper("AddIn");
+
+        /// <summary>
+        /// The running syncer; null until the start has finished or when it did not start.
+        /// </summary>
+        public SyncerCore Syncer
+        {
+            get { return m_syncer; }
+        }
+
+        public void OnConnection(object Application, ext_ConnectMode ConnectMode, object AddInInst, ref Array custom)
+        {
+            m_application = (Outlook.Application)Application;
+        }
+
+        public void OnStartupComplete(ref Array custom)
+        {
+            try
+            {
+                Start();
+            }
+            catch (Exception e)
+            {
+                Logger.Instance.WriteException("Add-in start failed", e);
+                throw;
+            }
+        }
+
+        public void OnAddInsUpdate(ref Array custom)
+        {
+        }
+
+        public void OnBeginShutdown(ref Array custom)
+        {
+            Stop();
+        }
+
+        public void OnDisconnection(ext_DisconnectMode RemoveMode, ref Array custom)
+        {
+            Stop();
+        }
+
+        /// <summary>
+        /// Creates the add-in's objects in their order and starts the syncer; false when the licence
+        /// or the account is missing, or the database cannot be opened.
+        /// </summary>
+        public bool Start()
+        {
+            Logger.Instance.Enabled = true;
+            m_log.WriteLog(LogLevel.Info, "Add-in starting");
+            Localizer.Instance.InitialiseLangList(LanguagePrefix, typeof(Connect).Assembly);
+            RegistryOperations.InstallerValues installed = RegistryOperations.ReadInstallerValues();
+            if (installed != null)
+            {
+                ConnectorSettings.Instance.InstallLocation = installed.InstallLocation;
+                ConnectorSettings.Instance.RegistryLocation = installed.RegistryLocation;
+            }
+
+            if (!new LicensePlugin().Verify())
+            {
+                m_log.WriteLog(LogLevel.Info, "No valid licence: the add-in does not start");
+                return false;
+            }
+
+            m_loader = new Loader(m_application);
+            ServiceProvider.Instance.GuiProvider = m_loader;
+            RootObjectsManagerOOM.Instance.Application = m_application;
+            RootObjectsManagerOOM.Instance.Session = m_application.Session;
+            RootObjectsManagerOOM.Instance.Loader = m_loader;
+            RootObjectsManagerOOM.Instance.FolderManagerOOM = new FolderManagerOOM();
+            RootObjectsManagerOOM.Instance.ItemManager = new ItemManager();
+
+            AccountsClass.Instance.Initialize(m_application);
+            Account account = AccountsClass.Instance.Items.FirstOrDefault(a => a.POP3Name == "Connector");
+            if (account == null)
+            {
+                m_log.WriteLog(LogLevel.Info, "No POP3 account named Connector in this profile: the add-in does not start");
+                return false;
+            }
+            RootObjectsManagerOOM.Instance.Account = account;
+
+            var syncer = new SyncerCore();
+            string databasePath;
+            if (!syncer.InitializeDatabaseAndSettingsOOM(account, out databasePath))
+            {
+                m_log.WriteLog(LogLevel.Error, "Unable to open the database " + databasePath);
+                return false;
+            }
+            if (syncer.GetDatabase() == null)
+            {
+                databasePath = syncer.CreateDatabaseAndSettings(account);
+            }
+            m_loader.Syncer = syncer;
+            syncer.InitializeOOM();
+            NotificationCenter.Instance.Initialize(syncer, m_loader.NotificationCenterDisplay);
+            syncer.Start();
+            syncer.ResetPop3PortOOM();
+            m_syncer = syncer;
+
+            HookEvents();
+            m_log.WriteLog(LogLevel.Info, "Add-in started, database " + databasePath);
+            return true;
+        }
+
+        /// <summary>
+        /// Stops the syncer and closes the database; once.
+        /// </summary>
+        public void Stop()
+        {
+            SyncerCore syncer = m_syncer;
+            m_syncer = null;
+            if (syncer == null)
+            {
+                return;
+            }
+            UnhookEvents();
+            syncer.ShutDown();
+            syncer.Dispose();
+            syncer.DestroyDatabase();
+            m_loader.Close();
+            m_log.WriteLog(LogLevel.Info, "Add-in stopped");
+        }
+
+        #region Outlook events to requests
+
+        private void HookEvents()
+        {
+            ((Outlook.NameSpaceEvents_Event)m_application.Session).OfflineChange += OnOfflineChange;
+            m_explorer = m_application.ActiveExplorer();
+            if (m_explorer != null)
+            {
+                m_explorer.FolderSwitch += OnFolderSwitch;
+                m_explorer.SelectionChange += OnSelectionChange;
+            }
+            HookFolder(m_application.Session.DefaultStore.GetRootFolder());
+        }
+
+        private void UnhookEvents()
+        {
+            ((Outlook.NameSpaceEvents_Event)m_application.Session).OfflineChange -= OnOfflineChange;
+            if (m_explorer != null)
+            {
+                m_explorer.FolderSwitch -= OnFolderSwitch;
+                m_explorer.SelectionChange -= OnSelectionChange;
+            }
+            lock (m_hookedFolders)
+            {
+                m_hookedFolders.Clear();
+            }
+        }
+
+        /// <summary>
+        /// Hooks the folder's item, move and subfolder events, and those of its subfolders.
+        /// </summary>
+        private void HookFolder(Outlook.MAPIFolder folder)
+        {
+            lock (m_hookedFolders)
+            {
+                if (m_hookedFolders.Any(f => f.EntryID == folder.EntryID))
+                {
+                    return;
+                }
+                m_hookedFolders.Add(folder);
+            }
+            string folderId = folder.EntryID;
+            Outlook.Items items = folder.Items;
+            items.ItemAdd += item => Enqueue(new HandleEvent(EventType.StoreItemAdded, folderId, EntryId(item), ""));
+            items.ItemChange += item => Enqueue(new HandleEvent(EventType.StoreItemChanged, folderId, EntryId(item), ""));
+            var folderEvents = (Outlook.MAPIFolderEvents_12_Event)folder;
+            folderEvents.BeforeItemMove += (object item, Outlook.MAPIFolder moveTo, ref bool cancel) => OnBeforeItemMove(folderId, item, moveTo, ref cancel);
+            folderEvents.BeforeFolderMove += (Outlook.MAPIFolder moveTo, ref bool cancel) => OnBeforeFolderMove(folderId, moveTo, ref cancel);
+            Outlook.Folders folders = folder.Folders;
+            folders.FolderAdd += OnFolderAdd;
+            folders.FolderChange += subfolder => Enqueue(new FolderSynchronization(subfolder.EntryID, FolderOperationType.Update));
+            folders.FolderRemove += () => Enqueue(new FolderSynchronization());
+            foreach (Outlook.MAPIFolder subfolder in folders)
+            {
+                HookFolder(subfolder);
+            }
+        }
+
+        private void OnFolderAdd(Outlook.MAPIFolder folder)
+        {
+            Enqueue(new FolderSynchronization(folder.EntryID, FolderOperationType.Create));
+            HookFolder(folder);
+        }
+
+        /// <summary>
+        /// A move the folder rights forbid is cancelled; a move or delete (into Deleted Items, or
+        /// for good) is passed on to the folder synchronization.
+        /// </summary>
+        private void OnBeforeFolderMove(string folderId, Outlook.MAPIFolder moveTo, ref bool cancel)
+        {
+            SyncerCore syncer = m_syncer;
+            if (syncer == null)
+            {
+                return;
+            }
+            if (!syncer.CanPerformFolderMove(folderId, moveTo?.EntryID))
+            {
+                cancel = true;
+                return;
+            }
+            Enqueue(new FolderSynchronization(folderId, moveTo == null ? FolderOperationType.Delete : FolderOperationType.Update));
+        }
+
+        /// <summary>
+        /// A move the folder rights forbid is cancelled; otherwise the move (or a delete for good)
+        /// is recorded for the item synchronization.
+        /// </summary>
+        private void OnBeforeItemMove(string folderId, object item, Outlook.MAPIFolder moveTo, ref bool cancel)
+        {
+            SyncerCore syncer = m_syncer;
+            if (syncer == null)
+            {
+                return;
+            }
+            if (!syncer.CanPerformItemMove(folderId, moveTo?.EntryID, false))
+            {
+                cancel = true;
+                return;
+            }
+            Enqueue(moveTo == null
+                ? new HandleEvent(EventType.StoreItemRemoved, folderId, EntryId(item), "")
+                : new HandleEvent(EventType.StoreItemMovedOut, folderId, EntryId(item), moveTo.EntryID));
+        }
+
+        private void OnFolderSwitch()
+        {
+            SyncerCore syncer = m_syncer;
+            Outlook.MAPIFolder folder = m_explorer.CurrentFolder;
+            if (syncer != null && folder != null)
+            {
+                syncer.SetFolder(folder.EntryID);
+            }
+        }
+
+        /// <summary>
+        /// A selected item that is only partly downloaded is downloaded in full.
+        /// </summary>
+        private void OnSelectionChange()
+        {
+            SyncerCore syncer = m_syncer;
+            if (syncer == null)
+            {
+                return;
+            }
+            foreach (object item in m_explorer.Selection)
+            {
+                string entryId = EntryId(item);
+                if (!syncer.ItemsFullyDownloaded(new List<string> { entryId }))
+                {
+                    Enqueue(new PropertySynchronization(entryId));
+                }
+            }
+        }
+
+        private void OnOfflineChange(bool offline)
+        {
+            m_syncer?.OfflineStateChange();
+        }
+
+        private void Enqueue(IRequest request)
+        {
+            m_syncer?.EnqueueRequest(request);
+        }
+
+        private static string EntryId(object item)
+        {
+            return (string)item.GetType().InvokeMember("EntryID", BindingFlags.GetProperty, null, item, null);
+        }
+
+        #endregion
+    }
+}
