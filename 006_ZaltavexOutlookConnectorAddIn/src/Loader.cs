@@ -81,14 +81,19 @@ namespace Zaltavex.OutlookConnectorAddIn
 
         #region Items, through the ItemManager
 
+        /// <summary>
+        /// Fills the Outlook item the item's EntryID names.
+        /// </summary>
         public bool DisplayItemInOutlook(Item item)
         {
-            return RootObjectsManagerOOM.Instance.ItemManager.DisplayItem(item, null);
+            ItemManager manager = RootObjectsManagerOOM.Instance.ItemManager;
+            return manager.DisplayItem(item, manager.GetItemFromID(item.EntryID));
         }
 
         public bool DisplayItemFlagsInOutlook(Item item)
         {
-            return RootObjectsManagerOOM.Instance.ItemManager.DisplayItemFlags(item, null);
+            ItemManager manager = RootObjectsManagerOOM.Instance.ItemManager;
+            return manager.DisplayItemFlags(item, manager.GetItemFromID(item.EntryID));
         }
 
         public void DisplayCustomPropertiesInOutlook(string entryId, Item item)

@@ -1,0 +1,283 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Extensibility;
+using GroupwareServer;
+using Microsoft.Office.Interop.Outlook;
+using Microsoft.Office.Interop.Outlook.StandIn;
+using Setup.Core;
+using Xunit;
+using Zaltavex.OutlookConnectorAddIn;
+using Zaltavex.OutlookConnectorDefs.Enums;
+using Zaltavex.OutlookConnectorStorage;
+using Folder = GroupwareServer.Folder;
+using Store = GroupwareServer.Store;
+
+namespace Connector.Tests
+{
+    /// <summary>
+    /// The add-in started as Outlook starts it (OnConnection, OnStartupComplete) against the two
+    /// stand-ins: the groupware server in this process with one user, a mail and a folder; an Outlook
+    /// profile imported from a PRF as setup writes it; the installer's registry values and profile
+    /// info file.
+    /// </summary>
+    public class AddInFixture : IDisposable
+    {
+        public const string Email = "alice@example.com";
+        public readonly Store Server = new Store();
+        public readonly User Alice;
+        public readonly ApplicationClass Outlook;
+        public readonly Connect AddIn = new Connect();
+        public readonly string ProfileInfo;
+        public readonly int Pop3Port;
+        private readonly List<TcpListener> m_listeners = new List<TcpListener>();
+
+        public AddInFixture()
+        {
+            Alice = Server.AddUser(Email, "alice-pw", "Alice Example");
+            Server.AddFolder(Alice, "Projects", "mail", "", false);
+            Server.Append(Alice.Folder("INBOX"), Mail("bob@example.com", Email, "Welcome"), null, null);
+            Server.Data.ImapPort = Listen(c => new ImapServer(Server, null).Serve(c, false));
+            Server.Data.SmtpPort = Listen(new SmtpServer(Server).Serve);
+            Server.Data.HttpPort = Listen(c => new HttpServer(Server, null).Serve(c, false));
+            Pop3Port = FreePort();
+            int smtpPort = FreePort();
+
+            string dir = Path.Combine(Path.GetTempPath(), "addin-tests-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Path.Combine(dir, "Profiles"));
+            string profile = "AddInTests" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string prf = Path.Combine(dir, profile + ".prf");
+            File.WriteAllText(prf, string.Join(Environment.NewLine, new[]
+            {
+                "[General]", "Custom=1", "ProfileName=" + profile, "DefaultProfile=Yes", "OverwriteProfile=Yes",
+                "[Service List]", "Service1=Outlook Address Book",
+                "[Internet Account List]", "Account1=Connector_Mail",
+                "[Account1]", "UniqueService=No", "AccountName=" + Email, "POP3Server=127.0.0.1", "POP3UserName=Connector",
+                "POP3Port=" + Pop3Port, "POP3UseSSL=0", "LeaveOnServer=0x1", "POP3UseSPA=0", "SMTPServer=127.0.0.1",
+                "EmailAddress=" + Email, "DisplayName=Alice Example", "SMTPUseAuth=1", "SMTPAuthMethod=0",
+                "SmtpUserName=" + Email, "SMTPPort=" + smtpPort, "SMTPUseSSL=0", "SMTPSecureConnection=0",
+                "[Connector_Mail]", "AccountType=POP3",
+            }));
+            OutlookStandIn.Prf.Import(prf);
+
+            ProfileInfo = Path.Combine(dir, "Profiles", profile + ".zaltavexosp");
+            File.WriteAllText(ProfileInfo, string.Join(Environment.NewLine, new[]
+            {
+                "Lang:en", "ProfileName:" + profile, "InUsername:" + Email,
+                "InPassword:" + DataResponder.EncryptPassword("alice-pw"), "OutPassword:" + DataResponder.EncryptPassword("alice-pw"),
+                "InHostname:127.0.0.1", "EmailAddress:" + Email, "DisplayName:Alice Example",
+                "ServerPort:" + Server.Data.ImapPort, "Pop3Port:" + Pop3Port, "SmtpPort:" + smtpPort,
+                "ServerSmtpPort:" + Server.Data.SmtpPort, "LineSecurityLevel:plain", "SmtpUseSSL:0",
+                "SmtpLineSecurityLevel:plain", "GroupwareOnly:0", "UseSSO:0", "HttpsPort:",
+            }));
+            RegistryOperations.WriteInstallerValues(dir, RegistryOperations.Location.CurrentUser);
+
+            Outlook = new ApplicationClass(profile);
+            Array custom = new object[0];
+            AddIn.OnConnection(Outlook, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            AddIn.OnStartupComplete(ref custom);
+        }
+
+        public static byte[] Mail(string from, string to, string subject)
+        {
+            return Encoding.ASCII.GetBytes(string.Format(
+                "From: {0}\r\nTo: {1}\r\nSubject: {2}\r\nDate: {3:R}\r\nMessage-ID: <{4}@example.com>\r\nContent-Type: text/plain\r\n\r\n{2} body\r\n",
+                from, to, subject, DateTime.UtcNow, Guid.NewGuid().ToString("N")));
+        }
+
+        /// <summary>
+        /// Waits up to a minute for the condition, read under the server's lock.
+        /// </summary>
+        public bool Eventually(Func<bool> condition)
+        {
+            for (int i = 0; i < 600; i++)
+            {
+                lock (Server.Lock)
+                {
+                    if (condition())
+                    {
+                        return true;
+                    }
+                }
+                Thread.Sleep(100);
+            }
+            return false;
+        }
+
+        public MAPIFolder OutlookFolder(string path)
+        {
+            var data = Outlook.Profile.FolderByPath(path);
+            return data == null ? null : Outlook.Session.GetFolderFromID(data.EntryID);
+        }
+
+        public IEnumerable<MailItem> Mails(string path)
+        {
+            var folder = OutlookFolder(path);
+            return folder == null ? new MailItem[0] : folder.Items.OfType<MailItem>().ToList();
+        }
+
+        /// <summary>
+        /// Outlook's send/receive: a POP3 session on the add-in's local port.
+        /// </summary>
+        public string Pop3Poll()
+        {
+            using (var client = new TcpClient("127.0.0.1", Pop3Port))
+            using (var reader = new StreamReader(client.GetStream()))
+            using (var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" })
+            {
+                var answers = new StringBuilder(reader.ReadLine());
+                foreach (string command in new[] { "USER Connector", "PASS AnyPassword", "STAT", "QUIT" })
+                {
+                    writer.WriteLine(command);
+                    answers.Append(" | ").Append(reader.ReadLine());
+                }
+                return answers.ToString();
+            }
+        }
+
+        private int Listen(Action<TcpClient> serve)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            m_listeners.Add(listener);
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        TcpClient client = listener.AcceptTcpClient();
+                        new Thread(() => serve(client)) { IsBackground = true }.Start();
+                    }
+                }
+                catch (SocketException)
+                {
+                }
+            }) { IsBackground = true }.Start();
+            return ((IPEndPoint)listener.LocalEndpoint).Port;
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            Array custom = new object[0];
+            AddIn.OnBeginShutdown(ref custom);
+            AddIn.OnDisconnection(ext_DisconnectMode.ext_dm_HostShutdown, ref custom);
+            m_listeners.ForEach(l => l.Stop());
+        }
+    }
+
+    /// <summary>
+    /// One test a job, through the add-in's start: A1 start-up, A2 folders, A3 mail, A18 the
+    /// send/receive poll, A24 offline and back.
+    /// </summary>
+    public class AddInTests : IClassFixture<AddInFixture>
+    {
+        private readonly AddInFixture m_f;
+
+        public AddInTests(AddInFixture fixture)
+        {
+            m_f = fixture;
+        }
+
+        private Folder ServerFolder(string name)
+        {
+            return m_f.Alice.Folder(name);
+        }
+
+        [Fact]
+        public void A1_StartImportsTheProfileInfoOpensTheDatabaseLogsInAndGoesOnline()
+        {
+            Assert.NotNull(m_f.AddIn.Syncer);
+            Assert.Equal(AddInFixture.Email, ConnectorSettings.Instance.Email);
+            Assert.False(File.Exists(m_f.ProfileInfo));
+            Assert.True(File.Exists(Path.ChangeExtension(m_f.Outlook.Session.DefaultStore.FilePath, "ocsql.db")));
+            Assert.Equal(ConnectorStatus.Online, m_f.AddIn.Syncer.CurrentConnectorStatus);
+            Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Projects") != null));
+        }
+
+        [Fact]
+        public void A2_FoldersGoBothWays()
+        {
+            Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Projects") != null));
+
+            m_f.OutlookFolder("Projects").Folders.Add("Reports");
+            Assert.True(m_f.Eventually(() => ServerFolder("Projects/Reports") != null));
+
+            m_f.OutlookFolder("Projects/Reports").Name = "Minutes";
+            Assert.True(m_f.Eventually(() => ServerFolder("Projects/Minutes") != null && ServerFolder("Projects/Reports") == null));
+
+            m_f.OutlookFolder("Projects/Minutes").Delete();
+            Assert.True(m_f.Eventually(() => ServerFolder("Projects/Minutes") == null));
+        }
+
+        [Fact]
+        public void A3_MailGoesBothWaysWithItsStateDeletesAndMoves()
+        {
+            Assert.True(m_f.Eventually(() => m_f.Mails("Inbox").Any(m => m.Subject == "Welcome")));
+            MailItem welcome = m_f.Mails("Inbox").First(m => m.Subject == "Welcome");
+
+            welcome.UnRead = false;
+            welcome.FlagStatus = OlFlagStatus.olFlagMarked;
+            welcome.Save();
+            Assert.True(m_f.Eventually(() => ServerFolder("INBOX").Messages.Any(m => m.Has("\\Seen") && m.Has("\\Flagged"))));
+
+            var local = (MailItem)m_f.OutlookFolder("Projects").Items.Add(OlItemType.olMailItem);
+            local.Subject = "Written in Outlook";
+            local.Body = "Uploaded";
+            local.Save();
+            Assert.True(m_f.Eventually(() => ServerFolder("Projects").Messages.Any(m => Encoding.ASCII.GetString(m.Data).Contains("Written in Outlook"))));
+
+            m_f.Mails("Projects").First(m => m.Subject == "Written in Outlook").Move(m_f.OutlookFolder("Inbox"));
+            Assert.True(m_f.Eventually(() => ServerFolder("INBOX").Messages.Any(m => Encoding.ASCII.GetString(m.Data).Contains("Written in Outlook"))
+                && !ServerFolder("Projects").Messages.Any(m => Encoding.ASCII.GetString(m.Data).Contains("Written in Outlook"))));
+
+            m_f.Mails("Inbox").First(m => m.Subject == "Written in Outlook").Delete();
+            Assert.True(m_f.Eventually(() => !ServerFolder("INBOX").Messages.Any(m => Encoding.ASCII.GetString(m.Data).Contains("Written in Outlook"))));
+        }
+
+        [Fact]
+        public void A18_ASendReceivePollOnTheLocalPop3PortStartsASync()
+        {
+            Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Projects") != null));
+            lock (m_f.Server.Lock)
+            {
+                m_f.Server.Append(ServerFolder("INBOX"), AddInFixture.Mail("bob@example.com", AddInFixture.Email, "Polled"), null, null);
+            }
+            Assert.StartsWith("+OK", m_f.Pop3Poll());
+            Assert.True(m_f.Eventually(() => m_f.Mails("Inbox").Any(m => m.Subject == "Polled")));
+        }
+
+        [Fact]
+        public void A24_OfflineStopsTheSyncAndOnlineResumesIt()
+        {
+            Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Projects") != null));
+            m_f.Outlook.NameSpace.SetOffline(true);
+            Assert.True(m_f.Eventually(() => m_f.AddIn.Syncer.CurrentConnectorStatus == ConnectorStatus.Offline));
+
+            m_f.OutlookFolder("Projects").Folders.Add("Offline");
+            Thread.Sleep(2000);
+            lock (m_f.Server.Lock)
+            {
+                Assert.Null(ServerFolder("Projects/Offline"));
+            }
+
+            m_f.Outlook.NameSpace.SetOffline(false);
+            Assert.True(m_f.Eventually(() => m_f.AddIn.Syncer.CurrentConnectorStatus == ConnectorStatus.Online));
+            Assert.True(m_f.Eventually(() => ServerFolder("Projects/Offline") != null));
+        }
+    }
+}
