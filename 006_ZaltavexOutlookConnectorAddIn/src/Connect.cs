@@ -7,6 +7,7 @@ using Extensibility;
 using Setup.Core;
 using Zaltavex.GarviTra.Log;
 using Zaltavex.OutlookConnectorAddIn.Sessions;
+using Zaltavex.OutlookConnectorCommunication.Updates;
 using Zaltavex.OutlookConnectorCore.Core;
 using Zaltavex.OutlookConnectorCore.Notifications;
 using Zaltavex.OutlookConnectorCore.Requests;
@@ -108,6 +109,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
             m_loader = new Loader(m_application);
             ServiceProvider.Instance.GuiProvider = m_loader;
+            UpdateManager.Instance.Initialize(m_loader);
             RootObjectsManagerOOM.Instance.Application = m_application;
             RootObjectsManagerOOM.Instance.Session = m_application.Session;
             RootObjectsManagerOOM.Instance.Loader = m_loader;
@@ -139,6 +141,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             NotificationCenter.Instance.Initialize(syncer, m_loader.NotificationCenterDisplay);
             syncer.Start();
             syncer.ResetPop3PortOOM();
+            UpdateManager.Instance.Start();
             m_syncer = syncer;
 
             HookEvents();
@@ -158,6 +161,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 return;
             }
             UnhookEvents();
+            UpdateManager.Instance.Stop();
             syncer.ShutDown();
             syncer.Dispose();
             syncer.DestroyDatabase();

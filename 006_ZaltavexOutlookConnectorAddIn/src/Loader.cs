@@ -21,10 +21,11 @@ namespace Zaltavex.OutlookConnectorAddIn
     /// <summary>
     /// The add-in's user interface (ILoader) in its plainest form: WinForms questions and messages,
     /// one progress window, the notification centre, folder groups and categories through the
-    /// object model, and DisplayItem* through the ItemManager. The forms live on one UI thread of
-    /// the add-in's own; questions wait for the answer, messages do not. Every message is logged.
+    /// object model, and DisplayItem* through the ItemManager; the update steps (IUpdateController).
+    /// The forms live on one UI thread of the add-in's own; questions wait for the answer, messages
+    /// do not. Every message is logged.
     /// </summary>
-    public class Loader : ILoader
+    public class Loader : ILoader, IUpdateController
     {
         private readonly Outlook.Application m_application;
         private readonly Form m_ui;
@@ -143,7 +144,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
         public void NewMessage(string folder, int count, string entryId, string title = "")
         {
-            string text = Tools.SafeStringFormat(Text("ADDIN_NEW_MAIL"), folder, count);
+            string text = Setup.Core.Tools.SafeStringFormat(Text("ADDIN_NEW_MAIL"), folder, count);
             m_log.WriteLog(LogLevel.Info, text);
             m_notificationCenter.AddNotificationLog(new NotificationLog(text, null, NotificationLog.NotificationTypes.Type_Information));
         }
@@ -237,7 +238,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
         public DialogResult AskReadReceipts(string from, string subject)
         {
-            return Ask(Text("ADDIN_READ_RECEIPT_CAPTION"), Tools.SafeStringFormat(Text("ADDIN_READ_RECEIPT_TEXT"), from, subject), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
+            return Ask(Text("ADDIN_READ_RECEIPT_CAPTION"), Setup.Core.Tools.SafeStringFormat(Text("ADDIN_READ_RECEIPT_TEXT"), from, subject), MessageBoxButtons.YesNo, MessageBoxIcon.Question);
         }
 
         public void ShowMessageBox(string caption, string message)
@@ -255,14 +256,23 @@ namespace Zaltavex.OutlookConnectorAddIn
             Show(Text("ADDIN_ERROR_CAPTION"), message, MessageBoxIcon.Warning);
         }
 
+        /// <summary>
+        /// Called with true when the connection is made again (the notice goes), with false when the
+        /// server cannot be reached.
+        /// </summary>
         public void CannotConnect(bool close)
         {
+            if (close)
+            {
+                SetStatus(Text("ADDIN_ONLINE"));
+                return;
+            }
             Show(Text("ADDIN_ERROR_CAPTION"), Text("ADDIN_CANNOT_CONNECT"), MessageBoxIcon.Warning);
         }
 
         public void PortOccupied()
         {
-            Show(Text("ADDIN_ERROR_CAPTION"), Tools.SafeStringFormat(Text("ADDIN_PORT_OCCUPIED"), ConnectorSettings.Instance.Pop3Port), MessageBoxIcon.Warning);
+            Show(Text("ADDIN_ERROR_CAPTION"), Setup.Core.Tools.SafeStringFormat(Text("ADDIN_PORT_OCCUPIED"), ConnectorSettings.Instance.Pop3Port), MessageBoxIcon.Warning);
         }
 
         /// <summary>
@@ -270,7 +280,7 @@ namespace Zaltavex.OutlookConnectorAddIn
         /// </summary>
         public void ChangePassword()
         {
-            string password = AskPassword(Tools.SafeStringFormat(Text("ADDIN_PASSWORD_TEXT"), ConnectorSettings.Instance.Email));
+            string password = AskPassword(Setup.Core.Tools.SafeStringFormat(Text("ADDIN_PASSWORD_TEXT"), ConnectorSettings.Instance.Email));
             if (password != null)
             {
                 ConnectorSettings.Instance.Password = password;
@@ -401,6 +411,61 @@ namespace Zaltavex.OutlookConnectorAddIn
         {
             var module = (Outlook.MailModule)m_application.ActiveExplorer().NavigationPane.Modules.GetNavigationModule(Outlook.OlNavigationModuleType.olModuleMail);
             return module.NavigationGroups;
+        }
+
+        #endregion
+
+        #region Updates
+
+        /// <summary>
+        /// Offers the newer version: yes opens its download address, no dismisses that version.
+        /// </summary>
+        public void ShowUpdateIsAvailable(UpdatePackage updatePackage, string currentVersion)
+        {
+            string text = Setup.Core.Tools.SafeStringFormat(Text("ADDIN_UPDATE_AVAILABLE"), updatePackage.Version, currentVersion);
+            if (Ask(Text("ADDIN_UPDATE_CAPTION"), text, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
+            {
+                System.Diagnostics.Process.Start(updatePackage.Url);
+            }
+            else
+            {
+                ConnectorSettings.Instance.UpdateDismissedVersion = updatePackage.Version;
+            }
+        }
+
+        public void ShowUpdateReadyDialog(UpdatePackage updatePackate)
+        {
+            Show(Text("ADDIN_UPDATE_CAPTION"), Setup.Core.Tools.SafeStringFormat(Text("ADDIN_UPDATE_READY"), updatePackate.Version), MessageBoxIcon.Information);
+        }
+
+        public void ShowUpdateIsCurrent()
+        {
+            Show(Text("ADDIN_UPDATE_CAPTION"), Text("ADDIN_UPDATE_CURRENT"), MessageBoxIcon.Information);
+        }
+
+        public void DisplayPercentage(int percentage)
+        {
+            SetStatus(Setup.Core.Tools.SafeStringFormat(Text("ADDIN_UPDATE_PERCENTAGE"), percentage));
+        }
+
+        public void InvalidUpdate()
+        {
+            Show(Text("ADDIN_UPDATE_CAPTION"), Text("ADDIN_UPDATE_INVALID"), MessageBoxIcon.Error);
+        }
+
+        public void CreateUpdateIcon()
+        {
+            SetStatus(Text("ADDIN_UPDATE_CAPTION"));
+        }
+
+        public void DestroyUpdateIcon()
+        {
+            SetStatus(string.Empty);
+        }
+
+        public void QuitOutlook()
+        {
+            m_application.Quit();
         }
 
         #endregion

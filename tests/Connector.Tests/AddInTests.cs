@@ -57,7 +57,7 @@ namespace Connector.Tests
                 "[General]", "Custom=1", "ProfileName=" + profile, "DefaultProfile=Yes", "OverwriteProfile=Yes",
                 "[Service List]", "Service1=Outlook Address Book",
                 "[Internet Account List]", "Account1=Connector_Mail",
-                "[Account1]", "UniqueService=No", "AccountName=" + Email, "POP3Server=127.0.0.1", "POP3UserName=Connector",
+                "[Account1]", "UniqueService=No", "AccountName=" + profile, "POP3Server=127.0.0.1", "POP3UserName=Connector",
                 "POP3Port=" + Pop3Port, "POP3UseSSL=0", "LeaveOnServer=0x1", "POP3UseSPA=0", "SMTPServer=127.0.0.1",
                 "EmailAddress=" + Email, "DisplayName=Alice Example", "SMTPUseAuth=1", "SMTPAuthMethod=0",
                 "SmtpUserName=" + Email, "SMTPPort=" + smtpPort, "SMTPUseSSL=0", "SMTPSecureConnection=0",
