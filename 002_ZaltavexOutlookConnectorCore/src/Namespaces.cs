@@ -3,23 +3,7 @@ namespace ZaltaVex.OutlookConnectorException
 {
 }
 
-namespace Zaltavex.OutlookConnectorTools
-{
-}
-
 namespace Zaltavex.OutlookConnectorTools.FolderAction
-{
-}
-
-namespace Zaltavex.OutlookConnectorStorage.Sync
-{
-}
-
-namespace Zaltavex.OutlookConnectorStorage.Tools
-{
-}
-
-namespace Zaltavex.OutlookConnectorStorage.Tools.Writers
 {
 }
 
