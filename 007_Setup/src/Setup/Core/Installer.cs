@@ -699,6 +699,7 @@ public class Installer
         if (registryInfo != null)
         {
             Config.SelectedFolder = registryInfo.InstallLocation;
+            Config.RegistryLocation = registryInfo.RegistryLocation;
             return;
         }
         throw new Exception(Localizer.Instance.GetText("FAILED_TO_READ_INSTALLER_VALUES"));
@@ -892,7 +893,7 @@ public class Installer
                 {
                     m_installActions.Add(new ActivateLicense());
                 }
-                m_installActions.Add(new AddProfileManager());
+                if (Environment.OSVersion.Platform == PlatformID.Win32NT) m_installActions.Add(new AddProfileManager()); // start menu shortcut (shell COM), folder rights: Windows only
                 m_installActions.Add(new CleanupFiles());
                 break;
             }
