@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
@@ -16,6 +17,7 @@ using Zaltavex.OutlookConnectorDefs.Interfaces;
 using Zaltavex.OutlookConnectorDefs.Services;
 using OutlookConnectorLicense.Core;
 using Zaltavex.OutlookConnectorStorage;
+using Zaltavex.OutlookConnectorStorage.Settings;
 using Zaltavex.OutlookConnectorTools.Account;
 using Account = ZaltaVex.OutlookConnectorTools.Interfaces.Account;
 using Outlook = Microsoft.Office.Interop.Outlook;
@@ -23,15 +25,15 @@ using Outlook = Microsoft.Office.Interop.Outlook;
 namespace Zaltavex.OutlookConnectorAddIn
 {
     /// <summary>
-    /// The add-in Outlook loads (registered under Outlook's Addins key by this ProgId). At start-up it
-    /// checks the licence, creates the add-in's objects in their order, starts the syncer and turns
-    /// Outlook's item, folder, explorer and offline events into the syncer's requests; at shutdown
-    /// it stops them again.
+    /// The add-in Outlook loads (setup registers it under Outlook's Addins key with this ProgId,
+    /// RegistryOperations.AddInKey). At start-up it checks the licence, creates the add-in's objects
+    /// in their order, starts the syncer and turns Outlook's item, folder, explorer and offline
+    /// events into the syncer's requests; at shutdown it stops them again.
     /// </summary>
     [ComVisible(true), ProgId(ProgIdName), Guid("6F2D3C1A-9B8E-4F57-A1D2-3C4B5E6F7A80")]
     public class Connect : IDTExtensibility2
     {
-        public const string ProgIdName = "Zaltavex.OutlookConnectorAddIn.Connect";
+        public const string ProgIdName = "ZaltaVex.OutlookSync";
 
         /// <summary>
         /// Prefix of the language files embedded in the add-in ("prefix.en.lang.xml").
@@ -42,7 +44,10 @@ namespace Zaltavex.OutlookConnectorAddIn
         private Loader m_loader;
         private SyncerCore m_syncer;
         private Outlook.Explorer m_explorer;
-        private readonly List<Outlook.MAPIFolder> m_hookedFolders = new List<Outlook.MAPIFolder>();
+        /// <summary>
+        /// The hooked folders (held so their events stay hooked) and the path each had when last seen.
+        /// </summary>
+        private readonly Dictionary<string, Tuple<Outlook.MAPIFolder, string>> m_hookedFolders = new Dictionary<string, Tuple<Outlook.MAPIFolder, string>>();
         private Logger.Helper m_log = new Logger.Helper("AddIn");
 
         /// <summary>
@@ -94,7 +99,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             Logger.Instance.Enabled = true;
             m_log.WriteLog(LogLevel.Info, "Add-in starting");
             Localizer.Instance.InitialiseLangList(LanguagePrefix, typeof(Connect).Assembly);
-            RegistryOperations.InstallerValues installed = RegistryOperations.ReadInstallerValues();
+            RegistryOperations.RegistryInfo installed = RegistryOperations.ReadInstallerValues();
             if (installed != null)
             {
                 ConnectorSettings.Instance.InstallLocation = installed.InstallLocation;
@@ -115,6 +120,11 @@ namespace Zaltavex.OutlookConnectorAddIn
             RootObjectsManagerOOM.Instance.Loader = m_loader;
             RootObjectsManagerOOM.Instance.FolderManagerOOM = new FolderManagerOOM();
             RootObjectsManagerOOM.Instance.ItemManager = new ItemManager();
+            ConnectorSettings.Instance.ApplicationTempPath = TempPaths.GetDirectory();
+            if (ConnectorSettings.Instance.ApplicationTempPath != null)
+            {
+                Directory.CreateDirectory(ConnectorSettings.Instance.ApplicationTempPath);
+            }
 
             AccountsClass.Instance.Initialize(m_application);
             Account account = AccountsClass.Instance.Items.FirstOrDefault(a => a.POP3Name == "Connector");
@@ -204,11 +214,11 @@ namespace Zaltavex.OutlookConnectorAddIn
         {
             lock (m_hookedFolders)
             {
-                if (m_hookedFolders.Any(f => f.EntryID == folder.EntryID))
+                if (m_hookedFolders.ContainsKey(folder.EntryID))
                 {
                     return;
                 }
-                m_hookedFolders.Add(folder);
+                m_hookedFolders.Add(folder.EntryID, Tuple.Create(folder, folder.FolderPath));
             }
             string folderId = folder.EntryID;
             Outlook.Items items = folder.Items;
@@ -219,7 +229,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             folderEvents.BeforeFolderMove += (Outlook.MAPIFolder moveTo, ref bool cancel) => OnBeforeFolderMove(folderId, moveTo, ref cancel);
             Outlook.Folders folders = folder.Folders;
             folders.FolderAdd += OnFolderAdd;
-            folders.FolderChange += subfolder => Enqueue(new FolderSynchronization(subfolder.EntryID, FolderOperationType.Update));
+            folders.FolderChange += OnFolderChange;
             folders.FolderRemove += () => Enqueue(new FolderSynchronization());
             foreach (Outlook.MAPIFolder subfolder in folders)
             {
@@ -231,6 +241,25 @@ namespace Zaltavex.OutlookConnectorAddIn
         {
             Enqueue(new FolderSynchronization(folder.EntryID, FolderOperationType.Create));
             HookFolder(folder);
+        }
+
+        /// <summary>
+        /// Outlook raises FolderChange for any change of a folder; a new path (a rename) goes to the
+        /// folder synchronization.
+        /// </summary>
+        private void OnFolderChange(Outlook.MAPIFolder folder)
+        {
+            string path = folder.FolderPath;
+            lock (m_hookedFolders)
+            {
+                Tuple<Outlook.MAPIFolder, string> hooked;
+                if (m_hookedFolders.TryGetValue(folder.EntryID, out hooked) && hooked.Item2 == path)
+                {
+                    return;
+                }
+                m_hookedFolders[folder.EntryID] = Tuple.Create(folder, path);
+            }
+            Enqueue(new FolderSynchronization(folder.EntryID, FolderOperationType.Update));
         }
 
         /// <summary>

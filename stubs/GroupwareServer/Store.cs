@@ -237,7 +237,8 @@ namespace GroupwareServer
             {
                 foreach (string[] folder in DefaultFolders)
                 {
-                    AddFolder(user, folder[0], folder[1], folder[2], true);
+                    // Files is not a default folder: Outlook has no default folder to pair it with.
+                    AddFolder(user, folder[0], folder[1], folder[2], folder[1] != "files");
                 }
             }
             return user;

@@ -68,6 +68,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Commands
             {
                 Item.Uid = long.Parse(match.Groups[1].Value);
             }
+            Item.CurrentItemState = Zaltavex.OutlookConnectorDefs.Enums.ItemState.Completed;
         }
     }
 }

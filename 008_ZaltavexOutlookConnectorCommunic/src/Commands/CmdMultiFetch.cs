@@ -60,6 +60,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Commands
                     item.CreateInternalBuffer(ConnectorSettings.Instance.ApplicationTempPath);
                     File.WriteAllBytes(item.FileName, body);
                     item.ContentSize = body.Length;
+                    item.CurrentItemState = ItemState.Completed;
                 }
             }
         }

@@ -108,7 +108,8 @@ namespace Zaltavex.OutlookConnectorCommunication.Commands
                 }
                 parent = RootFolder;
             }
-            folder.Parent = parent;
+            // A top folder has no parent, as in the Outlook tree FolderSync compares it with.
+            folder.Parent = parent == RootFolder ? null : parent;
             parent.AddSubfolder(folder);
             m_folders[path] = folder;
         }
