@@ -234,7 +234,7 @@ namespace Connector.Tests
             Assert.True(m_f.Eventually(() => ServerFolder("Projects/Minutes") == null));
         }
 
-        [Fact(Skip = "the item sync does not yet send Outlook's read and flag state to the server")]
+        [Fact]
         public void A3_MailGoesBothWaysWithItsStateDeletesAndMoves()
         {
             Assert.True(m_f.Eventually(() => m_f.Mails("Inbox").Any(m => m.Subject == "Welcome")));
@@ -242,24 +242,26 @@ namespace Connector.Tests
 
             welcome.UnRead = false;
             welcome.FlagStatus = OlFlagStatus.olFlagMarked;
+            welcome.FlagIcon = OlFlagIcon.olRedFlagIcon;
+            welcome.FlagRequest = "Follow up";
             welcome.Save();
             Assert.True(m_f.Eventually(() => ServerFolder("INBOX").Messages.Any(m => m.Has("\\Seen") && m.Has("\\Flagged"))));
 
-            var local = (MailItem)m_f.OutlookFolder("Projects").Items.Add(OlItemType.olMailItem);
+            var local = (MailItem)m_f.OutlookFolder("Inbox").Items.Add(OlItemType.olMailItem);
             local.Subject = "Written in Outlook";
             local.Body = "Uploaded";
             local.Save();
-            Assert.True(m_f.Eventually(() => ServerFolder("Projects").Messages.Any(m => Encoding.ASCII.GetString(m.Data).Contains("Written in Outlook"))));
+            Func<Folder, bool> holdsLocal = folder => folder.Messages.Any(m => Encoding.ASCII.GetString(m.Data).Contains("Written in Outlook"));
+            Assert.True(m_f.Eventually(() => holdsLocal(ServerFolder("INBOX"))));
 
-            m_f.Mails("Projects").First(m => m.Subject == "Written in Outlook").Move(m_f.OutlookFolder("Inbox"));
-            Assert.True(m_f.Eventually(() => ServerFolder("INBOX").Messages.Any(m => Encoding.ASCII.GetString(m.Data).Contains("Written in Outlook"))
-                && !ServerFolder("Projects").Messages.Any(m => Encoding.ASCII.GetString(m.Data).Contains("Written in Outlook"))));
+            m_f.Mails("Inbox").First(m => m.Subject == "Written in Outlook").Move(m_f.OutlookFolder("Projects"));
+            Assert.True(m_f.Eventually(() => holdsLocal(ServerFolder("Projects")) && !holdsLocal(ServerFolder("INBOX"))));
 
-            m_f.Mails("Inbox").First(m => m.Subject == "Written in Outlook").Delete();
-            Assert.True(m_f.Eventually(() => !ServerFolder("INBOX").Messages.Any(m => Encoding.ASCII.GetString(m.Data).Contains("Written in Outlook"))));
+            m_f.Mails("Inbox").First(m => m.Subject == "Welcome").Delete();
+            Assert.True(m_f.Eventually(() => !ServerFolder("INBOX").Messages.Any(m => m.Has("\\Flagged"))));
         }
 
-        [Fact(Skip = "the sync a POP3 poll starts does not yet download the new INBOX mail")]
+        [Fact]
         public void A18_ASendReceivePollOnTheLocalPop3PortStartsASync()
         {
             Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Projects") != null));

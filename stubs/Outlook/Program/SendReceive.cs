@@ -214,8 +214,15 @@ namespace OutlookStandIn
                 pop.Pop(null);
                 pop.Pop("USER " + account.POP3Name);
                 pop.Pop("PASS " + (account.POP3Password ?? ""));
-                pop.Pop("UIDL");
-                var uidls = pop.PopLines().Select(l => l.Split(' ')).Where(p => p.Length > 1).ToList();
+                // As Outlook: STAT first, and UIDL only when it counts messages ("+OK n size").
+                string[] stat = pop.Pop("STAT").Split(' ');
+                int count;
+                var uidls = new List<string[]>();
+                if (stat.Length > 1 && int.TryParse(stat[1], out count) && count > 0)
+                {
+                    pop.Pop("UIDL");
+                    uidls = pop.PopLines().Select(l => l.Split(' ')).Where(p => p.Length > 1).ToList();
+                }
                 var seen = account.LeftOnServer;
                 foreach (var entry in uidls)
                 {
