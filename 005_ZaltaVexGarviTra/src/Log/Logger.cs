@@ -100,7 +100,8 @@ namespace Zaltavex.GarviTra.Log
             string directory = null;
             GetLogsDirectory(ref directory);
             string fileName = LogNamesRepository.GetDateFileName();
-            if (directory == null || (m_target is FileLog && fileName == m_fileName))
+            // A file deleted under the log (uninstall deletes the logs folder) is opened anew.
+            if (directory == null || (m_target is FileLog && fileName == m_fileName && File.Exists(((FileStream)m_target.GetStream()).Name)))
             {
                 return m_target ?? (m_target = OpenMemoryLog());
             }
