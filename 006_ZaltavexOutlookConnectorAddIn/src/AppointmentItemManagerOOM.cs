@@ -37,7 +37,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 			ZaltaVex.Session.RestartSession();
 			try
 			{
-				Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Adding item, folder {0}", item.ParentFolder.FullPath));
+				Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Adding item, folder {0}", item.ParentFolder.FullPath));
 
 				//sync event manager
 				eventInfo = new EventInfo();
@@ -67,7 +67,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 					}
 					else
 					{
-						Logger.Instance.WriteLog(LogLevel.DEBUG, "mloader.DisplayItemAttendeesInOutlook failed");
+						Logger.Instance.WriteLog(LogLevel.DebugPriority, "mloader.DisplayItemAttendeesInOutlook failed");
 					}
 				}
 			}
@@ -97,7 +97,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 						}
 
 						string contentXML = Zaltavex.GarviTra.Other.QuickFile.LoadFileToUTF8String(item.FileName);
-						Logger.Instance.WriteLog(LogLevel.SENSETIVEDEBUG, string.Format("Add Appointment failed, Xml: {0}", contentXML));
+						Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format("Add Appointment failed, Xml: {0}", contentXML));
 					}
 					catch (Exception e)
 					{
@@ -142,13 +142,13 @@ namespace Zaltavex.OutlookConnectorAddIn
 				}
 				catch (Exception e)
 				{
-					Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("AppointmentError: Forbidden the appointment addition ({0}). {1}",appointment?.Subject,e.Message));
+					Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("AppointmentError: Forbidden the appointment addition ({0}). {1}",appointment?.Subject,e.Message));
 					return false;
 				}
 			}
 			else
 			{
-				Logger.Instance.WriteLog(LogLevel.WARNING, string.Format("AppointmentError: Cannot find appointment in Outlook"));
+				Logger.Instance.WriteLog(LogLevel.HighPriority, string.Format("AppointmentError: Cannot find appointment in Outlook"));
 				return false;
 			}
 
@@ -218,7 +218,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 				}
 				catch
 				{
-					Logger.Instance.WriteLog(LogLevel.WARNING, string.Format("AppointmentError: Cannot read attachment for appointment {0} ({1})", appointment.Subject, appointment.EntryID));
+					Logger.Instance.WriteLog(LogLevel.HighPriority, string.Format("AppointmentError: Cannot read attachment for appointment {0} ({1})", appointment.Subject, appointment.EntryID));
 				}
 
 				if (appointment.Recipients.Count > 0)
@@ -406,7 +406,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 				}
 				catch
 				{
-					Logger.Instance.WriteLog(LogLevel.WARNING, string.Format("AppointmentError: Cannot set requrence properties for appointment {0} ({1})",appointment.Subject,appointment.EntryID));
+					Logger.Instance.WriteLog(LogLevel.HighPriority, string.Format("AppointmentError: Cannot set requrence properties for appointment {0} ({1})",appointment.Subject,appointment.EntryID));
 				}
 
 				if(appointment.ReminderSet)
@@ -440,7 +440,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 			catch (Exception e)
 			{
 				Logger.Instance.TrimMessage = false;
-				Logger.Instance.WriteLog(LogLevel.WARNING, string.Format("AppointmentError: ({0}). Existing XML: {1}",
+				Logger.Instance.WriteLog(LogLevel.HighPriority, string.Format("AppointmentError: ({0}). Existing XML: {1}",
 					e.Message,
 					xml == null ? "" : xml.InnerXml
 					));
@@ -491,7 +491,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
 		private bool AddAppointmentOOM(Item item, EventInfo eventInfo, AppointmentItem appointment)
 		{
-			Logger.Instance.WriteLog(LogLevel.INFO, "OOM AddAppointment started");
+			Logger.Instance.WriteLog(LogLevel.NormalPriority, "OOM AddAppointment started");
 			// Stays true for every non-yearly pattern, so the day and month fields are copied
 			// unless the 29 February check below clears it.
 			bool noTimeTransfer = true; // temporarily fails on no dataTransfer with leap year date
@@ -562,7 +562,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 					appointment.Subject = eventInfo.Subject;
 				}
 
-				Logger.Instance.WriteLog(LogLevel.INFO, string.Format("Event subject: {0}, {1}, {2}", eventInfo.Subject, item.Uid, item.ParentFolder.FullPath));
+				Logger.Instance.WriteLog(LogLevel.NormalPriority, string.Format("Event subject: {0}, {1}, {2}", eventInfo.Subject, item.Uid, item.ParentFolder.FullPath));
 
 				if (eventInfo.Recurrence != null && eventInfo.Recurrence.RecurrenceType.HasValue)
 				{
@@ -591,7 +591,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 						}
 						catch (Exception e)
 						{
-							Logger.Instance.WriteLog(LogLevel.INFO, string.Format("Incorrect Start/End: {0}", e.Message));
+							Logger.Instance.WriteLog(LogLevel.NormalPriority, string.Format("Incorrect Start/End: {0}", e.Message));
 						}
 					}
 
@@ -720,7 +720,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 				return false;
 			}
 
-			Logger.Instance.WriteLog(LogLevel.INFO, "AddAppointment ended");
+			Logger.Instance.WriteLog(LogLevel.NormalPriority, "AddAppointment ended");
 			return true;
 		}
 

@@ -97,7 +97,7 @@ namespace Zaltavex.OutlookConnectorAddIn
         public bool Start()
         {
             Logger.Instance.Enabled = true;
-            m_log.WriteLog(LogLevel.Info, "Add-in starting");
+            m_log.WriteLog(LogLevel.NormalPriority, "Add-in starting");
             Localizer.Instance.InitialiseLangList(LanguagePrefix, typeof(Connect).Assembly);
             RegistryOperations.RegistryInfo installed = RegistryOperations.ReadInstallerValues();
             if (installed != null)
@@ -108,7 +108,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
             if (!new LicensePlugin().Verify())
             {
-                m_log.WriteLog(LogLevel.Info, "No valid licence: the add-in does not start");
+                m_log.WriteLog(LogLevel.NormalPriority, "No valid licence: the add-in does not start");
                 return false;
             }
 
@@ -130,7 +130,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             Account account = AccountsClass.Instance.Items.FirstOrDefault(a => a.POP3Name == "Connector");
             if (account == null)
             {
-                m_log.WriteLog(LogLevel.Info, "No POP3 account named Connector in this profile: the add-in does not start");
+                m_log.WriteLog(LogLevel.NormalPriority, "No POP3 account named Connector in this profile: the add-in does not start");
                 return false;
             }
             RootObjectsManagerOOM.Instance.Account = account;
@@ -155,7 +155,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             m_syncer = syncer;
 
             HookEvents();
-            m_log.WriteLog(LogLevel.Info, "Add-in started, database " + databasePath);
+            m_log.WriteLog(LogLevel.NormalPriority, "Add-in started, database " + databasePath);
             return true;
         }
 
@@ -176,7 +176,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             syncer.Dispose();
             syncer.DestroyDatabase();
             m_loader.Close();
-            m_log.WriteLog(LogLevel.Info, "Add-in stopped");
+            m_log.WriteLog(LogLevel.NormalPriority, "Add-in stopped");
         }
 
         #region Outlook events to requests

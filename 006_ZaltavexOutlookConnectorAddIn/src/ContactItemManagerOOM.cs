@@ -569,7 +569,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                                         Recipient objRp = recipients.Add(sRecipient);
                                         if (!objRp.Resolve())
                                         {
-                                            Logger.Instance.WriteLog(LogLevel.Debug, string.Format("ContactItem Manager - DistList: name {0}, email {1}, recipient {2}", sName, sAddress, sRecipient));
+                                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("ContactItem Manager - DistList: name {0}, email {1}, recipient {2}", sName, sAddress, sRecipient));
                                         }
                                     }
                                 }

@@ -459,7 +459,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             var retVal = false;
             try
             {
-                Logger.Instance.WriteLog(LogLevel.Exchange, string.Format("Attempt to write to file {0}", desc.TempFile));
+                Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format("Attempt to write to file {0}", desc.TempFile));
 
                 outlookFile.Subject = desc.Name;
                 // Saving once before setting the HTML body and attachment gives the new item a

@@ -65,7 +65,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                     return false;
                 }
 
-                Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(GarviTra.Log.LogLevel.Debug,
+                Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(GarviTra.Log.LogLevel.DebugPriority,
                    string.Format("Folder manager: Set folder show as AB with id={0} from Outlook!", folder.EntryID));
 
                 if (value != folder.ShowAsOutlookAB)
@@ -186,7 +186,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             if (folder != null)
             {
 
-                DoLog(GarviTra.Log.LogLevel.Debug, "FindFolder by Outlook ID: " + folder.Name);
+                DoLog(GarviTra.Log.LogLevel.DebugPriority, "FindFolder by Outlook ID: " + folder.Name);
                 oFolder = GetFolderFromID(folder.OutlookId);
 
             }
@@ -195,7 +195,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
         public Folder FindFolder(string folderName)
         {
-            DoLog(GarviTra.Log.LogLevel.Debug, "FindFolder by name: " + folderName);
+            DoLog(GarviTra.Log.LogLevel.DebugPriority, "FindFolder by name: " + folderName);
 
             Folder root = GetRoot();
 
@@ -413,7 +413,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
             GetDefaultFolders();
 
-            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.Debug, "Starting subfolders acquire");
+            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.DebugPriority, "Starting subfolders acquire");
 
             Folder outlookRoot = GetRoot();
 
@@ -432,7 +432,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 }
             }
 
-            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.Debug, "Subfolders acquire ended");
+            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.DebugPriority, "Subfolders acquire ended");
 
             return iwRoot;
         }
@@ -699,7 +699,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 string folderName = f != null ? f.Name : null;
                 if (null != f)
                 {
-                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(GarviTra.Log.LogLevel.Debug,
+                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(GarviTra.Log.LogLevel.DebugPriority,
                          string.Format("Folder manager: Delete folder with id={0} from Outlook!", f.EntryID));
 
                     // Up to three attempts 2 s apart, for a busy MAPI provider. Only the final
@@ -713,7 +713,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                             string folderNameToDelete = f.Name;
                             string folderId = f.EntryID;
 
-                            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(GarviTra.Log.LogLevel.Debug,
+                            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(GarviTra.Log.LogLevel.DebugPriority,
                                 string.Format("Folder manager: {0}. attempt to delete folder.", i + 1));
 
                             f.Delete();
@@ -748,7 +748,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                             }
                             else
                             {
-                                Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.Debug,
+                                Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.DebugPriority,
                                     string.Format("Folder manager: MAPI provider is busy."));
                                 Thread.Sleep(2000);
                             }
@@ -867,7 +867,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                     items.Remove(1);
                 }
 
-                Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(GarviTra.Log.LogLevel.Debug,
+                Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(GarviTra.Log.LogLevel.DebugPriority,
                          "Folder manager: Empty folder: " + folder.Name + " / " + folder.EntryID);
 
 
@@ -1066,7 +1066,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             {
                 try
                 {
-                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.Trace, string.Format("Acquiring {0}", oFolder.Name));
+                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.ExtendPriority, string.Format("Acquiring {0}", oFolder.Name));
                 }
                 catch (Exception ex)
                 {
@@ -1167,7 +1167,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             {
                 // The finally block reads oFolder.Name again, so a folder that failed on Name can
                 // throw from here.
-                Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.Trace, string.Format("Disposing {0}", oFolder.Name));
+                Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.ExtendPriority, string.Format("Disposing {0}", oFolder.Name));
             }
             return iwFolder;
         }
@@ -1209,7 +1209,7 @@ namespace Zaltavex.OutlookConnectorAddIn
         {
             Folder folder = null;
 
-            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(GarviTra.Log.LogLevel.Debug, "GetDefaultFolders started");
+            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(GarviTra.Log.LogLevel.DebugPriority, "GetDefaultFolders started");
 
             // Cleared first so a repeat GetFolders does not hit duplicate-key failures on Add.
             m_defaultFolders.Clear();
@@ -1312,7 +1312,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 {
                     try
                     {
-                        Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.Trace,
+                        Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.ExtendPriority,
                             string.Format("Acquiring {0}", oFolder.Name));
                     }
                     catch (System.Exception ex)
@@ -1422,7 +1422,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                                 {
                                     hiddenFoldersPathHash.Add(iwFolder.DisplayPath.ToLower(), iwFolder);
                                 }
-                                Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.Trace,
+                                Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.ExtendPriority,
                                     string.Format("Skipping hidden folder {0}", oFolder.Name));
                                 continue;
                             }
@@ -1453,7 +1453,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
                     folder.AddSubfolder(iwFolder);
 
-                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.Debug,
+                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.DebugPriority,
                         string.Format("Jumping to the recurrsion"));
 
                     GetSubfolders(oFolder, iwFolder, hiddenFoldersPathHash);
@@ -1483,7 +1483,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 }
                 finally
                 {
-                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.Trace, string.Format("Disposing {0}", oFolder.Name));
+                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(Zaltavex.GarviTra.Log.LogLevel.ExtendPriority, string.Format("Disposing {0}", oFolder.Name));
 
                     // Each enumerated child is a separate COM reference. It is released once its
                     // subtree is done, including on continue and on rethrow.

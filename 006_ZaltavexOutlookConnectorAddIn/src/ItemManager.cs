@@ -280,7 +280,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             {
                 if (processItemExistance.ContainsKey(entryId))
                 {
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, String.Format("Hash {0} is duplicated, skip processing", entryId));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, String.Format("Hash {0} is duplicated, skip processing", entryId));
                     continue;
                 }
 
@@ -292,7 +292,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 {
                     if (oItem.OOMItem == null)
                     {
-                        Logger.Instance.WriteLog(LogLevel.DEBUG, String.Format("Requested {0} item is null", entryId));
+                        Logger.Instance.WriteLog(LogLevel.DebugPriority, String.Format("Requested {0} item is null", entryId));
                         continue;
                     }
                     Outlook.Folder parentFolder = oItem.Parent;
@@ -317,7 +317,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                         continue;
                     }
 
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, String.Format("Adding {0}", entryId));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, String.Format("Adding {0}", entryId));
                     hash.Add(entryId, new Tuple<bool, DateTime, DateTime>(oItem.UnRead, oItem.LastModificationTime, oItem.CreationTime));
                 }
             }

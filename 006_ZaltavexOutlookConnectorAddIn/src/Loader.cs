@@ -145,7 +145,7 @@ namespace Zaltavex.OutlookConnectorAddIn
         public void NewMessage(string folder, int count, string entryId, string title = "")
         {
             string text = Setup.Core.Tools.SafeStringFormat(Text("ADDIN_NEW_MAIL"), folder, count);
-            m_log.WriteLog(LogLevel.Info, text);
+            m_log.WriteLog(LogLevel.NormalPriority, text);
             m_notificationCenter.AddNotificationLog(new NotificationLog(text, null, NotificationLog.NotificationTypes.Type_Information));
         }
 
@@ -226,7 +226,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
         public IAsyncResult AskQuestionAsync(string caption, string message)
         {
-            m_log.WriteLog(LogLevel.Info, string.Format("Question: {0}: {1}", caption, message));
+            m_log.WriteLog(LogLevel.NormalPriority, string.Format("Question: {0}: {1}", caption, message));
             Func<DialogResult> ask = () => MessageBox.Show(m_ui, message, caption, MessageBoxButtons.OKCancel, MessageBoxIcon.Question);
             return m_ui.BeginInvoke(ask);
         }
@@ -313,7 +313,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
         public void DialogClearMsgService(string version, object database)
         {
-            m_log.WriteLog(LogLevel.Info, string.Format("Database version {0} opened", version));
+            m_log.WriteLog(LogLevel.NormalPriority, string.Format("Database version {0} opened", version));
         }
 
         #endregion
@@ -489,15 +489,15 @@ namespace Zaltavex.OutlookConnectorAddIn
 
         private void Show(string caption, string message, MessageBoxIcon icon)
         {
-            m_log.WriteLog(LogLevel.Info, string.Format("Message: {0}: {1}", caption, message));
+            m_log.WriteLog(LogLevel.NormalPriority, string.Format("Message: {0}: {1}", caption, message));
             m_ui.BeginInvoke(new Action(() => MessageBox.Show(m_ui, message, caption, MessageBoxButtons.OK, icon)));
         }
 
         private DialogResult Ask(string caption, string message, MessageBoxButtons buttons, MessageBoxIcon icon)
         {
-            m_log.WriteLog(LogLevel.Info, string.Format("Question: {0}: {1}", caption, message));
+            m_log.WriteLog(LogLevel.NormalPriority, string.Format("Question: {0}: {1}", caption, message));
             DialogResult result = OnUi(() => MessageBox.Show(m_ui, message, caption, buttons, icon));
-            m_log.WriteLog(LogLevel.Info, string.Format("Answer: {0}", result));
+            m_log.WriteLog(LogLevel.NormalPriority, string.Format("Answer: {0}", result));
             return result;
         }
 
@@ -506,7 +506,7 @@ namespace Zaltavex.OutlookConnectorAddIn
         /// </summary>
         private string AskPassword(string message)
         {
-            m_log.WriteLog(LogLevel.Info, string.Format("Password prompt: {0}", message));
+            m_log.WriteLog(LogLevel.NormalPriority, string.Format("Password prompt: {0}", message));
             return OnUi(() =>
             {
                 using (var form = new Form { Text = Text("ADDIN_PASSWORD_CAPTION"), ClientSize = new Size(320, 100), FormBorderStyle = FormBorderStyle.FixedDialog })

@@ -226,7 +226,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                         }
                         catch (Exception ex)
                         {
-                            Logger.Instance.WriteLog(LogLevel.WARNING, string.Format("[Source item failure] Incorrect attachment - attachment recorded but its data is missing in body: {0}", ex.Message));
+                            Logger.Instance.WriteLog(LogLevel.HighPriority, string.Format("[Source item failure] Incorrect attachment - attachment recorded but its data is missing in body: {0}", ex.Message));
                         }
                         finally
                         {
@@ -544,7 +544,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             }
             catch (Exception e)
             {
-                Logger.Instance.WriteLog(LogLevel.ERROR, string.Format("Error DisplayItem: {0}", e.Message));
+                Logger.Instance.WriteLog(LogLevel.Error, string.Format("Error DisplayItem: {0}", e.Message));
                 return false;
             }
             finally
@@ -563,7 +563,7 @@ namespace Zaltavex.OutlookConnectorAddIn
         {
             Item dummyItem = new Item(null);
 
-            Logger.Instance.WriteLog(LogLevel.ERROR, string.Format("Getting internal flags", new object[0]));
+            Logger.Instance.WriteLog(LogLevel.Error, string.Format("Getting internal flags", new object[0]));
 
             // These defaults remain if reading a property throws partway through.
             double? completeFlag = 0;
@@ -600,7 +600,7 @@ namespace Zaltavex.OutlookConnectorAddIn
         {
             Item dummyItem = new Item(null);
 
-            Logger.Instance.WriteLog(LogLevel.ERROR, string.Format("Getting internal tags", new object[0]));
+            Logger.Instance.WriteLog(LogLevel.Error, string.Format("Getting internal tags", new object[0]));
 
             if (!string.IsNullOrEmpty(oItem.Categories))
             {

@@ -33,7 +33,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 var stores = outlookApplication.Session.Stores;
                 if(log)
                 {
-                    GarviTra.Log.Logger.Instance.WriteLog(GarviTra.Log.LogLevel.DEBUG, string.Format(
+                    GarviTra.Log.Logger.Instance.WriteLog(GarviTra.Log.LogLevel.DebugPriority, string.Format(
                     "[PST PATH] Store count: {0}", stores.Count));
 
                     // With logging on, every store is listed. Each store has its own try block, so
@@ -44,7 +44,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                             continue;
                         try
                         {
-                            GarviTra.Log.Logger.Instance.WriteLog(GarviTra.Log.LogLevel.DEBUG, string.Format(
+                            GarviTra.Log.Logger.Instance.WriteLog(GarviTra.Log.LogLevel.DebugPriority, string.Format(
                             "[PST PATH] Store is default: {0} (EID: {1}), kind: {2}. This store's PST path : {3}",
                             store.IsDataFileStore, store.StoreID, store.GetType().Name, store.FilePath));
                         }

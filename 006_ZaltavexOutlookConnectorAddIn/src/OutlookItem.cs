@@ -148,7 +148,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 {
                     if ((EntryID != null))
                     {
-                        Logger.Instance.WriteLog(LogLevel.Warning, string.Format("Cannot set RTFBody: {0} (PostItem - {1})", ex.Message, EntryID));
+                        Logger.Instance.WriteLog(LogLevel.HighPriority, string.Format("Cannot set RTFBody: {0} (PostItem - {1})", ex.Message, EntryID));
                     }
                 }
 
@@ -183,7 +183,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 {
                     if ((EntryID != null))
                     {
-                        Logger.Instance.WriteLog(LogLevel.Warning, string.Format("Cannot set RTFBody: {0} (MailItem - {1})", ex.Message, EntryID));
+                        Logger.Instance.WriteLog(LogLevel.HighPriority, string.Format("Cannot set RTFBody: {0} (MailItem - {1})", ex.Message, EntryID));
                     }
                 }
 
@@ -224,7 +224,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 {
                     if ((EntryID != null))
                     {
-                        Logger.Instance.WriteLog(LogLevel.Warning, string.Format("Cannot set RTFBody: {0} (MeetingItem - {1})", ex.Message, EntryID));
+                        Logger.Instance.WriteLog(LogLevel.HighPriority, string.Format("Cannot set RTFBody: {0} (MeetingItem - {1})", ex.Message, EntryID));
                     }
                 }
 

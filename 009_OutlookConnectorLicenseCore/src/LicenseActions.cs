@@ -158,7 +158,7 @@ namespace OutlookConnectorLicense.Core
             }
             catch (Exception ex)
             {
-                Logger.Instance.WriteLog(LogLevel.WARN, $"Do not exists valid license: {ex.Message}");
+                Logger.Instance.WriteLog(LogLevel.HighPriority, $"Do not exists valid license: {ex.Message}");
                 return String.Empty;
             }
 
@@ -177,7 +177,7 @@ namespace OutlookConnectorLicense.Core
                         }
                         catch (Exception ex)
                         {
-                            Logger.Instance.WriteLog(LogLevel.WARN, $"Do not exists valid license: {ex.Message}");
+                            Logger.Instance.WriteLog(LogLevel.HighPriority, $"Do not exists valid license: {ex.Message}");
                             return String.Empty;
                         }
 
@@ -192,7 +192,7 @@ namespace OutlookConnectorLicense.Core
             }
             catch (Exception ex)
             {
-                Logger.Instance.WriteLog(LogLevel.WARN, $"RSACryptoServiceProvider error: {ex.Message}");
+                Logger.Instance.WriteLog(LogLevel.HighPriority, $"RSACryptoServiceProvider error: {ex.Message}");
                 return String.Empty;
             }
 

@@ -78,7 +78,7 @@ namespace OutlookConnectorLicense.Core
                 this.m_licenseData.ReferenceCode = String.IsNullOrEmpty(this.m_licenseData.ReferenceCode) || cretedNewRefCode ? RefKeys.Instance.CreateReferenceCodes() : this.m_licenseData.ReferenceCode;
             }
 
-            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("License XML data before verification: IsActive - {0}, CreateDate - {1}, Email - {2}, ExpiredDay - {3}, ReferenceCode - {4}.", this.m_licenseData.Active, this.m_licenseData.CreateDate, this.m_licenseData.Email, this.m_licenseData.ExpiredDay, this.m_licenseData.ReferenceCode));
+            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("License XML data before verification: IsActive - {0}, CreateDate - {1}, Email - {2}, ExpiredDay - {3}, ReferenceCode - {4}.", this.m_licenseData.Active, this.m_licenseData.CreateDate, this.m_licenseData.Email, this.m_licenseData.ExpiredDay, this.m_licenseData.ReferenceCode));
         }
 
         [DllImport("wininet.dll")]
@@ -137,7 +137,7 @@ namespace OutlookConnectorLicense.Core
                 }
                 catch (Exception e)
                 {
-                    Logger.Instance.WriteLog(LogLevel.ERROR, string.Format("Error referenceKey: {0}", e.Message));
+                    Logger.Instance.WriteLog(LogLevel.Error, string.Format("Error referenceKey: {0}", e.Message));
                 }
                 if (!isFix)
                 {
@@ -148,7 +148,7 @@ namespace OutlookConnectorLicense.Core
             }
             catch (Exception e)
             {
-                Logger.Instance.WriteLog(LogLevel.ERROR, string.Format("Unexpected license XML Parse: {0}", e.Message));
+                Logger.Instance.WriteLog(LogLevel.Error, string.Format("Unexpected license XML Parse: {0}", e.Message));
 
             }
         }
@@ -170,12 +170,12 @@ namespace OutlookConnectorLicense.Core
 
                 if (currentState == State.Cancel)
                 {
-                    Logger.Instance.WriteLog(LogLevel.INFO, string.Format("Canceled trial license"));
+                    Logger.Instance.WriteLog(LogLevel.NormalPriority, string.Format("Canceled trial license"));
                     result = false;
                 }
                 else if (currentState == State.End)
                 {
-                    Logger.Instance.WriteLog(LogLevel.INFO, "Expired trial/regular license");
+                    Logger.Instance.WriteLog(LogLevel.NormalPriority, "Expired trial/regular license");
                     if (!CheckInternetConnect()) return false;
                     result = Reactivate();
                     if (!result)
@@ -209,7 +209,7 @@ namespace OutlookConnectorLicense.Core
             int statusId = -1;
             try
             {
-                Logger.Instance.WriteLog(LogLevel.ERROR, string.Format("License XML before activation: {0}, {1}, {2}, {3}, {4}.", this.m_licenseData.Active, this.m_licenseData.CreateDate, this.m_licenseData.Email, this.m_licenseData.ExpiredDay, this.m_licenseData.ReferenceCode));
+                Logger.Instance.WriteLog(LogLevel.Error, string.Format("License XML before activation: {0}, {1}, {2}, {3}, {4}.", this.m_licenseData.Active, this.m_licenseData.CreateDate, this.m_licenseData.Email, this.m_licenseData.ExpiredDay, this.m_licenseData.ReferenceCode));
 
                 ZaltavexLicense license = m_licensingClient.Activate(this.m_referenceKey, activationKey);
 
@@ -217,18 +217,18 @@ namespace OutlookConnectorLicense.Core
 
                 if (license.ExpireSafter < 0 || string.IsNullOrEmpty(license.Secret))
                 {
-                    Logger.Instance.WriteLog(LogLevel.INFO, string.Format("License is invalid. Contact the license store."));
+                    Logger.Instance.WriteLog(LogLevel.NormalPriority, string.Format("License is invalid. Contact the license store."));
                     return false;
                 }
                 else
                 {
                     actions.LicenseXml = XmlStringLicense(license.ExpireSafter, license.CustomerEmail, license.Secret, "1", this.m_referenceKey.Value);
-                    Logger.Instance.WriteLog(LogLevel.INFO, string.Format("License is activated"));
+                    Logger.Instance.WriteLog(LogLevel.NormalPriority, string.Format("License is activated"));
                 }
             }
             catch (Exception e)
             {
-                Logger.Instance.WriteLog(LogLevel.ERROR, string.Format("Unexpected Server Response Exception: {0}", e.Message));
+                Logger.Instance.WriteLog(LogLevel.Error, string.Format("Unexpected Server Response Exception: {0}", e.Message));
                 statusId = -1;
                 return false;
             }
@@ -244,13 +244,13 @@ namespace OutlookConnectorLicense.Core
             bool deactivated = false;
             try
             {
-                Logger.Instance.WriteLog(LogLevel.ERROR, string.Format("License XML before dectivate: CreateDate - {0}, Email - {1}, ExpiredDay - {2}, ReferenceCode - {3}.", this.m_licenseData.CreateDate, this.m_licenseData.Email, this.m_licenseData.ExpiredDay, this.m_licenseData.ReferenceCode));
+                Logger.Instance.WriteLog(LogLevel.Error, string.Format("License XML before dectivate: CreateDate - {0}, Email - {1}, ExpiredDay - {2}, ReferenceCode - {3}.", this.m_licenseData.CreateDate, this.m_licenseData.Email, this.m_licenseData.ExpiredDay, this.m_licenseData.ReferenceCode));
 
                 deactivated = m_licensingClient.Deactivate(m_referenceKey, m_licenseData.Email, m_licenseData.Secret);
             }
             catch (Exception e)
             {
-                Logger.Instance.WriteLog(LogLevel.ERROR, string.Format("Could not deactivate license {0}", e.Message));
+                Logger.Instance.WriteLog(LogLevel.Error, string.Format("Could not deactivate license {0}", e.Message));
             }
         }
 
@@ -279,7 +279,7 @@ namespace OutlookConnectorLicense.Core
 
             catch 
             {
-                Logger.Instance.WriteLog(LogLevel.ERROR, string.Format("Property u_activationkey_outconn cannot read from server."));
+                Logger.Instance.WriteLog(LogLevel.Error, string.Format("Property u_activationkey_outconn cannot read from server."));
                 return licenseKey;
             }
         }
@@ -313,7 +313,7 @@ namespace OutlookConnectorLicense.Core
                     try
                     {
 
-                        Logger.Instance.WriteLog(LogLevel.ERROR, string.Format("License XML verification: IsActive - {0}, CreateDate - {1}, Email - {2}, ExpiredDay - {3}, ReferenceCode{4}.", this.m_licenseData.Active, this.m_licenseData.CreateDate, this.m_licenseData.Email, this.m_licenseData.ExpiredDay, this.m_licenseData.ReferenceCode));
+                        Logger.Instance.WriteLog(LogLevel.Error, string.Format("License XML verification: IsActive - {0}, CreateDate - {1}, Email - {2}, ExpiredDay - {3}, ReferenceCode{4}.", this.m_licenseData.Active, this.m_licenseData.CreateDate, this.m_licenseData.Email, this.m_licenseData.ExpiredDay, this.m_licenseData.ReferenceCode));
 
                         var license = this.m_licensingClient.Verify(this.m_referenceKey, m_licenseData.Email, m_licenseData.Secret);
                         LicenseActions actions = new LicenseActions(m_productCode);
@@ -322,7 +322,7 @@ namespace OutlookConnectorLicense.Core
                     }
                     catch (Exception ex)
                     {
-                        Logger.Instance.WriteLog(LogLevel.ERROR, string.Format("License is invalid! ({0})", ex.Message));
+                        Logger.Instance.WriteLog(LogLevel.Error, string.Format("License is invalid! ({0})", ex.Message));
                         return State.End;
                     }
                 }

@@ -194,7 +194,7 @@ namespace OutlookConnectorLicense.Core
             }
             catch (Exception ex)
             {
-                Logger.Instance.WriteLog(LogLevel.ERROR, $"Could not activate license");
+                Logger.Instance.WriteLog(LogLevel.Error, $"Could not activate license");
                 throw new ZaltavexLicensingException("Could not activate license", ex);
             }
         }

@@ -158,7 +158,7 @@ namespace Connector.Tests
         [Fact]
         public void SessionLogsInChecksTheServerAndReportsWrongOrExpiredPasswords()
         {
-            using (var client = new ImapClient(ImapClient.ClientMode.Default))
+            using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
             {
                 // CRAM-MD5 on a plain line; the session reads capabilities and the server info.
                 client.GetQuota();
@@ -170,13 +170,13 @@ namespace Connector.Tests
                 Assert.False(client.IsPasswordExpired);
             }
             m_server.LogInAs("alice@example.com", "wrong");
-            using (var client = new ImapClient(ImapClient.ClientMode.Default))
+            using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
             {
                 Assert.Null(client.GetFolders("*"));
                 m_server.Loader.Verify(l => l.ChangePassword(), Times.AtLeastOnce());
             }
             m_server.LogInAs("eve@example.com", "eve-pw");
-            using (var client = new ImapClient(ImapClient.ClientMode.Default))
+            using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
             {
                 Assert.Null(client.GetFolders("*"));
                 Assert.True(client.IsPasswordExpired);
@@ -191,7 +191,7 @@ namespace Connector.Tests
             {
                 m_server.LogInAs("old@example.com", "old-pw");
                 ConnectorSettings.Instance.Port = imapPort;
-                using (var client = new ImapClient(ImapClient.ClientMode.Default))
+                using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
                 {
                     Assert.Null(client.GetFolders("*"));
                 }
@@ -209,12 +209,12 @@ namespace Connector.Tests
             CertificateManager.Validator = trust.Object;
             try
             {
-                using (var client = new ImapClient(ImapClient.ClientMode.Default))
+                using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
                 {
                     Assert.NotNull(client.GetFolders("*"));
                 }
                 CertificateManager.Validator = null;
-                using (var client = new ImapClient(ImapClient.ClientMode.Default))
+                using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
                 {
                     Assert.Null(client.GetFolders("*"));
                 }
@@ -228,7 +228,7 @@ namespace Connector.Tests
         [Fact]
         public void FoldersAreListedCreatedRenamedSharedAndDeleted()
         {
-            using (var client = new ImapClient(ImapClient.ClientMode.Default))
+            using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
             {
                 Folder root = client.GetFolders("*").RootFolder;
                 Folder inbox = root.Subfolders().Single(f => f.FullPath == "INBOX");
@@ -266,7 +266,7 @@ namespace Connector.Tests
         {
             SendThroughRelay("first");
             SendThroughRelay("second");
-            using (var client = new ImapClient(ImapClient.ClientMode.Default))
+            using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
             {
                 Folder inbox = Mailbox("INBOX");
                 Folder selected = client.SelectWithStatus(inbox).GatheredInformation;
@@ -311,14 +311,14 @@ namespace Connector.Tests
             SendThroughRelay("async");
             Folder inbox = Mailbox("INBOX");
             Item remote;
-            using (var client = new ImapClient(ImapClient.ClientMode.Default))
+            using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
             {
                 client.Select(inbox, true);
                 remote = client.FetchFast(inbox, 0, 0, null, "", "1:").Items.Last();
             }
             remote.ParentFolder = inbox;
             remote.RequestDownload(ItemPart.Body);
-            var client2 = new ImapClient(ImapClient.ClientMode.OutlookConnectorMode);
+            var client2 = new ImapClient(ImapClient.ClientMode.Asynchronous);
             using (client2)
             {
                 client2.Start();
@@ -348,7 +348,7 @@ namespace Connector.Tests
         [Fact]
         public void TagColoursProvisionsDialAndPasswordChangeGoToTheServer()
         {
-            using (var client = new ImapClient(ImapClient.ClientMode.Default))
+            using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
             {
                 Assert.Equal(CallResult.Ok, client.SetTagColors(new TagColor("", "Very urgent", "olCategoryColorRed")));
                 var colours = new List<TagColor>();

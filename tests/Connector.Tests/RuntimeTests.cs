@@ -85,7 +85,7 @@ namespace Connector.Tests
             string marker = Guid.NewGuid().ToString();
             // The setup points the log at its own; the add-in's goes to the file.
             Logger.Instance.Output = null;
-            Logger.Instance.WriteLog(LogLevel.Info, marker);
+            Logger.Instance.WriteLog(LogLevel.NormalPriority, marker);
 
             // The file is named by date, numbered when taken; DeleteLogsDirectory deletes only
             // names IsLogFileName accepts.
@@ -109,8 +109,8 @@ namespace Connector.Tests
             {
                 Logger.Write("setup step");
                 Logger.WriteEx("failed", new InvalidOperationException("boom"));
-                new Logger.Helper("IMAP").WriteLog(LogLevel.DEBUG, "LOGIN");
-                Logger.Instance.WriteLog(LogLevel.Warning, new string('x', 5000));
+                new Logger.Helper("IMAP").WriteLog(LogLevel.DebugPriority, "LOGIN");
+                Logger.Instance.WriteLog(LogLevel.HighPriority, new string('x', 5000));
             }
             finally
             {

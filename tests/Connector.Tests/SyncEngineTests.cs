@@ -182,7 +182,7 @@ namespace Connector.Tests
         [Fact]
         public void SetAclRemovesOldRightsBeforeItGrantsTheNewOnes()
         {
-            using (var client = new ImapClient(ImapClient.ClientMode.Default))
+            using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
             {
                 var folder = new Folder { FullPath = "Plans", OutlookId = "Plans" };
                 Assert.Equal(CallResult.Ok, client.CreateFolder(folder));
@@ -255,7 +255,7 @@ namespace Connector.Tests
             Database db = OpenDatabase();
             try
             {
-                using (var client = new ImapClient(ImapClient.ClientMode.Default))
+                using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
                 {
                     Func<string, string> serverColor = name =>
                     {

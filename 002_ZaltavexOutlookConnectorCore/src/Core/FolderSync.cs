@@ -472,7 +472,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                 }
                                 catch
                                 {
-                                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.WARNING, string.Format("Error View: Error receiving view {0} on folder {1} or the view does not exists.", view["title"], kvp.Value.EntryID));
+                                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.HighPriority, string.Format("Error View: Error receiving view {0} on folder {1} or the view does not exists.", view["title"], kvp.Value.EntryID));
                                     break;
                                 }
                             }
@@ -509,14 +509,14 @@ namespace Zaltavex.OutlookConnectorCore.Core
 										}
 										catch
 										{
-											Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.WARNING, string.Format("Error View: Error setting XML on the folder {0}", folder.EntryID));
+											Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.HighPriority, string.Format("Error View: Error setting XML on the folder {0}", folder.EntryID));
                                     	}
 										break;
                                     }
                                 }
                                 catch (Exception ex)
                                 {
-                                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.WARNING, string.Format("Error View: Error setting view {0} on folder {1} or the view exists ({2}).", item.Name, kvp.Value.EntryID, ex.Message));
+                                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.HighPriority, string.Format("Error View: Error setting view {0} on folder {1} or the view exists ({2}).", item.Name, kvp.Value.EntryID, ex.Message));
                                 }
 
                             }

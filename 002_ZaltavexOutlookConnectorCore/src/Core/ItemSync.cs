@@ -288,7 +288,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             }
             else
             {
-                Logger.Instance.WriteLog(LogLevel.ERROR, $"ERROR: Unable to get folders");               
+                Logger.Instance.WriteLog(LogLevel.Error, $"ERROR: Unable to get folders");               
             }
         }
 
@@ -473,7 +473,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             m_syncInProgress.Add(folder.OutlookId,
                                     task = new ItemSyncTask(m_database, progress, folder));
             funcStarted = DateTime.Now;
-            Logger.Instance.WriteLog(LogLevel.DEBUG, "Clearing buffers");
+            Logger.Instance.WriteLog(LogLevel.DebugPriority, "Clearing buffers");
 
             // Local change buffers, keyed by Outlook entry ID. The remote buffers further down are
             // keyed by IMAP UID.
@@ -518,7 +518,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         localDeletedHash.Count, localMovedOutHash.Count, localFlagChangedHash.Count, localContentChangedHash.Count,
                         localAddedHash.Count, localMovedInHash.Count, localCopiedInHash.Count));
 
-                    Logger.Instance.WriteLog(LogLevel.DEBUG,
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority,
                         string.Format("Current buffer status: deleted={0}, movedout={1}, flagchanged={2}, contentchanged={3}, added={4}, movedin={5}, copiedin={6}",
                         localDeletedHash.Count, localMovedOutHash.Count, localFlagChangedHash.Count, localContentChangedHash.Count,
                         localAddedHash.Count, localMovedInHash.Count, localCopiedInHash.Count));
@@ -536,7 +536,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                     var removeItems = 0;
                     if (!folder.CanChangeItem)
                     {
-                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format(@"Current user has no permissions to change items in folder {0}", folder.FullPath));
+                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format(@"Current user has no permissions to change items in folder {0}", folder.FullPath));
                         removeItems = removeItems + localFlagChangedHash.Count;
                         foreach (var pair in localContentChangedHash)
                         {
@@ -545,12 +545,12 @@ namespace Zaltavex.OutlookConnectorCore.Core
                     }
                     if (!folder.CanAddItem)
                     {
-                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format(@"Current user has no permissions to add items in folder {0}", folder.FullPath));
+                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format(@"Current user has no permissions to add items in folder {0}", folder.FullPath));
                         removeItems = removeItems + localAddedHash.Count + localCopiedInHash.Count + localMovedInHash.Count;
                     }
                     if (!folder.CanDeleteItem)
                     {
-                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format(@"Current user has no permissions to delete items in folder {0}", folder.FullPath));
+                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format(@"Current user has no permissions to delete items in folder {0}", folder.FullPath));
                         foreach (var pair in localDeletedHash)
                         {
                             if (!pair.Value.UserIsCreator) removeItems++;
@@ -590,7 +590,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         folder.OutlookId, DateTime.Now - funcStarted));
 
                     funcStarted = DateTime.Now;
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format(@"Resolving permissions in folder {0}", folder.FullPath));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format(@"Resolving permissions in folder {0}", folder.FullPath));
                     // Disallowed changes are reverted by deleting the local copy from the database
                     // and from Outlook. The sync is then forced to full, so the server version is
                     // fetched back.
@@ -700,8 +700,8 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             }
                             else
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format(@"Permissions in folder {0} solved", folder.FullPath));
-                                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Current buffer status: deleted={0}, movedout={1}, flagchanged={2}, contentchanged={3}, added={4}, movedin={5}, copiedin={6}",
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format(@"Permissions in folder {0} solved", folder.FullPath));
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Current buffer status: deleted={0}, movedout={1}, flagchanged={2}, contentchanged={3}, added={4}, movedin={5}, copiedin={6}",
                                     localDeletedHash.Count, localMovedOutHash.Count, localFlagChangedHash.Count, localContentChangedHash.Count,
                                     localAddedHash.Count, localMovedInHash.Count, localCopiedInHash.Count));
 
@@ -745,7 +745,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                             remoteChangedHash.Count,
                                             remoteAddedHash.Count));
 
-                                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Current buffer status: deleted={0}, movedout={1}, flagchanged={2}, contentchanged={3}, added={4}, movedin={5}, copiedin={6}",
+                                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Current buffer status: deleted={0}, movedout={1}, flagchanged={2}, contentchanged={3}, added={4}, movedin={5}, copiedin={6}",
                                             localDeletedHash.Count, localMovedOutHash.Count, localFlagChangedHash.Count, localContentChangedHash.Count,
                                             localAddedHash.Count, localMovedInHash.Count, localCopiedInHash.Count));
 
@@ -756,14 +756,14 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                             folder.OutlookId, DateTime.Now - funcStarted));
 
                                         funcStarted = DateTime.Now;
-                                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format(@"Solving conflicts in folder {0}", folder.FullPath));
+                                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format(@"Solving conflicts in folder {0}", folder.FullPath));
 
                                         // Server wins: every local change to a server-deleted item
                                         // is dropped, and a local change that conflicts with a
                                         // server change is replaced by a re-download.
                                         if (ConnectorSettings.Instance.ServerWins)
                                         {
-                                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Server wins"));
+                                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Server wins"));
                                             var removeLocal = new List<long>();
                                             foreach (var pair in remoteDeletedHash)
                                             {
@@ -813,7 +813,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                                     localDeletedHash.Remove(pair.Value.EntryID);
                                                     if (!SafeDictionaryAdd(remoteAddedHash, pair.Key, pair.Value))
                                                     {
-                                                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("SyncItems, failure of remoteAddedHash, key already exists"));
+                                                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("SyncItems, failure of remoteAddedHash, key already exists"));
                                                     }
                                                     fastItemDelete.Add(pair.Value);
                                                     removeLocal.Add(pair.Key);
@@ -825,7 +825,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                                     localMovedOutHash.Remove(pair.Value.EntryID);
                                                     if (!SafeDictionaryAdd(remoteAddedHash, pair.Key, pair.Value))
                                                     {
-                                                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("SyncItems, failure of remoteAddedHash, localMovedOutHash, key already exists"));
+                                                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("SyncItems, failure of remoteAddedHash, localMovedOutHash, key already exists"));
                                                     }
                                                     fastItemDelete.Add(pair.Value);
                                                     pair.Value.EntryID = ""; // Empty ID = -not in outlook-
@@ -985,7 +985,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                             }
                                         }
 
-                                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Current buffer status: deleted={0}, movedout={1}, flagchanged={2}, contentchanged={3}, added={4}, movedin={5}, copiedin={6}",
+                                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Current buffer status: deleted={0}, movedout={1}, flagchanged={2}, contentchanged={3}, added={4}, movedin={5}, copiedin={6}",
                                             localDeletedHash.Count, localMovedOutHash.Count, localFlagChangedHash.Count, localContentChangedHash.Count,
                                             localAddedHash.Count, localMovedInHash.Count, localCopiedInHash.Count));
 
@@ -1204,7 +1204,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                                     {
                                                         if (!SafeDictionaryAdd(localDeletedHash, pair.Item1.EntryID, pair.Item1))
                                                         {
-                                                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("SyncItems, failure of localDeletedHash, okItems, key already exists"));
+                                                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("SyncItems, failure of localDeletedHash, okItems, key already exists"));
                                                         }
                                                     }
                                                     if (IsAborting)
@@ -1320,7 +1320,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                                 {
                                                     if (!SafeDictionaryAdd(localAddedHash, pair.EntryID, pair))
                                                     {
-                                                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("SyncItems, failure of localAddedHash, not success, put to append, key already exists"));
+                                                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("SyncItems, failure of localAddedHash, not success, put to append, key already exists"));
                                                     }
                                                 }
                                                 else
@@ -1355,7 +1355,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                                 list1.Add(pair.Value.EntryID);
                                                 list2.Add(pair.Key);
                                             }
-                                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Calling item copy {0}", folder.OutlookId));
+                                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Calling item copy {0}", folder.OutlookId));
                                             HandleItemCopy(folder.OutlookId, list1, list2, list3);
                                             if (IsAborting)
                                             {
@@ -1366,7 +1366,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                             {
                                                 if (!SafeDictionaryAdd(localAddedHash, pair, null))
                                                 {
-                                                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("SyncItems, failure of localAddedHash, items which could not be handled, key already exists"));
+                                                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("SyncItems, failure of localAddedHash, items which could not be handled, key already exists"));
                                                 }
                                             }
                                         }
@@ -1518,7 +1518,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                                     if (curTime.Day == now.Day && curTime.Month == now.Month)
                                                     {
                                                         Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(
-                                                            Zaltavex.GarviTra.Log.LogLevel.WARNING,
+                                                            Zaltavex.GarviTra.Log.LogLevel.HighPriority,
                                                             string.Format("Slow sync of folder {0} already performed", folder.FullPath));
                                                     }
                                                     else
@@ -1639,7 +1639,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
         public void HandleItemCopyOOM(string targetEntryId, List<string> origids,
             List<string> newids, List<string> nothandleduids, bool move)
         {
-            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Handling item copy (is move {0})", move));
+            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Handling item copy (is move {0})", move));
             if (origids != null && origids.Count > 0)
             {
                 // Without newids, the Outlook-side copy or move has not happened yet and is done
@@ -1652,20 +1652,20 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 {
                     if (targetFolder != null)
                     {
-                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Target folder {0}, {1}", targetFolder.Name, targetEntryId));
+                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Target folder {0}, {1}", targetFolder.Name, targetEntryId));
                         Folder dbFolder = m_database.GetFolder(targetEntryId);
                         // Folders absent from the database are not synced, so nothing is done for
                         // them, not even the physical move.
                         if (dbFolder == null)
                         {
-                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Operations on folder ({0}) are supressed", targetEntryId));
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Operations on folder ({0}) are supressed", targetEntryId));
                             return;
                         }
                         var doPhysical = new List<string>();
 
                         if (dbFolder != null)
                         {
-                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Target folder in our DB {0}", dbFolder.FullPath));
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Target folder in our DB {0}", dbFolder.FullPath));
                             var itemsToProcess = new List<Item>();
                             var itemsToProcessNewids = new List<string>();
                             for (int i = 0; i < origids.Count; i++)
@@ -1839,7 +1839,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                         }
                                         catch (Exception ex)
                                         {
-                                            Logger.Instance.WriteLog(LogLevel.ERROR, string.Format("DoPhysical: {0}", ex.Message));
+                                            Logger.Instance.WriteLog(LogLevel.Error, string.Format("DoPhysical: {0}", ex.Message));
                                         }
                                     }
                                 }
@@ -2076,7 +2076,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             }
             catch (Exception ex)
             {
-                Logger.Instance.WriteLog(LogLevel.ERROR,
+                Logger.Instance.WriteLog(LogLevel.Error,
                     string.Format("Unable to delete item, because {0}", ex.Message));
             }
         }
@@ -2222,7 +2222,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                     {
                         if (!SafeDictionaryAdd(localMovedOutHash, item.EntryID, new Tuple<Item, Folder>(item, movedFolder)))
                         {
-                            Logger.Instance.WriteLog(LogLevel.DEBUG,
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                 string.Format("CheckDelete, failure of localMovedOutHash, key already exists"));
                         }
                     }
@@ -2237,7 +2237,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         {
                             if (!SafeDictionaryAdd(localDeletedHash, item.EntryID, item))
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                     string.Format("CheckDelete, failure of localDeletedHash when item is fully downloaded, key already exists"));
                             }
                         }
@@ -2252,7 +2252,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             {
                 if (!SafeDictionaryAdd(localDeletedHash, item.EntryID, item))
                 {
-                    Logger.Instance.WriteLog(LogLevel.DEBUG,
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority,
                         string.Format("CheckDelete, failure of localDeletedHash, key already exists"));
                 }
             }
@@ -2296,7 +2296,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             {
                 if (!SafeDictionaryAdd(localCopiedInHash, entryId, originalItem))
                 {
-                    Logger.Instance.WriteLog(LogLevel.DEBUG,
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority,
                         string.Format("CheckCopy, failure of localCopiedInHash, when we have the original, key already exists"));
                 }
             }
@@ -2304,7 +2304,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             {
                 if (!SafeDictionaryAdd(localAddedHash, entryId, null))
                 {
-                    Logger.Instance.WriteLog(LogLevel.DEBUG,
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority,
                         string.Format("CheckCopy, failure of localAddedHash, key already exists"));
                 }
             }
@@ -2368,7 +2368,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                 Logger.Instance.WriteLog("Item has different hash, records do not match");
                                 if (!SafeDictionaryAdd(localContentChangedHash, entryId, item))
                                 {
-                                    Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                    Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                         string.Format("CheckChange, failure of localContentChangedHash, key already exists"));
                                 }
                                 // A content change also marks the item as handled. The flag check
@@ -2399,7 +2399,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             Tuple<Item, Item.Flags> newVal = new Tuple<Item, Item.Flags>(item, (Item.Flags)flags);
                             if (!SafeDictionaryAdd(localFlagChangedHash, entryId, newVal))
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                     string.Format("CheckChange, failure of localFlagChangedHash, key already exists"));
                             }
 
@@ -2431,7 +2431,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             {
                 foreach (var keyvalue in events)
                 {
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("{0}: {1}, {2}", name, keyvalue.Key, keyvalue.Value));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("{0}: {1}, {2}", name, keyvalue.Key, keyvalue.Value));
                 }
             }
         }
@@ -2442,7 +2442,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             {
                 foreach (var keyvalue in events)
                 {
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("{0}: {1}, {2}", name, keyvalue.Key, keyvalue.Value));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("{0}: {1}, {2}", name, keyvalue.Key, keyvalue.Value));
                 }
             }
         }
@@ -2599,7 +2599,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
 
                 #region Events logging
 
-                Logger.Instance.WriteLog(LogLevel.DEBUG,
+                Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                          string.Format(
                                              "addEvents:{0}, changeEvents:{1}, deleteEvents:{2}, copiedInEvents:{3}, movedInEvents:{4}, moverOutEvents:{5}",
                                              addEvents.Count, changeEvents.Count, deleteEvents.Count, copyInEvents.Count, moveInEvents.Count, moveOutEvents.Count));
@@ -2638,7 +2638,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                     entryList.AddRange(moveInEvents.Keys);
                     entryList.AddRange(moveOutEvents.Keys);
 
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Entrylist size: {0}", entryList.Count));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Entrylist size: {0}", entryList.Count));
 
                     if (progress != null)
                     {
@@ -2647,14 +2647,14 @@ namespace Zaltavex.OutlookConnectorCore.Core
                     }
 
                     List<Item> dbItems = m_database.GetItemsGlobal(entryList);
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Database lookup: {0}", dbItems.Count));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Database lookup: {0}", dbItems.Count));
 
                     var dbHash = new Dictionary<string, Item>();
                     foreach (var dbItem in dbItems)
                     {
                         try
                         {
-                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Adding items, found in database, to the list - dbHash.Add({0})", dbItem.EntryID));
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Adding items, found in database, to the list - dbHash.Add({0})", dbItem.EntryID));
                             dbHash.Add(dbItem.EntryID, dbItem);
                         }
                         catch (Exception ex)
@@ -2662,7 +2662,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             Logger.Instance.WriteException("Unable to add item hash", ex);
                         }
                     }
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Found items in database - dbHash count={0}", dbHash.Count));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Found items in database - dbHash count={0}", dbHash.Count));
                     if (progress != null)
                     {
                         progress.SetCaption(string.Format(title,
@@ -2675,18 +2675,18 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         // of looking up each entry ID.
                         if (entryList.Count > 10000)
                         {
-                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Entry list count exceeded 10000, getting all items in the folder"));
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Entry list count exceeded 10000, getting all items in the folder"));
                             olHash = m_itemManager.GetHashOfExistingItemsOOM(mapiFolder);
                         }
                         else
                         {
-                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Getting hash of existing items (only items where we have some events)"));
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Getting hash of existing items (only items where we have some events)"));
                             olHash = m_itemManager.GetHashOfExistingItems2OOM(mapiFolder, entryList);
                         }
-                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Items found in Outlook - olHash size {0}", olHash.Count));
+                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Items found in Outlook - olHash size {0}", olHash.Count));
                         foreach (KeyValuePair<string, Tuple<bool, DateTime, DateTime>> pair in olHash)
                         {
-                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Item: {0}", pair.Key));
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Item: {0}", pair.Key));
                         }
                     }
                     catch (Exception e)
@@ -2703,59 +2703,59 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         goto ENDOFTHISFUNCTION;
                     }
 
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Added events processing"));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Added events processing"));
                     foreach (var added in addEvents)
                     {
                         Tuple<bool, DateTime, DateTime> olEntryProps;
                         //  they may be removed and re-added several times within 10sec event span
                         if (olHash.TryGetValue(added.Key, out olEntryProps))
                         {
-                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Item {0} found in outlook hash array", added.Key));
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Item {0} found in outlook hash array", added.Key));
 
                             Item item = null;
                             if (dbHash.TryGetValue(added.Key, out item))
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Folder location {0} == {1}, (UID: {2})", item.ParentFolder.OutlookId, folder.OutlookId, item.Uid));
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Folder location {0} == {1}, (UID: {2})", item.ParentFolder.OutlookId, folder.OutlookId, item.Uid));
                                 if (item.ParentFolder.OutlookId == folder.OutlookId)
                                 {
-                                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Item is in the same folder"));
+                                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Item is in the same folder"));
                                     // An add event for an item already recorded in this folder
                                     // means it was removed and re-added. It is treated as a change
                                     // only when it is newer than the stored time.
                                     if (olEntryProps.Item2 > item.LastModificationTime)
                                     {
-                                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("And has been changed"));
+                                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("And has been changed"));
                                         if (!SafeDictionaryAdd(changeEvents, added.Key, true))
                                         {
-                                            Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                            Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                                 string.Format("GetLocalChangesList, failure of changeEvents, key already exists"));
                                         }
                                     }
                                 }
                                 else
                                 {
-                                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Item {0} is in different folder", added.Key));
+                                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Item {0} is in different folder", added.Key));
                                     if (!SafeDictionaryAdd(localMovedInHash, added.Key, item))
                                     {
-                                        Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                        Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                             string.Format("GetLocalChangesList, failure of localMovedInHash, key already exists"));
                                     }
                                 }
                             }
                             else
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Item {0} must be closely checked", added.Key));
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Item {0} must be closely checked", added.Key));
                                 // Unknown items may be copies; CheckCopyOOM decides later.
                                 candidatesForCheckingSuggestedCopied.Add(added.Key);
                             }
                         }
                         else
                         {
-                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Item {0} not found in the outlook hash array", added.Key));
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Item {0} not found in the outlook hash array", added.Key));
                         }
                     }
 
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Moved in events processing"));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Moved in events processing"));
                     foreach (var moveIn in moveInEvents)
                     {
                         Tuple<bool, DateTime, DateTime> olEntryProps;
@@ -2764,36 +2764,36 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             Item item = null;
                             if (dbHash.TryGetValue(moveIn.Key, out item))
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Folder location {0} != {1}, item {2} (UID: {3})", item.ParentFolder.OutlookId, folder.OutlookId, moveIn.Key, item.Uid));
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Folder location {0} != {1}, item {2} (UID: {3})", item.ParentFolder.OutlookId, folder.OutlookId, moveIn.Key, item.Uid));
                                 if (item.ParentFolder.OutlookId != folder.OutlookId)
                                 {
-                                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Item {0} moved in", moveIn.Key));
+                                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Item {0} moved in", moveIn.Key));
                                     if (!SafeDictionaryAdd(localMovedInHash, moveIn.Key, item))
                                     {
-                                        Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                        Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                             string.Format("GetLocalChangesList, failure of localMovedInHash, OutlookId mismatch, key already exists"));
                                     }
                                 }
                             }
                             else
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Item {0} has not been found", moveIn.Key));
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Item {0} has not been found", moveIn.Key));
                                 // Moved in from a folder outside the database, so the item is a
                                 // plain add.
                                 if (!SafeDictionaryAdd(localAddedHash, moveIn.Key, null))
                                 {
-                                    Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                    Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                         string.Format("GetLocalChangesList, failure of localAddedHash, key already exists"));
                                 }
                             }
                         }
                         else
                         {
-                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Item {0} not found in olHash", moveIn.Key));
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Item {0} not found in olHash", moveIn.Key));
                         }
                     }
 
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Copied in events processing"));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Copied in events processing"));
                     foreach (var copyIn in copyInEvents)
                     {
                         Tuple<bool, DateTime, DateTime> olEntryProps;
@@ -2801,17 +2801,17 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         {
                             if (!dbHash.ContainsKey(copyIn.Key))
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Item {0} is suggested to be checked for copy", copyIn.Key));
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Item {0} is suggested to be checked for copy", copyIn.Key));
                                 candidatesForCheckingSuggestedCopied.Add(copyIn.Key);
                             }
                         }
                         else
                         {
-                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Item {0} not found in olHash", copyIn.Key));
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Item {0} not found in olHash", copyIn.Key));
                         }
                     }
 
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Changed events processing"));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Changed events processing"));
                     foreach (var change in changeEvents)
                     {
                         Tuple<bool, DateTime, DateTime> olEntryProps;
@@ -2820,21 +2820,21 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             Item item = null;
                             if (dbHash.TryGetValue(change.Key, out item))
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Folder location {0} == {1}, (UID: {2})", item.ParentFolder.OutlookId, folder.OutlookId, item.Uid));
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Folder location {0} == {1}, (UID: {2})", item.ParentFolder.OutlookId, folder.OutlookId, item.Uid));
                                 if (item.ParentFolder.OutlookId == folder.OutlookId)
                                 {
-                                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Item {0} suggested for change check", change.Key));
+                                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Item {0} suggested for change check", change.Key));
                                     candidatesForCheckingSuggestedChanges.Add(item);
                                 }
                             }
                         }
                         else
                         {
-                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Item {0} not in olHash", change.Key));
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Item {0} not in olHash", change.Key));
                         }
                     }
 
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Deleted events processing"));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Deleted events processing"));
                     foreach (var delete in deleteEvents)
                     {
                         // A delete counts only when the item is really gone from Outlook and known
@@ -2846,18 +2846,18 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             {
                                 if (!SafeDictionaryAdd(localDeletedHash, delete.Key, item))
                                 {
-                                    Logger.Instance.WriteLog(LogLevel.ERROR,
+                                    Logger.Instance.WriteLog(LogLevel.Error,
                                         string.Format("GetLocalChangesList, failure of localDeletedHash, key already exists"));
                                 }
                             }
                         }
                         else
                         {
-                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Item {0} is still present", delete.Key));
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Item {0} is still present", delete.Key));
                         }
                     }
 
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Moved out events processing"));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Moved out events processing"));
                     movedFolder = null;
                     foreach (var moveOut in moveOutEvents)
                     {
@@ -2873,22 +2873,22 @@ namespace Zaltavex.OutlookConnectorCore.Core
 
                             if (movedFolder != null)
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Item {0} moved out (UID: {1})", moveOut.Key, item.Uid));
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Item {0} moved out (UID: {1})", moveOut.Key, item.Uid));
                                 if (!SafeDictionaryAdd(localMovedOutHash, item.EntryID, new Tuple<Item, Folder>(item, movedFolder)))
                                 {
-                                    Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                    Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                         string.Format("GetLocalChangesList, failure of localMovedOutHash, moved folder is not null, key already exists"));
                                 }
                             }
                             else
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Suggesting delete {0}", item.Uid));
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Suggesting delete {0}", item.Uid));
                                 candidatesForCheckingSuggestedDelete.Add(item);
                             }
                         }
                     }
 
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Fast synchronization ended"));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Fast synchronization ended"));
                 }
                 else
                 {
@@ -3024,7 +3024,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         try
                         {
                             m_itemManager.DeleteItem(itemKey);
-                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Item with entryId {0} has been deleted from Outlook because it is out of sync period", itemKey));
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Item with entryId {0} has been deleted from Outlook because it is out of sync period", itemKey));
                         }
                         catch (Exception e)
                         {
@@ -3048,7 +3048,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                     // delete event found
                                     if (!SafeDictionaryAdd(localDeletedHash, dbEntryProps.Key, dbEntryProps.Value))
                                     {
-                                        Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                        Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                             string.Format("GetLocalChangesList, failure of localDeletedHash, deleteEvents contains this key too, key already exists"));
                                     }
                                     continue;
@@ -3067,7 +3067,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                         // move event found
                                         if (!SafeDictionaryAdd(localMovedOutHash, dbEntryProps.Value.EntryID, new Tuple<Item, Folder>(dbEntryProps.Value, movedFolder)))
                                         {
-                                            Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                            Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                                 string.Format("GetLocalChangesList, failure of localMovedOutHash, moved folder is not null, key already exists"));
                                         }
                                         continue;
@@ -3162,7 +3162,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             Localizer.Instance.GetText("SYNC_STATUS_GETTING_LOCAL_CHANGES_CHECKING_CHANGES");
                 var quickCheckMode = candidatesForCheckingSuggestedChanges.Count > 20;
                 pt.Reset();
-                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Suggested check mails: {0}", candidatesForCheckingSuggestedChanges.Count));
+                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Suggested check mails: {0}", candidatesForCheckingSuggestedChanges.Count));
 
                 foreach (Item item in candidatesForCheckingSuggestedChanges)
                 {
@@ -3439,7 +3439,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             // -1 means the server reported no unseen count. The slow-sync check in SyncItems skips
             // that case.
             totalUnseen = -1;
-            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Entering GetRemoteChangesList, clearing dictionaries (3)"));
+            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Entering GetRemoteChangesList, clearing dictionaries (3)"));
             deletedHash.Clear();
             changedHash.Clear();
             addedHash.Clear();
@@ -3450,7 +3450,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                     Localizer.Instance.GetText("SYNC_STATUS_GETTING_REMOTE_CHANGES_FOLDER_STATUS")));
             }
             Folder selFolder = null;
-            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Selecting folder {0}", folder == null ? "null" : folder.DisplayName));
+            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Selecting folder {0}", folder == null ? "null" : folder.DisplayName));
             var rsp = m_syncIMAPClient.SelectWithStatus(folder);
             if (rsp != null)
             {
@@ -3458,7 +3458,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             }
             if (selFolder == null)
             {
-                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Folder info of {0} is null", folder == null ? "null" : folder.DisplayName));
+                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Folder info of {0} is null", folder == null ? "null" : folder.DisplayName));
                 retVal = false;
             }
             else
@@ -3491,7 +3491,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                     selFolder.HighestModSeq == folder.HighestModSeq && forcefull == SynchronizationType.NormalSync)
                 {
                     modSeq = selFolder.HighestModSeq;
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Nothing changed in {0}", folder.DisplayName));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Nothing changed in {0}", folder.DisplayName));
                     /// Nothing changes in this case
                     goto ENDOFTHISFUNCTION;
                 }
@@ -3534,7 +3534,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         Localizer.Instance.GetText("SYNC_STATUS_GETTING_REMOTE_CHANGES_FETCH_PROGRESS"), "1:");
                     if (fetchFast == null)
                     {
-                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Fetch result of {0} is null, aborting", folder.DisplayName));
+                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Fetch result of {0} is null, aborting", folder.DisplayName));
                         retVal = false;
                         // this may happen if folder is reverted, and we get an error => chicken and egg -> next sync again
                         goto ENDOFTHISFUNCTION;
@@ -3556,15 +3556,15 @@ namespace Zaltavex.OutlookConnectorCore.Core
                     {
                         try
                         {
-                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Adding localItemsHash {0}", dbItem.IWId));
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Adding localItemsHash {0}", dbItem.IWId));
                             if (!SafeDictionaryAdd(dbUidHash, dbItem.IWId, dbItem))
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("GetRemoteChangesList, failure of localItemsHash, key already exists"));
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("GetRemoteChangesList, failure of localItemsHash, key already exists"));
                             }
                         }
                         catch (Exception e)
                         {
-                            Logger.Instance.WriteLog(LogLevel.ERROR, e.Message);
+                            Logger.Instance.WriteLog(LogLevel.Error, e.Message);
                         }
                     }
 
@@ -3573,22 +3573,22 @@ namespace Zaltavex.OutlookConnectorCore.Core
                     {
                         try
                         {
-                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Adding remoteItemsHash {0}", remoteItem.IWId));
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Adding remoteItemsHash {0}", remoteItem.IWId));
                             if (!SafeDictionaryAdd(remoteUidHash, remoteItem.IWId, remoteItem))
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("GetRemoteChangesList, failure of remoteItemsHash, key already exists"));
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("GetRemoteChangesList, failure of remoteItemsHash, key already exists"));
                             }
                         }
                         catch (Exception e)
                         {
-                            Logger.Instance.WriteLog(LogLevel.ERROR, e.Message);
+                            Logger.Instance.WriteLog(LogLevel.Error, e.Message);
                         }
                     }
 
                     int deletes = 0;
                     int matches = 0;
 
-                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Updating UID of each local item"));
+                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Updating UID of each local item"));
 
                     foreach (var pair in dbUidHash)
                     {
@@ -3599,19 +3599,19 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         {
                             if (remoteItem.Uid != localItem.Uid)
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("UID {0} != {1}, changing database", remoteItem.Uid, localItem.Uid));
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("UID {0} != {1}, changing database", remoteItem.Uid, localItem.Uid));
                                 m_database.UpdateItemUid(folder, localItem, remoteItem.Uid);
                             }
                             if (remoteItem.FlagsNum != localItem.FlagsNum || remoteItem.CreatedTagsHash != localItem.DBTagsHash)
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("FLAGSNUM {0} != {1}, changing database",
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("FLAGSNUM {0} != {1}, changing database",
                                 remoteItem.FlagsNum, localItem.FlagsNum));
                                 // this item has changed
                                 remoteItem.EntryID = localItem.EntryID;
                                 remoteItem.FullyDownloaded = localItem.FullyDownloaded;
                                 if (!SafeDictionaryAdd(changedHash, remoteItem.Uid, remoteItem))
                                 {
-                                    Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                    Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                         string.Format("GetRemoteChangesList, failure of changedHash, key already exists"));
                                 }
                             }
@@ -3640,10 +3640,10 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         var remoteItem = pair.Value;
                         if (!dbUidHash.ContainsKey(pair.Key))
                         {
-                            Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Going through remote items not existing locally: addedHash.Add({0})", remoteItem.Uid));
+                            Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Going through remote items not existing locally: addedHash.Add({0})", remoteItem.Uid));
                             if (!SafeDictionaryAdd(addedHash, remoteItem.Uid, remoteItem))
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("GetRemoteChangesList, failure of addedHash, key already exists"));
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("GetRemoteChangesList, failure of addedHash, key already exists"));
                             }
                         }
                     }
@@ -3708,7 +3708,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                     }
                     if (fetchFast == null)
                     {
-                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Remote changes were requested but server did not deliver them, abort is imminent"));
+                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Remote changes were requested but server did not deliver them, abort is imminent"));
                         retVal = false;
                         goto ENDOFTHISFUNCTION;
                     }
@@ -3738,7 +3738,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             var uidList = new List<long>();
                             foreach (var remoteItem in fetchFast.Items)
                             {
-                                Logger.Instance.WriteLog(LogLevel.VERBOSE, string.Format("Folder is not groupware, uidList.Add({0})", remoteItem.Uid));
+                                Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format("Folder is not groupware, uidList.Add({0})", remoteItem.Uid));
                                 uidList.Add(remoteItem.Uid);
                             }
                             dbItems = m_database.GetItems(folder, uidList);
@@ -3748,7 +3748,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             var remoteItems = new List<string>();
                             foreach (var remoteItem in fetchFast.Items)
                             {
-                                Logger.Instance.WriteLog(LogLevel.VERBOSE, string.Format("Folder is groupware, remoteItem.Add({0})", remoteItem.IWId));
+                                Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format("Folder is groupware, remoteItem.Add({0})", remoteItem.IWId));
                                 remoteItems.Add(remoteItem.IWId);
                             }
                             dbItems = m_database.GetItems(folder, remoteItems);
@@ -3760,26 +3760,26 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             {
                                 if (folder.IsGroupware)
                                 {
-                                    Logger.Instance.WriteLog(LogLevel.VERBOSE, string.Format("Folder is groupware, localItem.Add({0})", dbItem.IWId));
+                                    Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format("Folder is groupware, localItem.Add({0})", dbItem.IWId));
                                     if (!SafeDictionaryAdd(localGWItems, dbItem.IWId, dbItem))
                                     {
-                                        Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                        Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                             string.Format("GetRemoteChangesList, failure of localGWItems, key already exists"));
                                     }
                                 }
                                 else
                                 {
-                                    Logger.Instance.WriteLog(LogLevel.VERBOSE, string.Format("Folder is not groupware, localiItem.Add({0})", dbItem.Uid));
+                                    Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format("Folder is not groupware, localiItem.Add({0})", dbItem.Uid));
                                     if (!SafeDictionaryAdd(itemsLocalOut, dbItem.Uid, dbItem))
                                     {
-                                        Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                        Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                             string.Format("CheckDelete, failure of localItems, key already exists"));
                                     }
                                 }
                             }
                             catch (Exception e)
                             {
-                                Logger.Instance.WriteLog(LogLevel.ERROR, e.Message);
+                                Logger.Instance.WriteLog(LogLevel.Error, e.Message);
                             }
                         }
                     }
@@ -3800,20 +3800,20 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                 if (localItem.Uid != remoteItem.Uid)
                                 {
                                     remoteItem.EntryID = localItem.EntryID;
-                                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("UIDs does not match, {0} != {1}, remote entry ID: {2}",
+                                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("UIDs does not match, {0} != {1}, remote entry ID: {2}",
                                         localItem.Uid, remoteItem.Uid, remoteItem.EntryID));
 
                                     remoteItem.FullyDownloaded = localItem.FullyDownloaded;
-                                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Server updated this item, changedHash.Add({0})", remoteItem.Uid));
+                                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Server updated this item, changedHash.Add({0})", remoteItem.Uid));
                                     if (!SafeDictionaryAdd(changedHash, localItem.Uid, remoteItem))
                                     {
-                                        Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                        Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                             string.Format("GetRemoteChangesList, failure of changedHash, uids mismatch, key already exists"));
                                     }
-                                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Delete prevention, NonDeleteHash.Add({0})", localItem.Uid));
+                                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Delete prevention, NonDeleteHash.Add({0})", localItem.Uid));
                                     if (!SafeDictionaryAdd(mayBeChanged, localItem.Uid, true))
                                     {
-                                        Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                        Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                             string.Format("GetRemoteChangesList, failure of NonDeleteHash, uids mismatch, key already exists"));
                                     }
                                 }
@@ -3840,25 +3840,25 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                     if (string.IsNullOrEmpty(localItem.IWId))
                                     {
                                         // Extra security
-                                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Updating item IWId, {0}", remoteItem.IWId));
+                                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Updating item IWId, {0}", remoteItem.IWId));
                                         m_database.UpdateItemIWId(folder, localItem, remoteItem.IWId);
                                     }
                                     else
                                     {
-                                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Add list safeguard, addedHash.Add({0})", remoteItem.Uid));
+                                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Add list safeguard, addedHash.Add({0})", remoteItem.Uid));
                                         if (!SafeDictionaryAdd(addedHash, remoteItem.Uid, remoteItem))
                                         {
-                                            Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                            Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                                 string.Format("GetRemoteChangesList, failure of addedHash, IWId is empty, key already exists"));
                                         }
                                     }
                                 }
                                 else
                                 {
-                                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("No DB entry, add list safeguard, addedHash.Add({0})", remoteItem.Uid));
+                                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("No DB entry, add list safeguard, addedHash.Add({0})", remoteItem.Uid));
                                     if (!SafeDictionaryAdd(addedHash, remoteItem.Uid, remoteItem))
                                     {
-                                        Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                        Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                             string.Format("GetRemoteChangesList, failure of addedHash, local item is null, key already exists"));
                                     }
                                 }
@@ -3875,25 +3875,25 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                 if (itemLocal.FlagsNum != remoteItem.FlagsNum ||
                                     itemLocal.DBTagsHash != remoteItem.CreatedTagsHash)
                                 {
-                                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Flags are not in place, {0} != {1}",
+                                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Flags are not in place, {0} != {1}",
                                         itemLocal.FlagsNum, remoteItem.FlagsNum));
 
                                     remoteItem.EntryID = itemLocal.EntryID;
                                     remoteItem.FullyDownloaded = itemLocal.FullyDownloaded;
-                                    Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("changedHash.Add({0})", remoteItem.Uid));
+                                    Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("changedHash.Add({0})", remoteItem.Uid));
                                     if (!SafeDictionaryAdd(changedHash, remoteItem.Uid, remoteItem))
                                     {
-                                        Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                        Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                             string.Format("GetRemoteChangesList, failure of changedHash, FlagsNum mismatch, key already exists"));
                                     }
                                 }
                             }
                             else
                             {
-                                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Remote server change, changedHash.Add({0})", remoteItem.Uid));
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Remote server change, changedHash.Add({0})", remoteItem.Uid));
                                 if (!SafeDictionaryAdd(addedHash, remoteItem.Uid, remoteItem))
                                 {
-                                    Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                    Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                         string.Format("GetRemoteChangesList, failure of addedHash, key already exists"));
                                 }
                             }
@@ -3923,7 +3923,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                         {
                             if (vanishedItem.IndexOf(":") < 0)
                             {
-                                Logger.Instance.WriteLog(LogLevel.VERBOSE, string.Format("Constructing SQL condition {0}", Convert.ToInt64(vanishedItem)));
+                                Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format("Constructing SQL condition {0}", Convert.ToInt64(vanishedItem)));
                                 sqlConditions.Add(new Tuple<long, long>(Convert.ToInt64(vanishedItem),
                                     Convert.ToInt64(vanishedItem)));
                             }
@@ -3932,7 +3932,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                 var vanishedItdItem = vanishedItem.Split(':');
                                 if (vanishedItdItem != null && vanishedItdItem.Length == 2)
                                 {
-                                    Logger.Instance.WriteLog(LogLevel.VERBOSE, string.Format("Constructing SQL condition {0}:{1}", Convert.ToInt64(vanishedItdItem[0]), Convert.ToInt64(vanishedItdItem[1])));
+                                    Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format("Constructing SQL condition {0}:{1}", Convert.ToInt64(vanishedItdItem[0]), Convert.ToInt64(vanishedItdItem[1])));
                                     sqlConditions.Add(new Tuple<long, long>(Convert.ToInt64(vanishedItdItem[0]),
                                         Convert.ToInt64(vanishedItdItem[1])));
                                 }
@@ -3948,16 +3948,16 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                 {
                                     try
                                     {
-                                        Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("deletedHash.Add({0})", itemReady.Uid));
+                                        Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("deletedHash.Add({0})", itemReady.Uid));
                                         if (!SafeDictionaryAdd(deletedHash, itemReady.Uid, itemReady))
                                         {
-                                            Logger.Instance.WriteLog(LogLevel.DEBUG,
+                                            Logger.Instance.WriteLog(LogLevel.DebugPriority,
                                                 string.Format("GetRemoteChangesList, failure of deletedHash, key already exists"));
                                         }
                                     }
                                     catch (Exception e)
                                     {
-                                        Logger.Instance.WriteLog(LogLevel.ERROR, e.Message);
+                                        Logger.Instance.WriteLog(LogLevel.Error, e.Message);
                                     }
                                 }
                             }
@@ -4111,7 +4111,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                     msg = string.Format("Key {0} already added", key);
                 }
 
-                Logger.Instance.WriteLog(LogLevel.DEBUG, msg);
+                Logger.Instance.WriteLog(LogLevel.DebugPriority, msg);
                 success = false;
             }
             return success;

@@ -255,7 +255,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             {
                 ConnectorSettings.Instance.SmtpPort = 5025;
             }
-            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Info, string.Format("Current Account (SMTP settings) - Hostname: {0}, Name: {1}, Port: {2}",
+            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.NormalPriority, string.Format("Current Account (SMTP settings) - Hostname: {0}, Name: {1}, Port: {2}",
             m_pop3AccountOOM.SMTPServer, m_pop3AccountOOM.SMTPName, m_pop3AccountOOM.SMTPPort));
             if (m_pop3AccountOOM.SMTPServer == "127.0.0.1" && m_pop3AccountOOM.SMTPPort != ConnectorSettings.Instance.SmtpPort)
             {
@@ -405,7 +405,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             {
                 sanitizedPath = path.Remove(2, 6);
             }
-            DoLog(LogLevel.Debug, string.Format("Going to open database at: {0}", sanitizedPath));
+            DoLog(LogLevel.DebugPriority, string.Format("Going to open database at: {0}", sanitizedPath));
             return sanitizedPath;
         }
         /// <summary>
@@ -418,9 +418,9 @@ namespace Zaltavex.OutlookConnectorCore.Core
             bool success = false;
 
             string pstPath = SanitizePath(Zaltavex.OutlookConnectorAddIn.OutlookAccessOOM.GetPSTPath(true));
-            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Info, string.Format("Outlook says: 'My PST location is {0}'", pstPath));
+            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.NormalPriority, string.Format("Outlook says: 'My PST location is {0}'", pstPath));
             databasePath = SanitizePath(System.IO.Path.ChangeExtension(pstPath, "ocsql.db"));
-            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Info, string.Format("Looking for ocsql.db at {0}, exists: {1}", databasePath, System.IO.File.Exists(databasePath)));
+            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.NormalPriority, string.Format("Looking for ocsql.db at {0}, exists: {1}", databasePath, System.IO.File.Exists(databasePath)));
             m_pop3AccountOOM = pop3Account;
             try
             {
@@ -792,8 +792,8 @@ namespace Zaltavex.OutlookConnectorCore.Core
 
             CreateQueues();
 
-            this.m_asyncIMAPClient = new Zaltavex.OutlookConnectorCommunication.Imap.ImapClient(OutlookConnectorCommunication.Imap.ImapClient.ClientMode.OutlookConnectorMode);
-            this.m_syncIMAPClient = new Zaltavex.OutlookConnectorCommunication.Imap.ImapClient(OutlookConnectorCommunication.Imap.ImapClient.ClientMode.FolderSynchronizationMode);
+            this.m_asyncIMAPClient = new Zaltavex.OutlookConnectorCommunication.Imap.ImapClient(OutlookConnectorCommunication.Imap.ImapClient.ClientMode.Asynchronous);
+            this.m_syncIMAPClient = new Zaltavex.OutlookConnectorCommunication.Imap.ImapClient(OutlookConnectorCommunication.Imap.ImapClient.ClientMode.Synchronous);
 
 
             bool isOffline;
@@ -915,30 +915,30 @@ namespace Zaltavex.OutlookConnectorCore.Core
             ReleaseQueues();
 
             StopFolderSyncTimer();
-            DoLog(LogLevel.Debug, "Stop folder sync");
+            DoLog(LogLevel.DebugPriority, "Stop folder sync");
             if (m_folderSync != null)
             {
                 m_folderSync.Stop();
             }
 
             StopSyncTimer();
-            DoLog(LogLevel.Debug, "Stop item sync");
+            DoLog(LogLevel.DebugPriority, "Stop item sync");
             if (m_itemSync != null)
             {
                 m_itemSync.Stop();
             }
 
-            DoLog(LogLevel.Debug, "Stop master core");
+            DoLog(LogLevel.DebugPriority, "Stop master core");
             Stop();
 
-            DoLog(LogLevel.Debug, "Destroying IMAP clients");
+            DoLog(LogLevel.DebugPriority, "Destroying IMAP clients");
             StopImapClients();
 
-            DoLog(LogLevel.Debug, "Stop POP3 server");
+            DoLog(LogLevel.DebugPriority, "Stop POP3 server");
             Pop3Server.Instance.SyncRequest -= OnInstanceSyncRequest;
             Pop3Server.Instance.Stop();
 
-            DoLog(LogLevel.Debug, "Stop SMTP server");
+            DoLog(LogLevel.DebugPriority, "Stop SMTP server");
             SmtpServer.Instance.SyncRequest -= OnInstanceSyncRequest;
             SmtpServer.Instance.Stop();
 
@@ -1116,35 +1116,35 @@ namespace Zaltavex.OutlookConnectorCore.Core
         {
             try
             {
-                DoLog(LogLevel.Debug, "Changing status - offline/online");
+                DoLog(LogLevel.DebugPriority, "Changing status - offline/online");
                 // Written without Locker, unlike the CurrentConnectorStatus setter.
                 m_connectorStatus = RootObjectsManagerOOM.Instance.Session.Offline ? ConnectorStatus.Offline : ConnectorStatus.Online;
                 if (m_connectorStatus == ConnectorStatus.Offline)
                 {
-                    DoLog(LogLevel.Debug, "Changing status - showing dialog");
+                    DoLog(LogLevel.DebugPriority, "Changing status - showing dialog");
                     m_loader.ShowGoingOffline();
-                    DoLog(LogLevel.Debug, "Changing status - closing queue");
+                    DoLog(LogLevel.DebugPriority, "Changing status - closing queue");
                     m_requestQueue.Close();
-                    DoLog(LogLevel.Debug, "Changing status - destroying imap clients");
+                    DoLog(LogLevel.DebugPriority, "Changing status - destroying imap clients");
                     this.StopImapClients();
-                    DoLog(LogLevel.Debug, "Changing status - hiding dialog");
+                    DoLog(LogLevel.DebugPriority, "Changing status - hiding dialog");
                     m_loader.HideGoingOffline();
-                    DoLog(LogLevel.Debug, "Changing status - suspending updates");
+                    DoLog(LogLevel.DebugPriority, "Changing status - suspending updates");
                     UpdateManager.Instance.Suspend();
-                    DoLog(LogLevel.Debug, "Changing status - suspending provisions");
+                    DoLog(LogLevel.DebugPriority, "Changing status - suspending provisions");
                     ProvisionsManager.Instance.Stop();
                     m_loader.GoToOffline();
                 }
                 else
                 {
                     m_loader.GoFromOffline();
-                    DoLog(LogLevel.Debug, "Changing status - creating imap clients");
+                    DoLog(LogLevel.DebugPriority, "Changing status - creating imap clients");
                     this.StartImapClients();
-                    DoLog(LogLevel.Debug, "Changing status - opening queue");
+                    DoLog(LogLevel.DebugPriority, "Changing status - opening queue");
                     m_requestQueue.Open();
-                    DoLog(LogLevel.Debug, "Changing status - resuming updates");
+                    DoLog(LogLevel.DebugPriority, "Changing status - resuming updates");
                     UpdateManager.Instance.Resume();
-                    DoLog(LogLevel.Debug, "Changing status - resuming provisions");
+                    DoLog(LogLevel.DebugPriority, "Changing status - resuming provisions");
                     ProvisionsManager.Instance.Start();
                     EnqueueRequest(new FolderSynchronization());
                 }
@@ -1265,7 +1265,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                             IRequest request = m_requestQueue.Dequeue();
                             if (request != null)
                             {
-                                Logger.Instance.WriteLog(LogLevel.Debug, "Dispatching request");
+                                Logger.Instance.WriteLog(LogLevel.DebugPriority, "Dispatching request");
                                 DispatchRequest(request);
                             }
                         }
@@ -1493,7 +1493,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             if(item != null && folder != null)
             {
                 m_database.AddIgnoredEntry(folder, item.EntryID, item.FailReason);
-                DoLog(LogLevel.Info, $"Item (id: {item.EntryID}, folder: {folder.DisplayName}) cannot be synced to the server. Reason: {item.FailReason.ToString()}");     
+                DoLog(LogLevel.NormalPriority, $"Item (id: {item.EntryID}, folder: {folder.DisplayName}) cannot be synced to the server. Reason: {item.FailReason.ToString()}");     
             }
         }
 
@@ -1589,7 +1589,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                     if (m_itemManager.AddItem(it))
                                     {
                                         Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(string.Format("Outlook controller action default 1 (adding item) {0}", it.Uid));
-                                        Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("Adding item {0}, {1} in folder {2}", it.EntryID, it.Uid, it.ParentFolder.FullPath));
+                                        Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Adding item {0}, {1} in folder {2}", it.EntryID, it.Uid, it.ParentFolder.FullPath));
                                         m_database.UpdateItem(it, oldEntryId);
                                         Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(string.Format("Outlook controller action default 2 (item added) {0}", it.Uid));
                                         m_itemSync.ItemCompleted(it);
@@ -1611,7 +1611,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                     if (m_itemManager.AddItem(it))
                                     {
                                         Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(string.Format("Outlook controller action default 1 (adding item) {0}", it.Uid));
-                                        Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("Adding item {0}, {1} in folder {2}", it.EntryID, it.Uid, it.ParentFolder.FullPath));
+                                        Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Adding item {0}, {1} in folder {2}", it.EntryID, it.Uid, it.ParentFolder.FullPath));
                                         m_itemSync.ItemCompleted(it);
 
                                         // New items go through a single-item batch that is flushed
@@ -1694,50 +1694,50 @@ namespace Zaltavex.OutlookConnectorCore.Core
             try
             {
                 bool changeFound = false;
-                Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("[INTEGRITY CHECK] triggered"));
+                Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("[INTEGRITY CHECK] triggered"));
                 OutlookConnectorAddIn.Tools.ExpirableItem expiredItem = request.Item;
                 OutlookItem outlookItem = new OutlookItem(expiredItem.EntryId);
                 if (outlookItem.OOMItem != null)
                 {
                     if (outlookItem.ItemType != Outlook.OlItemType.olPostItem)
                     {
-                        Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("[INTEGRITY CHECK] Step 0"));
+                        Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("[INTEGRITY CHECK] Step 0"));
                         /* check cotrol properties */
                         string actualFolderEntryId = outlookItem.Parent.EntryID;
                         long actualFlags = m_itemManager.GetItemFlag(outlookItem);
                         outlookItem.Dispose();
                         if (expiredItem.Flags != actualFlags && (actualFolderEntryId != com.TempFolderManagerOOM.Instance.GetTempOOMFolder().EntryID))
                         {
-                            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("[INTEGRITY CHECK] Step 1"));
+                            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("[INTEGRITY CHECK] Step 1"));
                             // The change is reported against the folder where the item now lives.
                             string targetFolder = expiredItem.ParentFolderId != actualFolderEntryId ? actualFolderEntryId : expiredItem.ParentFolderId;
                             EnqueueRequest(new HandleEvent(EventType.StoreItemChanged, targetFolder, expiredItem.EntryId, ""));
-                            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("[INTEGRITY CHECK] Flags of {0} changed from {1} to {2}, folder {3}", expiredItem.Uid, expiredItem.Flags, actualFlags, targetFolder));
+                            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("[INTEGRITY CHECK] Flags of {0} changed from {1} to {2}, folder {3}", expiredItem.Uid, expiredItem.Flags, actualFlags, targetFolder));
                             changeFound = true;
                         }
                         if (expiredItem.ParentFolderId != actualFolderEntryId && (actualFolderEntryId != com.TempFolderManagerOOM.Instance.GetTempOOMFolder().EntryID))
                         {
                             EnqueueRequest(new HandleEvent(EventType.StoreItemMovedOut, expiredItem.ParentFolderId, expiredItem.EntryId, ""));
-                            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("[INTEGRITY CHECK] Folder of {0} changed from {1} to {2}", expiredItem.Uid, expiredItem.ParentFolderId, actualFolderEntryId));
+                            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("[INTEGRITY CHECK] Folder of {0} changed from {1} to {2}", expiredItem.Uid, expiredItem.ParentFolderId, actualFolderEntryId));
                             changeFound = true;
                         }
                     }
                 }
                 else
                 {
-                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("[INTEGRITY CHECK] Step 3"));
+                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("[INTEGRITY CHECK] Step 3"));
                     EnqueueRequest(new HandleEvent(EventType.StoreItemRemoved, expiredItem.ParentFolderId, expiredItem.EntryId, ""));
-                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("[INTEGRITY CHECK] Mail was not found: {0}", expiredItem.EntryId));
+                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("[INTEGRITY CHECK] Mail was not found: {0}", expiredItem.EntryId));
                 }
                 if (!changeFound)
                 {
-                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("[INTEGRITY CHECK] All is allright"));
+                    Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("[INTEGRITY CHECK] All is allright"));
                 }
 
             }
             catch (System.Exception e)
             {
-                Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, string.Format("Unable to find expired object: {0}", e.Message));
+                Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Unable to find expired object: {0}", e.Message));
             }
         }
         /// <summary>
@@ -1892,7 +1892,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
             string folderEntryId,
             List<HandleEvent> handleEvents)
         {
-            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.Debug, "[Request] Handling events");
+            Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(LogLevel.DebugPriority, "[Request] Handling events");
             List<string> CopiedItemsId = new List<string>();
             List<string> CopiedItemsEntryId = new List<string>();
             List<string> SynchronizeImmediatelyFolders = new List<string>();

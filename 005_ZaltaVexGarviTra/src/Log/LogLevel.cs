@@ -15,24 +15,6 @@ namespace Zaltavex.GarviTra.Log
 
         HighPriority = 4,
 
-        Error = 5,
-
-        // Other spellings the callers use, each on the level it names.
-        Trace = ExtendPriority,
-        VERBOSE = ExtendPriority,
-        SENSETIVEDEBUG = ExtendPriority,
-        Exchange = ExtendPriority,
-        Debug = DebugPriority,
-        DEBUG = DebugPriority,
-        LOW = LowPriority,
-        Info = NormalPriority,
-        INFO = NormalPriority,
-        Information = NormalPriority,
-        NORMAL = NormalPriority,
-        Warning = HighPriority,
-        WARNING = HighPriority,
-        WARN = HighPriority,
-        HIGH = HighPriority,
-        ERROR = Error
+        Error = 5
     };
 }

@@ -41,7 +41,7 @@ namespace Zaltavex.OutlookConnectorAddIn.Sessions
                     }
                     catch (Exception e)
                     {
-                        Logger.Instance.WriteLog(LogLevel.Warning, string.Format("Temp folder {0} is gone: {1}", entryId, e.Message));
+                        Logger.Instance.WriteLog(LogLevel.HighPriority, string.Format("Temp folder {0} is gone: {1}", entryId, e.Message));
                     }
                 }
                 Outlook.Folder created = root.FolderManagerOOM.CreateHiddenFolder(TempFolderName);

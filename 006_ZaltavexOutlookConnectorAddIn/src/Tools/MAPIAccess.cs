@@ -328,7 +328,7 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
                         }
                         else
                         {
-                            Logger.Instance.WriteLog(LogLevel.Warning, string.Format("Incorrect import MIMEtoMAPI. Error code is {0}", hResult));
+                            Logger.Instance.WriteLog(LogLevel.HighPriority, string.Format("Incorrect import MIMEtoMAPI. Error code is {0}", hResult));
                             return false;
                         }
                     }
@@ -382,7 +382,7 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
                 }
                 else
                 {
-                    Logger.Instance.WriteLog(LogLevel.Warning, string.Format("Incorrect import ImportMAPItoMIME. Error code is {0}", hResult));
+                    Logger.Instance.WriteLog(LogLevel.HighPriority, string.Format("Incorrect import ImportMAPItoMIME. Error code is {0}", hResult));
                 }
             }
             return retVal;

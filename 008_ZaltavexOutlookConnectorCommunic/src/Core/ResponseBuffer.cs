@@ -47,7 +47,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Core
                     m_offset = end + 1;
                     if (m_log != null)
                     {
-                        m_log.WriteLog(LogLevel.Debug, "<<< " + (line.Length > 1000 ? line.Substring(0, 1000) + "..." : line));
+                        m_log.WriteLog(LogLevel.DebugPriority, "<<< " + (line.Length > 1000 ? line.Substring(0, 1000) + "..." : line));
                     }
                     return line;
                 }

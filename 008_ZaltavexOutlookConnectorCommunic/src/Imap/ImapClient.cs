@@ -45,10 +45,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 		public enum ClientMode
 		{
 			Synchronous,
-			Asynchronous,
-			Default = Synchronous,
-			FolderSynchronizationMode = Synchronous,
-			OutlookConnectorMode = Asynchronous
+			Asynchronous
 		}
 
 		public enum Status
@@ -1158,7 +1155,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 						}
 						int num = (DateTime.Now - now).Milliseconds;
 						command.TotalTimeSendingOnNetwork += num;
-						DoLog(LogLevel.Debug, string.Format("Network speed: {0:0.##} KB/s", NetworkTools.GetKiloBytesPerSecond(validBytes, num)));
+						DoLog(LogLevel.DebugPriority, string.Format("Network speed: {0:0.##} KB/s", NetworkTools.GetKiloBytesPerSecond(validBytes, num)));
 						break;
 					}
 					case CommandState.DataExpected:
@@ -1167,7 +1164,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 						byte[] data2 = m_responseBuffer.GetData(command.ExpectedDataSize);
 						int num = (DateTime.Now - now).Milliseconds;
 						command.TotalTimeReceivingOnNetwork += num;
-						DoLog(LogLevel.Debug, string.Format("Network speed: {0:0.##} KB/s", NetworkTools.GetKiloBytesPerSecond((data2 == null) ? 0 : data2.Length, num)));
+						DoLog(LogLevel.DebugPriority, string.Format("Network speed: {0:0.##} KB/s", NetworkTools.GetKiloBytesPerSecond((data2 == null) ? 0 : data2.Length, num)));
 						command.SetData(data2);
 						break;
 					}
@@ -1639,18 +1636,18 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 				switch (m_sessionState)
 				{
 				case SessionState.Offline:
-					DoLog(LogLevel.Debug, "Session is offline");
+					DoLog(LogLevel.DebugPriority, "Session is offline");
 					// Forced disconnect skips LOGOUT and only drops the socket, because the old
 					// connection may already be dead.
 					Disconnect(true);
 					GoOnline();
 					break;
 				case SessionState.Online:
-					DoLog(LogLevel.Debug, "Session is online");
+					DoLog(LogLevel.DebugPriority, "Session is online");
 					Capabilities();
 					break;
 				case SessionState.ConnFailed:
-					DoLog(LogLevel.Debug, "Session connection failed");
+					DoLog(LogLevel.DebugPriority, "Session connection failed");
 					if (!ConnectorSettings.Instance.DoNotShowConnectErrors)
 					{
 						ServiceProvider.Instance.GuiProvider.CannotConnect(false);
@@ -1662,7 +1659,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 					flag2 = (num > 1);
 					break;
 				case SessionState.CapabilityDone:
-					DoLog(LogLevel.Debug, "Session is unsecured, ready for TLS");
+					DoLog(LogLevel.DebugPriority, "Session is unsecured, ready for TLS");
 					if (ConnectorSettings.Instance.UseSsl)
 					{
 						// With implicit TLS the stream is already an SslStream from Connect, so
@@ -1673,28 +1670,28 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 					{
 						if (ConnectorSettings.Instance.CanDoStartTls)
 						{
-							DoLog(LogLevel.Debug, "Starting TLS");
+							DoLog(LogLevel.DebugPriority, "Starting TLS");
 							StartTls();
 						}
 						else
 						{
-							DoLog(LogLevel.Debug, "STARTTLS is set, but server is not offering this option amongst capabilities");
+							DoLog(LogLevel.DebugPriority, "STARTTLS is set, but server is not offering this option amongst capabilities");
 							m_sessionState = SessionState.PermanentError;
 						}
 					}
 					else
 					{
-						DoLog(LogLevel.Debug, "Plain connection is used");
+						DoLog(LogLevel.DebugPriority, "Plain connection is used");
 						m_sessionState = SessionState.ReadyForAuthentication;
 					}
 					break;
 				case SessionState.CapabilityFailed:
-					DoLog(LogLevel.Debug, "Reading capabilities failed");
+					DoLog(LogLevel.DebugPriority, "Reading capabilities failed");
 					m_sessionState = SessionState.Offline;
 					flag2 = true;
 					break;
 				case SessionState.ReadyForAuthentication:
-					DoLog(LogLevel.Debug, "Session is ready for authentication");
+					DoLog(LogLevel.DebugPriority, "Session is ready for authentication");
 					if (ConnectorSettings.Instance.UseSso && ConnectorSettings.Instance.CanDoSso)
 					{
 						Authenticate(ImapAuthentication.GssApi);
@@ -1732,7 +1729,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 					// it runs once, and it is skipped if the server advertised LOGINDISABLED.
 					if (ConnectorSettings.Instance.CanDoCramMD5 && ConnectorSettings.Instance.CanDoLogin && ConnectorSettings.Instance.LineSecured && !ConnectorSettings.Instance.LoginDisabled && !flag)
 					{
-						DoLog(LogLevel.Debug, "Retrying AD login");
+						DoLog(LogLevel.DebugPriority, "Retrying AD login");
 						flag = true;
 						Authenticate(ImapAuthentication.Plain);
 					}
@@ -1742,7 +1739,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 					}
 					break;
 				case SessionState.AuthFailed:
-					DoLog(LogLevel.Debug, "Session authentication failed");
+					DoLog(LogLevel.DebugPriority, "Session authentication failed");
 					if (!ConnectorSettings.Instance.DoNotShowLoginErrors)
 					{
 						ServiceProvider.Instance.GuiProvider.ChangePassword();
@@ -1755,13 +1752,13 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 					flag2 = (num3 > 1);
 					break;
 				case SessionState.Authenticated:
-					DoLog(LogLevel.Debug, "Session is authenticated");
+					DoLog(LogLevel.DebugPriority, "Session is authenticated");
 					switch (commandProcessing)
 					{
 					case ProcessCommandType.Classic:
 						if (ConnectorSettings.Instance.CanDoPrivateBusy)
 						{
-							DoLog(LogLevel.Trace, "Attempting to enable private busy");
+							DoLog(LogLevel.ExtendPriority, "Attempting to enable private busy");
 							EnablePrivateBusy();
 						}
 						m_sessionState = SessionState.PrivateBusyEnabled;
@@ -1778,70 +1775,70 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 					}
 					break;
 				case SessionState.PrivateBusyEnabled:
-					DoLog(LogLevel.Debug, "Private busy was remedied");
+					DoLog(LogLevel.DebugPriority, "Private busy was remedied");
 					// On success this moves to PasswordExpired, which then runs
 					// VerifyPasswordExpired and, if that passes, goes to Unselected.
 					CheckServerVersion();
 					break;
 				case SessionState.WrongServer:
-					DoLog(LogLevel.Debug, string.Format("Wrong the server protocol version, exp {0}, min {1}, found {2}", m_expectedProtocolVersion, m_minimalProtocolVersion, m_foundProtocolVersion));
+					DoLog(LogLevel.DebugPriority, string.Format("Wrong the server protocol version, exp {0}, min {1}, found {2}", m_expectedProtocolVersion, m_minimalProtocolVersion, m_foundProtocolVersion));
 					ServiceProvider.Instance.GuiProvider.WrongServerVersion(Tools.SafeStringFormat(Localizer.Instance.GetText("WS_TEXT_NOGO", false), new object[]{
 					m_expectedVersion, m_minimalVersion, m_foundVersion}));
 					m_sessionState = SessionState.Offline;
 					flag2 = true;
 					break;
 				case SessionState.UnableToReachGroupware:
-					DoLog(LogLevel.Debug, "Unable to login to groupware service.");
+					DoLog(LogLevel.DebugPriority, "Unable to login to groupware service.");
 					ServiceProvider.Instance.GuiProvider.UnableToReachGroupwareService(Tools.SafeStringFormat(Localizer.Instance.GetText("URG_TEXT_NOGW", false), new object[0]));
 					m_sessionState = SessionState.Offline;
 					flag2 = true;
 					break;
 				case SessionState.PasswordExpired:
-					DoLog(LogLevel.Debug, "Verify password is expired");
+					DoLog(LogLevel.DebugPriority, "Verify password is expired");
 					VerifyPasswordExpired();
 					break;
 				case SessionState.Disconnect:
-					DoLog(LogLevel.Debug, "Session is disconnected");
+					DoLog(LogLevel.DebugPriority, "Session is disconnected");
 					flag2 = true;
 					Disconnect(true);
 					break;
 				case SessionState.Unselected:
-					DoLog(LogLevel.Debug, "Session folder is not selected");
+					DoLog(LogLevel.DebugPriority, "Session folder is not selected");
 					SelectFolder(forceSelect, command);
 					break;
 				case SessionState.SelectFailed:
-					DoLog(LogLevel.Debug, "Session folder selection failed");
+					DoLog(LogLevel.DebugPriority, "Session folder selection failed");
 					m_sessionState = SessionState.Offline;
 					flag2 = true;
 					break;
 				case SessionState.Selected:
-					DoLog(LogLevel.Debug, "Session was selected, executing command");
+					DoLog(LogLevel.DebugPriority, "Session was selected, executing command");
 					// A non-network result ends the call by forcing num2 to 2. A network error
 					// sends the session Offline and allows exactly one reconnect-and-retry of the
 					// same command.
 					commandExecutionResult = ExecuteCommand(command);
 					if (commandExecutionResult == CommandExecutionResult.NetworkError)
 					{
-						DoLog(LogLevel.Debug, "Result is network error, going offline");
+						DoLog(LogLevel.DebugPriority, "Result is network error, going offline");
 						m_sessionState = SessionState.Offline;
 						num2++;
 					}
 					else
 					{
-						DoLog(LogLevel.Debug, string.Format("Result is {0}, going unselected", commandExecutionResult));
+						DoLog(LogLevel.DebugPriority, string.Format("Result is {0}, going unselected", commandExecutionResult));
 						m_sessionState = SessionState.Unselected;
 						num2 = 2;
 					}
 					flag2 = (num2 > 1);
 					break;
 				case SessionState.PermanentError:
-					DoLog(LogLevel.Debug, "Unable to establish secured connection");
+					DoLog(LogLevel.DebugPriority, "Unable to establish secured connection");
 					flag2 = true;
 					commandExecutionResult = CommandExecutionResult.Error;
 					break;
 				}
 			}
-			DoLog(LogLevel.Debug, string.Format("Reporting command execution result: {0}", commandExecutionResult));
+			DoLog(LogLevel.DebugPriority, string.Format("Reporting command execution result: {0}", commandExecutionResult));
 			// Runs for every outcome, including failures, so batch and upload requests always get
 			// their completion report. A Passed command still in the Continue state is re-queued
 			// instead.
@@ -1955,7 +1952,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 				// Lines longer than 1000 characters are logged as the first 500, a count of the
 				// omitted characters, and the last 500. For 1500 characters, the log shows 500,
 				// then "500 chars between ommited", then 500.
-				DoLog(LogLevel.Debug, string.Format(">>> {0}", (command.Length > 1000) ? (command.Substring(0, 500) + "\n.." + (command.Length - 1000).ToString() + " chars between ommited..\n" + command.Substring(command.Length - 500, 500)) : command));
+				DoLog(LogLevel.DebugPriority, string.Format(">>> {0}", (command.Length > 1000) ? (command.Substring(0, 500) + "\n.." + (command.Length - 1000).ToString() + " chars between ommited..\n" + command.Substring(command.Length - 500, 500)) : command));
 			}
 		}
 
@@ -1970,7 +1967,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 		[System.Diagnostics.Conditional("DEBUG")]
 		private void DoDebugLog(string message)
 		{
-			DoLog(LogLevel.Debug, message);
+			DoLog(LogLevel.DebugPriority, message);
 		}
 
 		public void Dispose()

@@ -257,7 +257,7 @@ namespace Zaltavex.OutlookConnectorCommunication.PopServer
 
 			try
 			{
-				this.DoLog(LogLevel.Information, "Pop3 server started");
+				this.DoLog(LogLevel.NormalPriority, "Pop3 server started");
 
 				// Enter the listening loop.
 				while (!m_abort)
@@ -268,7 +268,7 @@ namespace Zaltavex.OutlookConnectorCommunication.PopServer
 
 					try
 					{
-						this.DoLog(LogLevel.Information, "Pop3 client accepted");
+						this.DoLog(LogLevel.NormalPriority, "Pop3 client accepted");
 
 						// Every accepted connection, meaning each poll by the mail client, raises
 						// a sync request before any POP3 exchange.
@@ -321,7 +321,7 @@ namespace Zaltavex.OutlookConnectorCommunication.PopServer
 							m_networkStream.Close();
 							m_networkStream = null;
 
-							this.DoLog(LogLevel.Information, "Pop3 client closed");
+							this.DoLog(LogLevel.NormalPriority, "Pop3 client closed");
 						}
 					}
 					catch (SocketException se)
@@ -345,7 +345,7 @@ namespace Zaltavex.OutlookConnectorCommunication.PopServer
 					}
 					finally
 					{
-						this.DoLog(LogLevel.Information, "Tcp client closed");
+						this.DoLog(LogLevel.NormalPriority, "Tcp client closed");
 
 						// Per-connection cleanup runs on every path so the next accept starts with
 						// no client, buffer or stream operator.
@@ -355,7 +355,7 @@ namespace Zaltavex.OutlookConnectorCommunication.PopServer
 							m_acceptedClient = null;
 						}
 
-						this.DoLog(LogLevel.Information, "Stream operator destructed");
+						this.DoLog(LogLevel.NormalPriority, "Stream operator destructed");
 						DestroyStreamOperator();
 						
 						m_responseBuffer = null;
@@ -385,7 +385,7 @@ namespace Zaltavex.OutlookConnectorCommunication.PopServer
 			}
 			finally
 			{
-				this.DoLog(LogLevel.Information, "Tcp client closed 2");
+				this.DoLog(LogLevel.NormalPriority, "Tcp client closed 2");
 
 				// Final cleanup repeats the per-connection release in case the loop exits
 				// mid-connection.
@@ -395,7 +395,7 @@ namespace Zaltavex.OutlookConnectorCommunication.PopServer
 					m_acceptedClient = null;
 				}
 
-				this.DoLog(LogLevel.Information, "Stream operator destructed ");
+				this.DoLog(LogLevel.NormalPriority, "Stream operator destructed ");
 				DestroyStreamOperator();
 				m_responseBuffer = null;
 			}

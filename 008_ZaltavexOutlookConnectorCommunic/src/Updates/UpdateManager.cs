@@ -77,7 +77,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Updates
             try
             {
                 Zaltavex.GarviTra.Other.Tuple<string, string> update;
-                using (ImapClient client = new ImapClient(ImapClient.ClientMode.Default))
+                using (ImapClient client = new ImapClient(ImapClient.ClientMode.Synchronous))
                 {
                     update = client.GetUpdateVersion();
                     client.GoOffline();

@@ -29,7 +29,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Operations
                 // Success = false and IsValid = true.
                 if (Zaltavex.OutlookConnectorStorage.ConnectorSettings.Instance.LineSecured)
                 {
-                    using (var client = new ImapClient(ImapClient.ClientMode.Default))
+                    using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
                     {
                         result = client.ChangePassword(m_oldPassword, m_newPassword);
                         client.GoOffline();

@@ -27,7 +27,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Operations
                 // fires with null args.
                 if (m_folder != null)
                 {
-                    using (var client = new ImapClient(ImapClient.ClientMode.Default))
+                    using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
                     {
                         bool isInheritted;
 

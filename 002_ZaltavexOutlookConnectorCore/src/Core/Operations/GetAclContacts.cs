@@ -25,7 +25,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Operations
         {
             try
             {
-                using (var client = new ImapClient(ImapClient.ClientMode.Default))
+                using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
                 {
                     // When subscribed contacts are not requested the first tuple item stays null,
                     // and consumers must allow for that.

@@ -25,7 +25,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Operations
             {
                 if (m_folder != null)
                 {
-                    using (var client = new ImapClient(ImapClient.ClientMode.Default))
+                    using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
                     {
                         // The "@" identifier with empty rights is the request this code sends to
                         // switch the folder to inheritance.

@@ -29,7 +29,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Operations
                 AclSetEventArgs arguments = new AclSetEventArgs(true);
                 if (m_folder != null)
                 {
-                    using (var client = new ImapClient(ImapClient.ClientMode.Default))
+                    using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
                     {
                         foreach (var userPerm in m_folder.PermissionsToRemove)
                         {

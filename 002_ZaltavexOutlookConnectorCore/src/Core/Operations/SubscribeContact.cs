@@ -60,7 +60,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Operations
         {
             try
             {
-                using (var client = new ImapClient(ImapClient.ClientMode.Default))
+                using (var client = new ImapClient(ImapClient.ClientMode.Synchronous))
                 {
                     args.Success = true;
                     foreach (var sub in m_subscriptions)

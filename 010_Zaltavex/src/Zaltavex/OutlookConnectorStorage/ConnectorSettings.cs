@@ -680,15 +680,15 @@ namespace Zaltavex.OutlookConnectorStorage
                     switch (GetValue(SettingsKeys.LogLevel))
                     {
                         case Values.LogLevel_Debug:
-                            return LogLevel.DEBUG;
+                            return LogLevel.DebugPriority;
                         case Values.LogLevel_Low:
-                            return LogLevel.LOW;
+                            return LogLevel.LowPriority;
                         case Values.LogLevel_Normal:
-                            return LogLevel.NORMAL;
+                            return LogLevel.NormalPriority;
                         case Values.LogLevel_High:
-                            return LogLevel.HIGH;
+                            return LogLevel.HighPriority;
                         default:
-                            return LogLevel.DEBUG;
+                            return LogLevel.DebugPriority;
                     }
                 }
                 set
@@ -696,16 +696,16 @@ namespace Zaltavex.OutlookConnectorStorage
                     var val = Values.LogLevel_Debug;
                     switch (value)
                     {
-                        case LogLevel.DEBUG:
+                        case LogLevel.DebugPriority:
                             val = Values.LogLevel_Debug;
                             break;
-                        case LogLevel.LOW:
+                        case LogLevel.LowPriority:
                             val = Values.LogLevel_Low;
                             break;
-                        case LogLevel.NORMAL:
+                        case LogLevel.NormalPriority:
                             val = Values.LogLevel_Normal;
                             break;
-                        case LogLevel.HIGH:
+                        case LogLevel.HighPriority:
                             val = Values.LogLevel_High;
                             break;
                     }
@@ -1219,7 +1219,7 @@ namespace Zaltavex.OutlookConnectorStorage
             get
             {
                 Logger.Instance.WriteLog(
-                    LogLevel.DEBUG,
+                    LogLevel.DebugPriority,
                     String.Format(
                         "[UPDATES] Possibility of updates: ((Admin:{0} || Logged:{1}) && LocMach:{2}) || (Curr:{3})",
                         LoggedUserIsAdministrator,
@@ -1257,7 +1257,7 @@ namespace Zaltavex.OutlookConnectorStorage
                     newMailPlaySound = NewMailSoundPath;
                 }
 
-                Logger.Instance.WriteLog(LogLevel.DEBUG, string.Format("Sound path: {0}", newMailPlaySound));
+                Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Sound path: {0}", newMailPlaySound));
 
                 return newMailPlaySound;
             }
@@ -1502,15 +1502,15 @@ namespace Zaltavex.OutlookConnectorStorage
                     if (!LogEnabled)
                     {
                         LogEnabled = true;
-                        LogLevel = LogLevel.HIGH;
+                        LogLevel = LogLevel.HighPriority;
                     }
                     else
                     {
                         switch (LogLevel)
                         {
-                            case LogLevel.LOW:
-                            case LogLevel.NORMAL:
-                                LogLevel = LogLevel.HIGH;
+                            case LogLevel.LowPriority:
+                            case LogLevel.NormalPriority:
+                                LogLevel = LogLevel.HighPriority;
                                 break;
                         }
                     }

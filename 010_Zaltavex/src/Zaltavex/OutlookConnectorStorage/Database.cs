@@ -78,7 +78,7 @@ namespace Zaltavex.OutlookConnectorStorage
 		/// </summary>
 		private void CreateDatabase(string fullPath)
 		{
-			DoLog(LogLevel.Info, string.Format("Creating database: {0}", fullPath));
+			DoLog(LogLevel.NormalPriority, string.Format("Creating database: {0}", fullPath));
 			SQLiteConnection.CreateFile(fullPath);
 		} // private void CreateDatabase ()
 
@@ -88,7 +88,7 @@ namespace Zaltavex.OutlookConnectorStorage
 		/// <returns></returns>
 		private string GetConnectionString(string fullName)
 		{
-			DoLog(LogLevel.Info, string.Format("Getting connection string: {0}", fullName));
+			DoLog(LogLevel.NormalPriority, string.Format("Getting connection string: {0}", fullName));
 			return string.Format("Data Source={0}; UseUTF8Encoding=True", fullName);
 		} // private string GetConnectionString ()
 
@@ -102,7 +102,7 @@ namespace Zaltavex.OutlookConnectorStorage
 			string result = path;
 			if (!string.IsNullOrEmpty(path) && path.StartsWith(@"\\?\"))
 				result = path.Remove(0, 4);
-			DoLog(LogLevel.Info, string.Format("Going to open database at: {0}", result));
+			DoLog(LogLevel.NormalPriority, string.Format("Going to open database at: {0}", result));
 			return result;
 		} // private string SanitizePath ( path )
 
@@ -183,7 +183,7 @@ namespace Zaltavex.OutlookConnectorStorage
 			{
 				if (!string.IsNullOrEmpty(query) && !query.Contains(@"PASSWORD"))
 				{
-					Logger.Instance.WriteLog(LogLevel.Trace, string.Format(@"Executing query: {0}, {1}", query, values));
+					Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format(@"Executing query: {0}, {1}", query, values));
 				}
 				object[] queryResult = new object[values];
 				using (SQLiteCommand cmd = m_connection.CreateCommand())
@@ -216,7 +216,7 @@ namespace Zaltavex.OutlookConnectorStorage
 			{
 				if (!string.IsNullOrEmpty(command) && !command.Contains(@"PASSWORD"))
 				{
-					Logger.Instance.WriteLog(LogLevel.Trace, string.Format(@"Execute non query command: {0}", command));
+					Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format(@"Execute non query command: {0}", command));
 				}
 				int result;
 				using (SQLiteCommand cmd = m_connection.CreateCommand())
@@ -292,9 +292,9 @@ namespace Zaltavex.OutlookConnectorStorage
 		/// </summary>
 		public void Initialize(String path)
 		{
-			DoLog(LogLevel.Info, string.Format ("Initializing: {0}", path));
+			DoLog(LogLevel.NormalPriority, string.Format ("Initializing: {0}", path));
 			m_fullPath = SanitizePath(path);
-			DoLog(LogLevel.Info, string.Format ("Database location: {0}", m_fullPath));
+			DoLog(LogLevel.NormalPriority, string.Format ("Database location: {0}", m_fullPath));
 			m_connection = new SQLiteConnection(GetConnectionString(m_fullPath)); 
 		} // public void Initialize ( path )
 
@@ -316,7 +316,7 @@ namespace Zaltavex.OutlookConnectorStorage
 			{
 				if (m_connection.State != System.Data.ConnectionState.Open)
 				{
-					DoLog(LogLevel.Info, string.Format("Openning connection"));
+					DoLog(LogLevel.NormalPriority, string.Format("Openning connection"));
 					m_connection.Open();
 				}
 			}
@@ -340,10 +340,10 @@ namespace Zaltavex.OutlookConnectorStorage
 		public bool Open()
 		{
 			bool result = false;
-			DoLog(LogLevel.Info, string.Format("Opening database"));
+			DoLog(LogLevel.NormalPriority, string.Format("Opening database"));
 			if (!File.Exists(m_fullPath))
 			{
-				DoLog(LogLevel.Info, string.Format("Creating database {0}", m_fullPath));
+				DoLog(LogLevel.NormalPriority, string.Format("Creating database {0}", m_fullPath));
 				CreateDatabase(m_fullPath);
 				OpenConnection();
 				if (!CheckTables() || !SaveVersionJournalDbVersion("2"))
@@ -376,7 +376,7 @@ namespace Zaltavex.OutlookConnectorStorage
 		{
 			if (m_connection != null && m_connection.State != System.Data.ConnectionState.Closed)
 			{
-				DoLog(LogLevel.Info, string.Format("Closing connection"));
+				DoLog(LogLevel.NormalPriority, string.Format("Closing connection"));
 				m_connection.Close();
 			}
 		} // public void Close ()
@@ -530,7 +530,7 @@ namespace Zaltavex.OutlookConnectorStorage
 			{
 				Item item = new Item(folder);
 				SetItemFromRow(item, row);
-				Logger.Instance.WriteLog(LogLevel.Trace, string.Format(@"(1) Constructing item: {0} in {1} ({2})", item.EntryID, folder.OutlookId, folder.Name));
+				Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format(@"(1) Constructing item: {0} in {1} ({2})", item.EntryID, folder.OutlookId, folder.Name));
 				rList.Add(item);
 			} // foreach ( item in list )
 			return rList;
@@ -627,7 +627,7 @@ namespace Zaltavex.OutlookConnectorStorage
 			{
 				ret = new Item(folder);
 				SetItemFromRow(ret, result);
-				Logger.Instance.WriteLog(LogLevel.Trace, string.Format(@"(2) Constructing item: {0} in {1} ({2})", ret.EntryID, folder.OutlookId, folder.Name));
+				Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format(@"(2) Constructing item: {0} in {1} ({2})", ret.EntryID, folder.OutlookId, folder.Name));
 				break;
 			} // foreach ( item in list )
 			return ret;
@@ -645,7 +645,7 @@ namespace Zaltavex.OutlookConnectorStorage
 			{
 				ret = new Item(null);
 				SetItemFromRow(ret, result);
-				Logger.Instance.WriteLog(LogLevel.Trace, string.Format(@"(6) Constructing item: {0}", ret.EntryID));
+				Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format(@"(6) Constructing item: {0}", ret.EntryID));
 				break;
 			} // foreach ( item in list )
 			return ret;
@@ -1736,7 +1736,7 @@ namespace Zaltavex.OutlookConnectorStorage
 				{
 					item = new Item(folder);
 					SetItemFromRow(item, row);
-					Logger.Instance.WriteLog(LogLevel.Trace, string.Format(@"(4) Constructing item: {0} in {1} ({2})", item.EntryID, folder.OutlookId, folder.Name));
+					Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format(@"(4) Constructing item: {0} in {1} ({2})", item.EntryID, folder.OutlookId, folder.Name));
 					break;
 				}
 			} // foreach
@@ -1758,7 +1758,7 @@ namespace Zaltavex.OutlookConnectorStorage
 			{
 				item = new Zaltavex.OutlookConnectorObjects.Objects.Item(folder);
 				SetItemFromRow(item, row);
-				Logger.Instance.WriteLog(LogLevel.Trace, string.Format(@"(5) Constructing item: {0} in {1} ({2})", item.EntryID, folder.OutlookId, folder.Name));
+				Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format(@"(5) Constructing item: {0} in {1} ({2})", item.EntryID, folder.OutlookId, folder.Name));
 				break;
 			} // foreach
 			return item;
@@ -1772,7 +1772,7 @@ namespace Zaltavex.OutlookConnectorStorage
 			{
 				item = new OutlookConnectorObjects.Objects.Item(null);
 				SetItemFromRow(item, row);
-				Logger.Instance.WriteLog(LogLevel.Trace, string.Format(@"(5) Constructing item: {0} in {1}", item.EntryID, folderEntryId));
+				Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format(@"(5) Constructing item: {0} in {1}", item.EntryID, folderEntryId));
 				break;
 			} // foreach
 			return item;
@@ -1828,7 +1828,7 @@ namespace Zaltavex.OutlookConnectorStorage
 					{
 						Item item = new Item(folder);
 						SetItemFromRow(item, row);
-						Logger.Instance.WriteLog(LogLevel.Trace, string.Format(@"(6) Constructing item: {0} in {1} ({2})", item.EntryID, folder.OutlookId, folder.Name));
+						Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format(@"(6) Constructing item: {0} in {1} ({2})", item.EntryID, folder.OutlookId, folder.Name));
 						items.Add(item);
 					} // if
 				} // foreach
@@ -1917,7 +1917,7 @@ namespace Zaltavex.OutlookConnectorStorage
 				{
 					Item item = new Item(folder);
 					SetItemFromRow(item, row);
-					Logger.Instance.WriteLog(LogLevel.Trace, string.Format(@"(7) Constructing item: {0} in {1}", item.EntryID, folder.OutlookId));
+					Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format(@"(7) Constructing item: {0} in {1}", item.EntryID, folder.OutlookId));
 					itemList.Add(item);
 				}
 			} // foreach
@@ -1942,7 +1942,7 @@ namespace Zaltavex.OutlookConnectorStorage
 				{
 					Item item = new Item(folder);
 					SetItemFromRow(item, row);
-					Logger.Instance.WriteLog(LogLevel.Trace, string.Format(@"(8) Constructing item: {0} in {1} ({2})", item.EntryID, folder.OutlookId, folder.Name));
+					Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format(@"(8) Constructing item: {0} in {1} ({2})", item.EntryID, folder.OutlookId, folder.Name));
 					itemList.Add(item);
 				}
 			} // foreach
@@ -1965,7 +1965,7 @@ namespace Zaltavex.OutlookConnectorStorage
 				if (string.IsNullOrEmpty(id)) continue;
 				Item item = new Item(folder);
 				SetItemFromRow(item, row);
-				Logger.Instance.WriteLog(LogLevel.Trace, string.Format(@"(9) Constructing item: {0} in {1} ({2})", item.EntryID, folder.OutlookId, folder.Name));
+				Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format(@"(9) Constructing item: {0} in {1} ({2})", item.EntryID, folder.OutlookId, folder.Name));
 				try
 				{
 					itemList.Add(id, item);
@@ -2029,7 +2029,7 @@ namespace Zaltavex.OutlookConnectorStorage
 
 				Item item = new Item(folder);
 				SetItemFromRow(item, row);
-				Logger.Instance.WriteLog(LogLevel.Trace, string.Format(@"(10) Constructing item: {0} in {1} ({2})", item.EntryID, folder.OutlookId, folder.Name));
+				Logger.Instance.WriteLog(LogLevel.ExtendPriority, string.Format(@"(10) Constructing item: {0} in {1} ({2})", item.EntryID, folder.OutlookId, folder.Name));
 				items.Add(item);
 			} // foreach
 			return items;
@@ -2064,14 +2064,14 @@ namespace Zaltavex.OutlookConnectorStorage
 		{
 			lock (Locker)
 			{
-				DoLog(LogLevel.Info, string.Format(@"Add folder event engaged"));
+				DoLog(LogLevel.NormalPriority, string.Format(@"Add folder event engaged"));
 				bool result = true;
 				using (SQLiteTransaction m_dbConnTransaction = m_connection.BeginTransaction())
 				{
 					foreach (Tuple<string, string, string, int> item in events)
 					{
 						result &= AddFolderEvent(item.Item1, item.Item2, item.Item3, item.Item4);
-						DoLog(LogLevel.Info, string.Format(@"Add folder event to database"));
+						DoLog(LogLevel.NormalPriority, string.Format(@"Add folder event to database"));
 					}
 					m_dbConnTransaction.Commit();
 				} // using
@@ -3384,125 +3384,125 @@ namespace Zaltavex.OutlookConnectorStorage
 		{
 			bool result = true;
 			string version = null;
-			DoLog(LogLevel.Warning, string.Format("Checking database update and conversion"));
+			DoLog(LogLevel.HighPriority, string.Format("Checking database update and conversion"));
 
 			if (!TableExists("versionjournal"))
 			{
-				DoLog(LogLevel.Warning, string.Format("No versionjournal table found, defaulting version to 0"));
+				DoLog(LogLevel.HighPriority, string.Format("No versionjournal table found, defaulting version to 0"));
 				version = @"0";
 			}
 			else
 			{
-				DoLog(LogLevel.Warning, string.Format("Attempting to read database version"));
+				DoLog(LogLevel.HighPriority, string.Format("Attempting to read database version"));
 				version = GetVersionJournalDbVersion();
-				DoLog(LogLevel.Warning, string.Format("Database version: {0}", version));
+				DoLog(LogLevel.HighPriority, string.Format("Database version: {0}", version));
 			}
 
 			try
 			{
-				DoLog(LogLevel.Warning, string.Format("Beginning database transaction"));
+				DoLog(LogLevel.HighPriority, string.Format("Beginning database transaction"));
 				BeginTransaction();
 
 				switch (version)
 				{
 					case "0":
-						DoLog(LogLevel.Warning, string.Format("Version 0: converting 0 to 1"));
+						DoLog(LogLevel.HighPriority, string.Format("Version 0: converting 0 to 1"));
 						result &= CreateVersionJournalTable();
-						DoLog(LogLevel.Warning, string.Format("Upgrading ancient tables"));
+						DoLog(LogLevel.HighPriority, string.Format("Upgrading ancient tables"));
 						result &= UpgradeTablesToVersion0();
 						if (result)
 						{
-							DoLog(LogLevel.Warning, string.Format("Table versionjournal created"));
+							DoLog(LogLevel.HighPriority, string.Format("Table versionjournal created"));
 							result &= ConversionIntegerFix();
 						}
 						else
 						{
-							DoLog(LogLevel.Warning, string.Format("Unable to create table versionjournal"));
+							DoLog(LogLevel.HighPriority, string.Format("Unable to create table versionjournal"));
 						}
 						if (result)
 						{
-							DoLog(LogLevel.Warning, string.Format("Continue in conversion chain, jumping to 1 branch"));
+							DoLog(LogLevel.HighPriority, string.Format("Continue in conversion chain, jumping to 1 branch"));
 						}
 						else
 						{
-							DoLog(LogLevel.Warning, string.Format("Conversion failed"));
+							DoLog(LogLevel.HighPriority, string.Format("Conversion failed"));
 							break;
 						}
 						goto case "1";
 					case "1":
-						DoLog(LogLevel.Warning, string.Format("Version 1: converting 1 to 2"));
+						DoLog(LogLevel.HighPriority, string.Format("Version 1: converting 1 to 2"));
 						result &= UpgradeTablesToVersion1();
 						if (result)
 						{
-							DoLog(LogLevel.Warning, string.Format("Continue in conversion chain, jumping to 2 branch"));
+							DoLog(LogLevel.HighPriority, string.Format("Continue in conversion chain, jumping to 2 branch"));
 							SaveVersionJournalDbVersion("2");
 						}
 						else
 						{
-							DoLog(LogLevel.Warning, string.Format("Conversion failed"));
+							DoLog(LogLevel.HighPriority, string.Format("Conversion failed"));
 							break;
 						}
 						goto case "2";
 					case "2":
-						DoLog(LogLevel.Warning, string.Format("Version 2: converting 2 to 3"));
+						DoLog(LogLevel.HighPriority, string.Format("Version 2: converting 2 to 3"));
 						result &= UpgradeTablesToVersion2();
 						if (result)
 						{
-							DoLog(LogLevel.Warning, string.Format("Continue in conversion chain, jumping to 3 branch"));
+							DoLog(LogLevel.HighPriority, string.Format("Continue in conversion chain, jumping to 3 branch"));
 							SaveVersionJournalDbVersion("3");
 						}
 						else
 						{
-							DoLog(LogLevel.Warning, string.Format("Conversion failed"));
+							DoLog(LogLevel.HighPriority, string.Format("Conversion failed"));
 							break;
 						}
 						goto case "3";
 					case "3":
-						DoLog(LogLevel.Warning, string.Format("Version 3: converting 3 to 4"));
+						DoLog(LogLevel.HighPriority, string.Format("Version 3: converting 3 to 4"));
 						result &= UpgradeTablesToVersion3();
 						if (result)
 						{
-							DoLog(LogLevel.Warning, string.Format("Continue in conversion chain, jumping to 4 branch"));
+							DoLog(LogLevel.HighPriority, string.Format("Continue in conversion chain, jumping to 4 branch"));
 							SaveVersionJournalDbVersion("4");
 						}
 						else
 						{
-							DoLog(LogLevel.Warning, string.Format("Conversion failed"));
+							DoLog(LogLevel.HighPriority, string.Format("Conversion failed"));
 							break;
 						}
 						goto case "4";
 					case "4":
-						DoLog(LogLevel.Warning, string.Format("Version 4: no conversion required"));
-						DoLog(LogLevel.Warning, string.Format("Conversion chain ended."));
+						DoLog(LogLevel.HighPriority, string.Format("Version 4: no conversion required"));
+						DoLog(LogLevel.HighPriority, string.Format("Conversion chain ended."));
 						SaveVersionJournalDbVersion("5");
 						goto case "5";
 					case "5":
-						DoLog(LogLevel.Warning, string.Format("Version 5: New generation of OutlookSync"));
+						DoLog(LogLevel.HighPriority, string.Format("Version 5: New generation of OutlookSync"));
 						result &= CheckTables();
 						break;
 					default:
-						DoLog(LogLevel.Warning, string.Format("Invalid version detected"));
+						DoLog(LogLevel.HighPriority, string.Format("Invalid version detected"));
 						result = false;
 						break;
 				}
 			}
 			catch (Exception e)
 			{
-				DoLog(LogLevel.Warning, string.Format("Converting database failed: {0}", e.Message));
+				DoLog(LogLevel.HighPriority, string.Format("Converting database failed: {0}", e.Message));
 				result = false;
 			}
 
 			if (result)
 			{
-				DoLog(LogLevel.Warning, string.Format("Commit transaction"));
+				DoLog(LogLevel.HighPriority, string.Format("Commit transaction"));
 				CommitTransaction();
 			}
 			else
 			{
-				DoLog(LogLevel.Warning, string.Format("Rollback transaction"));
+				DoLog(LogLevel.HighPriority, string.Format("Rollback transaction"));
 				RollbackTransaction();
 			}
-			DoLog(LogLevel.Warning, string.Format("Conversion procedure terminating with result: {0}", result));
+			DoLog(LogLevel.HighPriority, string.Format("Conversion procedure terminating with result: {0}", result));
 			return result;
 		} // public bool ConvertOrUpdateDatabase ()
 
@@ -3626,7 +3626,7 @@ namespace Zaltavex.OutlookConnectorStorage
 						}
 					}
 					string particularColumnsString = particularColumns.ToString();
-					DoLog(LogLevel.Warning, string.Format("Moving particular values: {0}", particularColumnsString));
+					DoLog(LogLevel.HighPriority, string.Format("Moving particular values: {0}", particularColumnsString));
 					CopyParticularValuesTables(itemsTempTable, itemsOrigTable, particularColumnsString);
 					result &= TablesAreEqualInCounts(itemsOrigTable, itemsTempTable);
 					if (result)
@@ -3736,7 +3736,7 @@ namespace Zaltavex.OutlookConnectorStorage
 		private bool ConversionIntegerFix()
 		{
 			bool result = true;
-			DoLog(LogLevel.Warning, string.Format("Converting tables because of the integer fix"));
+			DoLog(LogLevel.HighPriority, string.Format("Converting tables because of the integer fix"));
 			try
 			{
 				string itemsOrig = @"items";
@@ -3747,7 +3747,7 @@ namespace Zaltavex.OutlookConnectorStorage
 				//renaming
 				if (TableExists(itemsOrig))
 				{
-					DoLog(LogLevel.Warning, string.Format("Renaming table {0} to {1}", itemsOrig, itemsTemp));
+					DoLog(LogLevel.HighPriority, string.Format("Renaming table {0} to {1}", itemsOrig, itemsTemp));
 					RenameTable(itemsOrig, itemsTemp);
 				}
 				else
@@ -3756,7 +3756,7 @@ namespace Zaltavex.OutlookConnectorStorage
 				}
 				if (TableExists(ignoreListsOrig))
 				{
-					DoLog(LogLevel.Warning, string.Format("Renaming table {0} to {1}", ignoreListsOrig, ignoreListsTemp));
+					DoLog(LogLevel.HighPriority, string.Format("Renaming table {0} to {1}", ignoreListsOrig, ignoreListsTemp));
 					RenameTable(ignoreListsOrig, ignoreListsTemp);
 				}
 				else
@@ -3764,36 +3764,36 @@ namespace Zaltavex.OutlookConnectorStorage
 					throw new InvalidDataException(string.Format("Mandatory table {0} is missing", ignoreListsOrig));
 				}
 
-				DoLog(LogLevel.Warning, string.Format("Verifying success of previous operations"));
+				DoLog(LogLevel.HighPriority, string.Format("Verifying success of previous operations"));
 				if (TableExists(itemsTemp) && !TableExists(itemsOrig) && TableExists(ignoreListsTemp) && !TableExists(itemsOrig))
 				{
-					DoLog(LogLevel.Warning, string.Format("Creating tables based on new prescription"));
+					DoLog(LogLevel.HighPriority, string.Format("Creating tables based on new prescription"));
 					result &= UpgradeTablesToVersion0Corrected();
 
 					if (result)
 					{
 						if (TableExists(ignoreListsOrig) && TableExists(itemsOrig))
 						{
-							DoLog(LogLevel.Warning, string.Format("Copy ignorelist table"));
+							DoLog(LogLevel.HighPriority, string.Format("Copy ignorelist table"));
 							CopyTables(ignoreListsTemp, ignoreListsOrig);
-							DoLog(LogLevel.Warning, string.Format("Copy items table"));
+							DoLog(LogLevel.HighPriority, string.Format("Copy items table"));
 							CopyTables(itemsTemp, itemsOrig);
-							DoLog(LogLevel.Warning, string.Format("Checking equality"));
+							DoLog(LogLevel.HighPriority, string.Format("Checking equality"));
 							result &= TablesAreEqualInCounts(ignoreListsTemp, ignoreListsOrig);
 							result &= TablesAreEqualInCounts(itemsTemp, itemsOrig);
 							if (result)
 							{
-								DoLog(LogLevel.Warning, string.Format("Dropping tables"));
+								DoLog(LogLevel.HighPriority, string.Format("Dropping tables"));
 								DropTable(ignoreListsTemp);
 								DropTable(itemsTemp);
 								if (!TableExists(ignoreListsTemp) && !TableExists(itemsTemp))
 								{
-									DoLog(LogLevel.Warning, string.Format("Saving journal database version"));
+									DoLog(LogLevel.HighPriority, string.Format("Saving journal database version"));
 									SaveVersionJournalDbVersion("1");
 								}
 								else
 								{
-									DoLog(LogLevel.Warning, string.Format("Conversion failed because drop of tables failed"));
+									DoLog(LogLevel.HighPriority, string.Format("Conversion failed because drop of tables failed"));
 									result = false;
 								}
 							}
@@ -3802,13 +3802,13 @@ namespace Zaltavex.OutlookConnectorStorage
 				}
 				else
 				{
-					DoLog(LogLevel.Warning, string.Format("Conversion failed because tables that shall not exist do exist and tables that shall exist do not exist"));
+					DoLog(LogLevel.HighPriority, string.Format("Conversion failed because tables that shall not exist do exist and tables that shall exist do not exist"));
 					result = false;
 				}
 			}
 			catch (Exception e)
 			{
-				DoLog(LogLevel.Warning, string.Format("Conversion failed because {0}", e.Message));
+				DoLog(LogLevel.HighPriority, string.Format("Conversion failed because {0}", e.Message));
 				result = false;
 			}
 			return result;
@@ -3844,7 +3844,7 @@ namespace Zaltavex.OutlookConnectorStorage
 			}
 			catch (Exception e)
 			{
-				DoLog(LogLevel.Warning, string.Format("Rollback failed because: {0}", e.Message));
+				DoLog(LogLevel.HighPriority, string.Format("Rollback failed because: {0}", e.Message));
 			}
 		} // private void RollbackTransaction ()
 
@@ -3855,7 +3855,7 @@ namespace Zaltavex.OutlookConnectorStorage
 		/// <param name="tableName"></param>
 		private void DropTable(string tableName)
 		{
-			DoLog(LogLevel.Warning, string.Format("Drop table {0}", tableName));
+			DoLog(LogLevel.HighPriority, string.Format("Drop table {0}", tableName));
 			ExecuteNonQueryCommand(string.Format("DROP TABLE '{0}'", tableName));
 		} // private void DropTable (string tableName)
 
@@ -3868,10 +3868,10 @@ namespace Zaltavex.OutlookConnectorStorage
 		/// <returns></returns>
 		private bool TablesAreEqualInCounts(string tableOne, string tableTwo)
 		{
-			DoLog(LogLevel.Warning, string.Format("Checking table equality of {0} and {1}", tableOne, tableTwo));
+			DoLog(LogLevel.HighPriority, string.Format("Checking table equality of {0} and {1}", tableOne, tableTwo));
 			int onums = Convert.ToInt32(ExecuteSingleQuery(string.Format("SELECT COUNT(*) FROM '{0}'", tableOne)));
 			int twums = Convert.ToInt32(ExecuteSingleQuery(string.Format("SELECT COUNT(*) FROM '{0}'", tableTwo)));
-			DoLog(LogLevel.Warning, string.Format("Found: {0}:{1} and {2}:{3}", tableOne, onums, tableTwo, twums));
+			DoLog(LogLevel.HighPriority, string.Format("Found: {0}:{1} and {2}:{3}", tableOne, onums, tableTwo, twums));
 			return onums == twums;
 		} // private bool TablesAreEqualInCounts (string tableOne, string tableTwo)
 
@@ -3883,7 +3883,7 @@ namespace Zaltavex.OutlookConnectorStorage
 		/// <param name="newname"></param>
 		private void RenameTable(string oldname, string newname)
 		{
-			DoLog(LogLevel.Warning, string.Format("Rename table {0} to {1}", oldname, newname));
+			DoLog(LogLevel.HighPriority, string.Format("Rename table {0} to {1}", oldname, newname));
 			ExecuteNonQueryCommand(string.Format("ALTER TABLE '{0}' RENAME TO '{1}'", oldname, newname));
 		} // private void RenameTable (string oldname,string newname)
 
@@ -3895,7 +3895,7 @@ namespace Zaltavex.OutlookConnectorStorage
 		/// <param name="targetTable"></param>
 		private void CopyTables(string sourceTable, string targetTable)
 		{
-			DoLog(LogLevel.Warning, string.Format("Copy table {0} to {1}", sourceTable, targetTable));
+			DoLog(LogLevel.HighPriority, string.Format("Copy table {0} to {1}", sourceTable, targetTable));
 			ExecuteNonQueryCommand(string.Format("INSERT INTO '{0}' SELECT * FROM '{1}'", targetTable, sourceTable));
 		} // private void CopyTables (string sourceTable,string targetTable)
 
@@ -3908,7 +3908,7 @@ namespace Zaltavex.OutlookConnectorStorage
 		/// <param name="particularValues"></param>
 		private void CopyParticularValuesTables(string sourceTable, string targetTable, string particularValues)
 		{
-			DoLog(LogLevel.Warning, string.Format("Copy table {0} to {1}", sourceTable, targetTable));
+			DoLog(LogLevel.HighPriority, string.Format("Copy table {0} to {1}", sourceTable, targetTable));
 			ExecuteNonQueryCommand(string.Format("INSERT INTO '{0}' ({2}) SELECT {2} FROM '{1}'", targetTable, sourceTable, particularValues));
 		} // private void CopyParticularValuesTables (string sourceTable,string targetTable, string particularValues)
 
@@ -3919,7 +3919,7 @@ namespace Zaltavex.OutlookConnectorStorage
 		/// <returns></returns>
 		private bool CreateVersionJournalTable()
 		{
-			DoLog(LogLevel.Warning, string.Format("Creating version journal table."));
+			DoLog(LogLevel.HighPriority, string.Format("Creating version journal table."));
 			m_versionTable = new DbTable(this, "versionjournal");
 			m_versionTable.AddColumn(new DbColumn("key", "nvarchar", false, false, false));
 			m_versionTable.AddColumn(new DbColumn("value", "nvarchar", false, false, false));
@@ -3942,7 +3942,7 @@ namespace Zaltavex.OutlookConnectorStorage
 			}
 			catch (Exception e)
 			{
-				DoLog(LogLevel.Warning, string.Format("Getting version failed, because: {0}", e.Message));
+				DoLog(LogLevel.HighPriority, string.Format("Getting version failed, because: {0}", e.Message));
 				version = null;
 			}
 			return version;
@@ -3956,7 +3956,7 @@ namespace Zaltavex.OutlookConnectorStorage
 		public bool SaveVersionJournalDbVersion(string version)
 		{
 			bool result = true;
-			DoLog(LogLevel.Warning, string.Format("Saving version {0}", version));
+			DoLog(LogLevel.HighPriority, string.Format("Saving version {0}", version));
 			try
 			{
 				UpdateVersionJournalTable(@"version", version);
