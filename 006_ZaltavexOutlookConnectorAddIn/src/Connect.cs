@@ -16,6 +16,7 @@ using Zaltavex.OutlookConnectorDefs.Enums;
 using Zaltavex.OutlookConnectorDefs.Interfaces;
 using Zaltavex.OutlookConnectorDefs.Services;
 using OutlookConnectorLicense.Core;
+using Zaltavex.OutlookConnectorObjects.Objects;
 using Zaltavex.OutlookConnectorStorage;
 using Zaltavex.OutlookConnectorStorage.Settings;
 using Zaltavex.OutlookConnectorTools.Account;
@@ -292,14 +293,16 @@ namespace Zaltavex.OutlookConnectorAddIn
             {
                 return;
             }
-            if (!syncer.CanPerformItemMove(folderId, moveTo?.EntryID, false))
+            string entryId = EntryId(item);
+            Item known = syncer.GetDatabase().GetItemGlobal(entryId);
+            if (!syncer.CanPerformItemMove(folderId, moveTo?.EntryID, known != null && known.UserIsCreator))
             {
                 cancel = true;
                 return;
             }
             Enqueue(moveTo == null
-                ? new HandleEvent(EventType.StoreItemRemoved, folderId, EntryId(item), "")
-                : new HandleEvent(EventType.StoreItemMovedOut, folderId, EntryId(item), moveTo.EntryID));
+                ? new HandleEvent(EventType.StoreItemRemoved, folderId, entryId, "")
+                : new HandleEvent(EventType.StoreItemMovedOut, folderId, entryId, moveTo.EntryID));
         }
 
         private void OnFolderSwitch()
