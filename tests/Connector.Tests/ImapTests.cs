@@ -24,9 +24,6 @@ using ZaltaVex.OutlookConnectorCommunication.Certificates;
 using Relay = Zaltavex.OutlookConnectorCommunication.SmtpServer.SmtpServer;
 using Tuple = Zaltavex.GarviTra.Other.Tuple<Zaltavex.OutlookConnectorObjects.Objects.Item, Zaltavex.OutlookConnectorObjects.Objects.Item.Flags>;
 
-// ConnectorSettings is one instance for the process: tests that set it must not run at once.
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
-
 namespace Connector.Tests
 {
     /// <summary>
@@ -293,6 +290,11 @@ namespace Connector.Tests
                 client.CopyIn(inbox, new List<Item> { copy }, true, okItems);
                 Assert.True(okItems[copy] > second.Uid);
 
+                // Each message has its own IWId (EMAILID), kept by the copy and the move.
+                Assert.False(string.IsNullOrEmpty(first.IWId));
+                Assert.NotEqual(first.IWId, second.IWId);
+                Assert.Equal(first.IWId, client.FetchFast(inbox, 0, 0, null, "", okItems[copy].ToString()).Items.Single().IWId);
+
                 // After a delete, a listing from the last mod-sequence lists the flag change
                 // and reports the deleted UID as vanished.
                 client.Select(inbox, true);
@@ -388,6 +390,46 @@ namespace Connector.Tests
                 Pop3Server.Instance.SyncRequest -= handler;
                 Pop3Server.Instance.Stop();
             }
+        }
+    }
+}
+
+namespace Connector.Tests
+{
+    [Collection("groupware")]
+    public class SetupImapTestTests
+    {
+        private readonly GroupwareServerFixture m_server;
+
+        public SetupImapTestTests(GroupwareServerFixture server)
+        {
+            m_server = server;
+        }
+
+        private Setup.Core.ImapTest.ImapTestError Run(string password)
+        {
+            var test = new Setup.Core.ImapTest("127.0.0.1", "bob@example.com", password, Setup.Core.InstallerConfig.LineSecurity.Plain, m_server.ImapPort, null);
+            var done = new System.Threading.ManualResetEvent(false);
+            Setup.Core.ImapTest.ImapTestError? error = null;
+            test.ImapTestCompleted += (sender, e) =>
+            {
+                // Only the first report carries the result.
+                if (error == null)
+                {
+                    error = e.ErrorText;
+                    done.Set();
+                }
+            };
+            test.BeginImapTest();
+            Assert.True(done.WaitOne(20000));
+            return error.Value;
+        }
+
+        [Fact]
+        public void SetupsLoginTestAcceptsTheRightPasswordAndNamesAWrongOne()
+        {
+            Assert.Equal(Setup.Core.ImapTest.ImapTestError.None, Run("bob-pw"));
+            Assert.Equal(Setup.Core.ImapTest.ImapTestError.InvalidCredentials, Run("wrong"));
         }
     }
 }
