@@ -99,7 +99,11 @@ namespace Zaltavex.OutlookConnectorAddIn
         {
             Logger.Instance.Enabled = true;
             m_log.WriteLog(LogLevel.Info, "Add-in starting");
-            Localizer.Instance.InitialiseLangList(LanguagePrefix, typeof(Connect).Assembly);
+            // The language list loads once a process (a second load would add the same keys).
+            if (Localizer.Instance.AvailableLangs.Count == 0)
+            {
+                Localizer.Instance.InitialiseLangList(LanguagePrefix, typeof(Connect).Assembly);
+            }
             RegistryOperations.RegistryInfo installed = RegistryOperations.ReadInstallerValues();
             if (installed != null)
             {

@@ -4,12 +4,14 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Extensibility;
 using GroupwareServer;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Office.Interop.Outlook.StandIn;
+using OutlookConnectorLicense.Core;
 using Setup.Core;
 using Xunit;
 using Zaltavex.OutlookConnectorAddIn;
@@ -271,6 +273,26 @@ namespace Connector.Tests
             }
             Assert.StartsWith("+OK", m_f.Pop3Poll());
             Assert.True(m_f.Eventually(() => m_f.Mails("Inbox").Any(m => m.Subject == "Polled")));
+        }
+
+        [Fact]
+        public void WithoutALicenceOrTrialTheAddInDoesNotStart()
+        {
+            var plugin = new LicensePlugin();
+            // A trial past its end, as the plugin writes it; the licence server refuses here.
+            string xml = (string)typeof(LicensePlugin).GetMethod("XmlStringLicense", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(plugin, new object[] { -1, "", "", "0", null, true });
+            new LicenseActions(plugin.ProductCode).LicenseXml = xml;
+            try
+            {
+                var addIn = new Connect();
+                Assert.False(addIn.Start());
+                Assert.Null(addIn.Syncer);
+            }
+            finally
+            {
+                new LicenseActions(plugin.ProductCode).DeleteLicenseXml();
+            }
         }
 
         [Fact]
