@@ -83,6 +83,8 @@ namespace Connector.Tests
         public void LoggerWritesTheDaysFileThatUninstallRecognises()
         {
             string marker = Guid.NewGuid().ToString();
+            // The setup points the log at its own; the add-in's goes to the file.
+            Logger.Instance.Output = null;
             Logger.Instance.WriteLog(LogLevel.Info, marker);
 
             // The file is named by date, numbered when taken; DeleteLogsDirectory deletes only
@@ -91,14 +93,11 @@ namespace Connector.Tests
             Assert.True(LogNamesRepository.IsLogFileName(name));
             Assert.True(LogNamesRepository.IsLogFileName(Path.ChangeExtension(name, "2.txt")));
             Assert.False(LogNamesRepository.IsLogFileName(LogNamesRepository.GetFileName()));
-            // Another process may hold the day's file: the line is then in a numbered one.
-            Assert.Contains(Directory.GetFiles(LogsPaths.GetNewLogsDirectory()), path =>
+            string path = Path.Combine(LogsPaths.GetNewLogsDirectory(), name);
+            using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
             {
-                using (var reader = new StreamReader(new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
-                {
-                    return LogNamesRepository.IsLogFileName(Path.GetFileName(path)) && reader.ReadToEnd().Contains(marker);
-                }
-            });
+                Assert.Contains(marker, reader.ReadToEnd());
+            }
         }
 
         [Fact]
