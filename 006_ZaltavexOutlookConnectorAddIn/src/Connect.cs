@@ -122,6 +122,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             UpdateManager.Instance.Initialize(m_loader);
             RootObjectsManagerOOM.Instance.Application = m_application;
             RootObjectsManagerOOM.Instance.Session = m_application.Session;
+            ZaltaVex.Session.InitalizeSession(m_application.Session.CurrentProfileName);
             RootObjectsManagerOOM.Instance.Loader = m_loader;
             RootObjectsManagerOOM.Instance.FolderManagerOOM = new FolderManagerOOM();
             RootObjectsManagerOOM.Instance.ItemManager = new ItemManager();
@@ -180,6 +181,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             syncer.ShutDown();
             syncer.Dispose();
             syncer.DestroyDatabase();
+            ZaltaVex.Session.UninitalizeSession();
             m_loader.Close();
             m_log.WriteLog(LogLevel.NormalPriority, "Add-in stopped");
         }

@@ -41,6 +41,36 @@ namespace Zaltavex.OutlookConnectorAddIn
         {
         }
 
+        /// <summary>
+        /// A mail new in Outlook is filled by the base, then gets the server's data (read state,
+        /// received-by, date, read receipt bits) through SetDataMail.
+        /// </summary>
+        public override bool AddItem(Item item)
+        {
+            bool created = string.IsNullOrEmpty(item.EntryID);
+            if (!base.AddItem(item))
+            {
+                return false;
+            }
+            if (!created)
+            {
+                return true;
+            }
+            OutlookItem oItem = new OutlookItem(item.EntryID);
+            ZaltaVex.Item iItem = ZaltaVex.Session.GetItemByEntryID(item.EntryID);
+            try
+            {
+                bool result = SetDataMail(item, oItem, iItem);
+                oItem.Save();
+                return result;
+            }
+            finally
+            {
+                iItem?.Release();
+                oItem.Dispose();
+            }
+        }
+
         public override bool GetItem(string entryID, Item item)
         {
             bool localSuccess = false;

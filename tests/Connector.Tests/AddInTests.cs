@@ -241,6 +241,7 @@ namespace Connector.Tests
         {
             Assert.True(m_f.Eventually(() => m_f.Mails("Inbox").Any(m => m.Subject == "Welcome")));
             MailItem welcome = m_f.Mails("Inbox").First(m => m.Subject == "Welcome");
+            Assert.True(welcome.UnRead);
 
             welcome.UnRead = false;
             welcome.FlagStatus = OlFlagStatus.olFlagMarked;
