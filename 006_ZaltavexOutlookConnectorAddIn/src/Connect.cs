@@ -5,6 +5,7 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using Extensibility;
+using Microsoft.Office.Core;
 using Setup.Core;
 using Zaltavex.GarviTra.Log;
 using Zaltavex.OutlookConnectorAddIn.Sessions;
@@ -29,10 +30,11 @@ namespace Zaltavex.OutlookConnectorAddIn
     /// The add-in Outlook loads (setup registers it under Outlook's Addins key with this ProgId,
     /// RegistryOperations.AddInKey). At start-up it checks the licence, creates the add-in's objects
     /// in their order, starts the syncer and turns Outlook's item, folder, explorer and offline
-    /// events into the syncer's requests; at shutdown it stops them again.
+    /// events into the syncer's requests; at shutdown it stops them again. Its ribbon in Outlook's
+    /// explorer starts the user's actions.
     /// </summary>
     [ComVisible(true), ProgId(ProgIdName), Guid("6F2D3C1A-9B8E-4F57-A1D2-3C4B5E6F7A80")]
-    public class Connect : IDTExtensibility2
+    public class Connect : IDTExtensibility2, IRibbonExtensibility
     {
         public const string ProgIdName = "ZaltaVex.OutlookSync";
 
@@ -185,6 +187,52 @@ namespace Zaltavex.OutlookConnectorAddIn
             m_loader.Close();
             m_log.WriteLog(LogLevel.NormalPriority, "Add-in stopped");
         }
+
+        #region Ribbon
+
+        /// <summary>
+        /// The explorer's ribbon (the embedded Lang/Ribbon.xml); its buttons call the callbacks below.
+        /// </summary>
+        public string GetCustomUI(string RibbonID)
+        {
+            if (RibbonID != "Microsoft.Outlook.Explorer")
+            {
+                return null;
+            }
+            using (var reader = new StreamReader(Setup.Core.Tools.GetStream(LanguagePrefix + ".Ribbon.xml", typeof(Connect).Assembly)))
+            {
+                return reader.ReadToEnd();
+            }
+        }
+
+        /// <summary>
+        /// A control's label is the text of its tag.
+        /// </summary>
+        public string GetLabel(IRibbonControl control)
+        {
+            return Localizer.Instance.GetText(control.Tag);
+        }
+
+        public void OnSynchronizeNow(IRibbonControl control)
+        {
+            Enqueue(new ItemSynchronization());
+        }
+
+        /// <summary>
+        /// A full synchronization of the folder shown in the explorer.
+        /// </summary>
+        public void OnSynchronizeFolder(IRibbonControl control)
+        {
+            Outlook.MAPIFolder folder = ((Outlook.Explorer)control.Context).CurrentFolder;
+            Enqueue(new ItemSynchronization(folder.EntryID, true));
+        }
+
+        public void OnNotificationCenter(IRibbonControl control)
+        {
+            m_loader?.ShowNotificationCenter();
+        }
+
+        #endregion
 
         #region Outlook events to requests
 

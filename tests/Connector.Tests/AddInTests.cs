@@ -35,6 +35,7 @@ namespace Connector.Tests
         public readonly User Alice;
         public readonly ApplicationClass Outlook;
         public readonly Connect AddIn = new Connect();
+        public readonly OutlookStandIn.Ribbon Ribbon = new OutlookStandIn.Ribbon();
         public readonly string ProfileInfo;
         private readonly string m_dir;
         private readonly string m_profile;
@@ -88,7 +89,40 @@ namespace Connector.Tests
             Outlook = new ApplicationClass(profile);
             Array custom = new object[0];
             AddIn.OnConnection(Outlook, ext_ConnectMode.ext_cm_Startup, null, ref custom);
+            Ribbon.Load(AddIn);
             AddIn.OnStartupComplete(ref custom);
+        }
+
+        /// <summary>
+        /// Clicks the ribbon button in the explorer, with the folder shown first.
+        /// </summary>
+        public void Click(string id, string folder = null)
+        {
+            Explorer explorer = Outlook.ActiveExplorer();
+            if (folder != null)
+            {
+                explorer.CurrentFolder = OutlookFolder(folder);
+            }
+            Ribbon.Click(id, explorer);
+        }
+
+        /// <summary>
+        /// Runs the action with the syncer's timed synchronizations stopped, so that only the action syncs.
+        /// </summary>
+        public void WithoutTimedSync(Action action)
+        {
+            var timers = new[] { "m_syncPriorityTimer", "m_syncStandardTimer" }
+                .Select(name => (System.Timers.Timer)typeof(Zaltavex.OutlookConnectorCore.Core.SyncerCore).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(AddIn.Syncer))
+                .ToList();
+            timers.ForEach(t => t.Enabled = false);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                timers.ForEach(t => t.Enabled = true);
+            }
         }
 
         public static byte[] Mail(string from, string to, string subject)
@@ -194,7 +228,7 @@ namespace Connector.Tests
 
     /// <summary>
     /// One test a job, through the add-in's start: A1 start-up, A2 folders, A3 mail, A18 the
-    /// send/receive poll, A24 offline and back.
+    /// send/receive poll, A24 offline and back; the ribbon's A31 synchronizations and A11 notification centre.
     /// </summary>
     public class AddInTests : IClassFixture<AddInFixture>
     {
@@ -274,6 +308,55 @@ namespace Connector.Tests
             }
             Assert.StartsWith("+OK", m_f.Pop3Poll());
             Assert.True(m_f.Eventually(() => m_f.Mails("Inbox").Any(m => m.Subject == "Polled")));
+        }
+
+        [Fact]
+        public void A31_SynchronizeNowBringsNewServerMail()
+        {
+            Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Projects") != null));
+            m_f.WithoutTimedSync(() =>
+            {
+                lock (m_f.Server.Lock)
+                {
+                    m_f.Server.Append(ServerFolder("Projects"), AddInFixture.Mail("bob@example.com", AddInFixture.Email, "Synchronized now"), null, null);
+                }
+                m_f.Click("SynchronizeNow");
+                Assert.True(m_f.Eventually(() => m_f.Mails("Projects").Any(m => m.Subject == "Synchronized now")));
+            });
+        }
+
+        [Fact]
+        public void A31_SynchronizeFolderResyncsTheShownFolderInFull()
+        {
+            Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Projects") != null));
+            lock (m_f.Server.Lock)
+            {
+                m_f.Server.Append(ServerFolder("Projects"), AddInFixture.Mail("bob@example.com", AddInFixture.Email, "Resynchronized"), null, null);
+            }
+            m_f.Click("SynchronizeFolder", "Projects");
+            Assert.True(m_f.Eventually(() => m_f.Mails("Projects").Any(m => m.Subject == "Resynchronized")));
+            m_f.WithoutTimedSync(() =>
+            {
+                // A change the server gives no new mod-sequence: only a full synchronization reads it.
+                lock (m_f.Server.Lock)
+                {
+                    ServerFolder("Projects").Messages.First(m => Encoding.ASCII.GetString(m.Data).Contains("Resynchronized")).Flags.Add("\\Flagged");
+                }
+                // A click while the folder's last synchronization still runs is dropped: the user clicks again.
+                Assert.True(m_f.Eventually(() =>
+                {
+                    m_f.Click("SynchronizeFolder");
+                    return m_f.Mails("Projects").Any(m => m.Subject == "Resynchronized" && m.FlagStatus == OlFlagStatus.olFlagMarked);
+                }));
+            });
+        }
+
+        [Fact]
+        public void A11_TheNotificationCenterButtonShowsIt()
+        {
+            var loader = (Loader)Zaltavex.OutlookConnectorDefs.Services.ServiceProvider.Instance.GuiProvider;
+            m_f.Click("NotificationCenter");
+            Assert.True(m_f.Eventually(() => loader.NotificationCenterDisplay.Visible));
         }
 
         [Fact]

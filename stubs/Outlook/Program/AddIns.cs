@@ -1,6 +1,7 @@
 // Stand-in for Outlook: loads the add-ins registered as Outlook add-ins are
 // (HKCU\Software\Microsoft\Office\Outlook\Addins\<ProgId> with Manifest, FriendlyName, LoadBehavior) and calls
 // their connection methods: OnConnection and OnStartupComplete at start, OnBeginShutdown and OnDisconnection at exit.
+// After OnConnection it reads the add-in's ribbon for the explorer.
 namespace OutlookStandIn
 {
     using System;
@@ -17,6 +18,9 @@ namespace OutlookStandIn
         public const string AddinsKey = @"Software\Microsoft\Office\Outlook\Addins";
 
         private readonly List<Tuple<string, object>> m_loaded = new List<Tuple<string, object>>();
+
+        /// <summary>The explorer's ribbon, with the buttons of the loaded add-ins.</summary>
+        public readonly Ribbon Ribbon = new Ribbon();
 
         /// <summary>The add-in's assembly from the Manifest value: a path or file URL, "|vstolocal" and a .vsto/.manifest name allowed.</summary>
         private static string AssemblyPath(string manifest)
@@ -102,6 +106,7 @@ namespace OutlookStandIn
                             Array custom = new object[0];
                             Call(addin, "OnConnection", application, ext_ConnectMode.ext_cm_Startup, null, custom);
                             m_loaded.Add(Tuple.Create(name, addin));
+                            Ribbon.Load(addin);
                             Console.WriteLine("Add-in loaded: {0} ({1})", name, type.FullName);
                         }
                         catch (Exception e)

@@ -14,10 +14,12 @@ namespace OutlookStandIn
     public class Commands
     {
         private readonly ApplicationClass m_app;
+        private readonly Ribbon m_ribbon;
 
-        public Commands(ApplicationClass app)
+        public Commands(ApplicationClass app, Ribbon ribbon)
         {
             m_app = app;
+            m_ribbon = ribbon;
         }
 
         /// <summary>Splits a line into words; double quotes group words, \" is a quote.</summary>
@@ -207,6 +209,21 @@ namespace OutlookStandIn
                     m_app.NameSpace.SetOffline(w[0].ToLowerInvariant() == "offline");
                     Console.WriteLine(m_app.Session.Offline ? "Working offline." : "Online.");
                     break;
+                case "ribbon":
+                    foreach (string id in m_ribbon.Ids)
+                    {
+                        Console.WriteLine("{0}  {1}  [{2}]", id, m_ribbon.Label(id, m_app.ActiveExplorer()), m_ribbon.Enabled(id, m_app.ActiveExplorer()) ? "enabled" : "disabled");
+                    }
+                    break;
+                case "click":
+                    Need(w, 2);
+                    if (w.Count > 2)
+                    {
+                        ShowInExplorer(w[2]);
+                    }
+                    m_ribbon.Click(w[1], m_app.ActiveExplorer());
+                    Console.WriteLine("Clicked {0}.", w[1]);
+                    break;
                 case "quit":
                 case "exit":
                     return false;
@@ -215,6 +232,25 @@ namespace OutlookStandIn
                     break;
             }
             return true;
+        }
+
+        /// <summary>Shows the folder in the explorer, or the item's folder with the item selected, as a user's click does.</summary>
+        private void ShowInExplorer(string reference)
+        {
+            var explorer = m_app.ActiveExplorer();
+            if (m_app.Profile.FolderByPath(reference) != null)
+            {
+                explorer.CurrentFolder = Folder(reference);
+                return;
+            }
+            var item = Item(reference);
+            var folder = (MAPIFolder)item.Parent;
+            if (explorer.CurrentFolder.EntryID != folder.EntryID)
+            {
+                explorer.CurrentFolder = folder;
+            }
+            explorer.ClearSelection();
+            explorer.AddToSelection(item);
         }
 
         private static void ListFolders(MAPIFolder folder, int depth)

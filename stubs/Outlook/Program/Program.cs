@@ -32,6 +32,8 @@ ITEM is FOLDER#N (N-th item of 'items FOLDER') or an EntryID):
   sendreceive                      send the Outbox over SMTP and fetch new mail over POP3
   rule NAME TEXT FOLDER            a receive rule: messages whose subject contains TEXT go to FOLDER
   offline | online                 work offline or online
+  ribbon                           list the add-ins' ribbon buttons (id, label, enabled)
+  click ID [ITEM|FOLDER]           click a ribbon button, with the item selected or the folder shown first
   quit                             shut the add-ins down and exit";
 
         public static int Main(string[] args)
@@ -69,7 +71,7 @@ ITEM is FOLDER#N (N-th item of 'items FOLDER') or an EntryID):
                 loader.Connect(app);
             }
             app.RaiseStartup();
-            var commands = new Commands(app);
+            var commands = new Commands(app, loader.Ribbon);
             string line;
             while (!app.QuitRequested && (line = Console.ReadLine()) != null)
             {
