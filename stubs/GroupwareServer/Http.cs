@@ -11,6 +11,12 @@
 //                                          (tpropertynovalue when unset, tpropertystringlist with <val><item>.. for lines)
 //       setaccountproperties            -> <result>1</result>
 //       getaccountsinfolist (domainstr) -> <result><item><name/><admintype/></item>..
+//       getrulesinfolist (who, offset, count) -> <result><item><ruleid>N</ruleid><title>T</title></item>..
+//       getrule (who, ruleid)           -> <result><ruleid>N</ruleid> and the rule's elements as added
+//                                          (title, active, conditions/item.., actions/item..)</result>
+//       addrule (who, rulesettings)     -> <result>1</result> (the rule kept under a new id)
+//       deleterule (who, ruleid)        -> <result>1</result>
+//       (who is the account itself; another account only for an administrator)
 //   GET /webmail/server/signature.php?email=E   (Basic auth)  <signatures><signature name="N">html</signature>..</signatures>
 //   GET /webmail/request/?method=subscribe|unsubscribe&user=U&folder=F   (Basic auth) 200, or 403 with the reason
 //   GET /smartdiscover/?email=E   (Basic auth of that account) the settings the setup wizard fills in:
@@ -320,9 +326,53 @@ namespace GroupwareServer
                         && (mask == "" || u.Email.IndexOf(mask.Trim('*'), StringComparison.OrdinalIgnoreCase) >= 0));
                     return Iq(sidValue, "result", new XElement(Rpc + "result", users.Select(u => new XElement(Rpc + "item",
                         new XElement(Rpc + "name", u.Email), new XElement(Rpc + "fullname", u.Name), new XElement(Rpc + "admintype", Property(u, "admintype"))))));
+                case "getrulesinfolist":
+                case "getrule":
+                case "addrule":
+                case "deleterule":
+                    User owner = RuleOwner(iq, me);
+                    if (owner == null) return IqError("access_denied", "No such account or not an administrator");
+                    return Rules(command, iq, owner, sidValue);
                 default:
                     return IqError("command_unknown", "Unknown command " + command);
             }
+        }
+
+        /// <summary>The account a rule command names in who: one's own, another only for an administrator; else null.</summary>
+        private User RuleOwner(XElement iq, User me)
+        {
+            string who = Param(iq, "who");
+            User owner = who == "" ? me : m_store.FindUser(who);
+            return owner == me || Property(me, "admintype") != "0" ? owner : null;
+        }
+
+        /// <summary>The four rule commands over the owner's rules; a rule is kept as its rulesettings element.</summary>
+        private Response Rules(string command, XElement iq, User owner, string sid)
+        {
+            Rule rule = owner.Rules.FirstOrDefault(r => r.Id == Param(iq, "ruleid"));
+            switch (command)
+            {
+                case "getrulesinfolist":
+                    int offset, count;
+                    int.TryParse(Param(iq, "offset"), out offset);
+                    if (!int.TryParse(Param(iq, "count"), out count)) count = int.MaxValue;
+                    return Iq(sid, "result", new XElement(Rpc + "result", owner.Rules.Skip(offset).Take(count).Select(r => new XElement(Rpc + "item",
+                        new XElement(Rpc + "ruleid", r.Id), XElement.Parse(r.Settings).Elements(Rpc + "title")))));
+                case "getrule":
+                    if (rule == null) return IqError("rule_unknown", "No such rule");
+                    return Iq(sid, "result", new XElement(Rpc + "result", new XElement(Rpc + "ruleid", rule.Id), XElement.Parse(rule.Settings).Elements()));
+                case "addrule":
+                    XElement settings = iq.Descendants(Rpc + "rulesettings").FirstOrDefault();
+                    if (settings == null || !settings.HasElements) return IqError("rule_invalid", "No rule settings");
+                    owner.Rules.Add(new Rule { Id = (m_store.Data.NextRuleId++).ToString(CultureInfo.InvariantCulture), Settings = settings.ToString(SaveOptions.DisableFormatting) });
+                    break;
+                default:
+                    if (rule == null) return IqError("rule_unknown", "No such rule");
+                    owner.Rules.Remove(rule);
+                    break;
+            }
+            m_store.Save();
+            return Iq(sid, "result", new XElement(Rpc + "result", "1"));
         }
 
         private static string Property(User user, string name)

@@ -1,5 +1,5 @@
 // Stand-in for the groupware server: its store (users, folders, messages, rights, metadata,
-// provisions, subscriptions). Not part of the product; it lets the add-in's code run here.
+// provisions, subscriptions, rules). Not part of the product; it lets the add-in's code run here.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -109,6 +109,13 @@ namespace GroupwareServer
         public string Address;
     }
 
+    /// <summary>A user's server rule: its id and the rulesettings element the client added (title, active, conditions, actions).</summary>
+    public class Rule
+    {
+        [XmlAttribute] public string Id;
+        public string Settings;
+    }
+
     public class User
     {
         [XmlAttribute] public string Email;
@@ -125,6 +132,7 @@ namespace GroupwareServer
         public List<Prop> Metadata = new List<Prop>();
         public List<Signature> Signatures = new List<Signature>();
         public List<Call> Calls = new List<Call>();
+        public List<Rule> Rules = new List<Rule>();
 
         public Folder Folder(string name)
         {
@@ -160,6 +168,7 @@ namespace GroupwareServer
         public string UpdateUrl = "";
         public long NextFolderId = 1;
         public long NextEmailId = 1;
+        public long NextRuleId = 1;
         public int ImapPort, ImapsPort, SmtpPort, HttpPort, HttpsPort;
         public List<User> Users = new List<User>();
         public List<StoredFile> Files = new List<StoredFile>();
