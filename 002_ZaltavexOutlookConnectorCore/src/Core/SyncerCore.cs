@@ -173,7 +173,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
         #endregion
 
         public SyncerCore()
-            : base()
+            : base("SyncerCore")
         {
 
         }

@@ -25,8 +25,22 @@ namespace Zaltavex.GarviTra.Threads
 
         private readonly List<KeyValuePair<string, DoWorkerThreadHandler>> m_handlers = new List<KeyValuePair<string, DoWorkerThreadHandler>>();
 
+        private readonly string m_name;
+
+        protected MultiThreadBase()
+        {
+        }
+
         /// <summary>
-        /// Adds a work loop that the next Start runs on a thread of the given name.
+        /// The name goes before each handler's name in its thread's name ("SyncerCore INCREQ_PROC").
+        /// </summary>
+        protected MultiThreadBase(string name)
+        {
+            m_name = name;
+        }
+
+        /// <summary>
+        /// Adds a work loop that the next Start runs on a thread named after it.
         /// </summary>
         protected void AddWorkerThreadHandlers(string name, DoWorkerThreadHandler handler)
         {
@@ -53,7 +67,7 @@ namespace Zaltavex.GarviTra.Threads
                 foreach (var handler in m_handlers)
                 {
                     Thread thread = new Thread(new ThreadStart(handler.Value));
-                    thread.Name = handler.Key;
+                    thread.Name = m_name == null ? handler.Key : m_name + " " + handler.Key;
                     thread.IsBackground = true;
                     m_workerThreads.Add(thread);
                     thread.Start();
