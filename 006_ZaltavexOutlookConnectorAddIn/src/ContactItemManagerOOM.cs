@@ -870,7 +870,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                                     // image.jpg, because AddPicture takes a file path. The
                                     // directory and its contents are deleted as soon as the
                                     // picture has been added.
-                                    string sPath = QuickFile.GetTempDirectory();
+                                    string sPath = QuickFile.GetTempDirectory(ConnectorSettings.Instance.ApplicationTempPath);
                                     string sFilePicture = Path.Combine(sPath, "image.jpg");
                                     QuickFile.SaveDataToFile(Convert.FromBase64String(node.FirstChild.Value), sFilePicture);
                                     contactItem.AddPicture(sFilePicture);

@@ -372,7 +372,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                                 break;
                             case "body":
                                 var isBase64 = node.Attributes.GetNamedItem("enc");
-                                var newTempDirectory = QuickFile.GetTempDirectory();
+                                var newTempDirectory = QuickFile.GetTempDirectory(ConnectorSettings.Instance.ApplicationTempPath);
                                 // The body file is named after desc.Name, so "name" must come
                                 // before "body" in the XML; otherwise the name is still null at
                                 // this point.

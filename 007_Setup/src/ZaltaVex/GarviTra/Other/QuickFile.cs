@@ -64,6 +64,21 @@ namespace Zaltavex.GarviTra.Other
         }
 
         /// <summary>
+        /// As GetTempDirectory, below the given folder (the system's temp folder when none is given).
+        /// </summary>
+        public static string GetTempDirectory(string parentPath)
+        {
+            string path;
+            do
+            {
+                path = Path.Combine(string.IsNullOrEmpty(parentPath) ? Path.GetTempPath() : parentPath, Path.GetRandomFileName());
+            }
+            while (Directory.Exists(path));
+            Directory.CreateDirectory(path);
+            return path;
+        }
+
+        /// <summary>
         /// An empty input returns false, and an invalid Base64 string throws FormatException.
         /// </summary>
         public static bool SaveBase64StringToFile(string inputString, string filePath)
