@@ -16,7 +16,8 @@ namespace Setup.Core
         public enum Location
         {
             CurrentUser,
-            LocalMachine
+            LocalMachine,
+            AllUsers = LocalMachine
         }
 
         /// <summary>

@@ -1224,11 +1224,11 @@ namespace Zaltavex.OutlookConnectorStorage
                         "[UPDATES] Possibility of updates: ((Admin:{0} || Logged:{1}) && LocMach:{2}) || (Curr:{3})",
                         LoggedUserIsAdministrator,
                         HasAdministratorPrivilegesElevation,
-                        RegistryLocation == RegistryOperations.Location.LocalMachine,
+                        RegistryLocation == RegistryOperations.Location.AllUsers,
                         RegistryLocation == RegistryOperations.Location.CurrentUser));
 
                 return ((this.LoggedUserIsAdministrator || this.HasAdministratorPrivilegesElevation)
-                        && RegistryLocation == RegistryOperations.Location.LocalMachine)
+                        && RegistryLocation == RegistryOperations.Location.AllUsers)
                        || RegistryLocation == RegistryOperations.Location.CurrentUser;
             }
         }
