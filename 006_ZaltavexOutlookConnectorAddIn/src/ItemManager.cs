@@ -10,6 +10,7 @@ using Zaltavex.OutlookConnectorStorage;
 using Zaltavex.OutlookConnectorObjects;
 using Zaltavex.OutlookConnectorDefs.Enums;
 using Zaltavex.OutlookConnectorAddIn.Tools;
+using Zaltavex.OutlookConnectorCommunication.Helpers;
 using Zaltavex.OutlookConnectorDefs.Interfaces.Operations;
 
 namespace Zaltavex.OutlookConnectorAddIn

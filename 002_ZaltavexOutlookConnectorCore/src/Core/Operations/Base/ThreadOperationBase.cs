@@ -1,4 +1,5 @@
 using Zaltavex.OutlookConnectorCore.Core.Operations.Arguments;
+using ZaltaVex.OutlookConnectorTools.Threads;
 using Zaltavex.GarviTra.Threads;
 using System.Windows.Forms;
 
