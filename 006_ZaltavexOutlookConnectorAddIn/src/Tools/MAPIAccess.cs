@@ -7,6 +7,7 @@ using System.Security;
 using System.IO;
 using Zaltavex.OutlookConnectorStorage;
 using Zaltavex.OutlookConnectorDefs.Configuration;
+using StandIn = Microsoft.Office.Interop.Outlook.StandIn;
 
 namespace Zaltavex.OutlookConnectorAddIn.Tools
 {
@@ -123,7 +124,12 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
                 Logger.Instance.WriteLog(LogLevel.Error, string.Format("MAPIOBJECT is empty"));
                 return false;
             }
-            if (!Marshal.IsComObject(item)) { var mapi = (Microsoft.Office.Interop.Outlook.StandIn.MapiObject)item; Microsoft.Office.Interop.Outlook.StandIn.ItemBase.Wrap(mapi.Profile, mapi.Data).PropertyAccessor.SetProperty("http://schemas.microsoft.com/mapi/proptag/0x" + ((uint)propertyTag).ToString("X8"), propertyValue); return true; }
+            if (!Marshal.IsComObject(item))
+            {
+                var mapi = (StandIn.MapiObject)item;
+                StandIn.ItemBase.Wrap(mapi.Profile, mapi.Data).PropertyAccessor.SetProperty("http://schemas.microsoft.com/mapi/proptag/0x" + ((uint)propertyTag).ToString("X8"), propertyValue);
+                return true;
+            }
             try
             {
                 // MAPI is initialized for each call, and the finally block uninitializes it again,
@@ -191,7 +197,12 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
                 Logger.Instance.WriteLog(LogLevel.Error, string.Format("MAPIOBJECT is empty"));
                 return false;
             }
-            if (!Marshal.IsComObject(item)) { var mapi = (Microsoft.Office.Interop.Outlook.StandIn.MapiObject)item; Microsoft.Office.Interop.Outlook.StandIn.ItemBase.Wrap(mapi.Profile, mapi.Data).PropertyAccessor.SetProperty("http://schemas.microsoft.com/mapi/proptag/0x" + ((uint)propertyId).ToString("X8"), propertyValue); return true; }
+            if (!Marshal.IsComObject(item))
+            {
+                var mapi = (StandIn.MapiObject)item;
+                StandIn.ItemBase.Wrap(mapi.Profile, mapi.Data).PropertyAccessor.SetProperty("http://schemas.microsoft.com/mapi/proptag/0x" + ((uint)propertyId).ToString("X8"), propertyValue);
+                return true;
+            }
             try
             {
                 MAPIMethods.MAPI.MAPIInitializeMapi(IntPtr.Zero);
@@ -310,7 +321,11 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
                 using (Stream mimeStream = new MemoryStream(input))
                 {
                     mimeStream.Position = 0;
-                    if (!Marshal.IsComObject(item)) { Microsoft.Office.Interop.Outlook.StandIn.MimeConverter.FromMime(item, mimeStream); return true; }
+                    if (!Marshal.IsComObject(item))
+                    {
+                        StandIn.MimeConverter.FromMime(item, mimeStream);
+                        return true;
+                    }
                     using (ManagedIStream stmmimeinmemory = new ManagedIStream(mimeStream))
                     {
                         // A new converter session is created from its CLSID on every call.
@@ -353,7 +368,10 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
         private static string ImportMAPItoMIME(object item)
         {
             string retVal = string.Empty;
-            if (!Marshal.IsComObject(item)) return Microsoft.Office.Interop.Outlook.StandIn.MimeConverter.ToMime(item);
+            if (!Marshal.IsComObject(item))
+            {
+                return StandIn.MimeConverter.ToMime(item);
+            }
             using (ManagedIStream stmmimeinmemory = new ManagedIStream())
             {
                 Type type = Type.GetTypeFromCLSID(MAPIMethods.CLSID_IConverterSession);
