@@ -1,4 +1,5 @@
-// Namespaces that first-commit files import although nothing they use lives there yet.
+// Namespaces of the Defs part that hold no type yet. FolderSync, SyncerCore, FastUpdateItemAfterMove,
+// ItemManager and MAPIAccess import them, and a using directive needs its namespace to exist.
 namespace Zaltavex.OutlookConnectorDefs.Attributes
 {
 }

@@ -1,4 +1,5 @@
-// Namespaces that first-commit files import although nothing they use lives there yet.
+// Namespaces of the Communication part that hold no type yet. SyncerCore and ItemManager import them,
+// and a using directive needs its namespace to exist.
 namespace Zaltavex.OutlookConnectorCommunication.Interfaces
 {
 }
