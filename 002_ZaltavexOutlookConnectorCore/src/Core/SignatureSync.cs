@@ -57,9 +57,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
         private string GetUrl()
         {
             string m_httpsPort = ConnectorSettings.Instance.HttpsPort;
-            // The port value is inserted directly after the host name. An empty or null port
-            // leaves the host alone.
-            string url = string.Format("https://{0}{1}/webmail/server/signature.php?email={2}", m_hostname, (string.IsNullOrEmpty(m_httpsPort) ? "" : m_httpsPort), m_email);
+            string url = string.Format("https://{0}{1}/webmail/server/signature.php?email={2}", m_hostname, (string.IsNullOrEmpty(m_httpsPort) ? "" : ":" + m_httpsPort), m_email);
             return url;
         }
 
