@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.Remoting.Messaging;
-using System.Runtime.Remoting.Proxies;
 using System.Xml;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Office.Interop.Outlook.StandIn;
@@ -31,6 +29,7 @@ namespace Connector.Tests
         public readonly string Dir = Path.Combine(Path.GetTempPath(), "items-" + Guid.NewGuid().ToString("N"));
         public readonly ApplicationClass App;
         public readonly Database Db = new Database();
+        public readonly Loader Loader;
 
         public OutlookLayerFixture()
         {
@@ -45,7 +44,7 @@ namespace Connector.Tests
             var root = RootObjectsManagerOOM.Instance;
             root.Application = App;
             root.Session = App.Session;
-            root.Loader = (ILoader)new Loader().GetTransparentProxy();
+            root.Loader = Loader = new Loader(App);
             AccountsClass.Instance.Initialize(App);
             root.Account = AccountsClass.Instance.Items.Single();
             root.Database = Db;
@@ -58,6 +57,7 @@ namespace Connector.Tests
         public void Dispose()
         {
             ZaltaVex.Session.UninitalizeSession();
+            Loader.Close();
             Db.Close();
             Directory.Delete(Dir, true);
             RemoveProfile(Path.GetFileName(Dir));
@@ -79,45 +79,6 @@ namespace Connector.Tests
             item.CreateInternalBuffer(Dir);
             File.WriteAllText(item.FileName, content);
             return item;
-        }
-
-        /// <summary>
-        /// The add-in's loader as far as the item layer asks it: the Display* calls run on the
-        /// Outlook item through ItemManager, categories go to the session's list.
-        /// </summary>
-        private class Loader : RealProxy
-        {
-            public Loader() : base(typeof(ILoader)) { }
-
-            public override System.Runtime.Remoting.Messaging.IMessage Invoke(System.Runtime.Remoting.Messaging.IMessage msg)
-            {
-                var call = (IMethodCallMessage)msg;
-                var items = RootObjectsManagerOOM.Instance.ItemManager;
-                var session = RootObjectsManagerOOM.Instance.Session;
-                object result = null;
-                switch (call.MethodName)
-                {
-                    case "DisplayItemInOutlook":
-                        var item = (Item)call.Args[0];
-                        result = items.DisplayItem(item, items.GetItemFromID(item.EntryID));
-                        break;
-                    case "DisplayItemFlagsInOutlook":
-                        var flagged = (Item)call.Args[0];
-                        result = items.DisplayItemFlags(flagged, items.GetItemFromID(flagged.EntryID));
-                        break;
-                    case "DisplayCustomPropertiesInOutlook":
-                        items.DisplayCustomPropertiesInOutlook((string)call.Args[0], (Item)call.Args[1]);
-                        break;
-                    case "GetCategories":
-                        result = session.Categories.Cast<Category>().ToDictionary(c => c.Name, c => c.Color);
-                        break;
-                    case "AddCategory":
-                        session.Categories.Add((string)call.Args[0], call.Args[1]);
-                        result = true;
-                        break;
-                }
-                return new ReturnMessage(result, null, 0, call.LogicalCallContext, call);
-            }
         }
     }
 
