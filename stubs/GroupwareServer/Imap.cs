@@ -1,10 +1,10 @@
-// Stand-in for the groupware server: its IMAP service (RFC 3501 with IDLE, NAMESPACE, UIDPLUS,
-// MOVE, CONDSTORE/QRESYNC, ACL, QUOTA, METADATA, SPECIAL-USE, XLIST, OBJECTID) over the Store. Not part of
-// the product; it lets the add-in's IMAP client run here. Every reply comes from the store.
+// Stand-in for the groupware server: its IMAP service (RFC 3501 with UIDPLUS, MOVE, CONDSTORE/QRESYNC,
+// ACL, QUOTA, METADATA, SPECIAL-USE, XLIST, OBJECTID) over the Store. Not part of the product; it lets
+// the add-in's IMAP client run here. Every reply comes from the store.
 //
 // ----- Wire forms: the reference the client's Cmd* classes follow -----
-// Capabilities: IMAP4rev1 LITERAL+ IDLE NAMESPACE UIDPLUS MOVE CONDSTORE QRESYNC ENABLE ACL RIGHTS=kxte
-//   QUOTA METADATA SPECIAL-USE XLIST ID UNSELECT OBJECTID; before login also STARTTLS (when TLS is on) and
+// Capabilities: IMAP4rev1 LITERAL+ UIDPLUS MOVE CONDSTORE QRESYNC ACL RIGHTS=kxte QUOTA METADATA
+//   SPECIAL-USE XLIST UNSELECT OBJECTID; before login also STARTTLS (when TLS is on) and
 //   AUTH=PLAIN AUTH=LOGIN AUTH=CRAM-MD5 (never LOGINDISABLED, no GSSAPI: AUTHENTICATE GSSAPI gets NO);
 //   and the vendor names X-ZVX-SERVER X-ZVX-PRIVATEBUSY X-ZVX-PROVISIONS X-ZVX-DIAL X-ZVX-PASSWORD
 //   X-ZVX-CONTACTS (SUGGESTED and SUBSCRIBED) X-ZVX-SUBSCRIBE (and UNSUBSCRIBE) X-ZVX-SETDEFAULT.
@@ -85,8 +85,6 @@ namespace GroupwareServer
         public Stream Stream;
 
         public LineReader(Stream stream) { Stream = stream; }
-
-        public bool HasBuffered { get { return m_pos < m_len; } }
 
         private bool Fill()
         {
@@ -175,7 +173,7 @@ namespace GroupwareServer
         private bool m_readOnly;
         private List<uint> m_view = new List<uint>();
         private Dictionary<uint, ulong> m_reported = new Dictionary<uint, ulong>();
-        private bool m_condstore, m_qresync, m_dirty, m_logout;
+        private bool m_condstore, m_dirty, m_logout;
 
         public ImapSession(ImapServer server, TcpClient client, bool implicitTls)
         {
@@ -280,8 +278,8 @@ namespace GroupwareServer
 
         private string Capabilities()
         {
-            var caps = new List<string> { "IMAP4rev1", "LITERAL+", "IDLE", "NAMESPACE", "UIDPLUS", "MOVE", "CONDSTORE", "QRESYNC",
-                "ENABLE", "ACL", "RIGHTS=kxte", "QUOTA", "METADATA", "SPECIAL-USE", "XLIST", "ID", "UNSELECT", "OBJECTID" };
+            var caps = new List<string> { "IMAP4rev1", "LITERAL+", "UIDPLUS", "MOVE", "CONDSTORE", "QRESYNC",
+                "ACL", "RIGHTS=kxte", "QUOTA", "METADATA", "SPECIAL-USE", "XLIST", "UNSELECT", "OBJECTID" };
             if (!m_tls && m_server.Certificate != null && m_user == null) caps.Add("STARTTLS");
             if (m_user == null) caps.AddRange(new[] { "AUTH=PLAIN", "AUTH=LOGIN", "AUTH=CRAM-MD5" });
             caps.AddRange(new[] { "X-ZVX-SERVER", "X-ZVX-PRIVATEBUSY", "X-ZVX-PROVISIONS", "X-ZVX-DIAL", "X-ZVX-PASSWORD",
@@ -434,9 +432,6 @@ namespace GroupwareServer
                 case "AUTHENTICATE":
                     Authenticate(args);
                     break;
-                case "ID":
-                    Send("* ID (\"name\" \"groupware stand-in\")");
-                    break;
                 case "X-ZVX-SERVER":
                     lock (m_store.Lock)
                     {
@@ -445,10 +440,6 @@ namespace GroupwareServer
                             Quote(d.Version), Quote(d.ProtocolVersion), Quote(d.UpdateVersion), Quote(d.UpdateUrl),
                             m_user != null && m_user.PasswordExpired ? 1 : 0, Quote(DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture))));
                     }
-                    break;
-                case "IDLE":
-                    Authenticated();
-                    Idle();
                     break;
                 default:
                     Authenticated();
@@ -480,22 +471,6 @@ namespace GroupwareServer
         {
             switch (command)
             {
-                case "ENABLE":
-                    var enabled = new List<string>();
-                    foreach (Tok t in args)
-                    {
-                        if (t.Up == "CONDSTORE" || t.Up == "QRESYNC")
-                        {
-                            m_condstore = true;
-                            m_qresync |= t.Up == "QRESYNC";
-                            enabled.Add(t.Up);
-                        }
-                    }
-                    Send("* ENABLED" + string.Concat(enabled.Select(e => " " + e)));
-                    return "ENABLE completed";
-                case "NAMESPACE":
-                    Send("* NAMESPACE ((\"\" \"/\")) ((\"" + OtherUsers + "\" \"/\")) ((\"" + PublicFolders + "\" \"/\"))");
-                    return "NAMESPACE completed";
                 case "LIST":
                 case "XLIST":
                     return List(command, args);
@@ -504,8 +479,6 @@ namespace GroupwareServer
                 case "SELECT":
                 case "EXAMINE":
                     return Select(command == "EXAMINE", args);
-                case "STATUS":
-                    return Status(args);
                 case "CREATE":
                     return Create(args);
                 case "DELETE":
@@ -527,7 +500,6 @@ namespace GroupwareServer
                 case "SETACL":
                 case "DELETEACL":
                 case "MYRIGHTS":
-                case "LISTRIGHTS":
                     return Acl(command, args);
                 case "GETQUOTAROOT":
                 case "GETQUOTA":
@@ -822,26 +794,7 @@ namespace GroupwareServer
             m_view.Clear();
             Box box = Resolve(Arg(args, 0).S);
             Need(box, 'r');
-            ulong knownModSeq = 0;
-            string knownUids = null;
-            if (args.Count > 1)
-            {
-                List<Tok> options = Items(args[1]);
-                for (int i = 0; i < options.Count; i++)
-                {
-                    if (options[i].Up == "CONDSTORE") m_condstore = true;
-                    if (options[i].Up == "QRESYNC" && i + 1 < options.Count && options[i + 1].L != null)
-                    {
-                        if (!m_qresync) throw new ImapException(true, "QRESYNC is not enabled");
-                        List<Tok> q = options[i + 1].L;
-                        if (q.Count >= 2 && q[0].S == box.Folder.UidValidity.ToString(CultureInfo.InvariantCulture))
-                        {
-                            knownModSeq = ulong.Parse(q[1].S, CultureInfo.InvariantCulture);
-                            knownUids = q.Count > 2 ? q[2].S : null;
-                        }
-                    }
-                }
-            }
+            if (args.Count > 1 && Items(args[1]).Any(o => o.Up == "CONDSTORE")) m_condstore = true;
             Folder folder = box.Folder;
             m_selected = folder;
             m_owner = box.Owner;
@@ -860,42 +813,7 @@ namespace GroupwareServer
             Send("* OK [UIDVALIDITY " + folder.UidValidity + "] UIDs valid");
             Send("* OK [UIDNEXT " + folder.UidNext + "] Predicted next UID");
             Send("* OK [HIGHESTMODSEQ " + folder.HighestModSeq + "] Highest");
-            if (knownModSeq > 0)
-            {
-                HashSet<uint> known = knownUids == null ? null : new HashSet<uint>(Set(knownUids, true));
-                var vanished = folder.Vanished.Where(v => v.ModSeq > knownModSeq && (known == null || known.Contains(v.Uid))).Select(v => v.Uid).ToList();
-                if (vanished.Count > 0) Send("* VANISHED (EARLIER) " + UidSet(vanished));
-                for (int i = 0; i < folder.Messages.Count; i++)
-                {
-                    Message m = folder.Messages[i];
-                    if (m.ModSeq > knownModSeq) Send("* " + (i + 1) + " FETCH (UID " + m.Uid + " FLAGS (" + string.Join(" ", m.Flags) + ") MODSEQ (" + m.ModSeq + "))");
-                }
-            }
             return (m_readOnly ? "[READ-ONLY] " : "[READ-WRITE] ") + (examine ? "EXAMINE" : "SELECT") + " completed";
-        }
-
-        private string Status(List<Tok> args)
-        {
-            Box box = Resolve(Arg(args, 0).S);
-            Need(box, 'r');
-            Folder f = box.Folder;
-            var items = new List<string>();
-            foreach (Tok item in Items(Arg(args, 1)))
-            {
-                switch (item.Up)
-                {
-                    case "MESSAGES": items.Add("MESSAGES " + f.Messages.Count); break;
-                    case "RECENT": items.Add("RECENT 0"); break;
-                    case "UIDNEXT": items.Add("UIDNEXT " + f.UidNext); break;
-                    case "UIDVALIDITY": items.Add("UIDVALIDITY " + f.UidValidity); break;
-                    case "UNSEEN": items.Add("UNSEEN " + f.Messages.Count(m => !m.Has("\\Seen"))); break;
-                    case "HIGHESTMODSEQ": items.Add("HIGHESTMODSEQ " + f.HighestModSeq); break;
-                    case "SIZE": items.Add("SIZE " + f.Size()); break;
-                    default: throw new ImapException(true, "Unknown status item " + item.S);
-                }
-            }
-            Send("* STATUS " + Quote(box.Name) + " (" + string.Join(" ", items) + ")");
-            return "STATUS completed";
         }
 
         private string Create(List<Tok> args)
@@ -1095,19 +1013,11 @@ namespace GroupwareServer
             var current = new HashSet<uint>(m_selected.Messages.Select(m => m.Uid));
             if (allowExpunge && m_view.Any(u => !current.Contains(u)))
             {
-                if (m_qresync)
+                for (int i = m_view.Count - 1; i >= 0; i--)
                 {
-                    Send("* VANISHED " + UidSet(m_view.Where(u => !current.Contains(u))));
-                    m_view.RemoveAll(u => !current.Contains(u));
-                }
-                else
-                {
-                    for (int i = m_view.Count - 1; i >= 0; i--)
-                    {
-                        if (current.Contains(m_view[i])) continue;
-                        Send("* " + (i + 1) + " EXPUNGE");
-                        m_view.RemoveAt(i);
-                    }
+                    if (current.Contains(m_view[i])) continue;
+                    Send("* " + (i + 1) + " EXPUNGE");
+                    m_view.RemoveAt(i);
                 }
             }
             uint top = m_view.Count > 0 ? m_view.Max() : 0;
@@ -1464,26 +1374,6 @@ namespace GroupwareServer
             return "MOVE completed";
         }
 
-        // ----- IDLE -----
-
-        private void Idle()
-        {
-            Continue("idling");
-            Socket socket = m_client.Client;
-            while (true)
-            {
-                if (m_reader.HasBuffered || socket.Poll(500000, SelectMode.SelectRead))
-                {
-                    string line = m_reader.ReadLine();
-                    if (line == null) throw new IOException("connection closed");
-                    if (line.Trim().Equals("DONE", StringComparison.OrdinalIgnoreCase)) return;
-                    throw new ImapException(true, "Expected DONE");
-                }
-                lock (m_store.Lock) Pending(true);
-                Flush();
-            }
-        }
-
         // ----- ACL, quota, metadata -----
 
         private string Acl(string command, List<Tok> args)
@@ -1494,10 +1384,6 @@ namespace GroupwareServer
                 case "MYRIGHTS":
                     Send("* MYRIGHTS " + Quote(box.Name) + " " + RightsOn(box));
                     return "MYRIGHTS completed";
-                case "LISTRIGHTS":
-                    Need(box, 'a');
-                    Send("* LISTRIGHTS " + Quote(box.Name) + " " + Quote(Arg(args, 1).S) + " \"\" l r s w i p k x t e a");
-                    return "LISTRIGHTS completed";
             }
             Need(box, 'a');
             List<Acl> acls = box.Folder.Acls;
