@@ -27,9 +27,10 @@ namespace Zaltavex.OutlookConnectorAddIn
 {
     /// <summary>
     /// The add-in Outlook loads (setup registers it under Outlook's Addins key with this ProgId,
-    /// RegistryOperations.AddInKey). At start-up it checks the licence, creates the add-in's objects
-    /// in their order, starts the syncer and turns Outlook's item, folder, explorer and offline
-    /// events into the syncer's requests; at shutdown it stops them again.
+    /// RegistryOperations.AddInKey). At start-up it creates the add-in's objects in their order,
+    /// opens the database and settings, checks the licence of the account they hold, starts the
+    /// syncer and turns Outlook's item, folder, explorer and offline events into the syncer's
+    /// requests; at shutdown it stops them again.
     /// </summary>
     [ComVisible(true), ProgId(ProgIdName), Guid("6F2D3C1A-9B8E-4F57-A1D2-3C4B5E6F7A80")]
     public class Connect : IDTExtensibility2
@@ -93,7 +94,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
         /// <summary>
         /// Creates the add-in's objects in their order and starts the syncer; false when the licence
-        /// or the account is missing, or the database cannot be opened.
+        /// or the account is missing, or the database cannot be opened (what was created is closed).
         /// </summary>
         public bool Start()
         {
@@ -109,12 +110,6 @@ namespace Zaltavex.OutlookConnectorAddIn
             {
                 ConnectorSettings.Instance.InstallLocation = installed.InstallLocation;
                 ConnectorSettings.Instance.RegistryLocation = installed.RegistryLocation;
-            }
-
-            if (!new LicensePlugin().Verify())
-            {
-                m_log.WriteLog(LogLevel.NormalPriority, "No valid licence: the add-in does not start");
-                return false;
             }
 
             m_loader = new Loader(m_application);
@@ -137,6 +132,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             if (account == null)
             {
                 m_log.WriteLog(LogLevel.NormalPriority, "No POP3 account named Connector in this profile: the add-in does not start");
+                Abandon(null);
                 return false;
             }
             RootObjectsManagerOOM.Instance.Account = account;
@@ -146,11 +142,20 @@ namespace Zaltavex.OutlookConnectorAddIn
             if (!syncer.InitializeDatabaseAndSettingsOOM(account, out databasePath))
             {
                 m_log.WriteLog(LogLevel.Error, "Unable to open the database " + databasePath);
+                Abandon(syncer);
                 return false;
             }
             if (syncer.GetDatabase() == null)
             {
                 databasePath = syncer.CreateDatabaseAndSettings(account);
+            }
+            // The licence check reads the account it licenses (e-mail, password, host, HTTPS port
+            // of the groupware API) from the settings just loaded.
+            if (!new LicensePlugin().Verify())
+            {
+                m_log.WriteLog(LogLevel.NormalPriority, "No valid licence: the add-in does not start");
+                Abandon(syncer);
+                return false;
             }
             m_loader.Syncer = syncer;
             syncer.InitializeOOM();
@@ -184,6 +189,21 @@ namespace Zaltavex.OutlookConnectorAddIn
             ZaltaVex.Session.UninitalizeSession();
             m_loader.Close();
             m_log.WriteLog(LogLevel.NormalPriority, "Add-in stopped");
+        }
+
+        /// <summary>
+        /// Closes what a start that returns early has created: the database, the MAPI session and
+        /// the UI thread.
+        /// </summary>
+        private void Abandon(SyncerCore syncer)
+        {
+            if (syncer != null)
+            {
+                syncer.Dispose();
+                syncer.DestroyDatabase();
+            }
+            ZaltaVex.Session.UninitalizeSession();
+            m_loader.Close();
         }
 
         #region Outlook events to requests

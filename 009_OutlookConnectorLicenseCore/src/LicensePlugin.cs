@@ -274,7 +274,9 @@ namespace OutlookConnectorLicense.Core
             { 
                 Authentication auth = new Authentication(email, password, hostname, port, (Func<bool, string>)null, 0, 1);
                 PropertyAccess.Instance.Initialize(auth.Sid, auth);
-                return PropertyAccess.Instance.GetProperty("u_activationkey_outconn", "val");
+                licenseKey = PropertyAccess.Instance.GetProperty("u_activationkey_outconn", "val");
+                Logger.Instance.WriteLog(LogLevel.NormalPriority, string.Format("Groupware API login as {0}: activation key {1}", email, string.IsNullOrEmpty(licenseKey) ? "not set" : "read"));
+                return licenseKey;
             } 
 
             catch 

@@ -8,7 +8,7 @@
 // Port 0 (the default) takes a free port; the ports in use are printed at start as
 // "imap-port N" lines, then "ready". The server stops on end of standard input (unless
 // --no-stdin), Ctrl+C, or after --quit-after seconds. With --data-dir the store is kept in
-// DIR/store.xml (read back at start) and the certificate written to DIR/server.cer.
+// DIR/store.xml (read back at start) and the certificate written to DIR/server.cer (and .pem).
 // DATAFILE is applied at every start; one setting a line, '#' starts a comment:
 //   imap-port N | imaps-port N | smtp-port N | http-port N | https-port N
 //   version VERSION PROTOCOLVERSION          update VERSION URL
@@ -210,27 +210,38 @@ namespace GroupwareServer
         }
 
         /// <summary>
-        /// A self-signed certificate for localhost, made at each start. Mono lacks CertificateRequest,
-        /// so Mono's own certificate builder and PKCS#12 writer make it.
+        /// A self-signed certificate for localhost and 127.0.0.1, made at each start (the tests make
+        /// one too). Mono lacks CertificateRequest, so Mono's own certificate builder and PKCS#12
+        /// writer make it.
         /// </summary>
-        private static X509Certificate2 CreateCertificate(string dataDir)
+        public static X509Certificate2 CreateCertificate(string dataDir)
         {
             var rsa = new RSACryptoServiceProvider(2048);
+            // Each start's certificate has a name of its own, so a trust store holds them apart.
+            string name = "CN=localhost, OU=" + DateTime.UtcNow.Ticks.ToString(CultureInfo.InvariantCulture);
             var builder = new Mono.Security.X509.X509CertificateBuilder(3)
             {
                 SerialNumber = BitConverter.GetBytes(DateTime.UtcNow.Ticks),
-                IssuerName = "CN=localhost",
-                SubjectName = "CN=localhost",
+                IssuerName = name,
+                SubjectName = name,
                 NotBefore = DateTime.UtcNow.AddDays(-1),
                 NotAfter = DateTime.UtcNow.AddYears(1),
                 SubjectPublicKey = rsa,
                 Hash = "SHA256",
             };
+            // Named for both spellings of this machine, so a client that trusts it finds its host.
+            builder.Extensions.Add(new Mono.Security.X509.Extensions.SubjectAltNameExtension(null, new[] { "localhost", "127.0.0.1" }, new[] { "127.0.0.1" }, null));
             byte[] raw = builder.Sign(rsa);
             var pkcs12 = new Mono.Security.X509.PKCS12 { Password = "stand-in" };
             pkcs12.AddCertificate(new Mono.Security.X509.X509Certificate(raw));
             pkcs12.AddPkcs8ShroudedKeyBag(rsa);
-            if (dataDir != null) File.WriteAllBytes(Path.Combine(dataDir, "server.cer"), raw);
+            if (dataDir != null)
+            {
+                File.WriteAllBytes(Path.Combine(dataDir, "server.cer"), raw);
+                // The same as PEM, the form Mono's cert-sync takes into a trust store.
+                File.WriteAllText(Path.Combine(dataDir, "server.pem"), "-----BEGIN CERTIFICATE-----\n"
+                    + Convert.ToBase64String(raw, Base64FormattingOptions.InsertLineBreaks) + "\n-----END CERTIFICATE-----\n");
+            }
             return new X509Certificate2(pkcs12.GetBytes(), "stand-in");
         }
     }

@@ -5,8 +5,10 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Xml;
 using Extensibility;
 using GroupwareServer;
 using Microsoft.Office.Interop.Outlook;
@@ -14,6 +16,7 @@ using Microsoft.Office.Interop.Outlook.StandIn;
 using OutlookConnectorLicense.Core;
 using Setup.Core;
 using Xunit;
+using Zaltavex.GarviTra.Log;
 using Zaltavex.OutlookConnectorAddIn;
 using Zaltavex.OutlookConnectorDefs.Enums;
 using Zaltavex.OutlookConnectorStorage;
@@ -26,11 +29,14 @@ namespace Connector.Tests
     /// The add-in started as Outlook starts it (OnConnection, OnStartupComplete) against the two
     /// stand-ins: the groupware server in this process with one user, a mail and a folder; an Outlook
     /// profile imported from a PRF as setup writes it; the installer's registry values and profile
-    /// info file.
+    /// info file. The licence record starts empty (or as given), so the start is a first start for
+    /// the licence check, which logs in to the stand-in's API over HTTPS (its certificate trusted here
+    /// as this machine would) and reads alice's activation key; what the start logged is kept.
     /// </summary>
     public class AddInFixture : IDisposable
     {
         public const string Email = "alice@example.com";
+        public const string ActivationKey = "ALICE-7Q2K-9XWD-4TMB";
         public readonly Store Server = new Store();
         public readonly User Alice;
         public readonly ApplicationClass Outlook;
@@ -39,16 +45,31 @@ namespace Connector.Tests
         private readonly string m_dir;
         private readonly string m_profile;
         public readonly int Pop3Port;
+        public readonly List<string> StartLog = new List<string>();
         private readonly List<TcpListener> m_listeners = new List<TcpListener>();
+        private readonly X509Certificate2 m_certificate = GroupwareServer.Program.CreateCertificate(null);
 
         public AddInFixture()
+            : this(null)
+        {
+        }
+
+        /// <summary>
+        /// The add-in started over the given licence record (null: none).
+        /// </summary>
+        internal AddInFixture(string licenceRecord)
         {
             Alice = Server.AddUser(Email, "alice-pw", "Alice Example");
+            Alice.Properties.Add(new Prop("u_activationkey_outconn", ActivationKey));
             Server.AddFolder(Alice, "Projects", "mail", "", false);
             Server.Append(Alice.Folder("INBOX"), Mail("bob@example.com", Email, "Welcome"), null, null);
             Server.Data.ImapPort = Listen(c => new ImapServer(Server, null).Serve(c, false));
             Server.Data.SmtpPort = Listen(new SmtpServer(Server).Serve);
-            Server.Data.HttpPort = Listen(c => new HttpServer(Server, null).Serve(c, false));
+            var http = new HttpServer(Server, m_certificate);
+            Server.Data.HttpPort = Listen(c => http.Serve(c, false));
+            Server.Data.HttpsPort = Listen(c => http.Serve(c, true));
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) =>
+                certificate != null && certificate.GetCertHashString() == m_certificate.GetCertHashString();
             Pop3Port = FreePort();
             int smtpPort = FreePort();
 
@@ -77,7 +98,7 @@ namespace Connector.Tests
                 "InHostname:127.0.0.1", "EmailAddress:" + Email, "DisplayName:Alice Example",
                 "ServerPort:" + Server.Data.ImapPort, "Pop3Port:" + Pop3Port, "SmtpPort:" + smtpPort,
                 "ServerSmtpPort:" + Server.Data.SmtpPort, "LineSecurityLevel:plain", "SmtpUseSSL:0",
-                "SmtpLineSecurityLevel:plain", "GroupwareOnly:0", "UseSSO:0", "HttpsPort:",
+                "SmtpLineSecurityLevel:plain", "GroupwareOnly:0", "UseSSO:0", "HttpsPort:" + Server.Data.HttpsPort,
             }));
             using (var key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(RegistryOperations.UninstallKey))
             {
@@ -85,10 +106,25 @@ namespace Connector.Tests
                 key.SetValue("InstallLocation", dir);
             }
 
+            var licence = new LicenseActions(new LicensePlugin().ProductCode);
+            licence.DeleteLicenseXml();
+            if (licenceRecord != null)
+            {
+                licence.LicenseXml = licenceRecord;
+            }
+
             Outlook = new ApplicationClass(profile);
             Array custom = new object[0];
             AddIn.OnConnection(Outlook, ext_ConnectMode.ext_cm_Startup, null, ref custom);
-            AddIn.OnStartupComplete(ref custom);
+            Logger.Instance.Output = line => { lock (StartLog) StartLog.Add(line); };
+            try
+            {
+                AddIn.OnStartupComplete(ref custom);
+            }
+            finally
+            {
+                Logger.Instance.Output = null;
+            }
         }
 
         public static byte[] Mail(string from, string to, string subject)
@@ -189,12 +225,14 @@ namespace Connector.Tests
             OutlookLayerFixture.RemoveProfile(m_profile);
             Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(RegistryOperations.UninstallKey, false);
             Directory.Delete(m_dir, true);
+            ServicePointManager.ServerCertificateValidationCallback = null;
+            new LicenseActions(new LicensePlugin().ProductCode).DeleteLicenseXml();
         }
     }
 
     /// <summary>
     /// One test a job, through the add-in's start: A1 start-up, A2 folders, A3 mail, A18 the
-    /// send/receive poll, A24 offline and back.
+    /// send/receive poll, A24 offline and back (the licence, A29 and A30, in AddInLicenceTests).
     /// </summary>
     public class AddInTests : IClassFixture<AddInFixture>
     {
@@ -277,26 +315,6 @@ namespace Connector.Tests
         }
 
         [Fact]
-        public void WithoutALicenceOrTrialTheAddInDoesNotStart()
-        {
-            var plugin = new LicensePlugin();
-            // A trial past its end, as the plugin writes it; the licence server refuses here.
-            string xml = (string)typeof(LicensePlugin).GetMethod("XmlStringLicense", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(plugin, new object[] { -1, "", "", "0", null, true });
-            new LicenseActions(plugin.ProductCode).LicenseXml = xml;
-            try
-            {
-                var addIn = new Connect();
-                Assert.False(addIn.Start());
-                Assert.Null(addIn.Syncer);
-            }
-            finally
-            {
-                new LicenseActions(plugin.ProductCode).DeleteLicenseXml();
-            }
-        }
-
-        [Fact]
         public void A24_OfflineStopsTheSyncAndOnlineResumesIt()
         {
             Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Projects") != null));
@@ -313,6 +331,43 @@ namespace Connector.Tests
             m_f.Outlook.NameSpace.SetOffline(false);
             Assert.True(m_f.Eventually(() => m_f.AddIn.Syncer.CurrentConnectorStatus == ConnectorStatus.Online));
             Assert.True(m_f.Eventually(() => ServerFolder("Projects/Offline") != null));
+        }
+    }
+
+    /// <summary>
+    /// The licence check (A29) and the groupware API login behind it (A30) in the add-in's start. Each
+    /// start here is an add-in of its own, none beside a running one (the code keeps process-wide
+    /// state).
+    /// </summary>
+    public class AddInLicenceTests
+    {
+        [Fact]
+        public void WithoutALicenceOrTrialTheAddInDoesNotStart()
+        {
+            // The first start reads the account's key through the API; the licence server refuses
+            // the activation, the code's trial record follows and the add-in starts on it.
+            using (var first = new AddInFixture())
+            {
+                Assert.NotNull(first.AddIn.Syncer);
+                Assert.Contains("Groupware API login as " + AddInFixture.Email + ": activation key read", first.StartLog);
+                Assert.Contains(first.StartLog, line => line.StartsWith("Unexpected Server Response Exception"));
+                var record = new XmlDocument();
+                record.LoadXml(new LicenseActions(new LicensePlugin().ProductCode).LicenseXml);
+                Assert.Equal("14", record.SelectSingleNode("/license/expiredDay").InnerText);
+                Assert.Equal("0", record.SelectSingleNode("/license/active").InnerText);
+            }
+
+            // A trial past its end, as the plugin writes it: the start stops at the licence check and
+            // closes the database it had opened.
+            var plugin = new LicensePlugin();
+            string xml = (string)typeof(LicensePlugin).GetMethod("XmlStringLicense", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(plugin, new object[] { -1, "", "", "0", null, true });
+            using (var expired = new AddInFixture(xml))
+            {
+                Assert.Null(expired.AddIn.Syncer);
+                Assert.Contains("[AddIn] No valid licence: the add-in does not start", expired.StartLog);
+                Assert.Contains(expired.StartLog.SkipWhile(line => !line.Contains("No valid licence")), line => line.Contains("Closing connection"));
+            }
         }
     }
 }
