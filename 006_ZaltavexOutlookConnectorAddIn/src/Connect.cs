@@ -10,10 +10,12 @@ using Zaltavex.GarviTra.Log;
 using Zaltavex.OutlookConnectorAddIn.Sessions;
 using Zaltavex.OutlookConnectorCommunication.Updates;
 using Zaltavex.OutlookConnectorCore.Core;
+using Zaltavex.OutlookConnectorCore.Core.Items;
 using Zaltavex.OutlookConnectorCore.Notifications;
 using Zaltavex.OutlookConnectorCore.Requests;
 using Zaltavex.OutlookConnectorDefs.Enums;
 using Zaltavex.OutlookConnectorDefs.Interfaces;
+using Zaltavex.OutlookConnectorDefs.Objects;
 using Zaltavex.OutlookConnectorDefs.Services;
 using OutlookConnectorLicense.Core;
 using Zaltavex.OutlookConnectorObjects.Objects;
@@ -230,7 +232,11 @@ namespace Zaltavex.OutlookConnectorAddIn
             string folderId = folder.EntryID;
             Outlook.Items items = folder.Items;
             items.ItemAdd += item => Enqueue(new HandleEvent(EventType.StoreItemAdded, folderId, EntryId(item), ""));
-            items.ItemChange += item => Enqueue(new HandleEvent(EventType.StoreItemChanged, folderId, EntryId(item), ""));
+            items.ItemChange += item =>
+            {
+                OnMailRead(item as Outlook.MailItem);
+                Enqueue(new HandleEvent(EventType.StoreItemChanged, folderId, EntryId(item), ""));
+            };
             var folderEvents = (Outlook.MAPIFolderEvents_12_Event)folder;
             folderEvents.BeforeItemMove += (object item, Outlook.MAPIFolder moveTo, ref bool cancel) => OnBeforeItemMove(folderId, item, moveTo, ref cancel);
             folderEvents.BeforeFolderMove += (Outlook.MAPIFolder moveTo, ref bool cancel) => OnBeforeFolderMove(folderId, moveTo, ref cancel);
@@ -309,6 +315,33 @@ namespace Zaltavex.OutlookConnectorAddIn
             Enqueue(moveTo == null
                 ? new HandleEvent(EventType.StoreItemRemoved, folderId, entryId, "")
                 : new HandleEvent(EventType.StoreItemMovedOut, folderId, entryId, moveTo.EntryID));
+        }
+
+        /// <summary>
+        /// While the add-in handles read receipts, a downloaded mail that asks for one and turns
+        /// from unread to read hands its receipt to the read receipts sender, once a mail.
+        /// </summary>
+        private void OnMailRead(Outlook.MailItem mail)
+        {
+            SyncerCore syncer = m_syncer;
+            if (syncer == null || mail == null || mail.UnRead || !mail.ReadReceiptRequested || !ConnectorSettings.Instance.ReadReceiptHandle
+                || ConnectorSettings.Instance.ReadReceiptSendingMethod == ConnectorSettings.ReadReceiptHandling.SendNever)
+            {
+                return;
+            }
+            Database database = syncer.GetDatabase();
+            string entryId = mail.EntryID;
+            if (database.GetItemGlobal(entryId) == null || !database.ItemInitiallyUnread(entryId) || database.ReadReceiptSolved(entryId))
+            {
+                return;
+            }
+            database.ReadReceiptSolve(entryId);
+            string text = ConnectorSettings.Instance.ReadReceiptCustomText;
+            text = ReadReceiptsSender.EvaluateText(string.IsNullOrEmpty(text) ? Localizer.Instance.GetText("ADDIN_READ_RECEIPT_DEFAULT_TEXT") : text,
+                mail.Subject, mail.SentOn.ToString(), mail.To, DateTime.Now.ToString());
+            string subject = Setup.Core.Tools.SafeStringFormat(Localizer.Instance.GetText("ADDIN_READ_RECEIPT_SUBJECT"), mail.Subject);
+            m_log.WriteLog(LogLevel.NormalPriority, "Read receipt asked by " + mail.SenderEmailAddress + " for " + entryId);
+            syncer.GetReadReceiptSender().AddReadReceipt(new ReadReceipt(ConnectorSettings.Instance.Email, mail.SenderEmailAddress, mail.Subject, subject, text, entryId));
         }
 
         private void OnFolderSwitch()

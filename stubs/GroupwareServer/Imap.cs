@@ -1083,6 +1083,12 @@ namespace GroupwareServer
                 uint u = uid ? n : m_view[(int)n - 1];
                 int seq = m_view.IndexOf(u) + 1;
                 Message m = m_selected.Find(u);
+                // A uid this session has not been told of yet: EXISTS first, then its number.
+                if (m != null && seq == 0 && uid)
+                {
+                    Pending(false);
+                    seq = m_view.IndexOf(u) + 1;
+                }
                 if (m != null && seq > 0) result.Add(new KeyValuePair<int, Message>(seq, m));
             }
             return result;

@@ -45,6 +45,8 @@ namespace Connector.Tests
         {
             Alice = Server.AddUser(Email, "alice-pw", "Alice Example");
             Server.AddFolder(Alice, "Projects", "mail", "", false);
+            Server.AddUser("bob@example.com", "bob-pw", "Bob Example");
+            Alice.Provisions.Add(new Provision { Name = "ReadReceiptHandle", Mode = "user", Value = "true", Timestamp = "1" });
             Server.Append(Alice.Folder("INBOX"), Mail("bob@example.com", Email, "Welcome"), null, null);
             Server.Data.ImapPort = Listen(c => new ImapServer(Server, null).Serve(c, false));
             Server.Data.SmtpPort = Listen(new SmtpServer(Server).Serve);
@@ -91,19 +93,44 @@ namespace Connector.Tests
             AddIn.OnStartupComplete(ref custom);
         }
 
-        public static byte[] Mail(string from, string to, string subject)
+        public static byte[] Mail(string from, string to, string subject, string headers = "", string body = null)
         {
             return Encoding.ASCII.GetBytes(string.Format(
-                "From: {0}\r\nTo: {1}\r\nSubject: {2}\r\nDate: {3:R}\r\nMessage-ID: <{4}@example.com>\r\nContent-Type: text/plain\r\n\r\n{2} body\r\n",
-                from, to, subject, DateTime.UtcNow, Guid.NewGuid().ToString("N")));
+                "From: {0}\r\nTo: {1}\r\nSubject: {2}\r\nDate: {3:R}\r\nMessage-ID: <{4}@example.com>\r\n{5}Content-Type: text/plain\r\n\r\n{6}\r\n",
+                from, to, subject, DateTime.UtcNow, Guid.NewGuid().ToString("N"), headers, body ?? subject + " body"));
         }
 
         /// <summary>
-        /// Waits up to a minute for the condition, read under the server's lock.
+        /// Answers the question the add-in asks (a MessageBox with this caption on the Loader's UI
+        /// thread) as the user does: a click on the button of that answer.
         /// </summary>
-        public bool Eventually(Func<bool> condition)
+        public bool Answer(string caption, System.Windows.Forms.DialogResult answer)
         {
-            for (int i = 0; i < 600; i++)
+            var ui = ((Loader)AddIn.Syncer.GetLoader()).NotificationCenterDisplay;
+            for (int i = 0; i < 300; i++)
+            {
+                bool answered = (bool)ui.Invoke(new Func<bool>(() =>
+                {
+                    var box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == caption);
+                    var button = box?.Controls.OfType<System.Windows.Forms.Button>().FirstOrDefault(b => b.Text.Replace("&", "") == answer.ToString());
+                    button?.PerformClick();
+                    return button != null;
+                }));
+                if (answered)
+                {
+                    return true;
+                }
+                Thread.Sleep(100);
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Waits up to a minute (or the seconds given) for the condition, read under the server's lock.
+        /// </summary>
+        public bool Eventually(Func<bool> condition, int seconds = 60)
+        {
+            for (int i = 0; i < seconds * 10; i++)
             {
                 lock (Server.Lock)
                 {
@@ -193,8 +220,8 @@ namespace Connector.Tests
     }
 
     /// <summary>
-    /// One test a job, through the add-in's start: A1 start-up, A2 folders, A3 mail, A18 the
-    /// send/receive poll, A24 offline and back.
+    /// One test a job, through the add-in's start: A1 start-up, A2 folders, A3 mail, A10 the full
+    /// download of a selected mail, A18 the send/receive poll, A20 read receipts, A24 offline and back.
     /// </summary>
     public class AddInTests : IClassFixture<AddInFixture>
     {
@@ -274,6 +301,51 @@ namespace Connector.Tests
             }
             Assert.StartsWith("+OK", m_f.Pop3Poll());
             Assert.True(m_f.Eventually(() => m_f.Mails("Inbox").Any(m => m.Subject == "Polled")));
+        }
+
+        [Fact]
+        public void A10_SelectingAPartlyDownloadedMailDownloadsItInFull()
+        {
+            Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Projects") != null));
+            // Above the default download threshold (0.7 MB): only the headers come at first.
+            string body = string.Join("\r\n", Enumerable.Repeat(new string('x', 76), 12000)) + "\r\nEnd of the report";
+            lock (m_f.Server.Lock)
+            {
+                m_f.Server.Append(ServerFolder("INBOX"), AddInFixture.Mail("bob@example.com", AddInFixture.Email, "Large report", "", body), null, null);
+            }
+            m_f.Pop3Poll();
+            Assert.True(m_f.Eventually(() => m_f.Mails("Inbox").Any(m => m.Subject == "Large report")));
+            MailItem large = m_f.Mails("Inbox").First(m => m.Subject == "Large report");
+            Assert.DoesNotContain("End of the report", large.Body ?? "");
+
+            ((ExplorerImpl)m_f.Outlook.ActiveExplorer()).Select(new object[] { large });
+            Assert.True(m_f.Eventually(() => (m_f.Mails("Inbox").First(m => m.Subject == "Large report").Body ?? "").Contains("End of the report")));
+        }
+
+        [Fact]
+        public void A20_ReadingAMailThatAsksForAReceiptSendsTheReceiptTheUserAccepts()
+        {
+            Assert.True(m_f.Eventually(() => ConnectorSettings.Instance.ReadReceiptHandle));
+            lock (m_f.Server.Lock)
+            {
+                m_f.Server.Append(ServerFolder("INBOX"), AddInFixture.Mail("bob@example.com", AddInFixture.Email, "Confirm", "Disposition-Notification-To: bob@example.com\r\n"), null, null);
+            }
+            m_f.Pop3Poll();
+            Assert.True(m_f.Eventually(() => m_f.Mails("Inbox").Any(m => m.Subject == "Confirm")));
+            MailItem mail = m_f.Mails("Inbox").First(m => m.Subject == "Confirm");
+            Assert.True(mail.ReadReceiptRequested);
+
+            mail.UnRead = false;
+            mail.Save();
+            Assert.True(m_f.Answer("Read receipt", System.Windows.Forms.DialogResult.Yes));
+            // After the next sync the receipt waits in the Outbox; Outlook's send and receive sends it.
+            Func<bool> received = () => m_f.Server.FindUser("bob@example.com").Folder("INBOX").Messages
+                .Any(m => Encoding.ASCII.GetString(m.Data).Contains("Subject: Read: Confirm") && Encoding.ASCII.GetString(m.Data).Contains("Subject: Confirm"));
+            for (int i = 0; i < 30 && !m_f.Eventually(received, 1); i++)
+            {
+                OutlookStandIn.SendReceive.Run(m_f.Outlook);
+            }
+            Assert.True(m_f.Eventually(received, 1));
         }
 
         [Fact]

@@ -1,8 +1,9 @@
 namespace Zaltavex.OutlookConnectorDefs.Objects
 {
     /// <summary>
-    /// A read receipt waiting to be sent for the item EntryId: Sender asked for it, Recipient gets
-    /// it; EmailSubject is the read mail's subject, Subject and Text those of the receipt.
+    /// A read receipt waiting to be sent for the item EntryId: Sender (the user) sends it to
+    /// Recipient, who asked for it; EmailSubject is the read mail's subject, Subject and Text those
+    /// of the receipt.
     /// </summary>
     public class ReadReceipt
     {

@@ -182,6 +182,11 @@ namespace OutlookStandIn
                     m_app.ActiveExplorer().CurrentFolder = Folder(w[1]);
                     Console.WriteLine("Showing {0}", m_app.ActiveExplorer().CurrentFolder.FolderPath);
                     break;
+                case "select":
+                    Need(w, 2);
+                    ((ExplorerImpl)m_app.ActiveExplorer()).Select(w.Skip(1).Select(Item).ToList());
+                    Console.WriteLine("Selected {0} item(s).", w.Count - 1);
+                    break;
                 case "send":
                     Need(w, 3);
                     var mail = (MailItem)m_app.CreateItem(OlItemType.olMailItem);

@@ -28,6 +28,7 @@ ITEM is FOLDER#N (N-th item of 'items FOLDER') or an EntryID):
   mkdir FOLDER NAME [KIND]         create a subfolder (KIND mail|calendar|contacts|tasks|notes|journal)
   rename FOLDER NAME | movefolder FOLDER DEST | copyfolder FOLDER DEST | rmdir FOLDER
   switch FOLDER                    show a folder in the explorer
+  select ITEM...                   select items in the explorer (as a click on them does)
   send TO SUBJECT [BODY]           write and send a mail (it waits in the Outbox until send and receive)
   sendreceive                      send the Outbox over SMTP and fetch new mail over POP3
   rule NAME TEXT FOLDER            a receive rule: messages whose subject contains TEXT go to FOLDER

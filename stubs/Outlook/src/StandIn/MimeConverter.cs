@@ -116,6 +116,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             {
                 props.Set(PropertyBag.Key("ReceivedTime"), date);
             }
+            props.Set(PropertyBag.Key("ReadReceiptRequested"), message.Headers.Contains("Disposition-Notification-To"));
             item.Importance = message.Importance == MessageImportance.High ? OlImportance.olImportanceHigh
                 : message.Importance == MessageImportance.Low ? OlImportance.olImportanceLow : OlImportance.olImportanceNormal;
             props.Set(PropertyBag.Key("HTMLBody"), message.HtmlBody);

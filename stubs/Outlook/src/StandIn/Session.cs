@@ -446,6 +446,14 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             SelectionChange?.Invoke();
         }
 
+        /// <summary>The user clicks items: they become the selection, with one SelectionChange.</summary>
+        public void Select(IEnumerable<object> items)
+        {
+            m_selection.Clear();
+            m_selection.AddRange(items);
+            SelectionChange?.Invoke();
+        }
+
         public void Close()
         {
         }
