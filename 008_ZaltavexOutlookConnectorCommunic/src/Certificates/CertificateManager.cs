@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Net;
 using System.Net.Security;
 using System.Security.Cryptography.X509Certificates;
 using Microsoft.Win32;
@@ -72,7 +73,8 @@ namespace ZaltaVex.OutlookConnectorCommunication.Certificates
         }
 
         /// <summary>
-        /// RemoteCertificateValidationCallback of the IMAP client and the setup's IMAP test.
+        /// RemoteCertificateValidationCallback of the IMAP client, the setup's IMAP test (the sender
+        /// is the host name it connects to) and smart discover (the sender is the web request).
         /// </summary>
         public static bool CustomCertificateValidation(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
@@ -97,7 +99,7 @@ namespace ZaltaVex.OutlookConnectorCommunication.Certificates
             {
                 return false;
             }
-            CertificateInfo info = new CertificateInfo(certificate2, chain, sslPolicyErrors, null);
+            CertificateInfo info = new CertificateInfo(certificate2, chain, sslPolicyErrors, sender as string ?? (sender as HttpWebRequest)?.RequestUri.Host);
             CertificateValidationResult result = validator.TrustCertificate(info);
             if (result == null)
             {

@@ -137,7 +137,10 @@ namespace Setup.Core
 
         private Stream SslNegotiation(Stream stream)
         {
-            SslStream sslStream = new SslStream(stream, true, new RemoteCertificateValidationCallback(ZaltaVex.OutlookConnectorCommunication.Certificates.CertificateManager.CustomCertificateValidation));
+            // The page asks about a certificate not trusted yet; the host name tells it which server.
+            ZaltaVex.OutlookConnectorCommunication.Certificates.CertificateManager.Validator = m_validator;
+            SslStream sslStream = new SslStream(stream, true, new RemoteCertificateValidationCallback((sender, certificate, chain, errors) =>
+                ZaltaVex.OutlookConnectorCommunication.Certificates.CertificateManager.CustomCertificateValidation(m_hostname, certificate, chain, errors)));
             sslStream.AuthenticateAsClient(m_hostname, null, SslProtocols.Tls | SslProtocols.Tls11 | SslProtocols.Tls12, false);
             return sslStream;
         }

@@ -11,7 +11,7 @@ using System.Text;
 using System.Threading;
 using System.Xml;
 using Zaltavex.OutlookConnectorDefs.Interfaces.Certificates;
-using Zaltavex.OutlookConnectorDefs.Objects;
+using ZaltaVex.OutlookConnectorCommunication.Certificates;
 
 namespace Setup.Core
 {
@@ -85,6 +85,7 @@ namespace Setup.Core
         private SmartDiscoverAsyncCompletedEventHandler m_smartDiscoverCompleted;
         private string m_emailAddress;
         private string m_password;
+        private Timer m_timeout;
 
         public SmartDiscover(ICertificateValidation validator)
         {
@@ -149,7 +150,10 @@ namespace Setup.Core
             try
             {
                 var request = (HttpWebRequest)WebRequest.Create(GetRequestUrl());
-                request.Timeout = 15000;
+                // The 15 s are counted by a timer that stands still while the certificate question
+                // is open: the request's own timeout would run out while the user answers.
+                request.Timeout = Timeout.Infinite;
+                m_timeout = new Timer(state => request.Abort(), null, 15000, Timeout.Infinite);
                 if (string.IsNullOrEmpty(m_emailAddress))
                 {
                     request.UseDefaultCredentials = true;
@@ -179,6 +183,10 @@ namespace Setup.Core
                 Error = SmartDiscoverError.InvalidResponse;
                 Log.Instance.WriteException("Smart discover failed", ex);
             }
+            finally
+            {
+                m_timeout?.Dispose();
+            }
             Log.Instance.Write(string.Format("Smart discover of {0}: {1}", m_emailAddress, Error));
             return Error == SmartDiscoverError.None;
         }
@@ -194,19 +202,17 @@ namespace Setup.Core
             return string.Format("{0}/smartdiscover/?email={1}", baseUrl.TrimEnd('/'), Uri.EscapeDataString(m_emailAddress ?? string.Empty));
         }
 
+        /// <summary>
+        /// Decided as the login test decides (a remembered choice answers for itself), with the
+        /// timeout held while the question is open.
+        /// </summary>
         private bool ValidateCertificate(object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors errors)
         {
-            if (errors == SslPolicyErrors.None)
-            {
-                return true;
-            }
-            if (m_validator == null || certificate == null)
-            {
-                return false;
-            }
-            var host = (sender as HttpWebRequest)?.RequestUri.Host;
-            var result = m_validator.TrustCertificate(new CertificateInfo(new X509Certificate2(certificate), chain, errors, host));
-            return result != null && result.IsTrusted;
+            m_timeout.Change(Timeout.Infinite, Timeout.Infinite);
+            CertificateManager.Validator = m_validator;
+            bool trusted = CertificateManager.CustomCertificateValidation(sender, certificate, chain, errors);
+            m_timeout.Change(15000, Timeout.Infinite);
+            return trusted;
         }
 
         /// <summary>
