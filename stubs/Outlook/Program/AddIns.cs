@@ -1,5 +1,5 @@
-// Stand-in for Outlook: loads the add-ins registered as Outlook add-ins are
-// (HKCU\Software\Microsoft\Office\Outlook\Addins\<ProgId> with Manifest, FriendlyName, LoadBehavior) and calls
+// Stand-in for Outlook: loads the add-ins registered as Outlook add-ins are (HKCU's, then HKLM's
+// Software\Microsoft\Office\Outlook\Addins\<ProgId> with Manifest, FriendlyName, LoadBehavior) and calls
 // their connection methods: OnConnection and OnStartupComplete at start, OnBeginShutdown and OnDisconnection at exit.
 namespace OutlookStandIn
 {
@@ -74,11 +74,14 @@ namespace OutlookStandIn
         /// <summary>Connects each add-in whose LoadBehavior says load at start; one that fails is disabled (LoadBehavior 2), as Outlook does.</summary>
         public void Connect(object application)
         {
-            using (var key = Registry.CurrentUser.OpenSubKey(AddinsKey))
+            // The user's registration of an add-in stands before the one for all users.
+            var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var hive in new[] { Registry.CurrentUser, Registry.LocalMachine })
+            using (var key = hive.OpenSubKey(AddinsKey))
             {
                 if (key == null)
                 {
-                    return;
+                    continue;
                 }
                 foreach (var progId in key.GetSubKeyNames())
                 {
@@ -86,7 +89,7 @@ namespace OutlookStandIn
                     {
                         int behavior = Convert.ToInt32(sub.GetValue("LoadBehavior", 0));
                         string name = sub.GetValue("FriendlyName", progId) as string;
-                        if ((behavior & 1) == 0)
+                        if (!seen.Add(progId) || (behavior & 1) == 0)
                         {
                             continue;
                         }

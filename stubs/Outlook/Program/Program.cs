@@ -91,7 +91,7 @@ ITEM is FOLDER#N (N-th item of 'items FOLDER') or an EntryID):
             return 0;
         }
 
-        /// <summary>Registers the stand-in where an installed Outlook 2016 is found (version and bitness).</summary>
+        /// <summary>Registers the stand-in where an installed Outlook 2016 is found (version, bitness, and its folder in App Paths).</summary>
         private static void RegisterAsOutlook()
         {
             try
@@ -103,6 +103,10 @@ ITEM is FOLDER#N (N-th item of 'items FOLDER') or an EntryID):
                 using (var key = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Office\" + Profile.Version + @"\Outlook"))
                 {
                     key.SetValue("Bitness", Environment.Is64BitProcess ? "x64" : "x86");
+                }
+                using (var key = Registry.LocalMachine.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\App Paths\OUTLOOK.EXE"))
+                {
+                    key.SetValue("Path", System.IO.Path.GetDirectoryName(typeof(Program).Assembly.Location));
                 }
             }
             catch (System.Exception e)
