@@ -61,8 +61,11 @@ namespace Setup
                     installer.Config.SelectedFolder = installer.GetInstallationPath(installer.Config.SelectedInstallationType);
                 }
                 // Only a new install or a new profile has a PRF file (Initialize) and creates a profile,
-                // and not with -noprofile.
-                if (string.IsNullOrEmpty(installer.Config.PrfFile) || installer.Arguments.ArgNoProfile)
+                // and not with -noprofile, nor unattended without an account (the saved settings of
+                // -initproperties replace this Config below; a silent -sso run finds the account in Run).
+                Arguments arguments = installer.Arguments;
+                if (string.IsNullOrEmpty(installer.Config.PrfFile) || arguments.ArgNoProfile ||
+                    ((arguments.ArgSilent || arguments.ArgPassive) && !(arguments.ArgSilent && arguments.ArgSso) && string.IsNullOrEmpty(installer.Config.EmailAddress)))
                 {
                     installer.Config.CreateOutlookProfile = false;
                 }
