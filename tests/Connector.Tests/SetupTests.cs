@@ -4,10 +4,17 @@ using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
+using Moq;
 using Setup.Core;
+using Setup.Enums;
 using Setup.Helpers;
 using Xunit;
+using Zaltavex.OutlookConnectorDefs.Interfaces.Certificates;
+using Zaltavex.OutlookConnectorDefs.Objects;
+using ZaltaVex.OutlookConnectorCommunication.Certificates;
 using ZaltaVex.OutlookConnectorTools.Version;
+using Match = System.Text.RegularExpressions.Match;
+using OutlookProfile = Microsoft.Office.Interop.Outlook.StandIn.Profile;
 
 namespace Connector.Tests
 {
@@ -47,6 +54,7 @@ namespace Connector.Tests
             {
                 Registry.ClassesRoot.DeleteSubKeyTree("Outlook.Application", false);
                 Registry.LocalMachine.DeleteSubKeyTree(@"Software\Microsoft\Office\16.0", false);
+                Registry.LocalMachine.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\App Paths\OUTLOOK.EXE", false);
             }
             Registry.CurrentUser.DeleteSubKeyTree(RegistryOperations.UninstallKey, false);
             if (Directory.Exists(m_folder))
@@ -64,6 +72,48 @@ namespace Connector.Tests
                 Assert.True(process.WaitForExit(120000));
                 return process.ExitCode;
             }
+        }
+
+        /// <summary>
+        /// Starts the groupware stand-in with these options; it prints its ports, then "ready".
+        /// </summary>
+        private static Process StartGroupware(string options, Dictionary<string, int> ports)
+        {
+            string server = Path.GetFullPath(Path.Combine(OutDir, "../../../../../stubs/GroupwareServer/bin/Debug/net48/GroupwareServer.exe"));
+            var start = new ProcessStartInfo("mono", string.Format("\"{0}\" {1}", server, options))
+            {
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            Process process = Process.Start(start);
+            for (string line; (line = process.StandardOutput.ReadLine()) != "ready";)
+            {
+                string[] parts = line.Split(' ');
+                ports[parts[0]] = int.Parse(parts[1]);
+            }
+            return process;
+        }
+
+        /// <summary>
+        /// The wizard's login test of these settings; the first report carries the result.
+        /// </summary>
+        private static ImapTest.ImapTestError LoginTest(int port, InstallerConfig.LineSecurity security, ICertificateValidation page)
+        {
+            var test = new ImapTest("127.0.0.1", "anna@localhost", "secret", security, port, page);
+            var done = new System.Threading.ManualResetEvent(false);
+            ImapTest.ImapTestError? error = null;
+            test.ImapTestCompleted += (sender, e) =>
+            {
+                if (error == null)
+                {
+                    error = e.ErrorText;
+                    done.Set();
+                }
+            };
+            test.BeginImapTest();
+            Assert.True(done.WaitOne(20000));
+            return error.Value;
         }
 
         private static List<string> SplitCommandLine(string line)
@@ -147,21 +197,9 @@ namespace Connector.Tests
         [Fact]
         public void SmartDiscoverFillsTheServerSettingsAndRefusesAWrongPassword()
         {
-            string server = Path.GetFullPath(Path.Combine(OutDir, "../../../../../stubs/GroupwareServer/bin/Debug/net48/GroupwareServer.exe"));
-            var start = new ProcessStartInfo("mono", string.Format("\"{0}\" --no-tls --user anna@localhost:secret", server))
+            var ports = new Dictionary<string, int>();
+            using (Process process = StartGroupware("--no-tls --user anna@localhost:secret", ports))
             {
-                UseShellExecute = false,
-                RedirectStandardInput = true,
-                RedirectStandardOutput = true
-            };
-            using (Process process = Process.Start(start))
-            {
-                var ports = new Dictionary<string, int>();
-                for (string line; (line = process.StandardOutput.ReadLine()) != "ready";)
-                {
-                    string[] parts = line.Split(' ');
-                    ports[parts[0]] = int.Parse(parts[1]);
-                }
                 Installer installer = Installer.Instance;
                 installer.Arguments = new Arguments { ArgSmartDiscoverUrl = "http://127.0.0.1:" + ports["http-port"] };
                 installer.Config.InPassword = "secret";
@@ -183,6 +221,67 @@ namespace Connector.Tests
                 Assert.Equal("secret", config.OutPassword);
                 process.StandardInput.Close();
                 process.WaitForExit(10000);
+            }
+        }
+
+        [Fact]
+        public void LoginTestAsksAboutTheServersSelfSignedCertificateAndPassesOnceTrusted()
+        {
+            var ports = new Dictionary<string, int>();
+            using (Process process = StartGroupware("--imaps-port 0 --user anna@localhost:secret", ports))
+            {
+                var page = new Mock<ICertificateValidation>();
+                page.SetupSequence(p => p.TrustCertificate(It.IsAny<CertificateInfo>()))
+                    .Returns(new CertificateValidationResult { IsTrusted = false })
+                    .Returns(new CertificateValidationResult { IsTrusted = true });
+                try
+                {
+                    Assert.Equal(ImapTest.ImapTestError.InvalidCertificate, LoginTest(ports["imaps-port"], InstallerConfig.LineSecurity.Tls, page.Object));
+                    Assert.Equal(ImapTest.ImapTestError.None, LoginTest(ports["imaps-port"], InstallerConfig.LineSecurity.Tls, page.Object));
+                    page.Verify(p => p.TrustCertificate(It.Is<CertificateInfo>(c => c.TargetSiteHostname == "127.0.0.1" && c.CertificateHostname == "localhost")), Times.Exactly(2));
+                }
+                finally
+                {
+                    CertificateManager.Validator = null;
+                    process.StandardInput.Close();
+                    process.WaitForExit(10000);
+                }
+            }
+        }
+
+        [Fact]
+        public void RunningOutlookIsFoundAndClosed()
+        {
+            // The Outlook stand-in as a process named Outlook, on a profile of its own.
+            string profile = "SetupTests" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            OutlookProfile.Create(profile, profile, false);
+            string folder = Path.GetFullPath(Path.Combine(OutDir, "../../../../../stubs/Outlook/Program/bin/Debug/net48"));
+            var start = new ProcessStartInfo(Path.Combine(folder, "Outlook"), string.Format("Outlook.exe /profile {0} /noaddins", profile))
+            {
+                WorkingDirectory = folder,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true
+            };
+            using (Process outlook = Process.Start(start))
+            {
+                try
+                {
+                    Assert.StartsWith("Outlook stand-in", outlook.StandardOutput.ReadLine());
+                    Installer installer = Installer.Instance;
+                    installer.Arguments = new Arguments { ArgSilent = true, ArgCloseOutlook = true };
+                    installer.Config.SelectedInstallationType = InstallationType.LocalMachine;
+                    Assert.True(installer.CloseRunningOutlookProcesses());
+                    Assert.True(outlook.WaitForExit(10000));
+                }
+                finally
+                {
+                    if (!outlook.HasExited)
+                    {
+                        outlook.Kill();
+                    }
+                    OutlookLayerFixture.RemoveProfile(profile);
+                }
             }
         }
 
