@@ -391,6 +391,7 @@ namespace Connector.Tests
             Assert.True(m_f.Eventually(() => m_f.Mails("Inbox").Any(m => m.Subject == "Large report")));
             MailItem large = m_f.Mails("Inbox").First(m => m.Subject == "Large report");
             Assert.DoesNotContain("End of the report", large.Body ?? "");
+            Assert.True(m_f.Eventually(() => !m_f.AddIn.Syncer.ItemsFullyDownloaded(new List<string> { large.EntryID })));
 
             ((ExplorerImpl)m_f.Outlook.ActiveExplorer()).Select(new object[] { large });
             Assert.True(m_f.Eventually(() => (m_f.Mails("Inbox").First(m => m.Subject == "Large report").Body ?? "").Contains("End of the report")));
