@@ -1074,9 +1074,10 @@ namespace GroupwareServer
             return string.Join(",", parts);
         }
 
-        /// <summary>Messages of the selected folder a set names, with their message numbers.</summary>
+        /// <summary>Messages of the selected folder a set names, with their message numbers; a UID set may name new ones.</summary>
         private List<KeyValuePair<int, Message>> Messages(string set, bool uid)
         {
+            if (uid) Pending(false);
             var result = new List<KeyValuePair<int, Message>>();
             foreach (uint n in Set(set, uid))
             {

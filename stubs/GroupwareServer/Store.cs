@@ -273,7 +273,7 @@ namespace GroupwareServer
         {
             var message = new Message
             {
-                Uid = folder.UidNext++, ModSeq = folder.NextModSeq(), InternalDate = date ?? DateTime.Now, Data = data,
+                Uid = folder.UidNext++, ModSeq = folder.NextModSeq(), InternalDate = date ?? DateTime.Now, Data = ItemForms.ToServerForm(folder.Type, data),
                 EmailId = emailId ?? "M" + Data.NextEmailId++,
             };
             message.Flags.AddRange(flags ?? new string[0]);

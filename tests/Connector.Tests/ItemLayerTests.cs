@@ -153,6 +153,26 @@ namespace Connector.Tests
             return root.SelectSingleNode(path)?.InnerText;
         }
 
+        /// <summary>
+        /// An item made in Outlook on its way to the server and back: GetItem's file, kept by the
+        /// groupware server in its form, read by AddItem into a new item, as another Outlook on the
+        /// account reads it.
+        /// </summary>
+        private T RoundTrip<T>(object made, OlDefaultFolders outlookFolder, DefaultFolderType type, string serverFolderType)
+        {
+            var exported = m_outlook.NewItem(outlookFolder, type);
+            Assert.True(m_items.GetItem(((ItemBase)made).EntryID, exported));
+            var stored = m_outlook.NewItem(outlookFolder, type);
+            File.WriteAllBytes(stored.FileName, GroupwareServer.ItemForms.ToServerForm(serverFolderType, File.ReadAllBytes(exported.FileName)));
+            Assert.True(m_items.AddItem(stored));
+            return (T)m_outlook.App.Session.GetItemFromID(stored.EntryID);
+        }
+
+        private object Made(OlDefaultFolders outlookFolder, OlItemType type)
+        {
+            return m_outlook.App.Session.GetDefaultFolder(outlookFolder).Items.Add(type);
+        }
+
         [Fact]
         public void MailIsImportedFromMimeWithItsFlagsAndExportedBack()
         {
@@ -233,6 +253,25 @@ namespace Connector.Tests
             xml = Export(list, OlDefaultFolders.olFolderContacts);
             Assert.Equal("Team", Text(xml, "DLName"));
             Assert.Equal(new[] { "bob@example.com", "eve@example.com" }, xml.SelectNodes("Members/Member/Address").Cast<XmlNode>().Select(n => n.InnerText));
+
+            // Made in Outlook, through the server and back.
+            var made = (ContactItem)Made(OlDefaultFolders.olFolderContacts, OlItemType.olContactItem);
+            made.FullName = "Eve Marie Stone";
+            made.Email1Address = "eve@example.com";
+            made.Sensitivity = OlSensitivity.olPrivate;
+            made.Body = "Met at the fair";
+            made.Save();
+            var read = RoundTrip<ContactItem>(made, OlDefaultFolders.olFolderContacts, DefaultFolderType.Contact, "contacts");
+            Assert.Equal(new[] { "Eve", "Marie", "Stone", "eve@example.com" }, new[] { read.FirstName, read.MiddleName, read.LastName, read.Email1Address });
+            Assert.Equal(OlSensitivity.olPrivate, read.Sensitivity);
+            Assert.Equal("Met at the fair", read.Body);
+            var madeList = (DistListItem)Made(OlDefaultFolders.olFolderContacts, OlItemType.olDistributionListItem);
+            madeList.DLName = "Crew";
+            madeList.AddMember(m_outlook.App.Session.CreateRecipient("Eve <eve@example.com>"));
+            madeList.Save();
+            var readList = RoundTrip<DistListItem>(madeList, OlDefaultFolders.olFolderContacts, DefaultFolderType.Contact, "contacts");
+            Assert.Equal("Crew", readList.DLName);
+            Assert.Equal("eve@example.com", readList.GetMember(1).Address);
         }
 
         [Fact]
@@ -263,6 +302,23 @@ namespace Connector.Tests
             Assert.Equal("20300114T090000Z", Text(xml, "Exceptions/Exception/ExceptionStartTime"));
             Assert.Equal("Standup moved", Text(xml, "Exceptions/Exception/Subject"));
             Assert.Equal("20300114T100000Z", Text(xml, "Exceptions/Exception/Start"));
+
+            // Made in Outlook (5 weekly occurrences, in another zone), through the server and back.
+            var made = (AppointmentItem)Made(OlDefaultFolders.olFolderCalendar, OlItemType.olAppointmentItem);
+            made.Subject = "Review";
+            made.Start = new DateTime(2030, 1, 8, 10, 0, 0);
+            made.End = new DateTime(2030, 1, 8, 11, 0, 0);
+            made.StartTimeZone = made.EndTimeZone = m_outlook.App.TimeZones["Asia/Tokyo"];
+            made.GetRecurrencePattern().RecurrenceType = OlRecurrenceType.olRecursWeekly;
+            made.GetRecurrencePattern().Occurrences = 5;
+            made.Save();
+            var read = RoundTrip<AppointmentItem>(made, OlDefaultFolders.olFolderCalendar, DefaultFolderType.Event, "events");
+            Assert.Equal("Review", read.Subject);
+            Assert.Equal(made.StartUTC, read.StartUTC);
+            Assert.Equal(5, read.GetRecurrencePattern().Occurrences);
+            Assert.Equal(new DateTime(2030, 2, 5), read.GetRecurrencePattern().PatternEndDate);
+            Assert.Equal("Asia/Tokyo", read.StartTimeZone.ID);
+            Assert.Equal("me@example.com", read.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0C1F001F"));
         }
 
         [Fact]
@@ -298,6 +354,31 @@ namespace Connector.Tests
             Assert.Equal("Phone call", Text(xml, "OutlookType"));
             Assert.Equal("20300301T080000Z", Text(xml, "Start"));
             Assert.Equal("Acme", Text(xml, "OutlookCompany"));
+
+            // Made in Outlook, through the server and back.
+            var madeTask = (TaskItem)Made(OlDefaultFolders.olFolderTasks, OlItemType.olTaskItem);
+            madeTask.Subject = "Renew passport";
+            madeTask.Importance = OlImportance.olImportanceHigh;
+            madeTask.Sensitivity = OlSensitivity.olPrivate;
+            madeTask.Save();
+            var readTask = RoundTrip<TaskItem>(madeTask, OlDefaultFolders.olFolderTasks, DefaultFolderType.Task, "tasks");
+            Assert.Equal("Renew passport", readTask.Subject);
+            Assert.Equal(OlImportance.olImportanceHigh, readTask.Importance);
+            Assert.Equal(OlSensitivity.olPrivate, readTask.Sensitivity);
+            var madeNote = (NoteItem)Made(OlDefaultFolders.olFolderNotes, OlItemType.olNoteItem);
+            madeNote.Body = "Bread\r\nfrom the corner shop";
+            madeNote.Save();
+            var readNote = RoundTrip<NoteItem>(madeNote, OlDefaultFolders.olFolderNotes, DefaultFolderType.Note, "notes");
+            Assert.Equal("Bread", readNote.Subject);
+            Assert.Equal("Bread\r\nfrom the corner shop", readNote.Body);
+            var madeEntry = (JournalItem)Made(OlDefaultFolders.olFolderJournal, OlItemType.olJournalItem);
+            madeEntry.Subject = "Visit";
+            madeEntry.Sensitivity = OlSensitivity.olPrivate;
+            madeEntry.Body = "Decided on the venue";
+            madeEntry.Save();
+            var readEntry = RoundTrip<JournalItem>(madeEntry, OlDefaultFolders.olFolderJournal, DefaultFolderType.Journal, "journal");
+            Assert.Equal(OlSensitivity.olPrivate, readEntry.Sensitivity);
+            Assert.Equal("Decided on the venue", readEntry.Body);
 
             var document = m_outlook.NewItem(OlDefaultFolders.olFolderInbox, DefaultFolderType.Files,
                 "<File><name>notes.txt</name><description>Minutes</description><sensitivity>0</sensitivity><categories>Work</categories>"

@@ -283,7 +283,10 @@ namespace OutlookStandIn
             Console.WriteLine("Created {0} {1}", item.MessageClass, item.EntryID);
         }
 
-        /// <summary>Sets Name=Value pairs: object model properties by name (converted to their type), else MAPI schema names.</summary>
+        /// <summary>
+        /// Sets Name=Value pairs: object model properties by name (converted to their type), else MAPI schema names; on an
+        /// appointment or task also its RecurrencePattern's (Recurrence=weekly names its RecurrenceType, olRecursWeekly).
+        /// </summary>
         private static void Assign(ItemBase item, IEnumerable<string> pairs)
         {
             foreach (var pair in pairs)
@@ -299,7 +302,16 @@ namespace OutlookStandIn
                     item.PropertyAccessor.SetProperty(name, Parse(text));
                     continue;
                 }
+                object target = item;
                 var property = item.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                bool recurrence = name.Equals("Recurrence", StringComparison.OrdinalIgnoreCase);
+                var patternProperty = typeof(RecurrencePatternImpl).GetProperty(recurrence ? "RecurrenceType" : name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                if (property == null && patternProperty != null && (item is AppointmentItem || item is TaskItem))
+                {
+                    target = item.GetRecurrencePattern();
+                    property = patternProperty;
+                    text = recurrence ? "olRecurs" + text : text;
+                }
                 if (property == null || !property.CanWrite)
                 {
                     throw new ArgumentException("No settable property " + name);
@@ -309,8 +321,9 @@ namespace OutlookStandIn
                     : type.IsEnum ? (int.TryParse(text, out eq) ? Enum.ToObject(type, eq) : Enum.Parse(type, text, true))
                     : type == typeof(DateTime) ? DateTime.Parse(text, CultureInfo.InvariantCulture)
                     : type == typeof(object) ? Parse(text)
+                    : type == typeof(Microsoft.Office.Interop.Outlook.TimeZone) ? new TimeZonesImpl()[text] ?? throw new ArgumentException("No time zone " + text)
                     : Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-                property.SetValue(item, value, null);
+                property.SetValue(target, value, null);
             }
         }
 

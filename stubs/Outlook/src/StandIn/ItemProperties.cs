@@ -299,22 +299,10 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             set { Set("FlagStatus", value); }
         }
 
-        public string FullName
-        {
-            get { return Get<string>("FullName"); }
-            set { Set("FullName", value); }
-        }
-
         public OlGender Gender
         {
             get { return Get<OlGender>("Gender"); }
             set { Set("Gender", value); }
-        }
-
-        public string HTMLBody
-        {
-            get { return Get<string>("HTMLBody"); }
-            set { Set("HTMLBody", value); }
         }
 
         public string Home2TelephoneNumber
@@ -557,12 +545,6 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             set { Set("Profession", value); }
         }
 
-        public object RTFBody
-        {
-            get { return Get<object>("RTFBody"); }
-            set { Set("RTFBody", value); }
-        }
-
         public string RadioTelephoneNumber
         {
             get { return Get<string>("RadioTelephoneNumber"); }
@@ -643,7 +625,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
 
         public string Subject
         {
-            get { return Get<string>("Subject"); }
+            get { return Class == OlObjectClass.olNote ? NoteSubject : Get<string>("Subject"); }
             set { Set("Subject", value); }
         }
 

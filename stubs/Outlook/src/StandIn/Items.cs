@@ -189,7 +189,52 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
                 }
                 return body ?? "";
             }
-            set { Set("Body", value); }
+            set
+            {
+                Set("Body", value);
+                Set("HTMLBody", null);
+            }
+        }
+
+        /// <summary>The HTML body set, else the plain body as HTML: Outlook gives every item one.</summary>
+        public string HTMLBody
+        {
+            get { return Get<string>("HTMLBody") ?? "<html><body>" + Regex.Replace(System.Net.WebUtility.HtmlEncode(Body), "\r?\n", "<br>") + "</body></html>"; }
+            set
+            {
+                Set("HTMLBody", value);
+                Set("Body", null);
+            }
+        }
+
+        /// <summary>
+        /// The body as RTF, the HTML encapsulated as Outlook writes it (\fromhtml1, MS-OXRTFEX); setting it sets the
+        /// HTML body it holds (other RTF: its text).
+        /// </summary>
+        public object RTFBody
+        {
+            get
+            {
+                var rtf = new StringBuilder(@"{\rtf1\ansi\fromhtml1 {\*\htmltag ");
+                foreach (char c in HTMLBody)
+                {
+                    rtf.Append(c == '\\' || c == '{' || c == '}' ? "\\" + c : c > 127 ? "\\u" + (short)c + "?" : c.ToString());
+                }
+                return Encoding.ASCII.GetBytes(rtf.Append("}}").ToString());
+            }
+            set
+            {
+                string rtf = value is byte[] ? Encoding.ASCII.GetString((byte[])value) : Convert.ToString(value);
+                var html = Regex.Match(rtf, @"^\{\\rtf1\\ansi\\fromhtml1 \{\\\*\\htmltag (.*)\}\}$", RegexOptions.Singleline);
+                if (html.Success)
+                {
+                    HTMLBody = Regex.Replace(html.Groups[1].Value, @"\\u(-?\d+)\?|\\([\\{}])", m => m.Groups[1].Success ? ((char)short.Parse(m.Groups[1].Value)).ToString() : m.Groups[2].Value);
+                }
+                else
+                {
+                    Body = Regex.Replace(Regex.Replace(rtf, @"\\par ?", "\r\n"), @"\{\\\*[^{}]*\}|\\[a-z]+-?\d* ?|[{}]", "").Trim();
+                }
+            }
         }
 
         public Inspector GetInspector
@@ -223,11 +268,23 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             var now = DateTime.Now;
             Set("LastModificationTime", now);
             FolderData folder;
+            // Every item carries its sensitivity, normal unless set.
+            if (!Data.Props.Has(PropertyBag.Key("Sensitivity")))
+            {
+                Set("Sensitivity", OlSensitivity.olNormal);
+            }
             if (Data.EntryID == null)
             {
                 if (!Data.Props.Has(PropertyBag.Key("CreationTime")))
                 {
                     Set("CreationTime", now);
+                }
+                // A saved appointment's organizer is the profile's user, as its sender.
+                var account = Profile.Data.Accounts.FirstOrDefault();
+                if (Class == OlObjectClass.olAppointment && account != null && !Data.Props.Has(PropertyBag.Key("SenderEmailAddress")))
+                {
+                    Set("SenderName", account.UserDisplayName);
+                    Set("SenderEmailAddress", account.EmailAddress);
                 }
                 if (Class == OlObjectClass.olAppointment && !Data.Props.Has(PropertyBag.Key("GlobalAppointmentID")))
                 {
@@ -532,26 +589,33 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
 
         public DateTime StartInStartTimeZone
         {
-            get { return Get<DateTime>("Start", NoDate); }
-            set { Set("Start", value); }
+            get { return TimeZoneInfo.ConvertTime(DateTime.SpecifyKind(Get<DateTime>("Start", NoDate), DateTimeKind.Unspecified), TimeZoneInfo.Local, Zone("StartTimeZone")); }
+            set { Set("Start", TimeZoneInfo.ConvertTime(DateTime.SpecifyKind(value, DateTimeKind.Unspecified), Zone("StartTimeZone"), TimeZoneInfo.Local)); }
         }
 
         public DateTime EndInEndTimeZone
         {
-            get { return Get<DateTime>("End", NoDate); }
-            set { Set("End", value); }
+            get { return TimeZoneInfo.ConvertTime(DateTime.SpecifyKind(Get<DateTime>("End", NoDate), DateTimeKind.Unspecified), TimeZoneInfo.Local, Zone("EndTimeZone")); }
+            set { Set("End", TimeZoneInfo.ConvertTime(DateTime.SpecifyKind(value, DateTimeKind.Unspecified), Zone("EndTimeZone"), TimeZoneInfo.Local)); }
         }
 
         public TimeZone StartTimeZone
         {
-            get { return new TimeZoneImpl(TimeZoneInfo.Local); }
-            set { }
+            get { return new TimeZoneImpl(Zone("StartTimeZone")); }
+            set { Set("StartTimeZone", value?.ID); }
         }
 
         public TimeZone EndTimeZone
         {
-            get { return new TimeZoneImpl(TimeZoneInfo.Local); }
-            set { }
+            get { return new TimeZoneImpl(Zone("EndTimeZone")); }
+            set { Set("EndTimeZone", value?.ID); }
+        }
+
+        /// <summary>The zone set (by its id), else the local one.</summary>
+        private TimeZoneInfo Zone(string name)
+        {
+            string id = Get<string>(name);
+            return id == null ? TimeZoneInfo.Local : TimeZoneInfo.FindSystemTimeZoneById(id);
         }
 
         public void MarkComplete()
@@ -563,7 +627,13 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             Save();
         }
 
-        // Journal.
+        // Notes and journal.
+
+        /// <summary>A note's subject: its body's first line, as Outlook takes it.</summary>
+        private string NoteSubject
+        {
+            get { return Body.Split(new[] { '\r', '\n' }, 2)[0]; }
+        }
 
         public void StartTimer()
         {
@@ -576,7 +646,32 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             Set("Duration", (int)(DateTime.Now - Get<DateTime>("Start", DateTime.Now)).TotalMinutes);
         }
 
-        // Contacts: the picture is an attachment named ContactPicture.jpg.
+        // Contacts: the full name is the name's parts; the picture is an attachment named ContactPicture.jpg.
+
+        /// <summary>First, middle and last name (and suffix); set, it is split into them ("Last, First" too), as Outlook does.</summary>
+        public string FullName
+        {
+            get { return string.Join(" ", new[] { FirstName, MiddleName, LastName, Suffix }.Where(p => !string.IsNullOrEmpty(p))); }
+            set
+            {
+                string name = (value ?? "").Trim(), last = "";
+                int comma = name.IndexOf(',');
+                if (comma >= 0)
+                {
+                    last = name.Substring(0, comma).Trim();
+                    name = name.Substring(comma + 1);
+                }
+                var parts = name.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                if (comma < 0 && parts.Count > 1)
+                {
+                    last = parts[parts.Count - 1];
+                    parts.RemoveAt(parts.Count - 1);
+                }
+                FirstName = parts.FirstOrDefault() ?? "";
+                MiddleName = string.Join(" ", parts.Skip(1));
+                LastName = last;
+            }
+        }
 
         public bool HasPicture
         {

@@ -136,8 +136,8 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
 
         string _AddressEntry.Type
         {
-            get { return "SMTP"; }
-            set { }
+            get { return m_bag.Get<string>("oom:AddressType", "SMTP"); }
+            set { m_bag.Set("oom:AddressType", value); }
         }
 
         public bool Resolved
@@ -175,8 +175,8 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
                 return Resolved;
             }
             var contacts = m_item.Profile.DefaultFolder(OlDefaultFolders.olFolderContacts);
-            var match = contacts?.Items.FirstOrDefault(i => new[] { "FullName", "Email1DisplayName", "FileAs" }
-                .Any(n => string.Equals(i.Props.Get<string>(PropertyBag.Key(n)), Name, StringComparison.OrdinalIgnoreCase)));
+            var match = contacts?.Items.FirstOrDefault(i => new[] { ItemBase.Wrap(m_item.Profile, i).FullName, i.Props.Get<string>(PropertyBag.Key("Email1DisplayName")), i.Props.Get<string>(PropertyBag.Key("FileAs")) }
+                .Any(n => string.Equals(n, Name, StringComparison.OrdinalIgnoreCase)));
             if (match == null)
             {
                 return false;
@@ -594,16 +594,23 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             set { Bag.Set("NoEndDate", value); }
         }
 
+        /// <summary>The count of occurrences; a pattern ending on a date gives the count up to it, as Outlook does.</summary>
         public int Occurrences
         {
-            get { return Bag.Get<int>("Occurrences"); }
-            set { Bag.Set("Occurrences", value); Bag.Set("NoEndDate", false); }
+            get { return Bag.Has("Occurrences") || NoEndDate ? Bag.Get<int>("Occurrences") : Days(PatternEndDate).Count(); }
+            set { Bag.Set("Occurrences", value); Bag.Remove("PatternEndDate"); Bag.Set("NoEndDate", false); }
         }
 
+        /// <summary>The last day; a pattern ending after a count gives the day of its last occurrence, as Outlook does.</summary>
         public DateTime PatternEndDate
         {
-            get { return Bag.Get<DateTime>("PatternEndDate", ItemBase.NoDate); }
-            set { Bag.Set("PatternEndDate", value.Date); Bag.Set("NoEndDate", false); }
+            get
+            {
+                int count = Bag.Get<int>("Occurrences");
+                return Bag.Has("PatternEndDate") || NoEndDate || count < 1 ? Bag.Get<DateTime>("PatternEndDate", ItemBase.NoDate)
+                    : Days(ItemBase.NoDate.AddDays(-1)).Skip(count - 1).DefaultIfEmpty(ItemBase.NoDate).First();
+            }
+            set { Bag.Set("PatternEndDate", value.Date); Bag.Remove("Occurrences"); Bag.Set("NoEndDate", false); }
         }
 
         public DateTime PatternStartDate
@@ -634,11 +641,25 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
         public bool OccursOn(DateTime day)
         {
             day = day.Date;
-            var start = PatternStartDate;
-            if (day < start || (!NoEndDate && PatternEndDate != ItemBase.NoDate && day > PatternEndDate))
+            return day >= PatternStartDate && (NoEndDate || PatternEndDate == ItemBase.NoDate || day <= PatternEndDate) && Falls(day);
+        }
+
+        /// <summary>The days from the pattern's start to the last day given that the pattern falls on.</summary>
+        private IEnumerable<DateTime> Days(DateTime last)
+        {
+            for (var day = PatternStartDate; day <= last; day = day.AddDays(1))
             {
-                return false;
+                if (Falls(day))
+                {
+                    yield return day;
+                }
             }
+        }
+
+        /// <summary>Whether the pattern's rule, leaving out its start and end, falls on the given day.</summary>
+        private bool Falls(DateTime day)
+        {
+            var start = PatternStartDate;
             int months = (day.Year - start.Year) * 12 + day.Month - start.Month;
             bool dayInMask = (DayOfWeekMask & (OlDaysOfWeek)(1 << (int)day.DayOfWeek)) != 0;
             switch (RecurrenceType)
@@ -783,12 +804,25 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
         }
     }
 
-    /// <summary>The time zones Outlook offers: the system's, by their ids.</summary>
+    /// <summary>The time zones Outlook offers: the system's, by their ids, the current one among them.</summary>
     public class TimeZonesImpl : TimeZones
     {
+        private static List<TimeZoneInfo> Zones
+        {
+            get
+            {
+                var zones = TimeZoneInfo.GetSystemTimeZones().ToList();
+                if (!zones.Any(z => z.Id == TimeZoneInfo.Local.Id))
+                {
+                    zones.Insert(0, TimeZoneInfo.Local);
+                }
+                return zones;
+            }
+        }
+
         public int Count
         {
-            get { return TimeZoneInfo.GetSystemTimeZones().Count; }
+            get { return Zones.Count; }
         }
 
         public TimeZone CurrentTimeZone
@@ -800,7 +834,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
         {
             get
             {
-                var zones = TimeZoneInfo.GetSystemTimeZones();
+                var zones = Zones;
                 var zone = Index is string ? zones.FirstOrDefault(z => z.Id == (string)Index) : zones[Convert.ToInt32(Index) - 1];
                 return zone == null ? null : new TimeZoneImpl(zone);
             }
@@ -813,7 +847,7 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
 
         public IEnumerator GetEnumerator()
         {
-            return TimeZoneInfo.GetSystemTimeZones().Select(z => (object)new TimeZoneImpl(z)).GetEnumerator();
+            return Zones.Select(z => (object)new TimeZoneImpl(z)).GetEnumerator();
         }
     }
 
