@@ -992,21 +992,16 @@ namespace GroupwareServer
             return string.Join(",", parts);
         }
 
-        /// <summary>Messages of the selected folder a set names, with their message numbers.</summary>
+        /// <summary>Messages of the selected folder a set names, with their message numbers; a UID set may name new ones.</summary>
         private List<KeyValuePair<int, Message>> Messages(string set, bool uid)
         {
+            if (uid) Pending(false);
             var result = new List<KeyValuePair<int, Message>>();
             foreach (uint n in Set(set, uid))
             {
                 uint u = uid ? n : m_view[(int)n - 1];
                 int seq = m_view.IndexOf(u) + 1;
                 Message m = m_selected.Find(u);
-                // A uid this session has not been told of yet: EXISTS first, then its number.
-                if (m != null && seq == 0 && uid)
-                {
-                    Pending(false);
-                    seq = m_view.IndexOf(u) + 1;
-                }
                 if (m != null && seq > 0) result.Add(new KeyValuePair<int, Message>(seq, m));
             }
             return result;
