@@ -27,6 +27,12 @@ namespace Zaltavex.OutlookConnectorAddIn
     /// </summary>
     public class Loader : ILoader, IUpdateController
     {
+        /// <summary>
+        /// The UI thread's hidden form, made once a process: Outlook may connect the add-in again in
+        /// the same process, and WinForms under Mono runs only one message loop thread well.
+        /// </summary>
+        private static readonly Lazy<Form> s_ui = new Lazy<Form>(StartUiThread);
+
         private readonly Outlook.Application m_application;
         private readonly Form m_ui;
         private readonly ProgressWindow m_progressWindow;
@@ -37,6 +43,13 @@ namespace Zaltavex.OutlookConnectorAddIn
         public Loader(Outlook.Application application)
         {
             m_application = application;
+            m_ui = s_ui.Value;
+            m_progressWindow = OnUi(() => new ProgressWindow());
+            m_notificationCenter = OnUi(() => new NotificationCenterWindow());
+        }
+
+        private static Form StartUiThread()
+        {
             var created = new ManualResetEvent(false);
             Form ui = null;
             var thread = new Thread(() =>
@@ -51,9 +64,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             thread.Name = "Add-in UI";
             thread.Start();
             created.WaitOne();
-            m_ui = ui;
-            m_progressWindow = OnUi(() => new ProgressWindow());
-            m_notificationCenter = OnUi(() => new NotificationCenterWindow());
+            return ui;
         }
 
         /// <summary>
@@ -69,14 +80,16 @@ namespace Zaltavex.OutlookConnectorAddIn
         public DialogResult AskQuestionResult { get; private set; }
 
         /// <summary>
-        /// Closes the forms and ends the UI thread.
+        /// Hides this Loader's forms; the UI thread stays for the next start.
         /// </summary>
         public void Close()
         {
-            OnUi<object>(() =>
+            OnUi(() =>
             {
-                System.Windows.Forms.Application.ExitThread();
-                return null;
+                m_goingOffline?.Close();
+                m_progressWindow.Hide();
+                m_notificationCenter.Hide();
+                return true;
             });
         }
 

@@ -1126,20 +1126,25 @@ public class Installer
                 // same process is signalled again on the next pass.
                 process = (Process)syncObject.OutlookProcessList[0];
             }
-            switch (syncObject.CloseType)
+            // A process that has ended since the last pass is only taken off the list (under Mono,
+            // CloseMainWindow on it throws).
+            if (!process.HasExited)
             {
-                case OutlookCloseType.Graceful:
+                switch (syncObject.CloseType)
                 {
-                    process.CloseMainWindow();
-                    break;
+                    case OutlookCloseType.Graceful:
+                    {
+                        process.CloseMainWindow();
+                        break;
+                    }
+                    case OutlookCloseType.Kill:
+                    {
+                        process.Kill();
+                        break;
+                    }
+                    default:
+                        throw new NotImplementedException("Unknown shutdownType in CloseOutlook() not implemented.");
                 }
-                case OutlookCloseType.Kill:
-                {
-                    process.Kill();
-                    break;
-                }
-                default:
-                    throw new NotImplementedException("Unknown shutdownType in CloseOutlook() not implemented.");
             }
             if (process.WaitForExit(200))
             {
