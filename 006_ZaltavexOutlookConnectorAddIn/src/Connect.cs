@@ -12,6 +12,8 @@ using Zaltavex.OutlookConnectorAddIn.Sessions;
 using Zaltavex.OutlookConnectorCommunication.Updates;
 using Zaltavex.OutlookConnectorCore.Core;
 using Zaltavex.OutlookConnectorCore.Core.Items;
+using Zaltavex.OutlookConnectorCore.Core.Operations;
+using Zaltavex.OutlookConnectorCore.Core.Operations.Arguments;
 using Zaltavex.OutlookConnectorCore.Notifications;
 using Zaltavex.OutlookConnectorCore.Requests;
 using Zaltavex.OutlookConnectorDefs.Enums;
@@ -237,6 +239,42 @@ namespace Zaltavex.OutlookConnectorAddIn
         public void OnNotificationCenter(IRibbonControl control)
         {
             m_loader?.ShowNotificationCenter();
+        }
+
+        /// <summary>
+        /// Change password is enabled while the server offers it (its capabilities at the last login).
+        /// </summary>
+        public bool GetChangePasswordEnabled(IRibbonControl control)
+        {
+            return ConnectorSettings.Instance.CanDoPasswordChange;
+        }
+
+        public void OnChangePassword(IRibbonControl control)
+        {
+            m_loader?.ChangePasswordOnServer(Setup.Core.Tools.SafeStringFormat(Localizer.Instance.GetText("ADDIN_PASSWORD_NEW_TEXT"),
+                ConnectorSettings.Instance.Email));
+        }
+
+        /// <summary>
+        /// The server calls the first phone number of the selected contact (primary, business, mobile,
+        /// home), with the contact's e-mail address; without a number the user is told so.
+        /// </summary>
+        public void OnCall(IRibbonControl control)
+        {
+            var contact = ((Outlook.Explorer)control.Context).Selection.OfType<Outlook.ContactItem>().FirstOrDefault();
+            string number = contact == null ? null : new[] { contact.PrimaryTelephoneNumber, contact.BusinessTelephoneNumber,
+                contact.MobileTelephoneNumber, contact.HomeTelephoneNumber }.FirstOrDefault(n => !string.IsNullOrEmpty(n));
+            string caption = Localizer.Instance.GetText("ADDIN_CALL_CAPTION");
+            if (number == null)
+            {
+                m_loader?.ShowMessageBox(caption, Localizer.Instance.GetText("ADDIN_CALL_NO_NUMBER"));
+                return;
+            }
+            var call = new CallContact(number, contact.Email1Address);
+            // The operation's arguments are there only when the server placed the call.
+            call.OperationCompleted += (sender, e) => m_loader?.ShowMessageBox(caption,
+                Setup.Core.Tools.SafeStringFormat(Localizer.Instance.GetText(e is CallContactEventArgs ? "ADDIN_CALL_PLACED" : "ADDIN_CALL_FAILED"), number));
+            call.Start();
         }
 
         #endregion

@@ -293,7 +293,16 @@ namespace Zaltavex.OutlookConnectorAddIn
         /// </summary>
         public void ChangePasswordExpired()
         {
-            string password = AskPassword(Text("ADDIN_PASSWORD_EXPIRED_TEXT"));
+            ChangePasswordOnServer(Text("ADDIN_PASSWORD_EXPIRED_TEXT"));
+        }
+
+        /// <summary>
+        /// Asks for a new password and sets it on the server (the ChangePassword operation); once the
+        /// server took it, it is kept in the settings and in Outlook's SMTP account.
+        /// </summary>
+        public void ChangePasswordOnServer(string message)
+        {
+            string password = AskPassword(message);
             if (password == null)
             {
                 return;
@@ -304,7 +313,8 @@ namespace Zaltavex.OutlookConnectorAddIn
                 bool success = e is ChangePasswordArgs && ((ChangePasswordArgs)e).Success;
                 if (success)
                 {
-                    ConnectorSettings.Instance.Password = password;
+                    ConnectorSettings.Instance.NewProfilePassword(password);
+                    Syncer?.ChangeSmtpPasswordOOM(password);
                 }
                 ShowMessageBox(Text("ADDIN_PASSWORD_CAPTION"), Text(success ? "ADDIN_PASSWORD_CHANGED" : "ADDIN_PASSWORD_NOT_CHANGED"));
             };

@@ -8,18 +8,24 @@ using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml;
 using Extensibility;
 using GroupwareServer;
 using Microsoft.Office.Interop.Outlook;
 using Microsoft.Office.Interop.Outlook.StandIn;
+using Moq;
+using OutlookAccountManager;
 using OutlookConnectorLicense.Core;
 using Setup.Core;
 using Xunit;
 using Zaltavex.GarviTra.Log;
 using Zaltavex.OutlookConnectorAddIn;
 using Zaltavex.OutlookConnectorDefs.Enums;
+using Zaltavex.OutlookConnectorDefs.Interfaces.Certificates;
+using Zaltavex.OutlookConnectorDefs.Objects;
 using Zaltavex.OutlookConnectorStorage;
+using ZaltaVex.OutlookConnectorCommunication.Certificates;
 using Folder = GroupwareServer.Folder;
 using Store = GroupwareServer.Store;
 
@@ -66,7 +72,7 @@ namespace Connector.Tests
             Server.AddUser("bob@example.com", "bob-pw", "Bob Example");
             Alice.Provisions.Add(new Provision { Name = "ReadReceiptHandle", Mode = "user", Value = "true", Timestamp = "1" });
             Server.Append(Alice.Folder("INBOX"), Mail("bob@example.com", Email, "Welcome"), null, null);
-            Server.Data.ImapPort = Listen(c => new ImapServer(Server, null).Serve(c, false));
+            Server.Data.ImapPort = Listen(c => new ImapServer(Server, m_certificate).Serve(c, false));
             Server.Data.SmtpPort = Listen(new SmtpServer(Server).Serve);
             var http = new HttpServer(Server, m_certificate);
             Server.Data.HttpPort = Listen(c => http.Serve(c, false));
@@ -172,9 +178,10 @@ namespace Connector.Tests
 
         /// <summary>
         /// Answers the question the add-in asks (a MessageBox with this caption on the Loader's UI
-        /// thread) as the user does: a click on the button of that answer.
+        /// thread) as the user does: a click on the button of that answer, after typing the text given
+        /// into its text box (the password prompt).
         /// </summary>
-        public bool Answer(string caption, System.Windows.Forms.DialogResult answer)
+        public bool Answer(string caption, System.Windows.Forms.DialogResult answer, string text = null)
         {
             var ui = ((Loader)AddIn.Syncer.GetLoader()).NotificationCenterDisplay;
             for (int i = 0; i < 300; i++)
@@ -183,6 +190,10 @@ namespace Connector.Tests
                 {
                     var box = System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().FirstOrDefault(f => f.Text == caption);
                     var button = box?.Controls.OfType<System.Windows.Forms.Button>().FirstOrDefault(b => b.Text.Replace("&", "") == answer.ToString());
+                    if (button != null && text != null)
+                    {
+                        box.Controls.OfType<System.Windows.Forms.TextBox>().First().Text = text;
+                    }
                     button?.PerformClick();
                     return button != null;
                 }));
@@ -294,8 +305,8 @@ namespace Connector.Tests
     /// <summary>
     /// One test a job, through the add-in's start: A1 start-up, A2 folders, A3 mail, A10 the full
     /// download of a selected mail, A18 the send/receive poll, A20 read receipts, A24 offline and back;
-    /// the ribbon's A31 synchronizations and A11 notification centre (the licence, A29 and A30, in
-    /// AddInLicenceTests).
+    /// the ribbon's A31 synchronizations and A11 notification centre, A15 password change, A16 call (the
+    /// licence, A29 and A30, in AddInLicenceTests).
     /// </summary>
     public class AddInTests : IClassFixture<AddInFixture>
     {
@@ -489,6 +500,63 @@ namespace Connector.Tests
             m_f.Outlook.NameSpace.SetOffline(false);
             Assert.True(m_f.Eventually(() => m_f.AddIn.Syncer.CurrentConnectorStatus == ConnectorStatus.Online));
             Assert.True(m_f.Eventually(() => ServerFolder("Projects/Offline") != null));
+        }
+
+        [Fact]
+        public void A15_ChangePasswordSetsTheNewOneOnTheServerAndKeepsIt()
+        {
+            Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Projects") != null));
+            // The code sends a password over a secured line only: here STARTTLS, the stand-in's certificate trusted.
+            var trust = new Mock<ICertificateValidation>();
+            trust.Setup(t => t.TrustCertificate(It.IsAny<CertificateInfo>())).Returns(new CertificateValidationResult { IsTrusted = true });
+            CertificateManager.Validator = trust.Object;
+            ConnectorSettings.Instance.LineSecurityLevel = ConnectorSettings.LineSecurity.StartTls;
+            try
+            {
+                var click = Task.Run(() => m_f.Click("ChangePassword"));
+                Assert.True(m_f.Answer("Password", System.Windows.Forms.DialogResult.OK, "alice-new"));
+                click.Wait();
+                Assert.True(m_f.Eventually(() => m_f.Alice.Password == "alice-new"));
+                Assert.True(m_f.Answer("Password", System.Windows.Forms.DialogResult.OK));
+                // Kept in the settings' database, as the next start reads them.
+                ConnectorSettings.Instance.Load();
+                Assert.Equal("alice-new", ConnectorSettings.Instance.Password);
+                Assert.Equal("alice-new", AccountStore.GetAccounts(m_f.Outlook.Session.CurrentProfileName).Single(a => a.POP3Name == "Connector").SMTPPassword);
+            }
+            finally
+            {
+                ConnectorSettings.Instance.LineSecurityLevel = ConnectorSettings.LineSecurity.Plain;
+                CertificateManager.Validator = null;
+            }
+        }
+
+        [Fact]
+        public void A16_CallSendsTheSelectedContactsNumberToTheServer()
+        {
+            Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Contacts") != null));
+            var ann = (ContactItem)m_f.OutlookFolder("Contacts").Items.Add(OlItemType.olContactItem);
+            ann.FullName = "Ann Lee";
+            ann.Email1Address = "ann@example.com";
+            ann.MobileTelephoneNumber = "+1 555 0100";
+            ann.Save();
+            ((ExplorerImpl)m_f.Outlook.ActiveExplorer()).Select(new object[] { ann });
+            m_f.Click("Call");
+            Assert.True(m_f.Eventually(() => m_f.Alice.Calls.Any(c => c.Number == "+1 555 0100" && c.Address == "ann@example.com")));
+            Assert.True(m_f.Answer("Call", System.Windows.Forms.DialogResult.OK));
+        }
+
+        [Fact]
+        public void A16_AContactWithoutANumberGetsAMessageNotACall()
+        {
+            Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Contacts") != null));
+            var bo = (ContactItem)m_f.OutlookFolder("Contacts").Items.Add(OlItemType.olContactItem);
+            bo.FullName = "Bo Numberless";
+            bo.Save();
+            ((ExplorerImpl)m_f.Outlook.ActiveExplorer()).Select(new object[] { bo });
+            int calls = m_f.Alice.Calls.Count;
+            m_f.Click("Call");
+            Assert.True(m_f.Answer("Call", System.Windows.Forms.DialogResult.OK));
+            Assert.Equal(calls, m_f.Alice.Calls.Count);
         }
     }
 

@@ -384,6 +384,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 if (m_pop3AccountOOM != null)
                 {
                     m_pop3AccountOOM.SMTPPassword = newPassword;
+                    m_pop3AccountOOM.Save();
                     isPasswordOk = true;
                 }
             }
