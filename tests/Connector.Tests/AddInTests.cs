@@ -122,6 +122,10 @@ namespace Connector.Tests
                 licence.LicenseXml = licenceRecord;
             }
 
+            // The settings as a new Outlook process has them (the add-in keeps them once a process).
+            FieldInfo settings = typeof(ConnectorSettings).GetField("m_settings", BindingFlags.NonPublic | BindingFlags.Instance);
+            settings.SetValue(ConnectorSettings.Instance, settings.GetValue(Activator.CreateInstance(typeof(ConnectorSettings), true)));
+
             Outlook = new ApplicationClass(profile);
             Array custom = new object[0];
             AddIn.OnConnection(Outlook, ext_ConnectMode.ext_cm_Startup, null, ref custom);
@@ -424,11 +428,13 @@ namespace Connector.Tests
             mail.UnRead = false;
             mail.Save();
             Assert.True(m_f.Answer("Read receipt", System.Windows.Forms.DialogResult.Yes));
-            // After the next sync the receipt waits in the Outbox; Outlook's send and receive sends it.
+            // After a synchronization of all folders (here the user's Synchronize now) the receipt waits in
+            // the Outbox; Outlook's send and receive sends it.
             Func<bool> received = () => m_f.Server.FindUser("bob@example.com").Folder("INBOX").Messages
                 .Any(m => Encoding.ASCII.GetString(m.Data).Contains("Subject: Read: Confirm") && Encoding.ASCII.GetString(m.Data).Contains("Subject: Confirm"));
             for (int i = 0; i < 30 && !m_f.Eventually(received, 1); i++)
             {
+                m_f.Click("SynchronizeNow");
                 OutlookStandIn.SendReceive.Run(m_f.Outlook);
             }
             Assert.True(m_f.Eventually(received, 1));
