@@ -427,11 +427,11 @@ public class Installer
         }
         Log.Instance.Write("Waiting for installation thread to finish its work.");
         installThread.Join();
-        if ((Config.InitializeAs == InstallerConfig.Initialization.Repair) ||
-            (Config.InitializeAs == InstallerConfig.Initialization.Update))
+        if (Installation.Succeeded() && ((Config.InitializeAs == InstallerConfig.Initialization.Repair) ||
+            (Config.InitializeAs == InstallerConfig.Initialization.Update)))
         {
             // The registry is refreshed after Repair and Update only once the worker has fully
-            // finished.
+            // finished, and succeeded.
             RegistryOperations.UpdateRegistry();
         }
         Log.Instance.Write("Installation thread finished its work.");
