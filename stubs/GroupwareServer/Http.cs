@@ -213,12 +213,13 @@ namespace GroupwareServer
                 StoredFile file = m_store.FindFile(request.Path);
                 if (file == null) m_store.Data.Files.Add(file = new StoredFile { Path = request.Path });
                 file.Data = request.Body;
+                file.LocalFile = null;
                 m_store.Save();
                 return Response.Text(201, "Created");
             }
             StoredFile found = m_store.FindFile(request.Path);
             if (found == null || (request.Method != "GET" && request.Method != "HEAD")) return Response.Text(404, "Not found");
-            return new Response { Body = found.Data, ContentType = "application/octet-stream" };
+            return new Response { Body = found.LocalFile != null ? File.ReadAllBytes(found.LocalFile) : found.Data, ContentType = "application/octet-stream" };
         }
 
         private static string Get(Request request, string name)

@@ -17,7 +17,9 @@
 //   folder EMAIL TYPE NAME                   (TYPE: mail events contacts tasks notes journal files)
 //   acl EMAIL IDENTIFIER RIGHTS FOLDER       subscribe EMAIL OWNER FOLDER
 //   property EMAIL NAME VALUE                provision EMAIL NAME MODE VALUE
-//   signature EMAIL NAME HTML                file URLPATH LOCALFILE (relative to DATAFILE)
+//   signature EMAIL NAME HTML                file URLPATH LOCALFILE (relative to DATAFILE; served over
+//                                            HTTP at URLPATH as the file is at each request, e.g. the
+//                                            setup an update's URL names)
 // The user "public" (no login) owns the public folders.
 using System;
 using System.Collections.Generic;
@@ -201,7 +203,7 @@ namespace GroupwareServer
                         break;
                     case "file":
                         store.Data.Files.RemoveAll(f => f.Path == w[1]);
-                        store.Data.Files.Add(new StoredFile { Path = w[1], Data = File.ReadAllBytes(Path.Combine(baseDir, rest(2))) });
+                        store.Data.Files.Add(new StoredFile { Path = w[1], LocalFile = Path.Combine(baseDir, rest(2)) });
                         break;
                     default:
                         throw new InvalidDataException("Unknown setting in: " + line);

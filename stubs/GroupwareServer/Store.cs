@@ -151,6 +151,8 @@ namespace GroupwareServer
     {
         [XmlAttribute] public string Path;
         public byte[] Data;
+        /// <summary>The data file's file setting: served from this local file as it is at the request.</summary>
+        [XmlAttribute] public string LocalFile;
     }
 
     public class Queued

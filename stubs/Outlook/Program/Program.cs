@@ -73,9 +73,23 @@ ITEM is FOLDER#N (N-th item of 'items FOLDER') or an EntryID):
             }
             app.RaiseStartup();
             var commands = new Commands(app, loader.Ribbon);
-            string line;
-            while (!app.QuitRequested && (line = Console.ReadLine()) != null)
+            // Lines are read apart, so that Application.Quit (an add-in's too) ends the program while it waits for one.
+            var lines = new System.Collections.Concurrent.BlockingCollection<string>();
+            new System.Threading.Thread(() =>
             {
+                for (string read; (read = Console.ReadLine()) != null;)
+                {
+                    lines.Add(read);
+                }
+                lines.CompleteAdding();
+            }) { IsBackground = true }.Start();
+            string line;
+            while (!app.QuitRequested && !lines.IsCompleted)
+            {
+                if (!lines.TryTake(out line, 200))
+                {
+                    continue;
+                }
                 try
                 {
                     if (!commands.Run(line))
