@@ -239,6 +239,17 @@ namespace Zaltavex.OutlookConnectorAddIn
             m_loader?.ShowNotificationCenter();
         }
 
+        /// <summary>
+        /// Checks for a newer version now (in the background, while the add-in runs).
+        /// </summary>
+        public void OnCheckForUpdates(IRibbonControl control)
+        {
+            if (m_syncer != null)
+            {
+                UpdateManager.Instance.CheckNow();
+            }
+        }
+
         #endregion
 
         /// <summary>

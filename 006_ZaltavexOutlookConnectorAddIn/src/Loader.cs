@@ -6,6 +6,7 @@ using System.Windows.Forms;
 using Setup.Core;
 using Zaltavex.GarviTra.Log;
 using Zaltavex.OutlookConnectorAddIn.Sessions;
+using Zaltavex.OutlookConnectorCommunication.Updates;
 using Zaltavex.OutlookConnectorCore.Core;
 using Zaltavex.OutlookConnectorCore.Core.Operations;
 using Zaltavex.OutlookConnectorCore.Core.Operations.Arguments;
@@ -32,6 +33,7 @@ namespace Zaltavex.OutlookConnectorAddIn
         private readonly ProgressWindow m_progressWindow;
         private readonly NotificationCenterWindow m_notificationCenter;
         private Form m_goingOffline;
+        private IProgress m_updateProgress;
         private Logger.Helper m_log = new Logger.Helper("Loader");
 
         public Loader(Outlook.Application application)
@@ -418,24 +420,35 @@ namespace Zaltavex.OutlookConnectorAddIn
         #region Updates
 
         /// <summary>
-        /// Offers the newer version: yes opens its download address, no dismisses that version.
+        /// Offers the newer version: yes downloads it (UpdateManager), no dismisses that version.
         /// </summary>
         public void ShowUpdateIsAvailable(UpdatePackage updatePackage, string currentVersion)
         {
             string text = Setup.Core.Tools.SafeStringFormat(Text("ADDIN_UPDATE_AVAILABLE"), updatePackage.Version, currentVersion);
             if (Ask(Text("ADDIN_UPDATE_CAPTION"), text, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
             {
-                System.Diagnostics.Process.Start(updatePackage.Url);
+                UpdateManager.Instance.Download(updatePackage);
             }
             else
             {
-                ConnectorSettings.Instance.UpdateDismissedVersion = updatePackage.Version;
+                UpdateManager.Instance.Dismiss(updatePackage);
             }
         }
 
+        /// <summary>
+        /// Asks to install the downloaded version now: yes quits Outlook for its setup, no reminds later.
+        /// </summary>
         public void ShowUpdateReadyDialog(UpdatePackage updatePackate)
         {
-            Show(Text("ADDIN_UPDATE_CAPTION"), Setup.Core.Tools.SafeStringFormat(Text("ADDIN_UPDATE_READY"), updatePackate.Version), MessageBoxIcon.Information);
+            string text = Setup.Core.Tools.SafeStringFormat(Text("ADDIN_UPDATE_READY"), updatePackate.Version);
+            if (Ask(Text("ADDIN_UPDATE_CAPTION"), text, MessageBoxButtons.YesNo, MessageBoxIcon.Information) == DialogResult.Yes)
+            {
+                UpdateManager.Instance.Install(updatePackate);
+            }
+            else
+            {
+                UpdateManager.Instance.RemindLater(updatePackate);
+            }
         }
 
         public void ShowUpdateIsCurrent()
@@ -445,7 +458,10 @@ namespace Zaltavex.OutlookConnectorAddIn
 
         public void DisplayPercentage(int percentage)
         {
-            SetStatus(Setup.Core.Tools.SafeStringFormat(Text("ADDIN_UPDATE_PERCENTAGE"), percentage));
+            string text = Setup.Core.Tools.SafeStringFormat(Text("ADDIN_UPDATE_PERCENTAGE"), percentage);
+            m_log.WriteLog(LogLevel.DebugPriority, text);
+            m_updateProgress?.ReportProgress(text);
+            m_updateProgress?.UpdateProgressBar(percentage);
         }
 
         public void InvalidUpdate()
@@ -453,14 +469,19 @@ namespace Zaltavex.OutlookConnectorAddIn
             Show(Text("ADDIN_UPDATE_CAPTION"), Text("ADDIN_UPDATE_INVALID"), MessageBoxIcon.Error);
         }
 
+        /// <summary>
+        /// The download shows as an entry of the progress window.
+        /// </summary>
         public void CreateUpdateIcon()
         {
-            SetStatus(Text("ADDIN_UPDATE_CAPTION"));
+            m_updateProgress = AddProgress(100);
+            m_updateProgress.SetCaption(Text("ADDIN_UPDATE_CAPTION"));
         }
 
         public void DestroyUpdateIcon()
         {
-            SetStatus(string.Empty);
+            m_updateProgress?.RemoveAndDestroyImmediately();
+            m_updateProgress = null;
         }
 
         public void QuitOutlook()

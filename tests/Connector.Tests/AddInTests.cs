@@ -20,6 +20,7 @@ using Zaltavex.GarviTra.Log;
 using Zaltavex.OutlookConnectorAddIn;
 using Zaltavex.OutlookConnectorDefs.Enums;
 using Zaltavex.OutlookConnectorStorage;
+using ZaltaVex.OutlookConnectorTools.Version;
 using Folder = GroupwareServer.Folder;
 using Store = GroupwareServer.Store;
 
@@ -212,6 +213,24 @@ namespace Connector.Tests
                 Thread.Sleep(100);
             }
             return false;
+        }
+
+        /// <summary>
+        /// Runs the action with the add-in's log lines kept, and returns them.
+        /// </summary>
+        public List<string> Logged(Action action)
+        {
+            var lines = new List<string>();
+            Logger.Instance.Output = line => { lock (lines) lines.Add(line); };
+            try
+            {
+                action();
+            }
+            finally
+            {
+                Logger.Instance.Output = null;
+            }
+            return lines;
         }
 
         public MAPIFolder OutlookFolder(string path)
@@ -489,6 +508,99 @@ namespace Connector.Tests
             m_f.Outlook.NameSpace.SetOffline(false);
             Assert.True(m_f.Eventually(() => m_f.AddIn.Syncer.CurrentConnectorStatus == ConnectorStatus.Online));
             Assert.True(m_f.Eventually(() => ServerFolder("Projects/Offline") != null));
+        }
+
+        /// <summary>
+        /// The groupware stand-in offers this update (server information) with this file at its URL;
+        /// only the user's checks run meanwhile. The action's log lines are returned.
+        /// </summary>
+        private List<string> WithUpdateOffered(string version, byte[] setup, Action action)
+        {
+            lock (m_f.Server.Lock)
+            {
+                m_f.Server.Data.UpdateVersion = version;
+                m_f.Server.Data.UpdateUrl = "http://127.0.0.1:" + m_f.Server.Data.HttpPort + "/updates/Setup.exe";
+                m_f.Server.Data.Files.Add(new StoredFile { Path = "/updates/Setup.exe", Data = setup });
+            }
+            ConnectorSettings.Instance.CheckForUpdates = false;
+            try
+            {
+                return m_f.Logged(action);
+            }
+            finally
+            {
+                ConnectorSettings.Instance.CheckForUpdates = true;
+                lock (m_f.Server.Lock)
+                {
+                    m_f.Server.Data.UpdateVersion = "";
+                    m_f.Server.Data.Files.RemoveAll(f => f.Path == "/updates/Setup.exe");
+                }
+            }
+        }
+
+        private static string UpdateMessage(string key)
+        {
+            return "Message: " + Localizer.Instance.GetText("ADDIN_UPDATE_CAPTION") + ": " + Localizer.Instance.GetText(key);
+        }
+
+        [Fact]
+        public void A22_CheckForUpdatesWithNothingNewerSaysTheAddInIsCurrent()
+        {
+            var log = WithUpdateOffered(ServerVersion.VersionStr, null, () =>
+            {
+                m_f.Click("CheckForUpdates");
+                Assert.True(m_f.Answer(Localizer.Instance.GetText("ADDIN_UPDATE_CAPTION"), System.Windows.Forms.DialogResult.OK));
+            });
+            Assert.Contains(log, line => line.EndsWith(UpdateMessage("ADDIN_UPDATE_CURRENT")));
+        }
+
+        [Fact]
+        public void A22_ABrokenDownloadIsAnInvalidUpdate()
+        {
+            var log = WithUpdateOffered("99.0.0.1", Encoding.ASCII.GetBytes("MZ but no setup"), () =>
+            {
+                m_f.Click("CheckForUpdates");
+                Assert.True(m_f.Answer(Localizer.Instance.GetText("ADDIN_UPDATE_CAPTION"), System.Windows.Forms.DialogResult.Yes));
+                Assert.True(m_f.Answer(Localizer.Instance.GetText("ADDIN_UPDATE_CAPTION"), System.Windows.Forms.DialogResult.OK));
+            });
+            Assert.Contains(log, line => line.EndsWith(UpdateMessage("ADDIN_UPDATE_INVALID")));
+            Assert.DoesNotContain(log, line => line.Contains("Starting the setup"));
+        }
+
+        /// <summary>
+        /// The running add-in made older than the built setup: that setup, offered and accepted,
+        /// is downloaded, checked and started in its update mode, and Outlook quits; the setup
+        /// updates the installed version (the fixture's install, version 1.0).
+        /// </summary>
+        [Fact]
+        public void A22_AnAcceptedUpdateIsDownloadedAndInstalledByItsSetupAsOutlookQuits()
+        {
+            string setupVersion = ServerVersion.VersionStr, version = BuildDate.Version, revision = BuildDate.RevNum;
+            byte[] setup = File.ReadAllBytes(Path.Combine(Path.GetDirectoryName(typeof(AddInTests).Assembly.Location), "Setup.exe"));
+            BuildDate.Version = "1.0.0.0";
+            BuildDate.RevNum = "0";
+            try
+            {
+                var log = WithUpdateOffered(setupVersion, setup, () =>
+                {
+                    m_f.Click("CheckForUpdates");
+                    Assert.True(m_f.Answer(Localizer.Instance.GetText("ADDIN_UPDATE_CAPTION"), System.Windows.Forms.DialogResult.Yes));
+                    Assert.True(m_f.Answer(Localizer.Instance.GetText("ADDIN_UPDATE_CAPTION"), System.Windows.Forms.DialogResult.Yes));
+                    Assert.True(m_f.Eventually(() => m_f.Outlook.QuitRequested));
+                });
+                Assert.Contains(log, line => line.Contains("Downloading the update: 100 %"));
+                string started = log.Single(line => line.Contains("Starting the setup of update " + setupVersion + ": "));
+                Assert.EndsWith(".exe -passive -closeoutlook", started);
+                Assert.True(m_f.Eventually(() => RegistryOperations.ReadInstallerValues()?.DisplayVersion == setupVersion));
+                Assert.True(File.Exists(Path.Combine(RegistryOperations.ReadInstallerValues().InstallLocation, "Connector.dll")));
+                File.Delete(started.Substring(started.IndexOf(": ") + 2).Replace(" -passive -closeoutlook", ""));
+            }
+            finally
+            {
+                BuildDate.Version = version;
+                BuildDate.RevNum = revision;
+                Microsoft.Win32.Registry.CurrentUser.DeleteSubKeyTree(RegistryOperations.AddInKey, false);
+            }
         }
     }
 

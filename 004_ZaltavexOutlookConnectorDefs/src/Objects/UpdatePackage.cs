@@ -9,6 +9,11 @@ namespace Zaltavex.OutlookConnectorDefs.Objects
 
         public string Url { get; private set; }
 
+        /// <summary>
+        /// The downloaded setup, once checked.
+        /// </summary>
+        public string SetupFile { get; set; }
+
         public UpdatePackage(string version, string url)
         {
             Version = version;
