@@ -428,6 +428,8 @@ namespace Connector.Tests
             Assert.True(m_f.Eventually(() => m_f.Mails("Inbox").Any(m => m.Subject == "Confirm")));
             MailItem mail = m_f.Mails("Inbox").First(m => m.Subject == "Confirm");
             Assert.True(mail.ReadReceiptRequested);
+            // Read once the add-in holds the mail it put in Outlook (as a user can only read it then).
+            Assert.True(m_f.Eventually(() => m_f.AddIn.Syncer.GetDatabase().GetItemGlobal(mail.EntryID) != null));
 
             mail.UnRead = false;
             mail.Save();
