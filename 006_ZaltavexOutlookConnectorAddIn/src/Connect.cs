@@ -277,6 +277,17 @@ namespace Zaltavex.OutlookConnectorAddIn
             call.Start();
         }
 
+        /// <summary>
+        /// Checks for a newer version now (in the background, while the add-in runs).
+        /// </summary>
+        public void OnCheckForUpdates(IRibbonControl control)
+        {
+            if (m_syncer != null)
+            {
+                UpdateManager.Instance.CheckNow();
+            }
+        }
+
         #endregion
 
         /// <summary>
