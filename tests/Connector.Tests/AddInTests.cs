@@ -127,6 +127,7 @@ namespace Connector.Tests
             FieldInfo settings = typeof(ConnectorSettings).GetField("m_settings", BindingFlags.NonPublic | BindingFlags.Instance);
             settings.SetValue(ConnectorSettings.Instance, settings.GetValue(Activator.CreateInstance(typeof(ConnectorSettings), true)));
 
+            OutlookStandIn.Program.RegisterAsOutlook();
             Outlook = new ApplicationClass(profile);
             Array custom = new object[0];
             AddIn.OnConnection(Outlook, ext_ConnectMode.ext_cm_Startup, null, ref custom);

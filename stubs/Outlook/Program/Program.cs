@@ -109,7 +109,7 @@ ITEM is FOLDER#N (N-th item of 'items FOLDER') or an EntryID):
         }
 
         /// <summary>Registers the stand-in where an installed Outlook 2016 is found (version, bitness, and its folder in App Paths).</summary>
-        private static void RegisterAsOutlook()
+        public static void RegisterAsOutlook()
         {
             try
             {
