@@ -27,7 +27,15 @@
 //   colours under /private/vendor/zaltavex/tagcolors on "".
 // QUOTA: one root "" per user, STORAGE in KB: * QUOTAROOT "INBOX" "" and * QUOTA "" (STORAGE 12 1024);
 //   a user without quota gets * QUOTAROOT "INBOX" with no root.
-// ACL identifiers are user e-mail addresses and "anyone"; GETACL lists the entries set (not the owner).
+// ACL identifiers are user e-mail addresses and "anyone"; GETACL lists the entries set on the folder (not the
+//   owner). A folder without entries of its own inherits its parent's rights: GETACL lists none, and
+//   SETACL "folder" "@" "" (the inherit request) drops the folder's entries. A SETACL that gives a user a
+//   first entry on a folder puts the invitation mail in that user's INBOX, with the header
+//     X-ZVX-Share: method="subscribe" user="owner" folder="URL-encoded folder" right="N"
+//                  url="http://host:http-port/webmail/request/?method=subscribe&user=..&folder=.."
+//   N being the sum of 0x2 (ip), 0x4 (a), 0x8 (et), 0x10 (sw), 0x20 (r), 0x40 (l), 0x80 (k), 0x100 (x).
+// Another user's folder is listed without the owner's special use and \X-Default; XLIST names its owner:
+//   * XLIST (\HasNoChildren \X-Events \X-Shared) "/" "Other Users/alice@example.com/Calendar" (X-ZVX-ID 6 X-ZVX-OWNER "alice@example.com")
 // Vendor commands (each is also a capability name, authenticated state unless noted):
 //   X-ZVX-SERVER (any state)
 //     * X-ZVX-SERVER (VERSION "10.4.0" PROTOCOL "100400" UPDATEVERSION "10.4.1"
@@ -49,6 +57,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Authentication;
@@ -767,11 +776,11 @@ namespace GroupwareServer
                 else
                 {
                     if (command == "XLIST" && box.Folder.Name == "INBOX" && box.Owner == m_user) flags.Add("\\Inbox");
-                    if (box.Folder.SpecialUse != "") flags.Add(box.Folder.SpecialUse);
+                    if (box.Folder.SpecialUse != "" && box.Owner == m_user) flags.Add(box.Folder.SpecialUse);
                     if (box.Folder.Type != "mail") flags.Add("\\X-" + char.ToUpperInvariant(box.Folder.Type[0]) + box.Folder.Type.Substring(1));
-                    if (box.Folder.IsDefault) flags.Add("\\X-Default");
+                    if (box.Folder.IsDefault && box.Owner == m_user) flags.Add("\\X-Default");
                     if (box.Owner != m_user) flags.Add(box.Owner.Email == Store.Public ? "\\X-Public" : "\\X-Shared");
-                    if (command == "XLIST") extra = " (X-ZVX-ID " + box.Folder.Id + ")";
+                    if (command == "XLIST") extra = " (X-ZVX-ID " + box.Folder.Id + (box.Owner != m_user && box.Owner.Email != Store.Public ? " X-ZVX-OWNER " + Quote(box.Owner.Email) : "") + ")";
                 }
                 Send("* " + command + " (" + string.Join(" ", flags) + ") \"/\" " + Quote(box.Name) + extra);
             }
@@ -1402,6 +1411,12 @@ namespace GroupwareServer
                 return "DELETEACL completed";
             }
             string rights = Arg(args, 2).S;
+            if (id == "@")
+            {
+                // The inherit request: the folder drops its own entries and takes its parent's rights.
+                acls.Clear();
+                return "SETACL completed";
+            }
             string current = acl == null ? "" : acl.Rights;
             string changed = rights.Substring(rights.StartsWith("+") || rights.StartsWith("-") ? 1 : 0).Replace("c", "kx").Replace("d", "te");
             if (changed.Any(c => Store.AllRights.IndexOf(c) < 0)) throw new ImapException(true, "Unknown right in " + rights);
@@ -1411,6 +1426,11 @@ namespace GroupwareServer
             current = new string(Store.AllRights.Where(c => current.IndexOf(c) >= 0).ToArray());
             if (acl != null) acls.Remove(acl);
             if (current.Length > 0) acls.Add(new Acl { Identifier = id, Rights = current });
+            User grantee = m_store.Data.Users.FirstOrDefault(u => string.Equals(u.Email, id, StringComparison.OrdinalIgnoreCase));
+            if (acl == null && current.Length > 0 && grantee != null && grantee != box.Owner)
+            {
+                m_store.Invite(box.Owner, box.Folder, grantee, current, "http://" + ((IPEndPoint)m_client.Client.LocalEndPoint).Address + ":" + m_store.Data.HttpPort);
+            }
             return "SETACL completed";
         }
 

@@ -301,10 +301,18 @@ namespace GroupwareServer
             return (user.Folders.Sum(f => f.Size()) + 1023) / 1024;
         }
 
-        /// <summary>Rights of user on owner's folder: all on their own, else the ACL's entries for them and "anyone".</summary>
+        /// <summary>
+        /// Rights of user on owner's folder: all on their own, else the ACL's entries for them and "anyone"; a folder
+        /// without entries of its own inherits its parent's.
+        /// </summary>
         public string Rights(User user, User owner, Folder folder)
         {
             if (user == owner) return AllRights;
+            Folder parent;
+            while (folder.Acls.Count == 0 && folder.Name.Contains("/") && (parent = owner.Folder(folder.Name.Substring(0, folder.Name.LastIndexOf('/')))) != null)
+            {
+                folder = parent;
+            }
             var rights = new StringBuilder();
             foreach (Acl acl in folder.Acls.Where(a => string.Equals(a.Identifier, user.Email, StringComparison.OrdinalIgnoreCase) || a.Identifier == "anyone"))
             {
@@ -333,6 +341,28 @@ namespace GroupwareServer
             if (folder == null || Rights(user, owner, folder).IndexOf('l') < 0) return "[NOPERM] No such shared folder";
             if (!user.Subscriptions.Contains(name)) user.Subscriptions.Add(name);
             return null;
+        }
+
+        /// <summary>
+        /// The invitation a grant sends: a mail from the owner in the grantee's INBOX whose X-ZVX-Share header names
+        /// the owner, the folder, the rights (as the sum of the bits below) and the webmail request that subscribes it.
+        /// </summary>
+        public void Invite(User owner, Folder folder, User grantee, string rights, string webmail)
+        {
+            // 0x2 ip, 0x4 a, 0x8 et, 0x10 sw, 0x20 r, 0x40 l, 0x80 k, 0x100 x.
+            string[] letters = { "ip", "a", "et", "sw", "r", "l", "k", "x" };
+            int bits = 0;
+            for (int i = 0; i < letters.Length; i++)
+            {
+                if (letters[i].All(c => rights.IndexOf(c) >= 0)) bits |= 2 << i;
+            }
+            string user = Uri.EscapeDataString(owner.Email), name = Uri.EscapeDataString(folder.Name);
+            string mail = string.Format("From: {0} <{1}>\r\nTo: {2}\r\nSubject: {0} shares the folder {3} with you\r\nDate: {4:R}\r\n" +
+                "Message-ID: <{5}@groupware.local>\r\nX-ZVX-Share: method=\"subscribe\" user=\"{1}\" folder=\"{6}\" right=\"{7}\"" +
+                " url=\"{8}/webmail/request/?method=subscribe&user={9}&folder={6}\"\r\nContent-Type: text/plain; charset=utf-8\r\n\r\n" +
+                "{0} shares the folder {3} with you ({10}).\r\n",
+                owner.Name, owner.Email, grantee.Email, folder.Name, DateTime.UtcNow, Guid.NewGuid().ToString("N"), name, bits, webmail, user, rights);
+            Append(grantee.Folder("INBOX"), Encoding.UTF8.GetBytes(mail), null, DateTime.Now);
         }
 
         public StoredFile FindFile(string path)
