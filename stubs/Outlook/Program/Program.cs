@@ -19,7 +19,7 @@ Commands (one a line; quote values with spaces; FOLDER is a path below the store
 ITEM is FOLDER#N (N-th item of 'items FOLDER') or an EntryID):
   folders                          list the folder tree
   items FOLDER                     list the items of a folder
-  open ITEM                        open an item (the active inspector) and show it
+  open ITEM                        open an item in an inspector (NewInspector is raised) and show it
   new FOLDER [KIND] [Name=Value...] create and save an item; KIND mail|post|appointment|contact|distlist|task|journal|note|document or a message class
   set ITEM Name=Value...           change an item and save it (object model names, or MAPI schema names)
   move ITEM FOLDER | copy ITEM FOLDER | delete ITEM

@@ -1,4 +1,4 @@
-// Stand-in for Outlook: the events the object model raises (items, folders, moves, explorer, offline).
+// Stand-in for Outlook: the events the object model raises (items, folders, moves, explorer, inspectors, offline).
 namespace Microsoft.Office.Interop.Outlook
 {
     public delegate void ApplicationEvents_11_ItemSendEventHandler(object Item, ref bool Cancel);
@@ -65,5 +65,12 @@ namespace Microsoft.Office.Interop.Outlook
         event ExplorerEvents_10_FolderSwitchEventHandler FolderSwitch;
         event ExplorerEvents_10_BeforeFolderSwitchEventHandler BeforeFolderSwitch;
         event ExplorerEvents_10_SelectionChangeEventHandler SelectionChange;
+    }
+
+    public delegate void InspectorsEvents_NewInspectorEventHandler(Inspector Inspector);
+
+    public interface InspectorsEvents_Event
+    {
+        event InspectorsEvents_NewInspectorEventHandler NewInspector;
     }
 }

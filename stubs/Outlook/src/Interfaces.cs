@@ -438,7 +438,7 @@ namespace Microsoft.Office.Interop.Outlook
         Inspector Add(object Item);
     }
 
-    public interface Inspectors : _Inspectors
+    public interface Inspectors : _Inspectors, InspectorsEvents_Event
     {
     }
 

@@ -254,11 +254,14 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
             }
         }
 
+        /// <summary>Opens the item in a new inspector: Inspectors.NewInspector is raised with it, as Outlook does.</summary>
         public void Display(object Modal = null)
         {
             if (Profile.Application != null)
             {
-                Profile.Application.Inspector = new InspectorImpl(this);
+                var inspector = new InspectorImpl(this);
+                Profile.Application.Inspector = inspector;
+                Profile.Application.NewInspector?.Invoke(inspector);
             }
         }
 

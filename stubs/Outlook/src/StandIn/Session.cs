@@ -50,6 +50,9 @@ namespace Microsoft.Office.Interop.Outlook
 
         private ApplicationEvents_11_QuitEventHandler m_quit;
 
+        /// <summary>The handlers of Inspectors.NewInspector, whichever Inspectors object they were added on.</summary>
+        internal InspectorsEvents_NewInspectorEventHandler NewInspector;
+
         /// <summary>Raises ItemSend; true when a handler cancels the send.</summary>
         internal bool RaiseItemSend(object item)
         {
@@ -552,6 +555,12 @@ namespace Microsoft.Office.Interop.Outlook.StandIn
         {
             ((ItemBase)Item).Display();
             return m_application.Inspector;
+        }
+
+        public event InspectorsEvents_NewInspectorEventHandler NewInspector
+        {
+            add { m_application.NewInspector += value; }
+            remove { m_application.NewInspector -= value; }
         }
 
         public IEnumerator GetEnumerator()
