@@ -14,7 +14,8 @@ namespace Zaltavex.OutlookConnectorCommunication.Commands
     /// * XLIST (\HasNoChildren \X-Events \X-Default) "/" "Calendar" (X-ZVX-ID 7).
     /// The flags give the folder's kind (\Inbox \Sent \Drafts \Trash \Junk, \X-Events
     /// \X-Contacts \X-Tasks \X-Notes \X-Journal \X-Files, else mail), whether it is the default of
-    /// its kind, and whether it is another user's (\X-Shared) or public (\X-Public). Containers
+    /// its kind, and whether it is another user's (\X-Shared, its owner after the id:
+    /// (X-ZVX-ID 6 X-ZVX-OWNER "alice@example.com")) or public (\X-Public). Containers
     /// without an id (\Noselect) are left out; their folders hang on the nearest listed parent.
     /// </summary>
     public class CmdXList : ImapCommand
@@ -73,6 +74,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Commands
             Folder folder = new Folder();
             folder.FullPath = path;
             folder.FolderId = folderId;
+            folder.Owner = ImapParser.AsText(ImapParser.Get(extra, "X-ZVX-OWNER"));
             folder.DisplayPath = Conversions.DecodeModifiedBase64(path);
             folder.DisplayName = folder.DisplayPath.Substring(folder.DisplayPath.LastIndexOf(delimiter, StringComparison.Ordinal) + 1);
             folder.DefaultFolderType = DefaultFolderType.Mail;
