@@ -12,6 +12,8 @@ using Zaltavex.OutlookConnectorAddIn.Sessions;
 using Zaltavex.OutlookConnectorCommunication.Updates;
 using Zaltavex.OutlookConnectorCore.Core;
 using Zaltavex.OutlookConnectorCore.Core.Items;
+using Zaltavex.OutlookConnectorCore.Core.Items.Supportive;
+using Zaltavex.OutlookConnectorCore.Core.Operations;
 using Zaltavex.OutlookConnectorCore.Notifications;
 using Zaltavex.OutlookConnectorCore.Requests;
 using Zaltavex.OutlookConnectorDefs.Enums;
@@ -46,10 +48,19 @@ namespace Zaltavex.OutlookConnectorAddIn
         /// </summary>
         public const string LanguagePrefix = "Zaltavex.OutlookConnectorAddIn.Lang";
 
+        /// <summary>
+        /// PR_TRANSPORT_MESSAGE_HEADERS: the headers a mail came with.
+        /// </summary>
+        private const string TransportMessageHeaders = "http://schemas.microsoft.com/mapi/proptag/0x007D001F";
+
         private Outlook.Application m_application;
         private Loader m_loader;
         private SyncerCore m_syncer;
         private Outlook.Explorer m_explorer;
+        /// <summary>
+        /// Held so that its NewInspector stays hooked.
+        /// </summary>
+        private Outlook.Inspectors m_inspectors;
         /// <summary>
         /// The hooked folders (held so their events stay hooked) and the path each had when last seen.
         /// </summary>
@@ -239,6 +250,49 @@ namespace Zaltavex.OutlookConnectorAddIn
             m_loader?.ShowNotificationCenter();
         }
 
+        /// <summary>
+        /// The access-rights form of the folder shown, when the server has it.
+        /// </summary>
+        public void OnSharing(IRibbonControl control)
+        {
+            Folder folder = ServerFolder(control);
+            if (folder != null)
+            {
+                m_loader.ShowAccessRights(folder);
+            }
+        }
+
+        /// <summary>
+        /// Unsubscribe is for another user's folder the user subscribed to.
+        /// </summary>
+        public bool IsSubscribedFolder(IRibbonControl control)
+        {
+            Folder folder = ServerFolder(control);
+            return folder != null && folder.ShareType == ShareType.Shared && !string.IsNullOrEmpty(folder.Owner);
+        }
+
+        /// <summary>
+        /// Unsubscribes the folder shown: the owner's folder is what its path holds after the owner's
+        /// address; the folder synchronization that follows takes it away.
+        /// </summary>
+        public void OnUnsubscribe(IRibbonControl control)
+        {
+            Folder folder = ServerFolder(control);
+            string path = folder.FullPath;
+            string ownerFolder = path.Substring(path.IndexOf(folder.Owner + "/", StringComparison.OrdinalIgnoreCase) + folder.Owner.Length + 1);
+            m_log.WriteLog(LogLevel.NormalPriority, string.Format("Unsubscribing {0} of {1}", ownerFolder, folder.Owner));
+            Enqueue(new Unsubscribe(new Subscription(folder.Owner, ownerFolder)));
+        }
+
+        /// <summary>
+        /// The synchronized folder shown in the explorer; null when the server has none for it.
+        /// </summary>
+        private Folder ServerFolder(IRibbonControl control)
+        {
+            Outlook.MAPIFolder folder = ((Outlook.Explorer)control.Context).CurrentFolder;
+            return folder == null ? null : m_syncer?.GetFolderFromEntryId(folder.EntryID);
+        }
+
         #endregion
 
         /// <summary>
@@ -267,6 +321,8 @@ namespace Zaltavex.OutlookConnectorAddIn
                 m_explorer.FolderSwitch += OnFolderSwitch;
                 m_explorer.SelectionChange += OnSelectionChange;
             }
+            m_inspectors = m_application.Inspectors;
+            m_inspectors.NewInspector += OnNewInspector;
             HookFolder(m_application.Session.DefaultStore.GetRootFolder());
         }
 
@@ -278,6 +334,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 m_explorer.FolderSwitch -= OnFolderSwitch;
                 m_explorer.SelectionChange -= OnSelectionChange;
             }
+            m_inspectors.NewInspector -= OnNewInspector;
             lock (m_hookedFolders)
             {
                 m_hookedFolders.Clear();
@@ -345,12 +402,13 @@ namespace Zaltavex.OutlookConnectorAddIn
 
         /// <summary>
         /// A move the folder rights forbid is cancelled; a move or delete (into Deleted Items, or
-        /// for good) is passed on to the folder synchronization.
+        /// for good) is passed on to the folder synchronization. The folder synchronization's own
+        /// moves and deletes (a folder gone from the server) are its own.
         /// </summary>
         private void OnBeforeFolderMove(string folderId, Outlook.MAPIFolder moveTo, ref bool cancel)
         {
             SyncerCore syncer = m_syncer;
-            if (syncer == null)
+            if (syncer == null || syncer.FolderSyncIsRunning())
             {
                 return;
             }
@@ -440,6 +498,56 @@ namespace Zaltavex.OutlookConnectorAddIn
                     Enqueue(new PropertySynchronization(entryId));
                 }
             }
+        }
+
+        /// <summary>
+        /// A mail the user opens whose transport headers tell that it was sent for this connector (an
+        /// invitation to another user's shared folder) shows who shares which folder with which
+        /// rights and asks to subscribe it; the folder synchronization after the subscription brings
+        /// the folder.
+        /// </summary>
+        private void OnNewInspector(Outlook.Inspector inspector)
+        {
+            var mail = inspector.CurrentItem as Outlook.MailItem;
+            if (m_syncer == null || mail == null)
+            {
+                return;
+            }
+            string headers;
+            try
+            {
+                headers = mail.PropertyAccessor.GetProperty(TransportMessageHeaders) as string;
+            }
+            catch (COMException)
+            {
+                // A mail written in Outlook has no transport headers.
+                return;
+            }
+            Subscriber.Details details;
+            if (headers == null || !Subscriber.ParseHeader(headers, out details))
+            {
+                return;
+            }
+            string caption = Localizer.Instance.GetText("ADDIN_SUBSCRIBE_CAPTION");
+            string question = Setup.Core.Tools.SafeStringFormat(Localizer.Instance.GetText("ADDIN_SUBSCRIBE_QUESTION"), details.User, details.Folder, details.FolderRights, details.ItemsRights);
+            if (m_loader.AskQuestion(caption, question) != System.Windows.Forms.DialogResult.OK)
+            {
+                return;
+            }
+            var operation = new SubscribeContact(new List<Subscription> { new Subscription(details.User, details.Folder) }, false, false);
+            operation.OperationCompleted += (sender, e) =>
+            {
+                m_log.WriteLog(LogLevel.NormalPriority, string.Format("Subscribing {0} of {1}: {2}", details.Folder, details.User, operation.IsValid ? "done" : "failed"));
+                if (operation.IsValid)
+                {
+                    Enqueue(new FolderSynchronization());
+                }
+                else
+                {
+                    m_loader.ShowMessageBox(caption, Setup.Core.Tools.SafeStringFormat(Localizer.Instance.GetText("ADDIN_SUBSCRIBE_FAILED"), details.User, details.Folder));
+                }
+            };
+            operation.Start();
         }
 
         private void OnOfflineChange(bool offline)

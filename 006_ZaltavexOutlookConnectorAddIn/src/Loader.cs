@@ -136,6 +136,14 @@ namespace Zaltavex.OutlookConnectorAddIn
             OnUi(() => { m_notificationCenter.Show(); m_notificationCenter.Activate(); return true; });
         }
 
+        /// <summary>
+        /// Shows the access-rights form of the folder (the ribbon's Sharing).
+        /// </summary>
+        public void ShowAccessRights(Folder folder)
+        {
+            OnUi(() => { new AccessRightsForm(folder).Show(); return true; });
+        }
+
         public void NotificationError(string text)
         {
             m_log.WriteLog(LogLevel.Error, text);
