@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
+using System.Windows.Forms;
 using System.Xml;
 using Extensibility;
 using GroupwareServer;
@@ -18,7 +19,9 @@ using Setup.Core;
 using Xunit;
 using Zaltavex.GarviTra.Log;
 using Zaltavex.OutlookConnectorAddIn;
+using Zaltavex.OutlookConnectorCore.Requests;
 using Zaltavex.OutlookConnectorDefs.Enums;
+using Zaltavex.OutlookConnectorDefs.Objects;
 using Zaltavex.OutlookConnectorStorage;
 using Folder = GroupwareServer.Folder;
 using Store = GroupwareServer.Store;
@@ -489,6 +492,91 @@ namespace Connector.Tests
             m_f.Outlook.NameSpace.SetOffline(false);
             Assert.True(m_f.Eventually(() => m_f.AddIn.Syncer.CurrentConnectorStatus == ConnectorStatus.Online));
             Assert.True(m_f.Eventually(() => ServerFolder("Projects/Offline") != null));
+        }
+
+        [Fact]
+        public void A13_SharingSetsTheFolderRightsAndReadsThemBack()
+        {
+            Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Projects") != null));
+            AccessRightsForm form = Sharing("Projects");
+            OnUi(() =>
+            {
+                form.Controls["Address"].Text = "bob@example.com";
+                ((Button)form.Controls["AR_BTN_ADD"]).PerformClick();
+                new[] { "AR_CB_READ", "AR_CB_WRITE", "AR_CBF_READ" }.ToList().ForEach(name => ((CheckBox)form.Controls.Find(name, true)[0]).Checked = true);
+                ((Button)form.Controls["BTN_OK"]).PerformClick();
+                return true;
+            });
+            Assert.True(m_f.Eventually(() => ServerFolder("Projects").Acls.Any(a => a.Identifier == "bob@example.com" && a.Rights == "lrip")));
+
+            // Opened again the form shows bob's rights as set; he is removed.
+            form = Sharing("Projects");
+            string shown = OnUi(() =>
+            {
+                var users = (ListBox)form.Controls["Users"];
+                users.SelectedIndex = 0;
+                string rights = ((UserPermissions)users.SelectedItem).Email + " " + string.Join(" ", new[] { "AR_CB_READ", "AR_CB_WRITE", "AR_CB_MODIFY", "AR_CBF_READ" }
+                    .Select(name => ((CheckBox)form.Controls.Find(name, true)[0]).Checked));
+                new[] { "AR_BTN_REMOVE", "BTN_OK" }.ToList().ForEach(name => ((Button)form.Controls[name]).PerformClick());
+                return rights;
+            });
+            Assert.Equal("bob@example.com True True False True", shown);
+            Assert.True(m_f.Eventually(() => ServerFolder("Projects").Acls.Count == 0));
+        }
+
+        [Fact]
+        public void A14_OpeningAnInvitationAndAnsweringYesSubscribesTheSharedFolder()
+        {
+            Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Projects") != null));
+            lock (m_f.Server.Lock)
+            {
+                User bob = m_f.Server.FindUser("bob@example.com");
+                Folder plans = m_f.Server.AddFolder(bob, "Plans", "mail", "", false);
+                plans.Acls.Add(new Acl { Identifier = AddInFixture.Email, Rights = "lrip" });
+                m_f.Server.Invite(bob, plans, m_f.Alice, "lrip", "http://127.0.0.1:" + m_f.Server.Data.HttpPort);
+            }
+            m_f.Pop3Poll();
+            Assert.True(m_f.Eventually(() => m_f.Mails("Inbox").Any(m => m.Subject.Contains("Plans"))));
+            MailItem invitation = m_f.Mails("Inbox").First(m => m.Subject.Contains("Plans"));
+
+            // Outlook's thread waits while the add-in asks.
+            var open = new Thread(() => invitation.Display());
+            open.Start();
+            Assert.True(m_f.Answer("Shared folder", DialogResult.OK));
+            open.Join();
+            Assert.True(m_f.Eventually(() => m_f.Alice.Subscriptions.Contains("Other Users/bob@example.com/Plans") && m_f.OutlookFolder("Plans") != null));
+        }
+
+        [Fact]
+        public void A14_UnsubscribeTakesTheSharedFolderAway()
+        {
+            lock (m_f.Server.Lock)
+            {
+                Folder minutes = m_f.Server.AddFolder(m_f.Server.FindUser("bob@example.com"), "Minutes", "mail", "", false);
+                minutes.Acls.Add(new Acl { Identifier = AddInFixture.Email, Rights = "lr" });
+                Assert.Null(m_f.Server.Subscribe(m_f.Alice, "bob@example.com", "Minutes", true));
+            }
+            m_f.AddIn.Syncer.EnqueueRequest(new FolderSynchronization());
+            Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Minutes") != null && m_f.AddIn.Syncer.GetFolderFromEntryId(m_f.OutlookFolder("Minutes").EntryID) != null));
+
+            m_f.Click("Unsubscribe", "Minutes");
+            Assert.True(m_f.Eventually(() => !m_f.Alice.Subscriptions.Contains("Other Users/bob@example.com/Minutes") && m_f.OutlookFolder("Minutes") == null));
+        }
+
+        /// <summary>
+        /// Clicks Sharing on the folder: the access-rights form, once it has read the rights.
+        /// </summary>
+        private AccessRightsForm Sharing(string folder)
+        {
+            m_f.Click("Sharing", folder);
+            AccessRightsForm form = null;
+            Assert.True(m_f.Eventually(() => (form = OnUi(() => System.Windows.Forms.Application.OpenForms.OfType<AccessRightsForm>().FirstOrDefault(f => f.Enabled))) != null));
+            return form;
+        }
+
+        private T OnUi<T>(Func<T> action)
+        {
+            return (T)((Loader)m_f.AddIn.Syncer.GetLoader()).NotificationCenterDisplay.Invoke(action);
         }
     }
 
