@@ -408,21 +408,7 @@ namespace Connector.Tests
 
         private Setup.Core.ImapTest.ImapTestError Run(string password)
         {
-            var test = new Setup.Core.ImapTest("127.0.0.1", "bob@example.com", password, Setup.Core.InstallerConfig.LineSecurity.Plain, m_server.ImapPort, null);
-            var done = new System.Threading.ManualResetEvent(false);
-            Setup.Core.ImapTest.ImapTestError? error = null;
-            test.ImapTestCompleted += (sender, e) =>
-            {
-                // Only the first report carries the result.
-                if (error == null)
-                {
-                    error = e.ErrorText;
-                    done.Set();
-                }
-            };
-            test.BeginImapTest();
-            Assert.True(done.WaitOne(20000));
-            return error.Value;
+            return SetupTests.LoginTest("bob@example.com", password, m_server.ImapPort, Setup.Core.InstallerConfig.LineSecurity.Plain, null);
         }
 
         [Fact]

@@ -98,9 +98,9 @@ namespace Connector.Tests
         /// <summary>
         /// The wizard's login test of these settings; the first report carries the result.
         /// </summary>
-        private static ImapTest.ImapTestError LoginTest(int port, InstallerConfig.LineSecurity security, ICertificateValidation page)
+        internal static ImapTest.ImapTestError LoginTest(string user, string password, int port, InstallerConfig.LineSecurity security, ICertificateValidation page)
         {
-            var test = new ImapTest("127.0.0.1", "anna@localhost", "secret", security, port, page);
+            var test = new ImapTest("127.0.0.1", user, password, security, port, page);
             var done = new System.Threading.ManualResetEvent(false);
             ImapTest.ImapTestError? error = null;
             test.ImapTestCompleted += (sender, e) =>
@@ -236,8 +236,8 @@ namespace Connector.Tests
                     .Returns(new CertificateValidationResult { IsTrusted = true });
                 try
                 {
-                    Assert.Equal(ImapTest.ImapTestError.InvalidCertificate, LoginTest(ports["imaps-port"], InstallerConfig.LineSecurity.Tls, page.Object));
-                    Assert.Equal(ImapTest.ImapTestError.None, LoginTest(ports["imaps-port"], InstallerConfig.LineSecurity.Tls, page.Object));
+                    Assert.Equal(ImapTest.ImapTestError.InvalidCertificate, LoginTest("anna@localhost", "secret", ports["imaps-port"], InstallerConfig.LineSecurity.Tls, page.Object));
+                    Assert.Equal(ImapTest.ImapTestError.None, LoginTest("anna@localhost", "secret", ports["imaps-port"], InstallerConfig.LineSecurity.Tls, page.Object));
                     page.Verify(p => p.TrustCertificate(It.Is<CertificateInfo>(c => c.TargetSiteHostname == "127.0.0.1" && c.CertificateHostname == "localhost")), Times.Exactly(2));
                 }
                 finally
