@@ -345,7 +345,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
         /// <summary>
         /// Closes what a start that returns early has created: the database, the MAPI session and
-        /// the UI thread.
+        /// the Loader's forms.
         /// </summary>
         private void Abandon(SyncerCore syncer)
         {

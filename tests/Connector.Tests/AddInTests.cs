@@ -304,7 +304,7 @@ namespace Connector.Tests
             return ((IPEndPoint)listener.LocalEndpoint).Port;
         }
 
-        private static int FreePort()
+        internal static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();

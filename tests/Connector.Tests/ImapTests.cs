@@ -127,7 +127,7 @@ namespace Connector.Tests
             var relayed = new ManualResetEvent(false);
             Zaltavex.OutlookConnectorCommunication.SmtpServer.SmtpRequestOccured handler = (s, e) => relayed.Set();
             Relay.Instance.SyncRequest += handler;
-            Relay.Instance.Port = FreePort();
+            Relay.Instance.Port = AddInFixture.FreePort();
             Relay.Instance.ServerPort = m_server.SmtpPort;
             Relay.Instance.Start();
             try
@@ -144,15 +144,6 @@ namespace Connector.Tests
                 Relay.Instance.SyncRequest -= handler;
                 Relay.Instance.Stop();
             }
-        }
-
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
         }
 
         [Fact]
@@ -370,7 +361,7 @@ namespace Connector.Tests
         {
             var polled = new ManualResetEvent(false);
             SyncRequestOccured handler = (s, e) => polled.Set();
-            Pop3Server.Instance.Port = FreePort();
+            Pop3Server.Instance.Port = AddInFixture.FreePort();
             Pop3Server.Instance.Start();
             Pop3Server.Instance.SyncRequest += handler;
             try
