@@ -165,11 +165,19 @@ namespace Zaltavex.OutlookConnectorAddIn
             m_notificationCenter.AddNotificationLog(new NotificationLog(text, null, NotificationLog.NotificationTypes.Error));
         }
 
+        /// <summary>
+        /// New mail in a folder (its name and the count), or a single new mail (its EntryID given): then
+        /// the first argument is the mail's subject and, on a second line, the start of its body.
+        /// </summary>
         public void NewMessage(string folder, int count, string entryId, string title = "")
         {
-            string text = Setup.Core.Tools.SafeStringFormat(Text("ADDIN_NEW_MAIL"), folder, count);
+            bool single = !string.IsNullOrEmpty(entryId);
+            string[] mail = single ? folder.Split(new[] { '\n' }, 2) : null;
+            string text = single ? Setup.Core.Tools.SafeStringFormat(Text("ADDIN_NEW_MAIL_ITEM"), mail[0])
+                : Setup.Core.Tools.SafeStringFormat(Text("ADDIN_NEW_MAIL"), folder, count);
+            List<string> details = single && mail.Length > 1 && mail[1] != "" ? new List<string> { mail[1] } : null;
             m_log.WriteLog(LogLevel.NormalPriority, text);
-            m_notificationCenter.AddNotificationLog(new NotificationLog(text, null, NotificationLog.NotificationTypes.Type_Information));
+            m_notificationCenter.AddNotificationLog(new NotificationLog(text, details, NotificationLog.NotificationTypes.Type_Information));
         }
 
         public IProgress AddProgress()

@@ -85,11 +85,11 @@ namespace Zaltavex.OutlookConnectorAddIn
             }
 
             /// <summary>
-            /// A finished or aborted task leaves the window.
+            /// A task whose work has ended (finished, aborted, or idle: nothing runs) leaves the window.
             /// </summary>
             public void SetStatus(ProgressStatus status)
             {
-                if (status == ProgressStatus.Completed || status == ProgressStatus.Aborted)
+                if (status == ProgressStatus.Completed || status == ProgressStatus.Aborted || status == ProgressStatus.Idle)
                 {
                     RemoveAndDestroyImmediately();
                 }

@@ -356,6 +356,7 @@ namespace Zaltavex.OutlookConnectorCore.Core.Items
                     counter++;
                 }
             }
+            NotificationCenter.Instance.AddNotificationLog(new NotificationLog(string.Format("Item synchronization of {0} failed", folder.DisplayName), failures, NotificationLog.NotificationTypes.Error));
             return false;
         }
 

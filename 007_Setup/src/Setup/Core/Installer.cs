@@ -1126,25 +1126,31 @@ public class Installer
                 // same process is signalled again on the next pass.
                 process = (Process)syncObject.OutlookProcessList[0];
             }
-            // A process that has ended since the last pass is only taken off the list (under Mono,
-            // CloseMainWindow on it throws).
-            if (!process.HasExited)
+            // A process that has ended since the last pass, or by the time it is signalled, is only
+            // taken off the list (under Mono, signalling it throws, even where HasExited was still false).
+            try
             {
-                switch (syncObject.CloseType)
+                if (!process.HasExited)
                 {
-                    case OutlookCloseType.Graceful:
+                    switch (syncObject.CloseType)
                     {
-                        process.CloseMainWindow();
-                        break;
+                        case OutlookCloseType.Graceful:
+                        {
+                            process.CloseMainWindow();
+                            break;
+                        }
+                        case OutlookCloseType.Kill:
+                        {
+                            process.Kill();
+                            break;
+                        }
+                        default:
+                            throw new NotImplementedException("Unknown shutdownType in CloseOutlook() not implemented.");
                     }
-                    case OutlookCloseType.Kill:
-                    {
-                        process.Kill();
-                        break;
-                    }
-                    default:
-                        throw new NotImplementedException("Unknown shutdownType in CloseOutlook() not implemented.");
                 }
+            }
+            catch (InvalidOperationException)
+            {
             }
             if (process.WaitForExit(200))
             {
