@@ -378,6 +378,8 @@ namespace Connector.Tests
         public void A3_MailGoesBothWaysWithItsStateDeletesAndMoves()
         {
             Assert.True(m_f.Eventually(() => m_f.Mails("Inbox").Any(m => m.Subject == "Welcome")));
+            // The notice of the single new mail shows it: its subject, then the start of its body.
+            Assert.True(m_f.Eventually(() => Notified("[Type_Information] New mail: Welcome", "    Welcome body")));
             MailItem welcome = m_f.Mails("Inbox").First(m => m.Subject == "Welcome");
             Assert.True(welcome.UnRead);
 
@@ -474,8 +476,11 @@ namespace Connector.Tests
                 {
                     m_f.Server.Append(ServerFolder("Projects"), AddInFixture.Mail("bob@example.com", AddInFixture.Email, "Synchronized now"), null, null);
                 }
-                m_f.Click("SynchronizeNow");
+                m_f.Click("SynchronizeNow", "Projects");
                 Assert.True(m_f.Eventually(() => m_f.Mails("Projects").Any(m => m.Subject == "Synchronized now")));
+                // The progress window empties once the synchronizations end.
+                var window = (ProgressWindow)typeof(Loader).GetField("m_progressWindow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(m_f.AddIn.Syncer.GetLoader());
+                Assert.True(m_f.Eventually(() => OnUi(() => window.Controls.OfType<FlowLayoutPanel>().Single().Controls.Count == 0)));
             });
         }
 
@@ -511,6 +516,24 @@ namespace Connector.Tests
             var loader = (Loader)Zaltavex.OutlookConnectorDefs.Services.ServiceProvider.Instance.GuiProvider;
             m_f.Click("NotificationCenter");
             Assert.True(m_f.Eventually(() => loader.NotificationCenterDisplay.Visible));
+
+            // A server contact the add-in cannot read fails its folder's synchronization, which the centre shows.
+            Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Contacts") != null));
+            lock (m_f.Server.Lock)
+            {
+                m_f.Server.Append(ServerFolder("Contacts"), AddInFixture.Mail("bob@example.com", AddInFixture.Email, "Not a contact"), null, null);
+            }
+            m_f.Click("SynchronizeFolder", "Contacts");
+            Assert.True(m_f.Eventually(() => Notified("[Error] Item synchronization of Contacts failed", "    " + Localizer.Instance.GetText("SYNCTASK_FAILURE_ADD_TO_OUTLOOK_FAILED"))));
+        }
+
+        /// <summary>
+        /// Whether the notification centre lists this notification with this detail line under it.
+        /// </summary>
+        private bool Notified(string notification, string detail)
+        {
+            List<string> lines = OnUi(() => ((Loader)m_f.AddIn.Syncer.GetLoader()).NotificationCenterDisplay.Controls.OfType<ListBox>().Single().Items.Cast<string>().ToList());
+            return Enumerable.Range(0, lines.Count - 1).Any(i => lines[i] == notification && lines[i + 1] == detail);
         }
 
         [Fact]

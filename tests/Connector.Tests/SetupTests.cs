@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
+using System.Threading;
 using Microsoft.Win32;
 using Moq;
 using Setup.Core;
@@ -263,16 +264,27 @@ namespace Connector.Tests
                 RedirectStandardInput = true,
                 RedirectStandardOutput = true
             };
+            // Beside it, 20 processes named Outlook that the setup did not start, each ending at its signal:
+            // under Mono, the setup may see such a process end only when it signals it.
+            Directory.CreateDirectory(m_folder);
+            File.Copy("/bin/sleep", Path.Combine(m_folder, "Outlook"));
+            var others = new ProcessStartInfo("sh", "-c \"for i in $(seq 20); do ./Outlook 60 & done; wait\"") { WorkingDirectory = m_folder, UseShellExecute = false };
             using (Process outlook = Process.Start(start))
+            using (Process shell = Process.Start(others))
             {
                 try
                 {
                     Assert.StartsWith("Outlook stand-in", outlook.StandardOutput.ReadLine());
+                    for (int i = 0; i < 100 && Process.GetProcessesByName("Outlook").Length < 21; i++)
+                    {
+                        Thread.Sleep(100);
+                    }
                     Installer installer = Installer.Instance;
                     installer.Arguments = new Arguments { ArgSilent = true, ArgCloseOutlook = true };
                     installer.Config.SelectedInstallationType = InstallationType.LocalMachine;
                     Assert.True(installer.CloseRunningOutlookProcesses());
                     Assert.True(outlook.WaitForExit(10000));
+                    Assert.True(shell.WaitForExit(10000));
                 }
                 finally
                 {
