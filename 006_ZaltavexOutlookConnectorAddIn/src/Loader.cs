@@ -171,11 +171,18 @@ namespace Zaltavex.OutlookConnectorAddIn
         /// </summary>
         public void NewMessage(string folder, int count, string entryId, string title = "")
         {
-            bool single = !string.IsNullOrEmpty(entryId);
-            string[] mail = single ? folder.Split(new[] { '\n' }, 2) : null;
-            string text = single ? Setup.Core.Tools.SafeStringFormat(Text("ADDIN_NEW_MAIL_ITEM"), mail[0])
-                : Setup.Core.Tools.SafeStringFormat(Text("ADDIN_NEW_MAIL"), folder, count);
-            List<string> details = single && mail.Length > 1 && mail[1] != "" ? new List<string> { mail[1] } : null;
+            string text;
+            List<string> details = null;
+            if (string.IsNullOrEmpty(entryId))
+            {
+                text = Setup.Core.Tools.SafeStringFormat(Text("ADDIN_NEW_MAIL"), folder, count);
+            }
+            else
+            {
+                string[] mail = folder.Split(new[] { '\n' }, 2);
+                text = Setup.Core.Tools.SafeStringFormat(Text("ADDIN_NEW_MAIL_ITEM"), mail[0]);
+                details = mail.Length > 1 && mail[1] != "" ? new List<string> { mail[1] } : null;
+            }
             m_log.WriteLog(LogLevel.NormalPriority, text);
             m_notificationCenter.AddNotificationLog(new NotificationLog(text, details, NotificationLog.NotificationTypes.Type_Information));
         }
