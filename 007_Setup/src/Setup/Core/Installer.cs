@@ -1126,27 +1126,24 @@ public class Installer
                 // same process is signalled again on the next pass.
                 process = (Process)syncObject.OutlookProcessList[0];
             }
-            // A process that has ended since the last pass, or by the time it is signalled, is only
-            // taken off the list (under Mono, signalling it throws, even where HasExited was still false).
+            // A process that has ended since the last pass is only taken off the list: under Mono,
+            // signalling it throws, even where HasExited is still false.
             try
             {
-                if (!process.HasExited)
+                switch (syncObject.CloseType)
                 {
-                    switch (syncObject.CloseType)
+                    case OutlookCloseType.Graceful:
                     {
-                        case OutlookCloseType.Graceful:
-                        {
-                            process.CloseMainWindow();
-                            break;
-                        }
-                        case OutlookCloseType.Kill:
-                        {
-                            process.Kill();
-                            break;
-                        }
-                        default:
-                            throw new NotImplementedException("Unknown shutdownType in CloseOutlook() not implemented.");
+                        process.CloseMainWindow();
+                        break;
                     }
+                    case OutlookCloseType.Kill:
+                    {
+                        process.Kill();
+                        break;
+                    }
+                    default:
+                        throw new NotImplementedException("Unknown shutdownType in CloseOutlook() not implemented.");
                 }
             }
             catch (InvalidOperationException)
