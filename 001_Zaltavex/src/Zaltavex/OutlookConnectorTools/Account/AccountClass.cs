@@ -26,8 +26,8 @@ namespace Zaltavex.OutlookConnectorTools.Account
             m_session = session;
 
             // These run the getters once, so the folder and store IDs are cached for the life of
-            // the object. The record's inbox and sent-items IDs are also overwritten here when the
-            // cache starts out empty.
+            // the object. The record's inbox and sent-items IDs are also filled in here when the
+            // record has none.
             m_deliveryStoreId = DeliveryStoreID;
             m_deliveryFolderId = DeliveryFolderID;
             m_sentItemsEid = SentItemEID;
@@ -88,9 +88,19 @@ namespace Zaltavex.OutlookConnectorTools.Account
                 if (!string.IsNullOrEmpty(m_deliveryFolderId))
                     return m_deliveryFolderId;
 
-                // This falls back to the session's default inbox rather than the account's own
-                // store. It writes that inbox back into the record, which changes what Save
-                // persists.
+                if (m_account.DeliveryFolderID != null)
+                {
+                    var recordFolderId = Converter.Instanse.ConvertByte16ToString(m_account.DeliveryFolderID);
+                    if (!string.IsNullOrEmpty(recordFolderId))
+                    {
+                        m_deliveryFolderId = recordFolderId;
+                        return m_deliveryFolderId;
+                    }
+                }
+
+                // Without a record ID this falls back to the session's default inbox rather than
+                // the account's own store. It writes that inbox back into the record, which changes
+                // what Save persists.
                 var inbox = m_session.GetDefaultFolder(OlDefaultFolders.olFolderInbox);
                 m_deliveryFolderId = inbox.EntryID;
                 m_account.DeliveryFolderID = Converter.Instanse.ConvertStringToByte16(m_deliveryFolderId);
@@ -111,8 +121,18 @@ namespace Zaltavex.OutlookConnectorTools.Account
                 if (!string.IsNullOrEmpty(m_sentItemsEid))
                     return m_sentItemsEid;
 
-                // As with the inbox, the session default Sent Items folder is used and is written
-                // into the record.
+                if (m_account.SentItemsEID != null)
+                {
+                    var recordSentId = Converter.Instanse.ConvertByte16ToString(m_account.SentItemsEID);
+                    if (!string.IsNullOrEmpty(recordSentId))
+                    {
+                        m_sentItemsEid = recordSentId;
+                        return m_sentItemsEid;
+                    }
+                }
+
+                // As with the inbox, without a record ID the session default Sent Items folder is
+                // used and is written into the record.
                 var sent = m_session.GetDefaultFolder(OlDefaultFolders.olFolderSentMail);
 
                 m_sentItemsEid = sent.EntryID;
