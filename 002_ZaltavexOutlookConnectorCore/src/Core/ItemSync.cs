@@ -1733,22 +1733,26 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                                         OutlookItem oItem2 = null;
                                                         try
                                                         {
-                                                            // The try block can leave oItem2 null, for example
-                                                            // when Copy throws. The lines after it then throw.
+                                                            // A failing copy is logged and skipped, so the rest
+                                                            // of the batch still runs.
                                                             oItem2 = new OutlookItem(oItem.Copy());
                                                             oItem2.Move(targetFolder);
+                                                            // fast copy -> mark as valid item immediately
+                                                            m_itemManager.SetStringPropOOM(oItem2, "origEntryId",
+                                                                oItem2.EntryID);
+                                                            
+                                                            m_itemManager.UpdateItemFeaturesOOM(item, oItem2, false);
+                                                            item.EntryID = oItem2.EntryID;
+                                                            m_database.AddItem(dbFolder, item);
                                                         }
-                                                        catch
+                                                        catch (Exception ex)
                                                         {
+                                                            Logger.Instance.WriteLog(LogLevel.Error, string.Format("Item copy: {0}", ex.Message));
                                                         }
-                                                        // fast copy -> mark as valid item immediately
-                                                        m_itemManager.SetStringPropOOM(oItem2, "origEntryId",
-                                                            oItem2.EntryID);
-                                                        
-                                                        m_itemManager.UpdateItemFeaturesOOM(item, oItem2, false);
-                                                        item.EntryID = oItem2.EntryID;
-                                                        m_database.AddItem(dbFolder, item);
-                                                        oItem2.Dispose();
+                                                        if (oItem2 != null)
+                                                        {
+                                                            oItem2.Dispose();
+                                                        }
                                                         oItem2 = null;
                                                     }
                                                 }
@@ -3183,10 +3187,8 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 progressCounter = 0;
                 title = Localizer.Instance.GetText("SYNC_STATUS_GETTING_LOCAL_CHANGES") + " " +
                     Localizer.Instance.GetText("SYNC_STATUS_GETTING_LOCAL_CHANGES_CHECKING_COPY");
-                // localAddedHash is rebuilt here. CheckCopyOOM re-adds every candidate, as either
-                // an add or a copy. Adds found earlier without a copy candidate are lost by this
-                // clear.
-                localAddedHash.Clear();
+                // CheckCopyOOM adds every candidate, as either an add or a copy. Adds found
+                // earlier are kept.
                 foreach (string entryId in candidatesForCheckingSuggestedCopied)
                 {
                     CheckCopyOOM(folder, entryId, localCopiedInHash, localAddedHash);
