@@ -459,7 +459,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                 // the server host.
                                 if (ConnectorSettings.Instance.ServerSmtpPort == ConnectorSettings.Instance.SmtpPort && ConnectorSettings.Instance.SmtpPort > 5000)
                                 {
-                                    m_pop3AccountOOM.SMTPName = "127.0.0.1";
+                                    m_pop3AccountOOM.SMTPServer = "127.0.0.1";
                                     m_pop3AccountOOM.SMTPSecureConnection = Zaltavex.OutlookConnectorTools.Account.AccSecureType.None;
                                 }
                                 else
