@@ -4,8 +4,11 @@ namespace Zaltavex.OutlookConnectorCore.Requests
 {
 	public class ApplyThreshold : Base.RequestBase
 	{
+		private readonly string m_hashKey;
+
 		public ApplyThreshold()
 		{
+			m_hashKey = string.Format("99879734_{0}", DateTime.Now.Ticks);
 		}
 
 		/// <summary>
@@ -14,7 +17,7 @@ namespace Zaltavex.OutlookConnectorCore.Requests
 		/// </summary>
 		public override string GetHashKey()
 		{
-			return string.Format("99879734_{0}", DateTime.Now.Ticks);
+			return m_hashKey;
 		}
 	} // class ApplyThreshold
 

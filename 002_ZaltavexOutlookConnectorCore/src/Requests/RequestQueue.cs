@@ -79,9 +79,7 @@ namespace Zaltavex.OutlookConnectorCore.Requests
 					IRequest r = base.Dequeue();
 					if (r != null)
 					{
-						// The key is recomputed here, so it must equal the one from Enqueue;
-						// ApplyThreshold's tick-based key never does, leaving its entry in the
-						// set.
+						// The key is recomputed here, so it must equal the one from Enqueue.
 						string key = r.GetHashKey();
 						m_hash.Remove(key);
 					}
