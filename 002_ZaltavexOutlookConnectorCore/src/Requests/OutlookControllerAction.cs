@@ -33,9 +33,11 @@ namespace Zaltavex.OutlookConnectorCore.Requests
 
 		public override string GetHashKey()
 		{
-			// Only the first item forms the key; lists sharing a first item and action type
-			// collapse. An empty list throws here.
-			string eid = (SyncedItems[0] == null) ? "NULL" : SyncedItems[0].EntryID;
+			// Every item forms the key, so lists that differ in any item stay distinct.
+			List<string> eids = new List<string>();
+			foreach (Item it in SyncedItems)
+				eids.Add((it == null) ? "NULL" : it.EntryID);
+			string eid = String.Join(",", eids.ToArray());
 
 			return "7_" + String.Format("{0}_{1}", eid, AType);
 		}
