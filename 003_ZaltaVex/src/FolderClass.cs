@@ -48,14 +48,14 @@ namespace ZaltaVex
 		}
 
 		/// <summary>
-		/// Returns the cached m_hidden, which SetHidden does not update, so a read right after a
-		/// write can return the old value.
+		/// Reads the hidden flag from the folder's properties, so a read right after a
+		/// write returns the new value.
 		/// </summary>
 		public virtual int Hidden
 		{
 			get
 			{
-				return this.m_hidden;
+				return this.IsHidden();
 			}
 			set
 			{
