@@ -275,6 +275,21 @@ namespace Setup.Core
             // Returns early so items are not relocalized when the language is unchanged.
             if (lang.Equals(CurrentLang))
             {
+                Stream currentOutlookStream;
+                if (!string.IsNullOrEmpty(outlookLang) && m_languages.TryGetValue(outlookLang, out currentOutlookStream))
+                {
+                    try
+                    {
+                        currentOutlookStream.Seek(0, SeekOrigin.Begin);
+                        this.InitializeTextOutlookDecoder(currentOutlookStream, outlookLang);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.WriteEx(string.Format("Failed to set language {0}", outlookLang), ex);
+                        return false;
+                    }
+                }
+
                 return true;
             }
 
