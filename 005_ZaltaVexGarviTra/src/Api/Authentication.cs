@@ -181,10 +181,10 @@ namespace Zaltavex.GarviTra.Api
             // Requires a root iq element; an empty response document fails here.
             XmlNode node = xmlDoc.SelectSingleNode("iq") ?? throw new ZaltavexApiException("Property siq not found in XML authenticatetoken");
             
-            // Throws NullReferenceException when the server omits the sid attribute.
+            // Returns null when the server omits the sid attribute.
             XmlAttribute idVal = node.Attributes["sid"];
 
-            return idVal.Value;
+            return idVal?.Value;
         }
 
         /// <summary>
