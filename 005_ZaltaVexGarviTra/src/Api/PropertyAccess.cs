@@ -92,9 +92,9 @@ namespace Zaltavex.GarviTra.Api
             nsmgr.AddNamespace("zaltavex", "admin:iq:rpc");
 
             string classname = xmlDoc.SelectSingleNode("//zaltavex:classname", nsmgr)?.InnerText;
-            // Throws NullReferenceException when the response has no classname, for example after
-            // a failed request.
-            if (classname.ToLower() == "tpropertystringlist")
+            // When the response has no classname, for example after a failed request, the value is
+            // read through param below.
+            if (classname?.ToLower() == "tpropertystringlist")
             {
                 string res = String.Empty;
                 // Replaces the document with just the val element so that only the items of this
@@ -271,9 +271,9 @@ namespace Zaltavex.GarviTra.Api
             }
 
             //If there is more rules in list than initial count, reload this methid
-            if (values.Count == countInBatch)
+            if (nodeVal.Count == countInBatch)
             {
-                GetRuleIds(ref values, values.Count, countInBatch + values.Count);
+                GetRuleIds(ref values, offset + nodeVal.Count, countInBatch);
             }
 
             return values;
