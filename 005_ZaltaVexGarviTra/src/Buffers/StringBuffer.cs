@@ -34,9 +34,9 @@ namespace Zaltavex.GarviTra.Buffers
         public string Read(int size)
         {
             string ret = null;
-            // Strict less-than, so a read that ends exactly at the end of the buffer returns null.
-            // For a 5-character buffer, Read(5) gives null and Read(4) gives 4 characters.
-            if (m_position + size < m_buffer.Length)
+            // Less-than-or-equal, so a read that ends exactly at the end of the buffer succeeds.
+            // For a 5-character buffer, Read(5) gives 5 characters and Read(6) gives null.
+            if (m_position + size <= m_buffer.Length)
             {
                 // Builds the whole string for every read.
                 ret = m_buffer.ToString().Substring(m_position, size);
