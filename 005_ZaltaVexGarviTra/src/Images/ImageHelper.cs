@@ -74,9 +74,12 @@ namespace Zaltavex.GarviTra.Images
                 Stream stream = assembly.GetManifestResourceStream(imageName);
                 if (stream != null)
                 {
-                    // The Bitmap is created before the stream is disposed. GDI+ may need the
-                    // source stream to stay alive for some formats.
-                    returnVal = new Bitmap(stream);
+                    // The loaded image is copied, so the returned Bitmap does not need the
+                    // source stream, which is disposed below.
+                    using (Bitmap loaded = new Bitmap(stream))
+                    {
+                        returnVal = new Bitmap(loaded);
+                    }
                     stream.Dispose();
                     stream = null;
                 }
