@@ -273,7 +273,14 @@ namespace Zaltavex.OutlookConnectorAddIn
 				AddXmlTextElement(xml, rootNode, "MeetingStatus", ((int)appointment.MeetingStatus).ToString());
 
 				#region Organizer email
-				AddXmlTextElement(xml, rootNode, "OrganizerEmail", ((object)appointment.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0C1F001F")).ToString());
+				try
+				{
+					AddXmlTextElement(xml, rootNode, "OrganizerEmail", ((object)appointment.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0C1F001F")).ToString());
+				}
+				catch (Exception e)
+				{
+					Logger.Instance.WriteException("Organizer email", e);
+				}
 				#endregion
 				AddXmlTextElement(xml, rootNode, "OrganizerName", appointment.Organizer);
 
@@ -295,12 +302,11 @@ namespace Zaltavex.OutlookConnectorAddIn
 						AddXmlTextElement(xml, newElementPseudoParent, "Interval", (((int)rptPattern.RecurrenceType < 5) ? rptPattern.Interval : rptPattern.Interval/12).ToString());
 						AddXmlTextElement(xml, newElementPseudoParent, "Instance", rptPattern.Instance.ToString());
 						AddXmlTextElement(xml, newElementPseudoParent, "MonthOfYear", rptPattern.MonthOfYear.ToString());
-						// With no end date the occurrence count is sent; otherwise Until is the
+						// With no end date neither a count nor Until is sent; otherwise Until is the
 						// end date plus the series start time of day, converted to UTC.
 						if (rptPattern.NoEndDate)
 						{
-							// occurances
-							AddXmlTextElement(xml, newElementPseudoParent, "Occurences", rptPattern.Occurrences.ToString());
+							// open-ended series: no count and no end date
 						}
 						else
 						{
@@ -704,13 +710,14 @@ namespace Zaltavex.OutlookConnectorAddIn
 				// handle recurrence exceptions
 				if (eventInfo.Recurrence != null && eventInfo.Exceptions != null)
 				{
+					appointment.Save();
 					if (!AddExceptionsOOM(eventInfo.Exceptions, appointment,item))
 					{
 						Logger.Instance.WriteLog("AddAppointment end, err2");
 						return false;
 					}
 				}
-				// The single save happens after all fields, recurrence and exceptions are set; an
+				// The final save happens after all fields, recurrence and exceptions are set; an
 				// early return on attachment or exception failure skips it.
 				appointment.Save();
 			}
