@@ -316,8 +316,8 @@ namespace Zaltavex.OutlookConnectorAddIn
                 AddXmlTextElement(xmlDoc, applicationData, "PrimaryTelephoneNumber", contactItem.PrimaryTelephoneNumber);
                 AddXmlTextElement(xmlDoc, applicationData, "Profession", contactItem.Profession);
                 AddXmlTextElement(xmlDoc, applicationData, "RadioTelephoneNumber", contactItem.RadioTelephoneNumber);
-                // Sensitivity is written with ToString on the enum, while AddContact reads it back
-                // with Convert.ToInt32. That read only works for numeric text.
+                // Sensitivity is written with ToString on the enum, and AddContact reads it back
+                // with Enum.Parse, which accepts both names and numeric text.
                 AddXmlTextElement(xmlDoc, applicationData, "Sensitivity", contactItem.Sensitivity.ToString());
                 AddXmlTextElement(xmlDoc, applicationData, "Spouse", contactItem.Spouse);
                 AddXmlTextElement(xmlDoc, applicationData, "Suffix", contactItem.Suffix);
@@ -574,11 +574,11 @@ namespace Zaltavex.OutlookConnectorAddIn
                                     }
                                 }
 
-                                //Dispose temporary email
-                                calItem.Delete();
-
                                 //Add members to the item
                                 distListItem.AddMembers(recipients);
+
+                                //Dispose temporary email
+                                calItem.Delete();
                                 break;
                         }
                     }
@@ -615,9 +615,9 @@ namespace Zaltavex.OutlookConnectorAddIn
                     // remain after the sync.
                     if (CountAttachments(contactItem.Attachments) > 0)
                     {
-                        foreach (Attachment attachment in contactItem.Attachments)
+                        for (int i = contactItem.Attachments.Count; i > 0; i--)
                         {
-                            attachment.Delete();
+                            contactItem.Attachments[i].Delete();
                         }
                     }
 
@@ -886,7 +886,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                                     contactItem.RadioTelephoneNumber = node.FirstChild.Value;
                                     break;
                                 case "Sensitivity":
-                                    contactItem.Sensitivity = (OlSensitivity)Convert.ToInt32(node.FirstChild.Value);
+                                    contactItem.Sensitivity = (OlSensitivity)Enum.Parse(typeof(OlSensitivity), node.FirstChild.Value);
                                     break;
                                 case "Contacts:Spouse":
                                     contactItem.Spouse = node.FirstChild.Value;
