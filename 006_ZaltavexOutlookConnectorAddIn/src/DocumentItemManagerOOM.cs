@@ -244,11 +244,14 @@ namespace Zaltavex.OutlookConnectorAddIn
                     var helperEntryID = helperItem.EntryID;
                     // The placeholder mail item is replaced by a real document item; its EntryID
                     // is kept so the database record can be moved from the old ID to the new one.
-                    helperItem.Delete();
 
                     var document = (Microsoft.Office.Interop.Outlook.DocumentItem)RootObjectsManagerOOM.Instance.TempFolder.Items.Add("IPM.Document" + desc.MessageClass);
                     var outlookFile = new OutlookItem(document);
-                    this.AddFile(desc, outlookFile);
+                    if (!this.AddFile(desc, outlookFile))
+                    {
+                        outlookFile.Delete();
+                        return false;
+                    }
                     var folder = this.SetActiveFolder(mailItem);
                     var parentFolder = RootObjectsManagerOOM.Instance.FolderManagerOOM.GetFolder(folder);
                     var dbItem = RootObjectsManagerOOM.Instance.Database.GetItem(parentFolder, mailItem.EntryID);
@@ -258,6 +261,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                     // The database row is updated under the placeholder's old EntryID, which must
                     // match the row read just above.
                     RootObjectsManagerOOM.Instance.Database.FullUpdateItem(dbItem, helperEntryID);
+                    helperItem.Delete();
                     var explorer = RootObjectsManagerOOM.Instance.Application.ActiveExplorer();
                     explorer.ClearSelection();
                     explorer.AddToSelection(outlookFile.OOMItem);
@@ -405,7 +409,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                                 desc.TempFile = saveTempFile;
                                 break;
                             case "sensitivity":
-                                desc.Sensitivity = Convert.ToInt32(node.FirstChild.Value);
+                                desc.Sensitivity = (int)Enum.Parse(typeof(OlSensitivity), node.FirstChild.Value);
                                 break;
                             case "categories":
                                 desc.Categories = node.FirstChild.Value;
