@@ -488,8 +488,11 @@ namespace Zaltavex.OutlookConnectorAddIn
                 outlookFolder.PropertyAccessor.SetProperty(
                     "http://schemas.microsoft.com/mapi/proptag/0x10F4000B", hide);
 
-                // Adding the property again on a later call may throw. Nothing here catches it.
-                outlookFolder.UserDefinedProperties.Add("ArchiveFolderType", OlUserPropertyType.olText);
+                // The property is added only when it is not already present.
+                if (null == outlookFolder.UserDefinedProperties.Find("ArchiveFolderType"))
+                {
+                    outlookFolder.UserDefinedProperties.Add("ArchiveFolderType", OlUserPropertyType.olText);
+                }
 
                 if (Marshal.IsComObject(outlookFolder)) Marshal.ReleaseComObject(outlookFolder);
                 outlookFolder = null;
