@@ -419,11 +419,10 @@ namespace Zaltavex.OutlookConnectorAddIn
                     string messageClass = String.Empty;
                     oTable = oFolder.GetTable("@SQL=" + sqlstr);
                     int rowcount = oTable.GetRowCount();
-                    // An empty result returns at once, so with several batches, an empty batch
-                    // skips every later batch and the duration log.
+                    // An empty result skips only this batch; later batches are still queried.
                     if (rowcount == 0)
                     {
-                        return hash;
+                        continue;
                     }
 
                     oTable.Columns.RemoveAll();
