@@ -352,7 +352,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                     item.ParentFolder.DefaultFolderType == OutlookConnectorDefs.Enums.DefaultFolderType.Sent
                 ))
             {
-                SetCustomPropertiesOOM(new OutlookItem(entryId), item);
+                SetCustomPropertiesOOM(entryId, item);
             }
             else
             {
@@ -400,6 +400,10 @@ namespace Zaltavex.OutlookConnectorAddIn
                     {
                         Marshal.ReleaseComObject(targetFolder);
                         targetFolder = null;
+                    }
+                    if (mItem.OOMItem != null)
+                    {
+                        mItem.Dispose();
                     }
                 }
             }
@@ -565,7 +569,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 // attachments.
                 if (CountVisibleAttachments(myItem.Attachments) == 0)
                 {
-                    myItem.PropertyAccessor.SetProperty("http://schemas.microsoft.com/mapi/id/{00062008-0000-0000-C000-000000000046}/8514000B", false);
+                    myItem.PropertyAccessor.SetProperty("http://schemas.microsoft.com/mapi/id/{00062008-0000-0000-C000-000000000046}/8514000B", true);
                 }
                 // Closing with olSave persists the property set just above.
                 myItem.Close(Outlook.OlInspectorClose.olSave);
