@@ -300,7 +300,7 @@ namespace Zaltavex.OutlookConnectorAddIn
 
         /// <summary>
         /// Loads taskFilename, clears the task, then applies every field from the file. The update
-        /// flag is not read.
+        /// flag is true for a newly created task.
         /// </summary>
         private bool AddTask(string taskFilename, OutlookItem outlookTask, bool update)
         {
@@ -505,7 +505,7 @@ namespace Zaltavex.OutlookConnectorAddIn
             catch (Exception e)
             {
                 // deleting Task for fault tollerance.
-                if (resultcode)
+                if (resultcode && update)
                     outlookTask.Delete();
 
                 string xml = string.Empty;
