@@ -32,7 +32,7 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
 
         /// <summary>
         /// Output property value: dwAlignPad overlays the tag, and the value is read as 8 bytes
-        /// starting at offset 4.
+        /// starting at offset 8.
         /// </summary>
         [StructLayout(LayoutKind.Explicit)]
         private struct SPropValueOut
@@ -41,7 +41,7 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
             public UInt32 ulPropTag;
             [FieldOffset(0)]
             public UInt32 dwAlignPad;
-            [FieldOffset(4)]
+            [FieldOffset(8)]
             public Int64 Value;
         }
 
@@ -281,9 +281,9 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
                     MAPIMethods.MAPI.HrGetOnePropMapi(imapiIProp, (UInt32)propertyTag, out valueOut);
                     value = (SPropValueOut)Marshal.PtrToStructure(valueOut,
                         typeof(SPropValueOut));
-                    // Only the low 32 bits of the value are kept as the string address. For
-                    // example, 0x0000_7FF1_2345_6780 becomes 0x2345_6780.
-                    value.Value = value.Value & 0xFFFFFFFF;
+                    // In a 32-bit process only the low 32 bits of the value are kept as the string
+                    // address, since the upper bytes of the union are not part of the pointer.
+                    if (IntPtr.Size == 4) value.Value = value.Value & 0xFFFFFFFF;
 
                     size = Marshal.SizeOf(typeof(IntPtr));
                     // The value is read as a pointer to a null-terminated UTF-16 string, so the
@@ -430,8 +430,8 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
             }
             else if (propValue is DateTime)
             {
-                // Stores the .NET tick count, not a FILETIME value.
-                return new IntPtr(((DateTime)propValue).Ticks);
+                // Stores the value as a UTC FILETIME.
+                return new IntPtr(((DateTime)propValue).ToFileTimeUtc());
             }
             else if (propValue is bool)
             {
