@@ -92,8 +92,15 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
 
         public void SetSize(long libNewSize)
         {
-            // Resizes only the wrapped stream; m_stream must be set.
-            m_stream.SetLength(libNewSize);
+            // Resizes the wrapped stream when there is one, otherwise the inherited MemoryStream.
+            if (m_stream != null)
+            {
+                m_stream.SetLength(libNewSize);
+            }
+            else
+            {
+                base.SetLength(libNewSize);
+            }
         }
 
         /// <summary>
