@@ -172,8 +172,8 @@ namespace Setup.Core
                 string response = responseBuffer.GetLine();
                 if (ResponseIsValid(response, "* OK"))
                 {
-                    // These default to true. If CAPABILITY fails, the method exits the branch with
-                    // m_error still None.
+                    // These default to true. If CAPABILITY fails, the server is reported as
+                    // unsupported.
                     bool isCramSupported = true;
                     bool isStarttlsSupported = true;
                     bool isStarttlsEstablished = true;
@@ -230,6 +230,10 @@ namespace Setup.Core
                                         EvaluateResponseAndLogout(responseBuffer.GetLine(), m_streamOperator);
                                     }
                                 }
+                                else
+                                {
+                                    m_error = ImapTestError.UnsupportedServer;
+                                }
                             }
                             else
                             {
@@ -237,6 +241,14 @@ namespace Setup.Core
                                 EvaluateResponseAndLogout(responseBuffer.GetLine(), m_streamOperator);
                             }
                         }
+                        else
+                        {
+                            m_error = ImapTestError.UnsupportedServer;
+                        }
+                    }
+                    else
+                    {
+                        m_error = ImapTestError.UnsupportedServer;
                     }
                 }
                 else
@@ -265,9 +277,7 @@ namespace Setup.Core
             {
                 CloseClient();
             }
-            // A completion is also raised here, directly on the worker thread, and it carries the
-            // error. The callback then posts a second completion with no error.
-            OnImapTestCompleted(new ImapTestAsyncCompletedEventArgs(new ImapTestResult(), false, m_error));
+            // The completion, carrying the error, is posted by the callback.
         }
 
         /// <summary>
@@ -376,7 +386,7 @@ namespace Setup.Core
             {
                 ((ImapTestDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)asyncResult).AsyncDelegate).EndInvoke(asyncResult);
                 m_isRunning = false;
-                ImapTestAsyncCompletedEventArgs args = new ImapTestAsyncCompletedEventArgs(new ImapTestResult(), false);
+                ImapTestAsyncCompletedEventArgs args = new ImapTestAsyncCompletedEventArgs(new ImapTestResult(), false, m_error);
                 ((AsyncOperation)asyncResult.AsyncState).PostOperationCompleted(delegate (object e)
                 {
                     OnImapTestCompleted((ImapTestAsyncCompletedEventArgs)e);

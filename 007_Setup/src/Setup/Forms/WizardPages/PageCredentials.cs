@@ -35,16 +35,8 @@ namespace Setup.Forms.WizardPages
         protected override void TestLogin()
         {
             var test = new ImapTest(tbHostname.Text, tbUsername.Text, tbPassword.Text, Security, (int)nudPort.Value, this);
-            bool answered = false;
-            // The test reports twice: first from its worker with the result, then once more
-            // through its async callback without an error; only the first report counts.
             test.ImapTestCompleted += (sender, e) => BeginInvoke((System.Action)(() =>
             {
-                if (answered)
-                {
-                    return;
-                }
-                answered = true;
                 switch (e.ErrorText)
                 {
                     case ImapTest.ImapTestError.None:
