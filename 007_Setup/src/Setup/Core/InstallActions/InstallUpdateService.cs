@@ -41,6 +41,7 @@ namespace Setup.Core.InstallActions
                 pUninstall.StartInfo.CreateNoWindow = true;
                 pUninstall.StartInfo.RedirectStandardOutput = true;
                 pUninstall.Start();
+                pUninstall.StandardOutput.ReadToEnd();
 
                 pUninstall.WaitForExit();
                 pUninstall.Close();
@@ -53,6 +54,7 @@ namespace Setup.Core.InstallActions
                 pUpdateService.StartInfo.CreateNoWindow = true;
                 pUpdateService.StartInfo.RedirectStandardOutput = true;
                 pUpdateService.Start();
+                pUpdateService.StandardOutput.ReadToEnd();
 
                 pUpdateService.WaitForExit();
                 pUpdateService.Close();
