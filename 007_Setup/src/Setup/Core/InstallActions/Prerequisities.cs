@@ -177,7 +177,7 @@ namespace Setup.Core.InstallActions
             string installFiles = "";
 
             // add installers to the list
-            if (!String.IsNullOrEmpty(DotNetRequired))
+            if (m_prerequisitiesMissing && !String.IsNullOrEmpty(DotNetRequired))
             {
                 // These names must match the embedded resource file names. DotNetRequired is
                 // non-null only when the detected runtime is below 4.6.2.
