@@ -42,6 +42,7 @@ namespace Setup.Core.InstallActions.Uninstall {
 						if (!String.IsNullOrEmpty(fullFilePath)) {
 							String moveIt = String.Format("{0}\\{1}", Path.GetTempPath(), unpackedFile);
 							Log.Instance.Write(String.Format("Move file {0} => {1}", fullFilePath, moveIt));
+							Directory.CreateDirectory(Path.GetDirectoryName(moveIt));
 							File.Move(fullFilePath, moveIt);
 						}
 					}
