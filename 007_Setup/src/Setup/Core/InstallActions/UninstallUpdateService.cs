@@ -45,8 +45,9 @@ namespace Setup.Core.InstallActions
             installProcess.StartInfo.CreateNoWindow = true;
             installProcess.StartInfo.RedirectStandardOutput = true;
             installProcess.Start();
-            // Standard output is redirected but never read, so a large amount of output could
-            // block the wait.
+            // Standard output is redirected and read to the end before the wait, so a large
+            // amount of output cannot block the child.
+            installProcess.StandardOutput.ReadToEnd();
             installProcess.WaitForExit();
             installProcess.Close();
         }
