@@ -20,7 +20,7 @@ namespace Zaltavex.GarviTra.Other
                 try
                 {
                     string directory = Path.GetDirectoryName(filePath);
-                    if (!Directory.Exists(directory))
+                    if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                     {
                         Directory.CreateDirectory(directory);
                     }
@@ -104,7 +104,7 @@ namespace Zaltavex.GarviTra.Other
                 try
                 {
                     string directory = Path.GetDirectoryName(filePath);
-                    if (!Directory.Exists(directory))
+                    if (!string.IsNullOrEmpty(directory) && !Directory.Exists(directory))
                     {
                         Directory.CreateDirectory(directory);
                     }
