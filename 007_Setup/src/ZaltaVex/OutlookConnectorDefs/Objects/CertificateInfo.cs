@@ -89,7 +89,7 @@ namespace Zaltavex.OutlookConnectorDefs.Objects
             {
                 CommonName = GetAttribute(Attributes.CN, inputData),
                 Email = GetAttribute(Attributes.E, inputData),
-                Locality = GetAttribute(Attributes.T, inputData),
+                Locality = GetAttribute(Attributes.L, inputData),
                 StateOfResidence = GetAttribute(Attributes.ST, inputData),
                 Organization = GetAttribute(Attributes.O, inputData),
                 OrganizationUnit = GetAttribute(Attributes.OU, inputData),
@@ -151,7 +151,7 @@ namespace Zaltavex.OutlookConnectorDefs.Objects
         {
             public const string CN = "CN";
             public const string E = "E";
-            public const string T = "T";
+            public const string L = "L";
             public const string ST = "ST";
             public const string O = "O";
             public const string OU = "OU";
