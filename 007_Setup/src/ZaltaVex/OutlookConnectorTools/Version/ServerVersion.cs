@@ -142,9 +142,9 @@ namespace ZaltaVex.OutlookConnectorTools.Version {
 					return -1; // b is higher
 				}
 
-				// String.Compare can return any negative or positive number, not only -1 or 1, and
-				// CompareVersions turns those into AequalB.
-				return String.Compare(branch_a, branch_b);
+				// String.Compare can return any negative or positive number, not only -1 or 1, so
+				// only its sign is returned.
+				return Math.Sign(String.Compare(branch_a, branch_b));
 			}
 
 			// compare numbers
