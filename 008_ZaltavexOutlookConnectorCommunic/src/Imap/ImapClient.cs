@@ -141,7 +141,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 		{
 			get
 			{
-				return m_tcpClient.Connected;
+				return m_tcpClient != null && m_tcpClient.Connected;
 			}
 		}
 
@@ -1371,6 +1371,10 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 				}
 				m_sessionState = SessionState.Unselected;
 				CalendarInitializer.Initialize(new CalendarDate(cmdXZaltavexServer.ServerYear, cmdXZaltavexServer.ServerMonth, cmdXZaltavexServer.ServerDay));
+			}
+			else
+			{
+				m_sessionState = SessionState.Offline;
 			}
 		}
 
