@@ -186,6 +186,13 @@ namespace Zaltavex.OutlookConnectorCommunication.PopServer
 				// seek for the port
 				if( this.SeekingForThePort( ConnectorSettings.Instance.Pop3Port))
                 {
+					m_isRunning = true;
+
+					m_name = "Pop3Server";
+
+					// the listener from the port search is up, so the worker thread can accept on it
+					base.Start();
+
 					// store the successfully obtained port number
 					ConnectorSettings.Instance.Pop3Port = m_port;
 					// save the setting
