@@ -2766,7 +2766,7 @@ namespace Zaltavex.OutlookConnectorStorage
 			maxEventId = 0;
 
 			//processes events
-			string command = string.Format("select eventid,itementryid,otherentryid,eventtype from itemevents where folderentryid='{0}' and folderentryid not in (select folderentryid from ignorelist where itementryid != '' and counter > 2) order by eventid", folder.OutlookId);
+			string command = string.Format("select eventid,itementryid,otherentryid,eventtype from itemevents where folderentryid='{0}' and itementryid not in (select itementryid from ignorelist where folderentryid='{0}' and itementryid != '' and counter > 2) order by eventid", folder.OutlookId);
 
 
 			foreach (object[] result in ExecuteQuery(command, 100))
@@ -4070,7 +4070,7 @@ namespace Zaltavex.OutlookConnectorStorage
 
 			Dictionary<string, string> view = new Dictionary<string, string>();
 
-			string command = string.Format(@"select * from views where id_view = (select id_view from folderview where full_path='{0}')", folderFullPath);
+			string command = string.Format(@"select * from views where id_view = (select id_view from folderview where full_path='{0}')", folderFullPath?.Replace("'", "''"));
 			foreach (object[] result in ExecuteQuery(command, 100))
 			{
 				view["id"] = (result[0] != null) ? result[0].ToString() : null;
@@ -4118,6 +4118,7 @@ namespace Zaltavex.OutlookConnectorStorage
 				try
 				{
 					cmd.ExecuteNonQuery();
+					result = true;
 				}
 				catch (Exception e)
 				{
@@ -4141,10 +4142,10 @@ namespace Zaltavex.OutlookConnectorStorage
 			bool result = false;
 			string set = "";
 			foreach ( KeyValuePair<string, object> entry in fields ) {
-				set = set+entry.Key + "='" + entry.Value?.ToString() + "'";
+				set = set + (set.Length > 0 ? "," : "") + entry.Key + "='" + entry.Value?.ToString() + "'";
 			}
 
-			string sQuery = string.Format(@"update folderview set {1} where full_path = '{0}'", folderFullPath, set);
+			string sQuery = string.Format(@"update folderview set {1} where full_path = '{0}'", folderFullPath?.Replace("'", "''"), set);
 			try
 			{
 				ExecuteNonQueryCommand(sQuery);
