@@ -381,6 +381,25 @@ namespace Connector.Tests
                 Pop3Server.Instance.SyncRequest -= handler;
                 Pop3Server.Instance.Stop();
             }
+
+            // With the port of the settings taken, the server listens on another one and answers there.
+            var taken = new TcpListener(IPAddress.Loopback, AddInFixture.FreePort());
+            taken.Start();
+            ConnectorSettings.Instance.Pop3Port = Pop3Server.Instance.Port = ((IPEndPoint)taken.LocalEndpoint).Port;
+            Pop3Server.Instance.Start();
+            try
+            {
+                using (var pop = new TcpClient("127.0.0.1", Pop3Server.Instance.Port) { ReceiveTimeout = 5000 })
+                using (var reader = new StreamReader(pop.GetStream()))
+                {
+                    Assert.StartsWith("+OK", reader.ReadLine());
+                }
+            }
+            finally
+            {
+                Pop3Server.Instance.Stop();
+                taken.Stop();
+            }
         }
     }
 }
@@ -407,6 +426,13 @@ namespace Connector.Tests
         {
             Assert.Equal(Setup.Core.ImapTest.ImapTestError.None, Run("bob-pw"));
             Assert.Equal(Setup.Core.ImapTest.ImapTestError.InvalidCredentials, Run("wrong"));
+            // That is the test's only report: no later one tells its page otherwise.
+            var reports = new List<Setup.Core.ImapTest.ImapTestError>();
+            var test = new Setup.Core.ImapTest("127.0.0.1", "bob@example.com", "wrong", Setup.Core.InstallerConfig.LineSecurity.Plain, m_server.ImapPort, null);
+            test.ImapTestCompleted += (sender, e) => { lock (reports) reports.Add(e.ErrorText); };
+            test.BeginImapTest();
+            Thread.Sleep(3000);
+            Assert.Equal(Setup.Core.ImapTest.ImapTestError.InvalidCredentials, Assert.Single(reports));
         }
     }
 }

@@ -350,6 +350,10 @@ namespace Connector.Tests
             Assert.Equal("notes.txt", Text(xml, "name"));
             Assert.Equal("Work", Text(xml, "categories"));
             Assert.Equal(Base64Text, Text(xml, "body"));
+            // The server keeps a document as it was uploaded, so the exported file is read back.
+            var uploaded = m_outlook.NewItem(OlDefaultFolders.olFolderInbox, DefaultFolderType.Files, xml.OuterXml);
+            uploaded.FullyDownloaded = true;
+            Assert.True(m_items.AddItem(uploaded));
         }
 
         [Fact]
@@ -368,6 +372,9 @@ namespace Connector.Tests
 
             FolderManagerOOM.DisplayFolder(new Folder { OutlookId = projects }, true);
             Assert.Equal(true, session.GetFolderFromID(projects).PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x10F4000B"));
+            // Shown again, the folder already carries the archive marker.
+            FolderManagerOOM.DisplayFolder(new Folder { OutlookId = projects });
+            Assert.Equal(false, session.GetFolderFromID(projects).PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x10F4000B"));
 
             Assert.True(folders.DeleteFolderFromId(projects));
             Assert.Throws<System.Runtime.InteropServices.COMException>(() => session.GetFolderFromID(projects));

@@ -128,6 +128,12 @@ namespace Connector.Tests
             m_db.AddFolderEvent("O1", "C", "", (int)EventType.StoreItemRemoved);
             m_db.AddFolderEvent("O1", "D", "O2", (int)EventType.StoreItemMovedOut);
             m_db.AddFolderEvent("O2", "X", "", (int)EventType.StoreItemChanged);
+            // An item ignored from its third failure keeps only its own events out.
+            m_db.AddFolderEvent("O1", "E", "", (int)EventType.StoreItemChanged);
+            for (int i = 0; i < 3; i++)
+            {
+                m_db.AddIgnoredEntry("O1", "E", ItemFailReason.CorruptedMessage);
+            }
 
             var added = new Dictionary<string, bool>();
             var changed = new Dictionary<string, bool>();
