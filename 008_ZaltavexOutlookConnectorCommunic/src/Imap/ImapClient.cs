@@ -501,33 +501,33 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 		/// </summary>
 		public bool SetFlags(Folder folder, List<Tuple<Item, Item.Flags>> items)
 		{
-			bool flag = true;
-			Dictionary<Item.Flags, List<Item>> dictionary = new Dictionary<Item.Flags, List<Item>>();
-			Dictionary<Item.Flags, List<Item>> dictionary2 = new Dictionary<Item.Flags, List<Item>>();
+			bool allStored = true;
+			Dictionary<Item.Flags, List<Item>> toAdd = new Dictionary<Item.Flags, List<Item>>();
+			Dictionary<Item.Flags, List<Item>> toRemove = new Dictionary<Item.Flags, List<Item>>();
 			foreach (Tuple<Item, Item.Flags> tuple in items)
 			{
-				Item.Flags flags = tuple.Item1.RawFlags;
-				Item.Flags flags2 = tuple.Item2;
-				foreach (object obj in Enum.GetValues(typeof(Item.Flags)))
+				Item.Flags storedFlags = tuple.Item1.RawFlags;
+				Item.Flags wantedFlags = tuple.Item2;
+				foreach (object value in Enum.GetValues(typeof(Item.Flags)))
 				{
-					Item.Flags flags3 = (Item.Flags)obj;
-					if ((flags2 & flags3) != (Item.Flags)0 && (flags & flags3) == (Item.Flags)0)
+					Item.Flags bit = (Item.Flags)value;
+					if ((wantedFlags & bit) != (Item.Flags)0 && (storedFlags & bit) == (Item.Flags)0)
 					{
 						List<Item> list;
-						if (!dictionary.TryGetValue(flags3, out list))
+						if (!toAdd.TryGetValue(bit, out list))
 						{
 							list = new List<Item>();
-							dictionary.Add(flags3, list);
+							toAdd.Add(bit, list);
 						}
 						list.Add(tuple.Item1);
 					}
-					if ((flags2 & flags3) == (Item.Flags)0 && (flags & flags3) != (Item.Flags)0)
+					if ((wantedFlags & bit) == (Item.Flags)0 && (storedFlags & bit) != (Item.Flags)0)
 					{
 						List<Item> list2;
-						if (!dictionary2.TryGetValue(flags3, out list2))
+						if (!toRemove.TryGetValue(bit, out list2))
 						{
 							list2 = new List<Item>();
-							dictionary2.Add(flags3, list2);
+							toRemove.Add(bit, list2);
 						}
 						list2.Add(tuple.Item1);
 					}
@@ -536,22 +536,22 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 				{
 					CmdStore cmdStore = new CmdStore(tuple.Item1, CmdStore.StoreType.Set, folder);
                     ProcessCommand(cmdStore);
-					flag = (cmdStore.StoreResult && flag);
+					allStored = (cmdStore.StoreResult && allStored);
 				}
 			}
-			foreach (KeyValuePair<Item.Flags, List<Item>> keyValuePair in dictionary)
+			foreach (KeyValuePair<Item.Flags, List<Item>> keyValuePair in toAdd)
 			{
 				CmdStore cmdStore2 = new CmdStore(keyValuePair.Key, keyValuePair.Value, CmdStore.StoreType.Add, folder);
                 ProcessCommand(cmdStore2);
-				flag = (cmdStore2.StoreResult && flag);
+				allStored = (cmdStore2.StoreResult && allStored);
 			}
-			foreach (KeyValuePair<Item.Flags, List<Item>> keyValuePair2 in dictionary2)
+			foreach (KeyValuePair<Item.Flags, List<Item>> keyValuePair2 in toRemove)
 			{
 				CmdStore cmdStore3 = new CmdStore(keyValuePair2.Key, keyValuePair2.Value, CmdStore.StoreType.Remove, folder);
                 ProcessCommand(cmdStore3);
-				flag = (cmdStore3.StoreResult && flag);
+				allStored = (cmdStore3.StoreResult && allStored);
 			}
-			return flag;
+			return allStored;
 		}
 
 		public GetFoldersResult GetFolders(string folders)
@@ -906,19 +906,19 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 			{
 				command.SetTag(commandTag);
 			}
-			string text = command.GetCommandString();
-			foreach (string text2 in text.Split(new string[]
+			string commandString = command.GetCommandString();
+			foreach (string line in commandString.Split(new string[]
 			{
 				"\r\n"
 			}, StringSplitOptions.None))
 			{
-				if (!SendCommand(text2))
+				if (!SendCommand(line))
 				{
 					result = false;
 				}
 				if (command.IsLogged)
 				{
-					LogCommand(text2);
+					LogCommand(line);
 				}
 				else
 				{
@@ -1115,9 +1115,9 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 			CommandExecutionResult commandExecutionResult = CommandExecutionResult.Passed;
 			// Kept as the command currently on the wire.
 			m_currentCommand = command;
-			bool flag = false;
+			bool done = false;
 			command.InitializeCommandState();
-			while (!flag)
+			while (!done)
 			{
 				try
 				{
@@ -1136,7 +1136,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 						{
 							DoLog(LogLevel.Error, "Unable to continue in command");
 							commandExecutionResult = CommandExecutionResult.NetworkError;
-							flag = true;
+							done = true;
 						}
 						break;
 					case CommandState.InProgress:
@@ -1151,21 +1151,21 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 						{
 							DoLog(LogLevel.Error, "Unable to send data");
 							commandExecutionResult = CommandExecutionResult.NetworkError;
-							flag = true;
+							done = true;
 						}
-						int num = (DateTime.Now - now).Milliseconds;
-						command.TotalTimeSendingOnNetwork += num;
-						DoLog(LogLevel.DebugPriority, string.Format("Network speed: {0:0.##} KB/s", NetworkTools.GetKiloBytesPerSecond(validBytes, num)));
+						int milliseconds = (DateTime.Now - now).Milliseconds;
+						command.TotalTimeSendingOnNetwork += milliseconds;
+						DoLog(LogLevel.DebugPriority, string.Format("Network speed: {0:0.##} KB/s", NetworkTools.GetKiloBytesPerSecond(validBytes, milliseconds)));
 						break;
 					}
 					case CommandState.DataExpected:
 					{
 						DateTime now = DateTime.Now;
-						byte[] data2 = m_responseBuffer.GetData(command.ExpectedDataSize);
-						int num = (DateTime.Now - now).Milliseconds;
-						command.TotalTimeReceivingOnNetwork += num;
-						DoLog(LogLevel.DebugPriority, string.Format("Network speed: {0:0.##} KB/s", NetworkTools.GetKiloBytesPerSecond((data2 == null) ? 0 : data2.Length, num)));
-						command.SetData(data2);
+						byte[] received = m_responseBuffer.GetData(command.ExpectedDataSize);
+						int milliseconds = (DateTime.Now - now).Milliseconds;
+						command.TotalTimeReceivingOnNetwork += milliseconds;
+						DoLog(LogLevel.DebugPriority, string.Format("Network speed: {0:0.##} KB/s", NetworkTools.GetKiloBytesPerSecond((received == null) ? 0 : received.Length, milliseconds)));
+						command.SetData(received);
 						break;
 					}
 					case CommandState.DataDone:
@@ -1181,23 +1181,23 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 						{
 							DoLog(LogLevel.Error, "Unable to finish sending data");
 							commandExecutionResult = CommandExecutionResult.NetworkError;
-							flag = true;
+							done = true;
 						}
 						break;
 					case CommandState.Completed:
-						flag = true;
+						done = true;
 						break;
 					case CommandState.BadCommand:
 					case CommandState.NoCommand:
 					case CommandState.Error:
 						DoLog(LogLevel.Error, "Server error during the command execution");
 						commandExecutionResult = CommandExecutionResult.Error;
-						flag = true;
+						done = true;
 						break;
 					case CommandState.Disconnected:
 						DoLog(LogLevel.Error, "Execution chain has been disconnected");
 						commandExecutionResult = CommandExecutionResult.NetworkError;
-						flag = true;
+						done = true;
 						break;
 					// Unlisted states loop again without any I/O. A command must leave such a
 					// state on its own, or this loop never ends.
@@ -1205,17 +1205,17 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 						continue;
 					}
 				}
-				catch (IOException ex2)
+				catch (IOException ex)
 				{
-					DoLog(LogLevel.Error, string.Format("Network error during the command execution: {0}", ex2.Message));
+					DoLog(LogLevel.Error, string.Format("Network error during the command execution: {0}", ex.Message));
 					commandExecutionResult = CommandExecutionResult.NetworkError;
-					flag = true;
+					done = true;
 				}
-				catch (Exception ex3)
+				catch (Exception ex)
 				{
-					DoLog(LogLevel.Error, string.Format("Master error during the command execution: {0}\n\n{1}\n\n", ex3.Message, ex3.StackTrace));
+					DoLog(LogLevel.Error, string.Format("Master error during the command execution: {0}\n\n{1}\n\n", ex.Message, ex.StackTrace));
 					commandExecutionResult = CommandExecutionResult.NetworkError;
-					flag = true;
+					done = true;
 				}
 			}
 			return commandExecutionResult;
@@ -1613,26 +1613,23 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 		/// Drives one command through a session state machine: it reconnects, reads capabilities,
 		/// secures the line, authenticates, checks the server and selects the folder as needed,
 		/// then runs the command. Each pass of the loop handles the current state and moves to the
-		/// next. The loop ends when a terminal state sets the exit flag, or when the client is
+		/// next. The loop ends when a terminal state sets done, or when the client is
 		/// stopped (network status Offline). The result stays Error unless the command itself
 		/// actually ran.
 		/// </summary>
 		private CommandExecutionResult ProcessCommand(ImapCommand command, bool forceSelect, ProcessCommandType commandProcessing)
 		{
 			CommandExecutionResult commandExecutionResult = CommandExecutionResult.Error;
-			// num counts connection failures, num2 counts command runs that hit a network error,
-			// num3 counts authentication failures. Each limit allows one retry: the exit flag is
-			// set once its counter exceeds 1.
-			int num = 0;
-			int num2 = 0;
-			int num3 = 0;
-			// flag records that the fallback LOGIN after a refusal has already been tried, so it
-			// happens at most once per call. flag3 records that SSO was the last mechanism tried,
-			// so a refusal can fall back to CRAM-MD5 or LOGIN.
-			bool flag = false;
-			bool flag2 = false;
-			bool flag3 = false;
-			while (!flag2 && m_networkStatus == Status.Online)
+			// Each counter allows one retry: the loop is done once it exceeds 1.
+			int connectionFailures = 0;
+			int networkErrorRuns = 0;
+			int authenticationFailures = 0;
+			// The fallback LOGIN after a refusal is tried at most once per call. ssoTried records
+			// that SSO was the last mechanism tried, so a refusal can fall back to CRAM-MD5 or LOGIN.
+			bool loginFallbackTried = false;
+			bool done = false;
+			bool ssoTried = false;
+			while (!done && m_networkStatus == Status.Online)
 			{
 				// A changed hostname or port in the settings forces the session Offline, so the
 				// next pass reconnects to the new endpoint.
@@ -1656,11 +1653,11 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 					{
 						ServiceProvider.Instance.GuiProvider.CannotConnect(false);
 					}
-					num++;
+					connectionFailures++;
 					m_sessionState = SessionState.Offline;
 					// Two consecutive connection failures end this call. After the first failure
 					// the state returns to Offline for one more attempt.
-					flag2 = (num > 1);
+					done = (connectionFailures > 1);
 					break;
 				case SessionState.CapabilityDone:
 					DoLog(LogLevel.DebugPriority, "Session is unsecured, ready for TLS");
@@ -1692,14 +1689,14 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 				case SessionState.CapabilityFailed:
 					DoLog(LogLevel.DebugPriority, "Reading capabilities failed");
 					m_sessionState = SessionState.Offline;
-					flag2 = true;
+					done = true;
 					break;
 				case SessionState.ReadyForAuthentication:
 					DoLog(LogLevel.DebugPriority, "Session is ready for authentication");
 					if (ConnectorSettings.Instance.UseSso && ConnectorSettings.Instance.CanDoSso)
 					{
 						Authenticate(ImapAuthentication.GssApi);
-						flag3 = true;
+						ssoTried = true;
 					}
 					else if (ConnectorSettings.Instance.CanDoCramMD5)
 					{
@@ -1715,9 +1712,9 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 					}
 					break;
 				case SessionState.AuthRefused:
-					if (flag3)
+					if (ssoTried)
 					{
-						flag3 = false;
+						ssoTried = false;
 						if (ConnectorSettings.Instance.CanDoCramMD5)
 						{
 							Authenticate(ImapAuthentication.CramMd5);
@@ -1729,12 +1726,12 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 							break;
 						}
 					}
-					// A last LOGIN attempt after every refused mechanism. It is guarded by flag so
-					// it runs once, and it is skipped if the server advertised LOGINDISABLED.
-					if (ConnectorSettings.Instance.CanDoCramMD5 && ConnectorSettings.Instance.CanDoLogin && ConnectorSettings.Instance.LineSecured && !ConnectorSettings.Instance.LoginDisabled && !flag)
+					// A last LOGIN attempt after every refused mechanism. loginFallbackTried lets it run
+					// once, and it is skipped if the server advertised LOGINDISABLED.
+					if (ConnectorSettings.Instance.CanDoCramMD5 && ConnectorSettings.Instance.CanDoLogin && ConnectorSettings.Instance.LineSecured && !ConnectorSettings.Instance.LoginDisabled && !loginFallbackTried)
 					{
 						DoLog(LogLevel.DebugPriority, "Retrying AD login");
-						flag = true;
+						loginFallbackTried = true;
 						Authenticate(ImapAuthentication.Plain);
 					}
 					else
@@ -1752,8 +1749,8 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 					// password prompt above may have updated the credentials in between. A second
 					// failure ends the call.
 					m_sessionState = SessionState.Online;
-					num3++;
-					flag2 = (num3 > 1);
+					authenticationFailures++;
+					done = (authenticationFailures > 1);
 					break;
 				case SessionState.Authenticated:
 					DoLog(LogLevel.DebugPriority, "Session is authenticated");
@@ -1789,13 +1786,13 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 					ServiceProvider.Instance.GuiProvider.WrongServerVersion(Tools.SafeStringFormat(Localizer.Instance.GetText("WS_TEXT_NOGO", false), new object[]{
 					m_expectedVersion, m_minimalVersion, m_foundVersion}));
 					m_sessionState = SessionState.Offline;
-					flag2 = true;
+					done = true;
 					break;
 				case SessionState.UnableToReachGroupware:
 					DoLog(LogLevel.DebugPriority, "Unable to login to groupware service.");
 					ServiceProvider.Instance.GuiProvider.UnableToReachGroupwareService(Tools.SafeStringFormat(Localizer.Instance.GetText("URG_TEXT_NOGW", false), new object[0]));
 					m_sessionState = SessionState.Offline;
-					flag2 = true;
+					done = true;
 					break;
 				case SessionState.PasswordExpired:
 					DoLog(LogLevel.DebugPriority, "Verify password is expired");
@@ -1803,7 +1800,7 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 					break;
 				case SessionState.Disconnect:
 					DoLog(LogLevel.DebugPriority, "Session is disconnected");
-					flag2 = true;
+					done = true;
 					Disconnect(true);
 					break;
 				case SessionState.Unselected:
@@ -1813,31 +1810,31 @@ namespace Zaltavex.OutlookConnectorCommunication.Imap
 				case SessionState.SelectFailed:
 					DoLog(LogLevel.DebugPriority, "Session folder selection failed");
 					m_sessionState = SessionState.Offline;
-					flag2 = true;
+					done = true;
 					break;
 				case SessionState.Selected:
 					DoLog(LogLevel.DebugPriority, "Session was selected, executing command");
-					// A non-network result ends the call by forcing num2 to 2. A network error
-					// sends the session Offline and allows exactly one reconnect-and-retry of the
+					// A non-network result ends the call by forcing networkErrorRuns to 2. A network
+					// error sends the session Offline and allows exactly one reconnect-and-retry of the
 					// same command.
 					commandExecutionResult = ExecuteCommand(command);
 					if (commandExecutionResult == CommandExecutionResult.NetworkError)
 					{
 						DoLog(LogLevel.DebugPriority, "Result is network error, going offline");
 						m_sessionState = SessionState.Offline;
-						num2++;
+						networkErrorRuns++;
 					}
 					else
 					{
 						DoLog(LogLevel.DebugPriority, string.Format("Result is {0}, going unselected", commandExecutionResult));
 						m_sessionState = SessionState.Unselected;
-						num2 = 2;
+						networkErrorRuns = 2;
 					}
-					flag2 = (num2 > 1);
+					done = (networkErrorRuns > 1);
 					break;
 				case SessionState.PermanentError:
 					DoLog(LogLevel.DebugPriority, "Unable to establish secured connection");
-					flag2 = true;
+					done = true;
 					commandExecutionResult = CommandExecutionResult.Error;
 					break;
 				}
