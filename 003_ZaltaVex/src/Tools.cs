@@ -91,33 +91,13 @@ namespace ZaltaVex
 		public static bool Is64Bit()
 		{
 			RegistryKey registryKey;
-			bool flag;
 			string outlookVerStr = Tools.GetOutlookVerStr();
-			string str = "Software\\Microsoft\\Office\\{0}\\Outlook";
 			// With an unknown version the path becomes "Office\\\\Outlook", which normally does
 			// not exist, so the result is false.
-			registryKey = Registry.LocalMachine.OpenSubKey(string.Format(str, outlookVerStr), false);
+			registryKey = Registry.LocalMachine.OpenSubKey(string.Format("Software\\Microsoft\\Office\\{0}\\Outlook", outlookVerStr), false);
 			if (registryKey != null && registryKey.GetValue("Bitness") != null && registryKey.GetValue("Bitness").GetType() == typeof(string))
 			{
-				string str1 = "x64";
-				int num;
-				if (!registryKey.GetValue("Bitness").Equals(str1))
-				{
-					num = 0;
-				}
-				else
-				{
-					num = 1;
-				}
-				if (num != 0)
-				{
-					flag = true;
-				}
-				else
-				{
-					flag = false;
-				}
-				return flag;
+				return registryKey.GetValue("Bitness").Equals("x64");
 			}
 			return false;
 		}

@@ -1343,26 +1343,26 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                         task.SyncState = SyncStatus.LocalCopied;
                                         if (localCopiedInHash.Count > 0)
                                         {
-                                            // list1 holds the source entry IDs and list2 the new
+                                            // origIds holds the source entry IDs and newIds the new
                                             // copies' entry IDs, passed in matching order. Copies
-                                            // that could not be handled are collected in list3 and
-                                            // appended as new items.
-                                            var list1 = new List<string>();
-                                            var list2 = new List<string>();
-                                            var list3 = new List<string>();
+                                            // that could not be handled are collected in
+                                            // notHandledIds and appended as new items.
+                                            var origIds = new List<string>();
+                                            var newIds = new List<string>();
+                                            var notHandledIds = new List<string>();
                                             foreach (var pair in localCopiedInHash)
                                             {
-                                                list1.Add(pair.Value.EntryID);
-                                                list2.Add(pair.Key);
+                                                origIds.Add(pair.Value.EntryID);
+                                                newIds.Add(pair.Key);
                                             }
                                             Logger.Instance.WriteLog(LogLevel.DebugPriority, string.Format("Calling item copy {0}", folder.OutlookId));
-                                            HandleItemCopy(folder.OutlookId, list1, list2, list3);
+                                            HandleItemCopy(folder.OutlookId, origIds, newIds, notHandledIds);
                                             if (IsAborting)
                                             {
                                                 Logger.Instance.WriteLog("Stopping itemsync due to Outlook stop");
                                                 goto FUNCTIONEXIT;
                                             }
-                                            foreach (var pair in list3)
+                                            foreach (var pair in notHandledIds)
                                             {
                                                 if (!SafeDictionaryAdd(localAddedHash, pair, null))
                                                 {
@@ -4075,8 +4075,7 @@ namespace Zaltavex.OutlookConnectorCore.Core
                 }
 
                 OutlookControllerAction action = new OutlookControllerAction(items, actionType);
-                Item item0 = items[0];
-                var folderId = item0.ParentFolder.OutlookId;
+                var folderId = items[0].ParentFolder.OutlookId;
                 if (priority)
                 {
                     m_outlookRequestQueue.EnqueuePriority(folderId, action);
