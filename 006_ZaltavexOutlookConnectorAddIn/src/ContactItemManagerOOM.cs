@@ -603,7 +603,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                     {
                         contactItem = ((ContactItem)outlookItem.OOMItem);
                     }
-                    // Bug 14789 After sync Outlook Photo is missing (when saved)
+                    // Without this the contact photo is missing after a sync (when saved)
                     if (contactItem.HasPicture)
                     {
                         // Any existing picture is removed first so that the picture in the XML, if

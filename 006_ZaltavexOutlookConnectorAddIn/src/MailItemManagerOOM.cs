@@ -476,7 +476,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                         if (mailItem.CreatedTagsHash != dummyItemAsItem.CreatedTagsHash)
                         {
                             // always ADD tags from server in order to avoid tags removal
-                            // see: Bug 71463 - Deleting a category from an mail in the Outlook application removes all other categories
+                            // otherwise deleting a category from a mail in Outlook removes all its other categories
                             foreach (string tag in mailItem.Tags)
                             {
                                 CategoryManager.AddCategoryFromServer(tag);
@@ -743,7 +743,7 @@ namespace Zaltavex.OutlookConnectorAddIn
                 if (item.CreatedTagsHash != tagsHash)
                 {
                     // always ADD tags from server in order to avoid tags removal
-                    // see: Bug 71463 - Deleting a category from an mail in the Outlook application removes all other categories
+                    // otherwise deleting a category from a mail in Outlook removes all its other categories
                     foreach (string tag in item.Tags)
                     {
                         CategoryManager.AddCategoryFromServer(tag);
