@@ -1,7 +1,7 @@
 // Stand-in for the groupware server: the form its store keeps a groupware item in. Not part of the product.
 // The server keeps a contact or distribution list, an event, a task, a note and a journal entry in its own form
 // and gives it back in that form, whatever form a client uploaded it in: the element names with the prefixes the
-// add-in's readers take (006: ContactItemManagerOOM.AddContact, EventInfo in OEvent.cs, TaskItemManagerOOM.AddTask,
+// add-in's readers take (Connector/OutlookConnectorAddIn: ContactItemManagerOOM.AddContact, EventInfo in OEvent.cs, TaskItemManagerOOM.AddTask,
 // NoteItemManagerOOM.AddNote, JournalItemManagerOOM.AddJournal), Outlook's value names as their numbers, and a
 // note's body without the subject line AddNote puts in front of it.
 using System.Collections.Generic;

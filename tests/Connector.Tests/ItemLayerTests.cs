@@ -83,8 +83,8 @@ namespace Connector.Tests
     }
 
     /// <summary>
-    /// The Outlook item and folder layer (006, 003) and the account layer (001) against the Outlook
-    /// stand-in, as ItemSync and FolderSync call them.
+    /// The Outlook item and folder layer (OutlookConnectorAddIn, ZaltaVex) and the account layer
+    /// (OutlookConnectorTools) against the Outlook stand-in, as ItemSync and FolderSync call them.
     /// </summary>
     public class ItemLayerTests : IClassFixture<OutlookLayerFixture>
     {

@@ -1,5 +1,5 @@
-// Stand-in for Outlook: the MAPI layer under the object model, as the unmanaged types 003's pointers name
-// (IMAPISession*, IMAPIFolder*, IMessage*, IMAPIProp*, IAttach*, IAddrBook*, IConverterSession*). Each is a small
+// Stand-in for Outlook: the MAPI layer under the object model, as the MAPI wrapper's pointers (Connector/ZaltaVex)
+// name them (IMAPISession*, IMAPIFolder*, IMessage*, IMAPIProp*, IAttach*, IAddrBook*, IConverterSession*). Each is a small
 // struct in unmanaged memory holding a handle to the same store the object model works on; its methods read and
 // write properties by MAPI tag or named-property schema, open folders and messages, and convert to and from MIME.
 // A message, folder or attachment pointer may be cast to IMAPIProp* as in MAPI. Release frees the struct.

@@ -1,4 +1,4 @@
-// Namespaces that 002's files import although nothing they use lives there yet.
+// Namespaces that the OutlookConnectorCore files import although nothing they use lives there yet.
 namespace ZaltaVex.OutlookConnectorException
 {
 }
