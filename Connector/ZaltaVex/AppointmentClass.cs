@@ -75,9 +75,9 @@ namespace ZaltaVex
 		{
 			get
 			{
-				DateTime defaultTimeZone = (DateTime)this.Property.GetProperty(3735616u);
+				DateTime property = (DateTime)this.Property.GetProperty(3735616u);
 				GC.KeepAlive(this);
-				return defaultTimeZone;
+				return property;
 			}
 			set
 			{
@@ -128,9 +128,9 @@ namespace ZaltaVex
 		{
 			get
 			{
-				DateTime defaultTimeZone = (DateTime)this.Property.GetProperty(805765184u);
+				DateTime property = (DateTime)this.Property.GetProperty(805765184u);
 				GC.KeepAlive(this);
-				return defaultTimeZone;
+				return property;
 			}
 			set
 			{
@@ -206,9 +206,9 @@ namespace ZaltaVex
 		{
 			get
 			{
-				DateTime defaultTimeZone = (DateTime)this.Property.GetProperty(805830720u);
+				DateTime property = (DateTime)this.Property.GetProperty(805830720u);
 				GC.KeepAlive(this);
-				return defaultTimeZone;
+				return property;
 			}
 			set
 			{
@@ -236,9 +236,9 @@ namespace ZaltaVex
 		{
 			get
 			{
-				DateTime defaultTimeZone = (DateTime)this.Property.GetProperty(235274304u);
+				DateTime property = (DateTime)this.Property.GetProperty(235274304u);
 				GC.KeepAlive(this);
-				return defaultTimeZone;
+				return property;
 			}
 			set
 			{
@@ -320,9 +320,9 @@ namespace ZaltaVex
 		{
 			get
 			{
-				DateTime defaultTimeZone = (DateTime)this.Property.GetProperty(6291520u);
+				DateTime property = (DateTime)this.Property.GetProperty(6291520u);
 				GC.KeepAlive(this);
-				return defaultTimeZone;
+				return property;
 			}
 			set
 			{
@@ -335,9 +335,9 @@ namespace ZaltaVex
 		{
 			get
 			{
-				DateTime defaultTimeZone = (DateTime)this.Property.GetProperty(6357056u);
+				DateTime property = (DateTime)this.Property.GetProperty(6357056u);
 				GC.KeepAlive(this);
-				return defaultTimeZone;
+				return property;
 			}
 			set
 			{

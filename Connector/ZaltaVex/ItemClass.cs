@@ -131,9 +131,9 @@ namespace ZaltaVex
 		{
 			get
 			{
-				DateTime defaultTimeZone = (DateTime)this.Property.GetProperty(805765184u);
+				DateTime property = (DateTime)this.Property.GetProperty(805765184u);
 				GC.KeepAlive(this);
-				return defaultTimeZone;
+				return property;
 			}
 			set
 			{
@@ -204,9 +204,9 @@ namespace ZaltaVex
 		{
 			get
 			{
-				DateTime defaultTimeZone = (DateTime)this.Property.GetProperty(805830720u);
+				DateTime property = (DateTime)this.Property.GetProperty(805830720u);
 				GC.KeepAlive(this);
-				return defaultTimeZone;
+				return property;
 			}
 			set
 			{
@@ -234,9 +234,9 @@ namespace ZaltaVex
 		{
 			get
 			{
-				DateTime defaultTimeZone = (DateTime)this.Property.GetProperty(235274304u);
+				DateTime property = (DateTime)this.Property.GetProperty(235274304u);
 				GC.KeepAlive(this);
-				return defaultTimeZone;
+				return property;
 			}
 			set
 			{
