@@ -88,14 +88,11 @@ namespace Zaltavex.OutlookConnectorTools.Account
                 if (!string.IsNullOrEmpty(m_deliveryFolderId))
                     return m_deliveryFolderId;
 
-                if (m_account.DeliveryFolderID != null)
+                var recordFolderId = Converter.Instanse.ConvertByte16ToString(m_account.DeliveryFolderID);
+                if (!string.IsNullOrEmpty(recordFolderId))
                 {
-                    var recordFolderId = Converter.Instanse.ConvertByte16ToString(m_account.DeliveryFolderID);
-                    if (!string.IsNullOrEmpty(recordFolderId))
-                    {
-                        m_deliveryFolderId = recordFolderId;
-                        return m_deliveryFolderId;
-                    }
+                    m_deliveryFolderId = recordFolderId;
+                    return m_deliveryFolderId;
                 }
 
                 // Without a record ID this falls back to the session's default inbox rather than
@@ -121,14 +118,11 @@ namespace Zaltavex.OutlookConnectorTools.Account
                 if (!string.IsNullOrEmpty(m_sentItemsEid))
                     return m_sentItemsEid;
 
-                if (m_account.SentItemsEID != null)
+                var recordSentId = Converter.Instanse.ConvertByte16ToString(m_account.SentItemsEID);
+                if (!string.IsNullOrEmpty(recordSentId))
                 {
-                    var recordSentId = Converter.Instanse.ConvertByte16ToString(m_account.SentItemsEID);
-                    if (!string.IsNullOrEmpty(recordSentId))
-                    {
-                        m_sentItemsEid = recordSentId;
-                        return m_sentItemsEid;
-                    }
+                    m_sentItemsEid = recordSentId;
+                    return m_sentItemsEid;
                 }
 
                 // As with the inbox, without a record ID the session default Sent Items folder is
