@@ -372,6 +372,15 @@ namespace Connector.Tests
 
             m_f.OutlookFolder("Projects/Minutes").Delete();
             Assert.True(m_f.Eventually(() => ServerFolder("Projects/Minutes") == null));
+
+            // A view kept for Projects alone is put back on Projects when the folders are set anew.
+            MAPIFolder projects = m_f.OutlookFolder("Projects");
+            Database database = Zaltavex.OutlookConnectorAddIn.Sessions.RootObjectsManagerOOM.Instance.Database;
+            database.AddView(projects.Views.Add("Due this week", OlViewType.olTableView, OlViewSaveOption.olViewSaveOptionThisFolderEveryone), (int)OlItemType.olMailItem, projects.FullFolderPath);
+            projects.Views.Remove("Due this week");
+            database.ValueInVersiojournal("savefoldersviews", "1");
+            m_f.AddIn.Syncer.EnqueueRequest(new FolderSynchronization());
+            Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Projects").Views["Due this week"] != null));
         }
 
         [Fact]
@@ -766,6 +775,8 @@ namespace Connector.Tests
                 Folder minutes = m_f.Server.AddFolder(m_f.Server.FindUser("bob@example.com"), "Minutes", "mail", "", false);
                 minutes.Acls.Add(new Acl { Identifier = AddInFixture.Email, Rights = "lr" });
                 Assert.Null(m_f.Server.Subscribe(m_f.Alice, "bob@example.com", "Minutes", true));
+                // Alice's own folder of the same path in other case, listed after the shared one.
+                new[] { "other users", "other users/bob@example.com", "other users/bob@example.com/minutes" }.ToList().ForEach(name => m_f.Server.AddFolder(m_f.Alice, name, "mail", "", false));
             }
             m_f.AddIn.Syncer.EnqueueRequest(new FolderSynchronization());
             Assert.True(m_f.Eventually(() => m_f.OutlookFolder("Minutes") != null && m_f.AddIn.Syncer.GetFolderFromEntryId(m_f.OutlookFolder("Minutes").EntryID) != null));

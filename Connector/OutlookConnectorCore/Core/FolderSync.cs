@@ -466,9 +466,11 @@ namespace Zaltavex.OutlookConnectorCore.Core
                                     // A view saved for all folders of a type is added to folders
                                     // of that item type. Otherwise it is added only to the folder
                                     // whose full path matches.
-                                    if ( viewSaveOption == Microsoft.Office.Interop.Outlook.OlViewSaveOption.olViewSaveOptionAllFoldersOfType || kvp.Value.Folder.FullFolderPath == view["folder_path"])
+                                    if ( viewSaveOption == Microsoft.Office.Interop.Outlook.OlViewSaveOption.olViewSaveOptionAllFoldersOfType || kvp.Value.Folder.FullFolderPath == view["full_path"])
+                                    {
                                         kvp.Value.Folder.Views.Add(view["title"], viewType, viewSaveOption);
-                                    break;
+                                        break;
+                                    }
                                 }
                                 catch
                                 {
@@ -736,6 +738,8 @@ namespace Zaltavex.OutlookConnectorCore.Core
 							    m_serverStatePathHash.Remove(tmpExistingFolder.DisplayPath.ToLower());
 							    deleteFolders.Add(tmpExistingFolder); //to be removed from tree (otherwise sync loop)
 							} else if ( tmpExistingFolder.ShareType == ShareType.Shared && sFolder.ShareType == ShareType.Personal ) { // in this case, do not add another folder, already exists
+							    deleteFolders.Add(sFolder); //to be removed from tree, as above
+							    continue;
 							} else { /// situation that both folders are shared or not shared -> this is really duplicity
                             	Zaltavex.GarviTra.Log.Logger.Instance.WriteLog(String.Format("ERROR: Folder sync: Server folder path ({0}) duplicity detected!", sFolder.DisplayPath.ToLower()));
                             	return false;
