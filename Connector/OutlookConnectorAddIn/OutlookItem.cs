@@ -189,8 +189,8 @@ namespace Zaltavex.OutlookConnectorAddIn
 
                 this.ReadReceiptRequested = mailItem.ReadReceiptRequested;
                 // Compares the parent folder's EntryID with the session's default drafts folder.
-                // An empty parent EntryID always gives OutlookSyncUnknown.
-                this.FolderType = !string.IsNullOrEmpty(((Outlook.MAPIFolder)this.Parent).EntryID) && ((Outlook.MAPIFolder)Sessions.RootObjectsManagerOOM.Instance.Session.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderDrafts)).EntryID == ((Outlook.MAPIFolder)this.Parent).EntryID ? Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Inbox : Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.None;
+                // An empty parent EntryID always gives None.
+                this.FolderType = !string.IsNullOrEmpty(((Outlook.MAPIFolder)this.Parent).EntryID) && ((Outlook.MAPIFolder)Sessions.RootObjectsManagerOOM.Instance.Session.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderDrafts)).EntryID == ((Outlook.MAPIFolder)this.Parent).EntryID ? Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.Drafts : Zaltavex.OutlookConnectorDefs.Enums.DefaultFolderType.None;
 
                 this.Recipients = mailItem.Recipients;
                 this.MAPIOBJECT = mailItem.MAPIOBJECT;
@@ -931,13 +931,14 @@ namespace Zaltavex.OutlookConnectorAddIn
             if (OOMItem is Outlook.MailItem)
             {
                 var mailItem = (Outlook.MailItem)OOMItem;
-                // Body is compared before HTMLBody, so when both differ, HTMLBody is assigned
-                // last.
+                // Both are compared before either is written, as writing Body changes HTMLBody.
+                // When both differ, HTMLBody is assigned last.
+                bool htmlChanged = mailItem.HTMLBody != this.HTMLBody;
                 if (mailItem.Body != this.Body)
                 {
                     mailItem.Body = this.Body;
                 }
-                if (mailItem.HTMLBody != this.HTMLBody)
+                if (htmlChanged)
                 {
                     mailItem.HTMLBody = this.HTMLBody;
                 }
@@ -1004,11 +1005,12 @@ namespace Zaltavex.OutlookConnectorAddIn
             else if (OOMItem is Outlook.PostItem)
             {
                 var postItem = (Outlook.PostItem)OOMItem;
+                bool htmlChanged = postItem.HTMLBody != this.HTMLBody;
                 if (postItem.Body != this.Body)
                 {
                     postItem.Body = this.Body;
                 }
-                if (postItem.HTMLBody != this.HTMLBody)
+                if (htmlChanged)
                 {
                     postItem.HTMLBody = this.HTMLBody;
                 }

@@ -372,36 +372,31 @@ namespace ZaltaVex
 		{
 			get
 			{
-				// The value is unboxed as bool even though the tag's type suffix is 0003, an
-				// integer; the getter reports only 1 or 0.
-				bool status = (bool)this.Property.GetProperty("http://schemas.microsoft.com/mapi/id/{00062002-0000-0000-C000-000000000046}/82180003");
+				int status = (int)this.Property.GetProperty("http://schemas.microsoft.com/mapi/id/{00062002-0000-0000-C000-000000000046}/82180003");
 				GC.KeepAlive(this);
-				return (status ? 1 : 0);
+				return status;
 			}
 			set
 			{
-				// The setter stores the whole int while the getter reduces it to 1 or 0, so values
-				// other than 0 and 1 do not round-trip.
 				this.Property.SetProperty("http://schemas.microsoft.com/mapi/id/{00062002-0000-0000-C000-000000000046}/82180003", value);
 				GC.KeepAlive(this);
 			}
 		}
 
 		/// <summary>
-		/// Shares the 8223 ID with Recurring, so setting this also changes what Recurring reads
-		/// back.
+		/// The same 8201 ID as Sequence.
 		/// </summary>
 		public int AppointmentSequence
 		{
 			get
 			{
-				bool sequence = (bool)this.Property.GetProperty("http://schemas.microsoft.com/mapi/id/{00062002-0000-0000-C000-000000000046}/8223000B");
+				int sequence = (int)this.Property.GetProperty("http://schemas.microsoft.com/mapi/id/{00062002-0000-0000-C000-000000000046}/82010003");
 				GC.KeepAlive(this);
-				return (sequence ? 1 : 0);
+				return sequence;
 			}
 			set
 			{
-				this.Property.SetProperty("http://schemas.microsoft.com/mapi/id/{00062002-0000-0000-C000-000000000046}/8223000B", value);
+				this.Property.SetProperty("http://schemas.microsoft.com/mapi/id/{00062002-0000-0000-C000-000000000046}/82010003", value);
 				GC.KeepAlive(this);
 			}
 		}

@@ -156,6 +156,13 @@ namespace Connector.Tests
             Assert.True(CategoryManager.AddCategoryFromOutlook("Travel"));
             Assert.False(CategoryManager.AddCategoryFromOutlook("Travel"));
             Assert.Equal(OlFlagStatus.olFlagMarked, (OlFlagStatus)mail.PropertyAccessor.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x10900003"));
+            // A body changed on the add-in's copy of the item is the one saved.
+            using (var outlookItem = new OutlookItem(item.EntryID))
+            {
+                outlookItem.Body = "Numbers attached. See page 2.";
+                outlookItem.Save();
+            }
+            Assert.Equal("Numbers attached. See page 2.", ((MailItem)m_outlook.App.Session.GetItemFromID(item.EntryID)).Body);
 
             var exported = m_outlook.NewItem(OlDefaultFolders.olFolderInbox, DefaultFolderType.Inbox);
             Assert.True(m_items.GetItem(item.EntryID, exported));
@@ -252,6 +259,14 @@ namespace Connector.Tests
             Assert.Equal("Standup", outlookAppointment.Subject);
             Assert.True(outlookAppointment.IsRecurring);
             Assert.Equal("Ann", outlookAppointment.Organizer);
+            // Through the MAPI wrapper, the response status and the sequence each under its own ID.
+            var wrapped = (ZaltaVex.AppointmentClass)ZaltaVex.Session.GetItemByEntryID(appointment.EntryID);
+            wrapped.ResponseStatus = (int)OlResponseStatus.olResponseAccepted;
+            wrapped.AppointmentSequence = 4;
+            Assert.Equal((int)OlResponseStatus.olResponseAccepted, wrapped.ResponseStatus);
+            Assert.Equal(4, wrapped.Sequence);
+            Assert.True(wrapped.Recurring);
+            wrapped.Release();
             var xml = Export(appointment, OlDefaultFolders.olFolderCalendar);
             Assert.Equal("Room 1", Text(xml, "Location"));
             Assert.Equal("20300107T090000Z", Text(xml, "Start"));
