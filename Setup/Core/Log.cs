@@ -149,17 +149,18 @@ namespace Setup.Core
                 m_writer.Flush();
             }
             // Earlier content is read out before the old stream is disposed and then written into
-            // the new one, so switching targets loses nothing.
+            // the new one, so switching targets loses nothing. The writer goes first, as
+            // disposing it flushes into its stream.
             string log = LogToString();
-            if (m_stream != null)
-            {
-                m_stream.Dispose();
-                m_stream = null;
-            }
             if (m_writer != null)
             {
                 m_writer.Dispose();
                 m_writer = null;
+            }
+            if (m_stream != null)
+            {
+                m_stream.Dispose();
+                m_stream = null;
             }
 
             switch (m_target)

@@ -150,6 +150,19 @@ namespace Connector.Tests
         }
 
         [Fact]
+        public void TheLogKeepsItsLinesWhenItLeavesItsFileForMemory()
+        {
+            Directory.CreateDirectory(m_folder);
+            Installer.Instance.Arguments = new Arguments { ArgLogFile = Path.Combine(m_folder, "setup.log") };
+            Log.Instance.Initialize(Log.Target.File);
+            Log.Instance.Write("written to the file");
+            Log.Instance.Initialize(Log.Target.Memory);
+            Log.Instance.Write("written to memory");
+            Assert.Contains("written to the file", Log.Instance.LogToString());
+            Assert.Contains("written to memory", Log.Instance.LogToString());
+        }
+
+        [Fact]
         public void SilentInstallRepairAndUninstall()
         {
             Assert.Equal(0, RunSetup(string.Format("-silent -destdir \"{0}\"", m_folder)));
