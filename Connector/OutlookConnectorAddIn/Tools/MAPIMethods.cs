@@ -94,10 +94,28 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
         private interface IMAPIFolder : IMAPIContainer
         {
             /// <summary>
-            /// Only this method is declared, so it must sit in the slot that follows the inherited
-            /// IMAPIProp members as declared here; adding folder methods means keeping the native
-            /// order.
+            /// A COM interface's own members start right after IUnknown, whatever it derives from,
+            /// so these placeholders hold the slots of IMAPIProp (GetLastError to GetIDsFromNames)
+            /// and IMAPIContainer (GetContentsTable to GetSearchCriteria) before CreateMessage;
+            /// adding folder methods means keeping the native order.
             /// </summary>
+            void Placeholder3();
+            void Placeholder4();
+            void Placeholder5();
+            void Placeholder6();
+            void Placeholder7();
+            void Placeholder8();
+            void Placeholder9();
+            void Placeholder10();
+            void Placeholder11();
+            void Placeholder12();
+            void Placeholder13();
+            void Placeholder14();
+            void Placeholder15();
+            void Placeholder16();
+            void Placeholder17();
+            void Placeholder18();
+
             [MethodImpl(MethodImplOptions.PreserveSig)]
             [return: MarshalAs(UnmanagedType.I4)]
             int CreateMessage(IntPtr interf, //LPPMAPIFOLDER lpInterface,
@@ -121,18 +139,23 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
         public interface IMAPIProp
         {
             /// <summary>
-            /// These three members are taken as the first slots after IUnknown; inserting any other
-            /// IMAPIProp method before them shifts every call made through this interface and its
-            /// derived interfaces.
+            /// The members sit in the native order after IUnknown: GetLastError, SaveChanges,
+            /// GetProps, GetPropList, OpenProperty, SetProps; the placeholders hold the slots of
+            /// the ones not called.
             /// </summary>
-            [MethodImpl(MethodImplOptions.PreserveSig)]
-            uint SetProps([In, MarshalAs(UnmanagedType.I4)] uint cValues, [In, MarshalAs(UnmanagedType.SysInt)] IntPtr lpPropArray, [Out, MarshalAs(UnmanagedType.SysInt)] IntPtr lppProblems);
-
-            [MethodImpl(MethodImplOptions.PreserveSig)]
-            uint GetProps([In, MarshalAs(UnmanagedType.SysInt)] IntPtr lpPropArray, [In, MarshalAs(UnmanagedType.I4)] uint ulFlags, [In, MarshalAs(UnmanagedType.I4)] uint lpcValues, [Out, MarshalAs(UnmanagedType.SysInt)] IntPtr lppPropArray);
+            void Placeholder0();
 
             [MethodImpl(MethodImplOptions.PreserveSig)]
             uint SaveChanges([In, MarshalAs(UnmanagedType.I4)] uint uFlags);
+
+            [MethodImpl(MethodImplOptions.PreserveSig)]
+            uint GetProps([In, MarshalAs(UnmanagedType.SysInt)] IntPtr lpPropArray, [In, MarshalAs(UnmanagedType.I4)] uint ulFlags, [Out, MarshalAs(UnmanagedType.I4)] out uint lpcValues, [Out, MarshalAs(UnmanagedType.SysInt)] out IntPtr lppPropArray);
+
+            void Placeholder1();
+            void Placeholder2();
+
+            [MethodImpl(MethodImplOptions.PreserveSig)]
+            uint SetProps([In, MarshalAs(UnmanagedType.I4)] uint cValues, [In, MarshalAs(UnmanagedType.SysInt)] IntPtr lpPropArray, [Out, MarshalAs(UnmanagedType.SysInt)] IntPtr lppProblems);
         }
 
         /// <summary>
@@ -142,11 +165,34 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
         public interface IMessage : IMAPIProp
         {
             /// <summary>
-            /// These follow the three inherited IMAPIProp members in vtable order, and they are
-            /// declared without PreserveSig, so a failing HRESULT surfaces as an exception.
+            /// A COM interface's own members start right after IUnknown, so these placeholders hold
+            /// the slots of IMAPIProp (GetLastError to GetIDsFromNames) and of GetAttachmentTable to
+            /// ModifyRecipients; SubmitMessage and SetReadFlag follow in the native order and give
+            /// back the raw HRESULT.
             /// </summary>
-            uint SetReadFlag([In, MarshalAs(UnmanagedType.U8)] ulong ulFlags);
-            uint SubmitMessage([In, MarshalAs(UnmanagedType.I8)] ulong ulFlags);
+            void Placeholder3();
+            void Placeholder4();
+            void Placeholder5();
+            void Placeholder6();
+            void Placeholder7();
+            void Placeholder8();
+            void Placeholder9();
+            void Placeholder10();
+            void Placeholder11();
+            void Placeholder12();
+            void Placeholder13();
+            void Placeholder14();
+            void Placeholder15();
+            void Placeholder16();
+            void Placeholder17();
+            void Placeholder18();
+            void Placeholder19();
+
+            [MethodImpl(MethodImplOptions.PreserveSig)]
+            uint SubmitMessage([In, MarshalAs(UnmanagedType.U4)] uint ulFlags);
+
+            [MethodImpl(MethodImplOptions.PreserveSig)]
+            uint SetReadFlag([In, MarshalAs(UnmanagedType.U4)] uint ulFlags);
         }
 
         #endregion
