@@ -9,7 +9,7 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
     {
         void HrGetOnePropMapi(IntPtr pmp, uint ulPropTag, out IntPtr ppProp);
 
-        void HrSetOnePropMapi(IntPtr pmp, IntPtr pprop);
+        int HrSetOnePropMapi(IntPtr pmp, IntPtr pprop);
 
         int MAPIInitializeMapi(IntPtr lpMapiInit);
 

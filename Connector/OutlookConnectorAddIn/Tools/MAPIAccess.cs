@@ -154,14 +154,24 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
                 // A string or byte[] value is copied to HGlobal memory that this method then owns.
                 // Scalar values are packed into the pointer itself.
                 value.Value = SetPropValue(propertyValue);
-                valueIn = Marshal.AllocHGlobal(Marshal.SizeOf(value));
+                valueIn = Marshal.AllocHGlobal(Marshal.SizeOf(value) + IntPtr.Size);
                 Marshal.StructureToPtr(value, valueIn, false);
-                MAPIMethods.MAPI.HrSetOnePropMapi(imapiIProp, valueIn);
+                if (propertyValue is byte[])
+                {
+                    // A binary value is an SBinary: the byte count, then the pointer after it.
+                    Marshal.WriteInt32(valueIn, 8, ((byte[])propertyValue).Length);
+                    Marshal.WriteIntPtr(valueIn, 8 + IntPtr.Size, value.Value);
+                }
+                int hResult = MAPIMethods.MAPI.HrSetOnePropMapi(imapiIProp, valueIn);
                 // Only string and byte[] values got an allocation from SetPropValue, so only those
                 // are freed here.
                 if (propertyValue is string || propertyValue is byte[])
                 {
                     Marshal.FreeHGlobal(value.Value);
+                }
+                if (hResult != 0)
+                {
+                    return false;
                 }
             }
             catch (System.Exception mistake)
@@ -223,12 +233,21 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
                 value = new SPropValueIn();
                 value.propTag = (uint)propertyId;
                 value.Value = SetPropValue(propertyValue);
-                valueIn = Marshal.AllocHGlobal(Marshal.SizeOf(value));
+                valueIn = Marshal.AllocHGlobal(Marshal.SizeOf(value) + IntPtr.Size);
                 Marshal.StructureToPtr(value, valueIn, false);
-                MAPIMethods.MAPI.HrSetOnePropMapi(imapiIProp, valueIn);
+                if (propertyValue is byte[])
+                {
+                    Marshal.WriteInt32(valueIn, 8, ((byte[])propertyValue).Length);
+                    Marshal.WriteIntPtr(valueIn, 8 + IntPtr.Size, value.Value);
+                }
+                int hResult = MAPIMethods.MAPI.HrSetOnePropMapi(imapiIProp, valueIn);
                 if (propertyValue is string || propertyValue is byte[])
                 {
                     Marshal.FreeHGlobal(value.Value);
+                }
+                if (hResult != 0)
+                {
+                    return false;
                 }
             }
             catch (System.Exception mistake)
@@ -441,7 +460,7 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
             {
                 byte[] prop = propValue as byte[];
                 int size = prop.Length;
-                // The caller frees this block; the array length is not passed along with it.
+                // The caller frees this block and writes the array length beside it.
                 IntPtr unmanagedPointer = Marshal.AllocHGlobal(size);
                 // Copy the array to unmanaged memory.
                 Marshal.Copy(prop, 0, unmanagedPointer, size);
@@ -464,9 +483,9 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
             HrGetOneProp(pmp, ulPropTag, out ppProp);
         }
 
-        public void HrSetOnePropMapi(System.IntPtr pmp, System.IntPtr pprop)
+        public int HrSetOnePropMapi(System.IntPtr pmp, System.IntPtr pprop)
         {
-            HrSetOneProp(pmp, pprop);
+            return HrSetOneProp(pmp, pprop);
         }
 
         public int MAPIInitializeMapi(System.IntPtr lpMapiInit)
@@ -482,7 +501,7 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
         [System.Runtime.InteropServices.DllImport("MAPI32.DLL", EntryPoint = "HrGetOneProp@12", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         public static extern void HrGetOneProp(IntPtr pmp, uint ulPropTag, out IntPtr ppProp);
         [System.Runtime.InteropServices.DllImport("MAPI32.DLL", EntryPoint = "HrSetOneProp@8", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
-        public static extern void HrSetOneProp(IntPtr pmp, IntPtr pprop);
+        public static extern int HrSetOneProp(IntPtr pmp, IntPtr pprop);
         [System.Runtime.InteropServices.DllImport("MAPI32.DLL", EntryPoint = "MAPIInitialize@4", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         public static extern int MAPIInitialize(IntPtr lpMapiInit);
 
@@ -500,9 +519,9 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
             HrGetOneProp(pmp, ulPropTag, out ppProp);
         }
 
-        public void HrSetOnePropMapi(System.IntPtr pmp, System.IntPtr pprop)
+        public int HrSetOnePropMapi(System.IntPtr pmp, System.IntPtr pprop)
         {
-            HrSetOneProp(pmp, pprop);
+            return HrSetOneProp(pmp, pprop);
         }
 
         public int MAPIInitializeMapi(System.IntPtr lpMapiInit)
@@ -518,7 +537,7 @@ namespace Zaltavex.OutlookConnectorAddIn.Tools
         [System.Runtime.InteropServices.DllImport("MAPI32.DLL", EntryPoint = "HrGetOneProp", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         public static extern void HrGetOneProp(IntPtr pmp, uint ulPropTag, out IntPtr ppProp);
         [System.Runtime.InteropServices.DllImport("MAPI32.DLL", EntryPoint = "HrSetOneProp", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
-        public static extern void HrSetOneProp(IntPtr pmp, IntPtr pprop);
+        public static extern int HrSetOneProp(IntPtr pmp, IntPtr pprop);
         [System.Runtime.InteropServices.DllImport("MAPI32.DLL", EntryPoint = "MAPIInitialize", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
         public static extern int MAPIInitialize(IntPtr lpMapiInit);
         [System.Runtime.InteropServices.DllImport("MAPI32.DLL", EntryPoint = "MAPIUninitialize", CharSet = System.Runtime.InteropServices.CharSet.Ansi)]
